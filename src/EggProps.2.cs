@@ -218,7 +218,7 @@ namespace DorroRa
             if (!bowls.TryGetValue(s.seat, out Bowl bw) || !bw.go) return;
             float x = e.Def.seats[s.seat].x;
             const float serv = 7.752f;
-            var from = new Vector3(x, serv, -187.82f), to = new Vector3(x, serv, -188.65f);
+            Vector3 from = new Vector3(x, serv, -187.82f), to = new Vector3(x, serv, -188.65f);
             // Before 1.25s the bowl is hidden and the tick returns. It reappears freshly filled
             // the next time a session passes that point.
             if (t < 1.25f) { if (bw.go.activeSelf) Hide(bw); return; }

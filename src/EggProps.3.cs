@@ -379,7 +379,7 @@ namespace DorroRa
         // The egg is raised onto the ledge top and the seat is dropped to the ground in front of it.
         static void BuildShelf(Transform r, EggDef d)
         {
-            bm k = default;
+            MeshBuf k = default;
             Vector3 fd = d.Forward;
             Vector3 C = new Vector3(d.pos.x, 0f, d.pos.z);
             double t0 = PelvitiaTime.Now;
@@ -408,8 +408,8 @@ namespace DorroRa
             k.v = new List<Vector3>(); k.uv = new List<Vector2>(); k.uvl = new List<Vector2>();
             var cap = new List<int>();
             int cBase = k.v.Count;
-            gl(new Vector3(C.x, eaveY, C.z), new Vector2(C.x, C.z), ref k);
-            for (int i = 0; i < 10; i++) gl(new Vector3(tr[i].x, eaveY, tr[i].y), tr[i], ref k);
+            AddVert(new Vector3(C.x, eaveY, C.z), new Vector2(C.x, C.z), ref k);
+            for (int i = 0; i < 10; i++) AddVert(new Vector3(tr[i].x, eaveY, tr[i].y), tr[i], ref k);
             for (int i = 0; i < 10; i++) { cap.Add(cBase); cap.Add(cBase + 1 + (i + 1) % 10); cap.Add(cBase + 1 + i); }
             int skirt = k.v.Count;
             for (int i = 0; i < 10; i++)
@@ -420,9 +420,9 @@ namespace DorroRa
                 // hangs 0.30 below the top.
                 if (SampleHead(outp[i], out yy, out a_, out b_, out m_)) b_2 = Mathf.Min(yy - 0.04f, eaveY - 0.03f);
                 else b_2 = eaveY - 0.30f;
-                gl(new Vector3(tr[i].x, eaveY, tr[i].y), tr[i], ref k);
-                gl(new Vector3(outp[i].x, b_2, outp[i].y), outp[i], ref k);
-                gl(new Vector3(outp[i].x + (outp[i].x - C.x) * 0.1f, b_2 - 0.35f, outp[i].y + (outp[i].y - C.z) * 0.1f), outp[i], ref k);
+                AddVert(new Vector3(tr[i].x, eaveY, tr[i].y), tr[i], ref k);
+                AddVert(new Vector3(outp[i].x, b_2, outp[i].y), outp[i], ref k);
+                AddVert(new Vector3(outp[i].x + (outp[i].x - C.x) * 0.1f, b_2 - 0.35f, outp[i].y + (outp[i].y - C.z) * 0.1f), outp[i], ref k);
             }
             for (int i = 0; i < 10; i++)
             {

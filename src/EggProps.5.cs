@@ -345,7 +345,7 @@ namespace DorroRa
             Recon.MB b;
             // Materials map one to one to batches. A batch is created the first time a material is
             // seen and lives until NFlush clears the map.
-            if (!nk.TryGetValue(m, out b)) nk[m] = b = new Recon.MB();
+            if (!mbByMat.TryGetValue(m, out b)) mbByMat[m] = b = new Recon.MB();
             return b;
         }
 
@@ -418,7 +418,7 @@ namespace DorroRa
 
         private static void NFlush(Transform parent, string name, bool shadows)
         {
-            foreach (KeyValuePair<Material, Recon.MB> kv in nk)
+            foreach (KeyValuePair<Material, Recon.MB> kv in mbByMat)
             {
                 if (kv.Value.v.Count == 0) continue;
                 GameObject go = new GameObject(name + "_" + kv.Key.name) { layer = LayerIndex.world.intVal };
@@ -442,7 +442,7 @@ namespace DorroRa
             }
             // Clearing hands ownership of the meshes to the new objects. The next quads start
             // fresh batches, even for the same materials.
-            nk.Clear();
+            mbByMat.Clear();
         }
 
         private static GameObject ColQ(Transform parent, string name, Vector3 center, Vector3 size, Quaternion rot)

@@ -12,9 +12,9 @@ namespace DorroRa {
             // 4.1 - 0.22 = 3.88 at u = 0.5.
             float Sag(float u) => 4.1f - Mathf.Sin(u * Mathf.PI) * 0.22f; // rope droop across the porch
             NakaMats();
-            // nk is cleared before any N* call, so the first NFlush only picks up pieces from this
+            // mbByMat is cleared before any N* call, so the first NFlush only picks up pieces from this
             // build.
-            NakaRoot = r; nk.Clear();
+            NakaRoot = r; mbByMat.Clear();
             // Assigned only at the roof step below. Yr reads it, so Yr may only be called after
             // that assignment.
             Vector2[] prof;

@@ -79,7 +79,7 @@ namespace DorroRa
         {
             if (!(bool)(UnityEngine.Object)matMesh)
             {
-                matMesh = FaceBox(new Vector3(1.188f, 0.06f, 2.388f), upOnly: true, new Vector4(0.01f, 0.40f, 0.07f, 0.60f));
+                matMesh = FaceBox(new Vector3(1.188f, 0.06f, 2.388f), top: true, new Vector4(0.01f, 0.40f, 0.07f, 0.60f));
             }
             return Part(parent, name, matMesh, mTatami, new Vector3(ax + 0.6f, 0.8f - 0.0260f, az + 1.2f), Quaternion.identity, false);
         }
@@ -93,7 +93,7 @@ namespace DorroRa
             // X(k) gives mat column k counted back from mx0; for example, X(9) is 289.6 and X(7)
             // is 292.0.
             float X(int k) => mx0 + (9 - k) * 1.2f;
-            Mesh panelMesh = FaceBox(new Vector3(3.6f, 0.18f, SeamOn), upOnly: true, new Vector4(0.1f, 0.1f, 0.4f, 0.4f));
+            Mesh panelMesh = FaceBox(new Vector3(3.6f, 0.18f, SeamOn), top: true, new Vector4(0.1f, 0.1f, 0.4f, 0.4f));
             Material slabMat = Lit("naka_slab", PropTex("naka_stone.png", false), new Color(0.4f, 0.39f, 0.4f));
             nHalfN = Part(r, "naka_halfN", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, ax + 1.2f), Quaternion.identity, false);
             nHalfS = Part(r, "naka_halfS", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, bx + 1.2f), Quaternion.identity, false);
@@ -150,14 +150,14 @@ namespace DorroRa
                 NWallZ(mFlag, 290.8f, 294.4f, top, top + 0.4f, z0, false, SeamOn);
             }
             float bottom = -5.6f;
-            NWallX(slopeMat, 94.4f, 102.6f, bottom, floorY - 0.02f, 290.8f, v: false, 2.6f);
-            NWallX(slopeMat, 94.4f, 102.6f, bottom, floorY - 0.02f, 294.4f, v: true, 2.6f);
+            NWallX(slopeMat, 94.4f, 102.6f, bottom, floorY - 0.02f, 290.8f, faceWest: false, 2.6f);
+            NWallX(slopeMat, 94.4f, 102.6f, bottom, floorY - 0.02f, 294.4f, faceWest: true, 2.6f);
             NQ(slopeMat, new Vector3(290.8f, floorY - 0.08f, 99.2f), new Vector3(294.4f, floorY - 0.08f, 99.2f), new Vector3(294.4f, -1.3f, 102.6f), new Vector3(290.8f, -1.3f, 102.6f), Vector3.down, 2.6f);
             NWallZ(mBlack, 290.8f, 294.4f, floorY - 0.08f, floorY - 0.02f, 99.22f, true, 1f);
             NWallZ(mBlack, 290.8f, 294.4f, floorY - 0.28f, floorY - 0.02f, 94.38f, false, 1f);
             // A single ramp collider replaces the individual steps, so movement along the stair is
             // smooth.
-            ColSlope(r, "naka_stair_ramp", 290.8f, 294.4f, new Vector2(94.4f, floorY), new Vector2(102.9f, -5.8341465f), 0.6f, v: true);
+            ColSlope(r, "naka_stair_ramp", 290.8f, 294.4f, new Vector2(94.4f, floorY), new Vector2(102.9f, -5.8341465f), 0.6f, below: true);
             ColMM(r, "naka_stair_wallW", 289.8f, 290.8f, -6.6f, 0f, 93.4f, 102.6f);
             ColMM(r, "naka_stair_wallE", 294.4f, 295.4f, -6.6f, 0f, 93.4f, 102.6f);
             ColMM(r, "naka_stair_wallS", 289.8f, 295.4f, -6.6f, 0f, 93.4f, 94.4f);
@@ -166,7 +166,7 @@ namespace DorroRa
             Vector2 cn = (ceil1 - ceil0).normalized;
             // The ceiling collider is pushed along the slope by 0.16 m at the top and 0.3 m at the
             // bottom, so it starts clear of the hatch opening.
-            ColSlope(r, "naka_stair_ceiling", 290.8f, 294.4f, ceil0 + cn * 0.16f, ceil1 + cn * 0.3f, 0.2f, v: false);
+            ColSlope(r, "naka_stair_ceiling", 290.8f, 294.4f, ceil0 + cn * 0.16f, ceil1 + cn * 0.3f, 0.2f, below: false);
             // wall bracket with a small flame
             Vector3 lamp = new Vector3(294.28f, -1.1f, 99.6f);
             NBox(mIron, lamp, new Vector3(0.2f, 0.07f, 0.07f), 1f, false);
@@ -209,26 +209,26 @@ namespace DorroRa
             float tx = 292.6f;         // room centre x
             Vector3 up = Vector3.up;
             NFloor(mFlag, cw, ce, cs, cn - 4f, fy, SeamOn, false);
-            NFloor(mWoodD, cw, ce, cs, cn, ceily, 1.6f, shad: true);
-            NWallX(mWallS, cs, cn, fy, ceily, cw, v: false, 2.6f);
-            NWallX(mWallS, cs, cn, fy, ceily, ce, v: true, 2.6f);
-            NWallZ(mWallS, cw, ce, fy, ceily, cn, v: true, 2.6f);
-            NWallZ(mWallS, cw, 290.8f, fy, ceily, cs, v: false, 2.6f);
-            NWallZ(mWallS, 294.4f, ce, fy, ceily, cs, v: false, 2.6f);
-            NWallZ(mWallS, 290.8f, 294.4f, ceily - 0.4f, ceily, cs, v: false, 2.6f); // lintel 40 cm over the 3.6 m span
+            NFloor(mWoodD, cw, ce, cs, cn, ceily, 1.6f, down: true);
+            NWallX(mWallS, cs, cn, fy, ceily, cw, faceWest: false, 2.6f);
+            NWallX(mWallS, cs, cn, fy, ceily, ce, faceWest: true, 2.6f);
+            NWallZ(mWallS, cw, ce, fy, ceily, cn, faceSouth: true, 2.6f);
+            NWallZ(mWallS, cw, 290.8f, fy, ceily, cs, faceSouth: false, 2.6f);
+            NWallZ(mWallS, 294.4f, ce, fy, ceily, cs, faceSouth: false, 2.6f);
+            NWallZ(mWallS, 290.8f, 294.4f, ceily - 0.4f, ceily, cs, faceSouth: false, 2.6f); // lintel 40 cm over the 3.6 m span
             // posts either side of the entrance, with a beam over it
             foreach (float x in new float[] { 290.6f, 294.6f })
             {
                 // Entrance posts run from the floor to the underside of the lintel, ceily − 0.4.
                 NBox(mWoodD, new Vector3(x, (fy + ceily - 0.4f) * 0.5f, cs + 0.12f), new Vector3(0.4f, ceily - 0.4f - fy, 0.3f), 1.4f, false);
             }
-            NBox(mWoodD, new Vector3(tx, ceily - 0.23f, cs + 0.12f), new Vector3(4.6f, 0.34f, 0.32f), 1.4f, shad: true);
+            NBox(mWoodD, new Vector3(tx, ceily - 0.23f, cs + 0.12f), new Vector3(4.6f, 0.34f, 0.32f), 1.4f, bottom: true);
             // wall posts and ceiling rafters
             foreach (float gz in new float[] { 104.4f, 108.0f, 111.6f, 115.2f, 118.8f })
             {
                 NBox(mWoodD, new Vector3(cw + 0.14f, (fy + ceily) * 0.5f, gz), new Vector3(0.28f, ceily - fy, 0.4f), 1.4f, false);
                 NBox(mWoodD, new Vector3(ce - 0.14f, (fy + ceily) * 0.5f, gz), new Vector3(0.28f, ceily - fy, 0.4f), 1.4f, false);
-                NBox(mWoodD, new Vector3((cw + ce) * 0.5f, ceily - 0.22f, gz), new Vector3(ce - cw, 0.44f, 0.4f), 1.4f, shad: true);
+                NBox(mWoodD, new Vector3((cw + ce) * 0.5f, ceily - 0.22f, gz), new Vector3(ce - cw, 0.44f, 0.4f), 1.4f, bottom: true);
             }
             // pillars with stone footings and colliders
             foreach (float pz in new float[] { 106.2f, 109.8f, 113.4f })
@@ -246,7 +246,7 @@ namespace DorroRa
             NBoxMM(mFlag, cw, ce, fy, fy + 0.15f, tabCZ - 0.45f, tabCZ, SeamOn, false);
             NBoxMM(mFlag, cw, ce, fy, daisY, tabCZ, cn, SeamOn, false);
             ColMM(r, "naka_ch_dais", cw, ce, fy - 0.5f, daisY, tabCZ, cn);
-            ColSlope(r, "naka_ch_daisramp", cw, ce, new Vector2(tabCZ - 0.75f, fy), new Vector2(tabCZ + 0.02f, daisY), 0.25f, v: true);
+            ColSlope(r, "naka_ch_daisramp", cw, ce, new Vector2(tabCZ - 0.75f, fy), new Vector2(tabCZ + 0.02f, daisY), 0.25f, below: true);
             // tablet base
             NBoxMM(mWallS, tx - 1.65f, tx + 1.65f, daisY, daisY + 0.8f, 118.87f, 119.67f, 2.6f, false);
             // The tablet collider is taller (2.9 m) than the visible base so that it also blocks
@@ -346,7 +346,7 @@ namespace DorroRa
             // The slab is centred so that its lower edge rests near the base top (−4.5) after the
             // 8° tilt: half the height times cos 8°, about 0.941.
             Vector3 tabPos = new Vector3(292.6f, -4.5f + th * 0.5f * Mathf.Cos(8f * Mathf.Deg2Rad) - 0.02f, 119.37f);
-            NakaTabletSlab = Part(r, "tablet", FaceBox(new Vector3(tw, th, 0.30f), upOnly: false, new Vector4(0.02f, 0.02f, 0.1f, 0.1f)), stoneTablet, tabPos, tabTilt, false);
+            NakaTabletSlab = Part(r, "tablet", FaceBox(new Vector3(tw, th, 0.30f), top: false, new Vector4(0.02f, 0.02f, 0.1f, 0.1f)), stoneTablet, tabPos, tabTilt, false);
             // iron frame around the slab, built in the slab's local space
             Recon.MB fmb = new Recon.MB();
             Vector4 frame = new Vector4(0.1f, 0.1f, 0.4f, 0.4f);

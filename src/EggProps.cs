@@ -365,6 +365,8 @@ namespace DorroRa
             return go;
         }
 
+        private static GameObject Part(Transform parent, string name, Mesh mesh, Material m, Vector3 pos) => Part(parent, name, mesh, m, pos, Quaternion.identity);
+
         private static void Col(Transform parent, string name, Vector3 center, Vector3 size, float yaw = 0f)
         {
             // Colliders go on the world layer so characters stand on and collide with them.

@@ -140,7 +140,7 @@ public static class Recon
         List<Vector2> points = new List<Vector2> { new Vector2(-30f, -420f) };
         points.AddRange(TrailNorth.Select(p => new Vector2(p.x, p.z)));
         points.AddRange(TrainingFence.Select(p => new Vector2(p.x, p.z)));
-        points.AddRange(TrailSouth.Reverse().Skip(1).Select(p => new Vector2(p.x, p.z)));
+        points.AddRange(Enumerable.Reverse(TrailSouth).Skip(1).Select(p => new Vector2(p.x, p.z)));
         // The filter keeps forest-line points west of the road (x <= 27.5) and no further south
         // than -575, reversed so the outline closes back toward (-30,-420) without crossing
         // itself.

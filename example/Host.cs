@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+using RoR2;
+using UnityEngine;
+
+namespace Example
+{
+    /// <summary>
+    /// Does what the game and BepInEx do around the plug-in, one command at a time (DESIGN.md's host
+    /// commands). Tests drive the same class.
+    /// </summary>
+    public sealed class Host
+    {
+        public const float FrameTime = 0.02f;
+
+        public readonly string ConfigDir;
+        public readonly List<string> Lines = new List<string>();
+        public Assembly Plugin;
+        public BaseUnityPlugin Instance;
+
+        public Host(string configDir)
+        {
+            ConfigDir = Path.GetFullPath(configDir);
+            Directory.CreateDirectory(ConfigDir);
+            Console.SetOut(new LineTee(Console.Out, Lines));
+        }
+
+        /// <summary>Path of the plug-in's DLL: beside this program, with its Assets folder.</summary>
+        public static string PluginPath => Path.Combine(AppContext.BaseDirectory, "DorroRa.dll");
+
+        public void Exec(string line)
+        {
+            int hash = line.IndexOf('#');
+            if (hash >= 0) line = line.Substring(0, hash);
+            string[] a = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0) return;
+            string[] rest = a.Skip(1).ToArray();
+            switch (a[0])
+            {
+                case "start": Start(); break;
+                case "call": Console.WriteLine(Call(rest[0], rest.Skip(1).ToArray())); break;
+                case "frames": Frames(int.Parse(rest[0], CultureInfo.InvariantCulture)); break;
+                case "wait": Wait(Num(rest[0])); break;
+                default: throw new ArgumentException("unknown command: " + a[0]);
+            }
+        }
+
+        /// <summary>BepInEx loads the plug-in; the game loads its content and raises onLoad.</summary>
+        public void Start()
+        {
+            Plugin = AssemblyLoadContext.GetLoadContext(typeof(Host).Assembly).LoadFromAssemblyName(new AssemblyName("DorroRa"));
+            Instance = Chainloader.Load(Plugin, PluginPath, ConfigDir);
+            RoR2Application.Boot();
+            Frames(1);
+        }
+
+        /// <summary>Calls a public static method of the plug-in (Class.Method) with text arguments.</summary>
+        public string Call(string target, params string[] args)
+        {
+            int dot = target.LastIndexOf('.');
+            Type t = Plugin.GetType("DorroRa." + target.Substring(0, dot), true);
+            MethodInfo m = t.GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .First(x => x.Name == target.Substring(dot + 1) && x.GetParameters().Length == args.Length);
+            object[] values = m.GetParameters().Select((p, i) => Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            object r = m.Invoke(null, values);
+            return m.ReturnType == typeof(void) ? target + " done" : Convert.ToString(r, CultureInfo.InvariantCulture);
+        }
+
+        public void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) Engine.Step(FrameTime);
+        }
+
+        public void Wait(float seconds) => Frames(Mathf.CeilToInt(seconds / FrameTime));
+
+        static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        /// <summary>Writes through to the console and keeps each line for the caller.</summary>
+        sealed class LineTee : TextWriter
+        {
+            readonly TextWriter inner;
+            readonly List<string> lines;
+            readonly StringBuilder cur = new StringBuilder();
+            public LineTee(TextWriter inner, List<string> lines) { this.inner = inner is LineTee t ? t.inner : inner; this.lines = lines; }
+            public override Encoding Encoding => inner.Encoding;
+            public override void Write(char c)
+            {
+                inner.Write(c);
+                if (c == '\n') { lines.Add(cur.ToString().TrimEnd('\r')); cur.Clear(); }
+                else cur.Append(c);
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DorroRa
+{
+    public static class WaterRipples
+    {
+        public static bool Enabled;
+    }
+}

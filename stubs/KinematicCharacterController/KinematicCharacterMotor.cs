@@ -1,0 +1,78 @@
+// Stand-in for KinematicCharacterController's KinematicCharacterMotor (position/rotation setters, base velocity, grounding) — not the library's code.
+using UnityEngine;
+
+namespace KinematicCharacterController
+{
+    public struct CharacterGroundingReport
+    {
+        public bool FoundAnyGround;
+        public bool IsStableOnGround;
+        public bool SnappingPrevented;
+        public Vector3 GroundNormal;
+        public Vector3 GroundPoint;
+    }
+
+    // Holds the body's capsule and moves its transform; RoR2's CharacterMotor does the stepping.
+    public partial class KinematicCharacterMotor : MonoBehaviour
+    {
+        public CapsuleCollider Capsule;
+        public Vector3 BaseVelocity;
+        public CharacterGroundingReport GroundingStatus;
+        public CharacterGroundingReport LastGroundingStatus;
+        public float MaxStableSlopeAngle = 60f;
+        public float MaxStepHeight = 0.5f;
+        public bool InteractiveRigidbodyHandling = true;
+        public float CapsuleRadius => Capsule ? Capsule.radius : 0.5f;
+        public float CapsuleHeight => Capsule ? Capsule.height : 2f;
+        public Vector3 CharacterUp => transform.up;
+        public Vector3 CharacterForward => transform.forward;
+        public Vector3 CharacterRight => transform.right;
+        public Vector3 InitialSimulationPosition { get; private set; }
+        public Quaternion InitialSimulationRotation { get; private set; } = Quaternion.identity;
+        public Vector3 TransientPosition => transform.position;
+        public Quaternion TransientRotation => transform.rotation;
+        public float MustUnground { get; private set; }
+        public bool MustUngroundOrNot => MustUnground > 0f;
+        public Vector3 Velocity => BaseVelocity;
+
+        void Awake()
+        {
+            if (!Capsule) Capsule = GetComponent<CapsuleCollider>();
+            InitialSimulationPosition = transform.position;
+            InitialSimulationRotation = transform.rotation;
+        }
+
+        public void SetPosition(Vector3 position, bool bypassInterpolation = true)
+        {
+            transform.position = position;
+            InitialSimulationPosition = position;
+        }
+
+        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true)
+        {
+            transform.rotation = rotation;
+            InitialSimulationRotation = rotation;
+        }
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true)
+        {
+            transform.SetPositionAndRotation(position, rotation);
+            InitialSimulationPosition = position;
+            InitialSimulationRotation = rotation;
+        }
+
+        public void MoveCharacter(Vector3 toPosition) => SetPosition(toPosition);
+        public void RotateCharacter(Quaternion toRotation) => SetRotation(toRotation);
+
+        public void ForceUnground(float time = 0.1f)
+        {
+            MustUnground = Mathf.Max(MustUnground, time);
+            LastGroundingStatus = GroundingStatus;
+            GroundingStatus.FoundAnyGround = false;
+            GroundingStatus.IsStableOnGround = false;
+        }
+
+        // Called by the character motor once per physics step.
+        public void TickUnground(float dt) { if (MustUnground > 0f) MustUnground = Mathf.Max(0f, MustUnground - dt); }
+    }
+}

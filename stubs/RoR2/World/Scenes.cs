@@ -1,0 +1,143 @@
+// Stand-in for RoR2's SceneDef, SceneCollection, SceneCatalog, SceneType and SceneIndex — not the game's code.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum SceneType { Invalid = -1, Menu = 0, Stage = 1, Cutscene = 2, Intermission = 3, TimedIntermission = 4, UntimedStage = 5 }
+
+    public enum SceneIndex { Invalid = -1 }
+
+    public partial class SceneDef : ScriptableObject
+    {
+        public SceneIndex sceneDefIndex = SceneIndex.Invalid;
+        public string baseSceneNameOverride;
+        public string cachedName;
+        public SceneType sceneType;
+        public bool isOfflineScene;
+        public string nameToken;
+        public string subtitleToken;
+        public string loreToken;
+        public string portalSelectionMessageString;
+        public Texture previewTexture;
+        public Material portalMaterial;
+        public int stageOrder;
+        public Color environmentColor = Color.white;
+        public bool shouldIncludeInLogbook = true;
+        public bool validForRandomSelection = true;
+        public bool needSkipDevotionRespawn;
+        public bool allowItemsToSpawnObjects = true;
+        public bool blockOrbitalSkills;
+        public bool suppressPlayerEntry;
+        public bool suppressNpcEntry;
+        public MusicTrackDef mainTrack;
+        public MusicTrackDef bossTrack;
+        public SceneCollection destinationsGroup;
+        public SceneCollection loopedDestinationsGroup;
+        public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
+        public bool hasAnyDestinations => destinationsGroup && !destinationsGroup.isEmpty;
+        public override string ToString() => cachedName ?? base.ToString();
+    }
+
+    public partial class SceneCollection : ScriptableObject
+    {
+        [Serializable]
+        public partial struct SceneEntry
+        {
+            public SceneDef sceneDef;
+            public float weight;
+            public float weightMinusOne { get => weight - 1f; set => weight = value + 1f; }
+        }
+
+        [SerializeField] private SceneEntry[] _sceneEntries = new SceneEntry[0];
+        public SceneEntry[] sceneEntries => _sceneEntries;
+        public bool isEmpty => _sceneEntries == null || _sceneEntries.Length == 0;
+
+        public void SetSceneEntries(IList<SceneEntry> entries)
+        {
+            _sceneEntries = new SceneEntry[entries.Count];
+            entries.CopyTo(_sceneEntries, 0);
+        }
+
+        // Adds every entry the run may pick (valid for random selection) to the selection.
+        public void AddToWeightedSelection(WeightedSelection<SceneDef> dest, Func<SceneDef, bool> canAdd = null)
+        {
+            foreach (var e in _sceneEntries)
+            {
+                if (!e.sceneDef || !e.sceneDef.validForRandomSelection) continue;
+                if (canAdd != null && !canAdd(e.sceneDef)) continue;
+                dest.AddChoice(e.sceneDef, e.weight);
+            }
+        }
+    }
+
+    public static partial class SceneCatalog
+    {
+        private static SceneDef[] indexToSceneDef = new SceneDef[0];
+        private static readonly Dictionary<string, SceneDef> nameToSceneDef = new Dictionary<string, SceneDef>(StringComparer.Ordinal);
+
+        public static readonly ResourceAvailability availability = new ResourceAvailability();
+        public static int sceneDefCount => indexToSceneDef.Length;
+        public static IReadOnlyList<SceneDef> allSceneDefs => indexToSceneDef;
+        public static IReadOnlyList<SceneDef> allStageSceneDefs
+        {
+            get
+            {
+                var l = new List<SceneDef>();
+                foreach (var d in indexToSceneDef) if (d.sceneType == SceneType.Stage) l.Add(d);
+                return l;
+            }
+        }
+        public static SceneDef mostRecentSceneDef { get; private set; }
+        public static event Action<SceneDef> onMostRecentSceneDefChanged;
+
+        // Fills the catalog: each def gets its index in order; later defs with a taken name are skipped.
+        public static void SetSceneDefs(IEnumerable<SceneDef> defs)
+        {
+            var list = new List<SceneDef>();
+            nameToSceneDef.Clear();
+            foreach (var d in defs)
+            {
+                if (!d || string.IsNullOrEmpty(d.cachedName) || nameToSceneDef.ContainsKey(d.cachedName)) continue;
+                d.sceneDefIndex = (SceneIndex)list.Count;
+                list.Add(d);
+                nameToSceneDef[d.cachedName] = d;
+            }
+            indexToSceneDef = list.ToArray();
+        }
+
+        public static SceneDef GetSceneDef(SceneIndex sceneIndex)
+        {
+            int i = (int)sceneIndex;
+            return i >= 0 && i < indexToSceneDef.Length ? indexToSceneDef[i] : null;
+        }
+
+        public static SceneDef FindSceneDef(string name)
+        {
+            if (name == null) return null;
+            return nameToSceneDef.TryGetValue(name, out var d) ? d : null;
+        }
+
+        public static SceneIndex FindSceneIndex(string name)
+        {
+            var d = FindSceneDef(name);
+            return d ? d.sceneDefIndex : SceneIndex.Invalid;
+        }
+
+        public static SceneDef GetSceneDefFromSceneName(string sceneName) => FindSceneDef(sceneName);
+
+        public static SceneDef GetSceneDefForCurrentScene() =>
+            FindSceneDef(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+
+        public static string GetUnlockableLogFromSceneDef(SceneDef d) => d ? "Logs.Stages." + d.baseSceneName : null;
+
+        // Called by the scene change: remembers the stage def of the scene that became active.
+        public static void OnActiveSceneChanged(string sceneName)
+        {
+            var d = FindSceneDef(sceneName);
+            mostRecentSceneDef = d;
+            onMostRecentSceneDefChanged?.Invoke(d);
+        }
+    }
+}

@@ -1,0 +1,43 @@
+// Stand-in for UnityEngine's Input (keys pressed by the host for one frame step; no devices) — not the engine's code.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static partial class Input
+    {
+        static readonly HashSet<KeyCode> s_Pending = new HashSet<KeyCode>();
+        static HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Prev = new HashSet<KeyCode>();
+
+        // Host-facing: the key is held down during the next frame step only (GetKeyDown and GetKey true then).
+        public static void Press(KeyCode key) { lock (s_Pending) s_Pending.Add(key); }
+
+        // Called by Engine.Step at the start of a frame.
+        internal static void BeginFrame()
+        {
+            s_Prev = s_Held;
+            lock (s_Pending) { s_Held = new HashSet<KeyCode>(s_Pending); s_Pending.Clear(); }
+        }
+
+        public static bool GetKey(KeyCode key) => s_Held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_Held.Contains(key) && !s_Prev.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => !s_Held.Contains(key) && s_Prev.Contains(key);
+        public static bool GetKey(string name) => TryKey(name, out var k) && GetKey(k);
+        public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
+        public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
+        static bool TryKey(string name, out KeyCode k) => System.Enum.TryParse(name?.Replace(" ", ""), true, out k);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool GetButton(string buttonName) => false;
+        public static bool GetButtonDown(string buttonName) => false;
+        public static bool GetButtonUp(string buttonName) => false;
+        public static float GetAxis(string axisName) => 0f;
+        public static float GetAxisRaw(string axisName) => 0f;
+        public static bool anyKey => s_Held.Count > 0;
+        public static bool anyKeyDown { get { foreach (var k in s_Held) if (!s_Prev.Contains(k)) return true; return false; } }
+        public static Vector3 mousePosition => new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+        public static Vector2 mouseScrollDelta => new Vector2(0f, 0f);
+        public static bool mousePresent => false;
+        public static string inputString => "";
+    }
+}

@@ -1,0 +1,48 @@
+// Stand-in for UnityEngine's Resources (no bundled assets; FindObjectsOfTypeAll over live objects) — not the engine's code.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static partial class Resources
+    {
+        static readonly Dictionary<(Type, string), Object> s_Builtin = new Dictionary<(Type, string), Object>();
+
+        public static Object Load(string path) => null;
+        public static Object Load(string path, Type systemTypeInstance) => null;
+        public static T Load<T>(string path) where T : Object => null;
+        public static Object[] LoadAll(string path) => new Object[0];
+        public static Object[] LoadAll(string path, Type systemTypeInstance) => new Object[0];
+        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
+        public static ResourceRequest LoadAsync(string path) => new ResourceRequest(null);
+        public static ResourceRequest LoadAsync(string path, Type type) => new ResourceRequest(null);
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest(null);
+        public static void UnloadAsset(Object assetToUnload) { }
+        public static AsyncOperation UnloadUnusedAssets() => AsyncOperation.Done();
+
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindObjectsOfType(type, true);
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
+
+        // The engine's built-in resources (e.g. the legacy font) exist as plain named objects.
+        public static Object GetBuiltinResource(Type type, string path)
+        {
+            lock (s_Builtin)
+            {
+                if (s_Builtin.TryGetValue((type, path), out var o) && o) return o;
+                if (!typeof(Object).IsAssignableFrom(type) || type.IsAbstract || typeof(Component).IsAssignableFrom(type)) return null;
+                o = (Object)Activator.CreateInstance(type, true);
+                o.name = System.IO.Path.GetFileNameWithoutExtension(path);
+                s_Builtin[(type, path)] = o;
+                return o;
+            }
+        }
+        public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
+    }
+
+    public class ResourceRequest : AsyncOperation
+    {
+        internal ResourceRequest(Object asset) { this.asset = asset; m_Done = true; }
+        public Object asset { get; }
+    }
+}

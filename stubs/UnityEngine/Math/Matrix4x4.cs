@@ -1,0 +1,255 @@
+// Stand-in for UnityEngine's Matrix4x4 (4x4 transform matrices, column vectors, m<row><col>) — not the engine's code.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public partial struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+    {
+        public float m00, m10, m20, m30;
+        public float m01, m11, m21, m31;
+        public float m02, m12, m22, m32;
+        public float m03, m13, m23, m33;
+
+        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        {
+            m00 = column0.x; m01 = column1.x; m02 = column2.x; m03 = column3.x;
+            m10 = column0.y; m11 = column1.y; m12 = column2.y; m13 = column3.y;
+            m20 = column0.z; m21 = column1.z; m22 = column2.z; m23 = column3.z;
+            m30 = column0.w; m31 = column1.w; m32 = column2.w; m33 = column3.w;
+        }
+
+        public float this[int row, int column]
+        {
+            get => this[row + column * 4];
+            set => this[row + column * 4] = value;
+        }
+        public float this[int index]
+        {
+            get => index switch
+            {
+                0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31,
+                8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33,
+                _ => throw new IndexOutOfRangeException("Invalid matrix index!")
+            };
+            set
+            {
+                switch (index)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+        }
+
+        public static Matrix4x4 zero => new Matrix4x4();
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+
+        public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
+        public void SetColumn(int index, Vector4 c) { this[0, index] = c.x; this[1, index] = c.y; this[2, index] = c.z; this[3, index] = c.w; }
+        public void SetRow(int index, Vector4 r) { this[index, 0] = r.x; this[index, 1] = r.y; this[index, 2] = r.z; this[index, 3] = r.w; }
+        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
+
+        public bool isIdentity => this == identity;
+        public Matrix4x4 transpose
+        {
+            get
+            {
+                var t = new Matrix4x4();
+                for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[r, c] = this[c, r];
+                return t;
+            }
+        }
+        public float determinant => (float)Det(this);
+        public Matrix4x4 inverse => Inverse(this);
+        public Vector3 lossyScale
+        {
+            get
+            {
+                // column lengths; a negative determinant is given to x (as a mirrored scale)
+                var s = new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
+                if (Det3() < 0f) s.x = -s.x;
+                return s;
+            }
+        }
+        public Quaternion rotation
+        {
+            get
+            {
+                Vector3 f = new Vector3(m02, m12, m22), u = new Vector3(m01, m11, m21);
+                if (f.sqrMagnitude < 1e-12f || u.sqrMagnitude < 1e-12f) return Quaternion.identity;
+                return Quaternion.LookRotation(f, u);
+            }
+        }
+        float Det3() => m00 * (m11 * m22 - m12 * m21) - m01 * (m10 * m22 - m12 * m20) + m02 * (m10 * m21 - m11 * m20);
+
+        static double Det(Matrix4x4 m)
+        {
+            double[] a = new double[16];
+            for (int i = 0; i < 16; i++) a[i] = m[i % 4, i / 4];
+            double det = 1;
+            for (int c = 0; c < 4; c++)
+            {
+                int p = c; double best = Math.Abs(a[c * 4 + c]);
+                for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r * 4 + c]) > best) { best = Math.Abs(a[r * 4 + c]); p = r; }
+                if (best < 1e-30) return 0;
+                if (p != c) { for (int k = 0; k < 4; k++) { (a[c * 4 + k], a[p * 4 + k]) = (a[p * 4 + k], a[c * 4 + k]); } det = -det; }
+                det *= a[c * 4 + c];
+                for (int r = c + 1; r < 4; r++)
+                {
+                    double f = a[r * 4 + c] / a[c * 4 + c];
+                    for (int k = c; k < 4; k++) a[r * 4 + k] -= f * a[c * 4 + k];
+                }
+            }
+            return det;
+        }
+        public static float Determinant(Matrix4x4 m) => m.determinant;
+
+        public static Matrix4x4 Inverse(Matrix4x4 m)
+        {
+            // Gauss-Jordan with partial pivoting in double precision; singular -> zero matrix (as Unity)
+            double[,] a = new double[4, 8];
+            for (int r = 0; r < 4; r++) { for (int c = 0; c < 4; c++) a[r, c] = m[r, c]; a[r, r + 4] = 1; }
+            for (int c = 0; c < 4; c++)
+            {
+                int p = c; double best = Math.Abs(a[c, c]);
+                for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > best) { best = Math.Abs(a[r, c]); p = r; }
+                if (best < 1e-30) return zero;
+                if (p != c) for (int k = 0; k < 8; k++) { (a[c, k], a[p, k]) = (a[p, k], a[c, k]); }
+                double piv = a[c, c];
+                for (int k = 0; k < 8; k++) a[c, k] /= piv;
+                for (int r = 0; r < 4; r++)
+                {
+                    if (r == c) continue;
+                    double f = a[r, c];
+                    if (f == 0) continue;
+                    for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
+                }
+            }
+            var res = new Matrix4x4();
+            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) res[r, c] = (float)a[r, c + 4];
+            return res;
+        }
+        public static bool Inverse3DAffine(Matrix4x4 input, ref Matrix4x4 result)
+        {
+            result = Inverse(input);
+            return result != zero || input == zero;
+        }
+        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
+
+        public static Matrix4x4 Translate(Vector3 v)
+        {
+            var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m;
+        }
+        public static Matrix4x4 Scale(Vector3 v)
+        {
+            var m = new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f }; return m;
+        }
+        public static Matrix4x4 Rotate(Quaternion q)
+        {
+            double x = q.x * 2.0, y = q.y * 2.0, z = q.z * 2.0;
+            double xx = q.x * x, yy = q.y * y, zz = q.z * z, xy = q.x * y, xz = q.x * z, yz = q.y * z;
+            double wx = q.w * x, wy = q.w * y, wz = q.w * z;
+            var m = new Matrix4x4
+            {
+                m00 = (float)(1 - (yy + zz)), m10 = (float)(xy + wz), m20 = (float)(xz - wy),
+                m01 = (float)(xy - wz), m11 = (float)(1 - (xx + zz)), m21 = (float)(yz + wx),
+                m02 = (float)(xz + wy), m12 = (float)(yz - wx), m22 = (float)(1 - (xx + yy)),
+                m33 = 1f
+            };
+            return m;
+        }
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            var m = Rotate(q);
+            m.m00 *= s.x; m.m10 *= s.x; m.m20 *= s.x;
+            m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y;
+            m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
+            m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
+            return m;
+        }
+        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
+        public bool ValidTRS() => Math.Abs(m30) < 1e-6f && Math.Abs(m31) < 1e-6f && Math.Abs(m32) < 1e-6f && Math.Abs(m33 - 1f) < 1e-6f && Math.Abs(Det3()) > 1e-12f;
+
+        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+        {
+            var m = identity;
+            m.m00 = 2f / (right - left); m.m11 = 2f / (top - bottom); m.m22 = -2f / (zFar - zNear);
+            m.m03 = -(right + left) / (right - left); m.m13 = -(top + bottom) / (top - bottom); m.m23 = -(zFar + zNear) / (zFar - zNear);
+            return m;
+        }
+        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+        {
+            float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
+            var m = new Matrix4x4
+            {
+                m00 = f / aspect, m11 = f, m22 = -(zFar + zNear) / (zFar - zNear), m23 = -2f * zFar * zNear / (zFar - zNear), m32 = -1f
+            };
+            return m;
+        }
+        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up)
+        {
+            Quaternion q = Quaternion.LookRotation(to - from, up);
+            return TRS(from, q, Vector3.one);
+        }
+
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
+            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
+            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
+            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
+            w = 1f / w;
+            return new Vector3(x * w, y * w, z * w);
+        }
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+            m00 * p.x + m01 * p.y + m02 * p.z + m03,
+            m10 * p.x + m11 * p.y + m12 * p.z + m13,
+            m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+            m00 * v.x + m01 * v.y + m02 * v.z,
+            m10 * v.x + m11 * v.y + m12 * v.z,
+            m20 * v.x + m21 * v.y + m22 * v.z);
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var r = new Matrix4x4();
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                    r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
+            return r;
+        }
+        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
+            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
+            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
+            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
+            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
+
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
+        public bool Equals(Matrix4x4 o)
+        {
+            for (int i = 0; i < 16; i++) if (!this[i].Equals(o[i])) return false;
+            return true;
+        }
+        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
+        public override int GetHashCode() => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
+        public override string ToString() => ToString(null, null);
+        public string ToString(string format) => ToString(format, null);
+        public string ToString(string format, IFormatProvider fp)
+        {
+            if (string.IsNullOrEmpty(format)) format = "F5";
+            fp ??= CultureInfo.InvariantCulture.NumberFormat;
+            var sb = new System.Text.StringBuilder();
+            for (int r = 0; r < 4; r++)
+                sb.Append(this[r, 0].ToString(format, fp)).Append('\t').Append(this[r, 1].ToString(format, fp)).Append('\t')
+                  .Append(this[r, 2].ToString(format, fp)).Append('\t').Append(this[r, 3].ToString(format, fp)).Append('\n');
+            return sb.ToString();
+        }
+    }
+}

@@ -1,0 +1,618 @@
+// Stand-in for UnityEngine's Physics (ray/shape queries against the live colliders, gravity flight of rigidbodies, trigger messages) — not the engine's code.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public static partial class Physics
+    {
+        public const int IgnoreRaycastLayer = 4;
+        public const int DefaultRaycastLayers = -5;
+        public const int AllLayers = -1;
+
+        static Physics() { Engine.PhysicsStep = AutoStep; }
+
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static bool queriesHitBackfaces { get; set; }
+        public static bool queriesHitTriggers { get; set; } = true;
+        // When true every query first re-reads all collider transforms (slow); otherwise they are
+        // read at SyncTransforms, at each simulation step and when a collider changes.
+        public static bool autoSyncTransforms { get; set; }
+        public static bool autoSimulation { get; set; } = true;
+        public static bool reuseCollisionCallbacks { get; set; } = true;
+        public static float defaultContactOffset { get; set; } = 0.01f;
+        public static float bounceThreshold { get; set; } = 2f;
+        public static float sleepThreshold { get; set; } = 0.005f;
+        public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
+        public static int defaultSolverIterations { get; set; } = 6;
+        public static int defaultSolverVelocityIterations { get; set; } = 1;
+
+        // ---------------- registry of live colliders and bodies ----------------
+        internal static int s_Epoch = 1;
+        static readonly List<Collider> s_Colliders = new List<Collider>();
+        static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
+        static readonly HashSet<Object> s_Known = new HashSet<Object>(Object.ReferenceEqualityComparer.Instance);
+        static IList s_EngineObjects;
+        static bool s_Reflected;
+        static int s_SeenCount;
+        static object s_SeenLast;
+
+        internal static void Register(Component c)
+        {
+            if (!s_Known.Add(c)) return;
+            if (c is Collider col) s_Colliders.Add(col);
+            else if (c is Rigidbody rb) { s_Bodies.Add(rb); s_Epoch++; }
+        }
+
+        internal static void BodyMoved(Rigidbody rb) => s_Epoch++;
+
+        // Components made by Instantiate skip their constructors, so new GameObjects are scanned.
+        static void ScanNew()
+        {
+            if (!s_Reflected)
+            {
+                s_Reflected = true;
+                try { s_EngineObjects = typeof(Engine).GetField("s_Objects", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) as IList; }
+                catch { s_EngineObjects = null; }
+            }
+            if (s_EngineObjects == null)
+            {
+                foreach (var g in Engine.Objects) ScanGo(g);
+                return;
+            }
+            var list = s_EngineObjects;
+            int n = list.Count, from = s_SeenCount;
+            if (from > n || (from > 0 && !ReferenceEquals(list[from - 1], s_SeenLast))) from = 0;
+            for (int i = from; i < n; i++) ScanGo(list[i] as GameObject);
+            s_SeenCount = n;
+            s_SeenLast = n > 0 ? list[n - 1] : null;
+        }
+
+        static void ScanGo(GameObject g)
+        {
+            if (ReferenceEquals(g, null) || g.m_Destroyed) return;
+            foreach (var c in g.m_Components)
+                if ((c is Collider || c is Rigidbody) && !c.m_Destroyed) Register(c);
+        }
+
+        static void Prune()
+        {
+            s_Colliders.RemoveAll(c => { if (!c.m_Destroyed) return false; s_Known.Remove(c); return true; });
+            s_Bodies.RemoveAll(b => { if (!b.m_Destroyed) return false; s_Known.Remove(b); return true; });
+        }
+
+        static void Prepare()
+        {
+            ScanNew();
+            if (autoSyncTransforms) s_Epoch++;
+        }
+
+        public static void SyncTransforms() { s_Epoch++; }
+
+        // ---------------- filters ----------------
+        static bool HitTriggers(QueryTriggerInteraction q) => q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+
+        static bool Filter(Collider c, int mask, bool triggers)
+        {
+            if (c.m_Destroyed || !c.m_Enabled || (c.m_IsTrigger && !triggers)) return false;
+            var go = c.m_GameObject;
+            if (ReferenceEquals(go, null) || go.m_Destroyed) return false;
+            int l = go.layer;
+            return l >= 0 && l < 32 && (mask & (1 << l)) != 0;
+        }
+
+        static bool Live(Collider c) => !c.m_Destroyed && c.m_Enabled && c.m_GameObject != null && c.m_GameObject.activeInHierarchy;
+
+        static bool Unit(ref Vector3 d)
+        {
+            float m = d.magnitude;
+            if (!(m > 1e-12f)) return false;
+            d /= m;
+            return true;
+        }
+
+        // ---------------- rays ----------------
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            if (!Unit(ref direction) || !(maxDistance >= 0f)) return false;
+            Prepare();
+            bool trig = HitTriggers(queryTriggerInteraction);
+            Vector3 inv = PhysGeo.Inv(direction);
+            float best = maxDistance; bool found = false;
+            for (int i = 0; i < s_Colliders.Count; i++)
+            {
+                var c = s_Colliders[i];
+                if (!Filter(c, layerMask, trig)) continue;
+                var p = c.Pose;
+                if (p.Empty || !PhysGeo.RayAabb(origin, inv, p.Min, p.Max, best, out _) || !c.m_GameObject.activeInHierarchy) continue;
+                if (c.RaycastIn(p, origin, direction, best, out var h) && h.distance <= best) { best = h.distance; hitInfo = h; found = true; }
+            }
+            return found;
+        }
+
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        // One hit per collider, in no particular order (as Unity).
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var res = new List<RaycastHit>();
+            if (!Unit(ref direction) || !(maxDistance >= 0f)) return res.ToArray();
+            Prepare();
+            bool trig = HitTriggers(queryTriggerInteraction);
+            Vector3 inv = PhysGeo.Inv(direction);
+            for (int i = 0; i < s_Colliders.Count; i++)
+            {
+                var c = s_Colliders[i];
+                if (!Filter(c, layerMask, trig)) continue;
+                var p = c.Pose;
+                if (p.Empty || !PhysGeo.RayAabb(origin, inv, p.Min, p.Max, maxDistance, out _) || !c.m_GameObject.activeInHierarchy) continue;
+                if (c.RaycastIn(p, origin, direction, maxDistance, out var h)) res.Add(h);
+            }
+            return res.ToArray();
+        }
+
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
+
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction), results);
+
+        static int Fill<T>(T[] all, T[] results)
+        {
+            int n = Math.Min(all.Length, results?.Length ?? 0);
+            Array.Copy(all, results, n);
+            return n;
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Vector3 d = end - start;
+            float len = d.magnitude;
+            if (!(len > 1e-12f)) { hitInfo = default; return false; }
+            return Raycast(start, d / len, out hitInfo, len, layerMask, queryTriggerInteraction);
+        }
+
+        // ---------------- sphere and capsule casts ----------------
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            if (!Unit(ref direction) || !(maxDistance >= 0f)) return false;
+            Prepare();
+            bool trig = HitTriggers(queryTriggerInteraction);
+            Vector3 inv = PhysGeo.Inv(direction), e = new Vector3(radius, radius, radius);
+            float best = maxDistance; bool found = false;
+            for (int i = 0; i < s_Colliders.Count; i++)
+            {
+                var c = s_Colliders[i];
+                if (!Filter(c, layerMask, trig)) continue;
+                var p = c.Pose;
+                if (p.Empty || !PhysGeo.RayAabb(origin, inv, p.Min - e, p.Max + e, best, out _) || !c.m_GameObject.activeInHierarchy) continue;
+                if (c.SweepIn(p, origin, direction, radius, best, out var h) && h.distance <= best) { best = h.distance; hitInfo = h; found = true; }
+            }
+            return found;
+        }
+
+        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var res = new List<RaycastHit>();
+            if (!Unit(ref direction) || !(maxDistance >= 0f)) return res.ToArray();
+            Prepare();
+            bool trig = HitTriggers(queryTriggerInteraction);
+            Vector3 inv = PhysGeo.Inv(direction), e = new Vector3(radius, radius, radius);
+            for (int i = 0; i < s_Colliders.Count; i++)
+            {
+                var c = s_Colliders[i];
+                if (!Filter(c, layerMask, trig)) continue;
+                var p = c.Pose;
+                if (p.Empty || !PhysGeo.RayAabb(origin, inv, p.Min - e, p.Max + e, maxDistance, out _) || !c.m_GameObject.activeInHierarchy) continue;
+                if (c.SweepIn(p, origin, direction, radius, maxDistance, out var h)) res.Add(h);
+            }
+            return res.ToArray();
+        }
+
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
+
+        // A capsule cast as sphere casts from points along the capsule's axis (nearest hit wins).
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            int n = Math.Max(1, Math.Min(16, (int)Math.Ceiling((point2 - point1).magnitude / Math.Max(radius, 0.05f)))) + 1;
+            bool found = false; float best = maxDistance;
+            for (int i = 0; i < n; i++)
+            {
+                Vector3 o = Vector3.Lerp(point1, point2, n == 1 ? 0f : i / (float)(n - 1));
+                if (SphereCast(o, radius, direction, out var h, best, layerMask, queryTriggerInteraction) && h.distance <= best)
+                { best = h.distance; hitInfo = h; found = true; }
+            }
+            return found;
+        }
+
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        // ---------------- overlaps ----------------
+        static void Overlapping(Vector3 a, Vector3 b, float r, int mask, QueryTriggerInteraction q, List<Collider> into, bool firstOnly)
+        {
+            Prepare();
+            bool trig = HitTriggers(q);
+            Vector3 e = new Vector3(r, r, r), mn = Vector3.Min(a, b) - e, mx = Vector3.Max(a, b) + e;
+            for (int i = 0; i < s_Colliders.Count; i++)
+            {
+                var c = s_Colliders[i];
+                if (!Filter(c, mask, trig)) continue;
+                var p = c.Pose;
+                if (p.Empty || !PhysGeo.AabbOverlap(mn, mx, p.Min, p.Max) || !c.m_GameObject.activeInHierarchy) continue;
+                if (!c.OverlapIn(p, a, b, r)) continue;
+                into.Add(c);
+                if (firstOnly) return;
+            }
+        }
+
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var l = new List<Collider>(1);
+            Overlapping(position, position, radius, layerMask, queryTriggerInteraction, l, true);
+            return l.Count > 0;
+        }
+
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var l = new List<Collider>(1);
+            Overlapping(start, end, radius, layerMask, queryTriggerInteraction, l, true);
+            return l.Count > 0;
+        }
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var l = new List<Collider>();
+            Overlapping(position, position, radius, layerMask, queryTriggerInteraction, l, false);
+            return l.ToArray();
+        }
+
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
+
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var l = new List<Collider>();
+            Overlapping(point0, point1, radius, layerMask, queryTriggerInteraction, l, false);
+            return l.ToArray();
+        }
+
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
+
+        // Box overlap, simplified: a collider counts when the point of it nearest the box's centre
+        // lies in the box.
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            if (orientation.x == 0f && orientation.y == 0f && orientation.z == 0f && orientation.w == 0f) orientation = Quaternion.identity;
+            Prepare();
+            bool trig = HitTriggers(queryTriggerInteraction);
+            var inv = Quaternion.Inverse(orientation);
+            Vector3 he = new Vector3(Math.Abs(halfExtents.x), Math.Abs(halfExtents.y), Math.Abs(halfExtents.z));
+            Collider.TransformAabb(Matrix4x4.TRS(center, orientation, Vector3.one), -he, he, out var mn, out var mx);
+            var l = new List<Collider>();
+            for (int i = 0; i < s_Colliders.Count; i++)
+            {
+                var c = s_Colliders[i];
+                if (!Filter(c, layerMask, trig)) continue;
+                var p = c.Pose;
+                if (p.Empty || !PhysGeo.AabbOverlap(mn, mx, p.Min, p.Max) || !c.m_GameObject.activeInHierarchy) continue;
+                Vector3 q = inv * (c.ClosestIn(p, center) - center);
+                if (Math.Abs(q.x) <= he.x && Math.Abs(q.y) <= he.y && Math.Abs(q.z) <= he.z) l.Add(c);
+            }
+            return l.ToArray();
+        }
+
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
+
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default,
+            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction), results);
+
+        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
+            => collider ? collider.ClosestPoint(point) : point;
+
+        // ---------------- collision filtering ----------------
+        static readonly HashSet<long> s_IgnoredLayers = new HashSet<long>();
+        static readonly HashSet<long> s_IgnoredPairs = new HashSet<long>();
+        static long PairKey(int a, int b) => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
+
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            if (ignore) s_IgnoredLayers.Add(PairKey(layer1, layer2)); else s_IgnoredLayers.Remove(PairKey(layer1, layer2));
+        }
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoredLayers.Contains(PairKey(layer1, layer2));
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (ReferenceEquals(collider1, null) || ReferenceEquals(collider2, null)) return;
+            long k = PairKey(collider1.GetInstanceID(), collider2.GetInstanceID());
+            if (ignore) s_IgnoredPairs.Add(k); else s_IgnoredPairs.Remove(k);
+        }
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
+            => !ReferenceEquals(collider1, null) && !ReferenceEquals(collider2, null) && s_IgnoredPairs.Contains(PairKey(collider1.GetInstanceID(), collider2.GetInstanceID()));
+
+        static bool Ignored(Collider a, Collider b)
+            => GetIgnoreLayerCollision(a.m_GameObject.layer, b.m_GameObject.layer) || (s_IgnoredPairs.Count > 0 && GetIgnoreCollision(a, b));
+
+        // ---------------- simulation ----------------
+        static void AutoStep(float dt) { if (autoSimulation) Simulate(dt); }
+
+        sealed class Landing { public Rigidbody Body; public Collider Own; public RaycastHit Hit; public Vector3 Velocity; }
+
+        // One step: bodies fly (gravity, velocity) and stop on the first collider in their way
+        // (OnCollisionEnter); then trigger volumes report bodies and characters inside them.
+        public static void Simulate(float step)
+        {
+            s_Epoch++;
+            ScanNew();
+            Prune();
+            var owned = new Dictionary<Rigidbody, List<Collider>>(Object.ReferenceEqualityComparer.Instance);
+            foreach (var c in s_Colliders)
+            {
+                if (!Live(c)) continue;
+                var b = c.Pose.Body;
+                if (ReferenceEquals(b, null)) continue;
+                if (!owned.TryGetValue(b, out var l)) owned[b] = l = new List<Collider>();
+                l.Add(c);
+            }
+            var landings = new List<Landing>();
+            foreach (var rb in s_Bodies.ToArray()) Fly(rb, step, owned, landings);
+            s_Epoch++;
+            foreach (var l in landings) SendCollision(l);
+            Triggers();
+        }
+
+        static void Fly(Rigidbody rb, float dt, Dictionary<Rigidbody, List<Collider>> owned, List<Landing> landings)
+        {
+            if (rb.m_Destroyed || rb.isKinematic || rb.m_GameObject == null || !rb.m_GameObject.activeInHierarchy) return;
+            if (rb.m_Sleeping)
+            {
+                var on = rb.m_RestOn;
+                if (ReferenceEquals(on, null) || Live(on)) return;
+                rb.WakeUp();
+            }
+            Vector3 v = rb.RawVelocity;
+            if (rb.useGravity) v += gravity * dt;
+            if (rb.drag > 0f) v *= 1f / (1f + rb.drag * dt);
+            var k = rb.constraints;
+            if ((k & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
+            if ((k & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
+            if ((k & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
+            var tr = rb.transform;
+            Vector3 w = rb.angularVelocity;
+            if (w.sqrMagnitude > 0f && (k & RigidbodyConstraints.FreezeRotation) != RigidbodyConstraints.FreezeRotation)
+                tr.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized) * tr.rotation;
+            Vector3 delta = v * dt;
+            float len = delta.magnitude;
+            if (!(len > 1e-9f)) { rb.RawVelocity = v; return; }
+            Vector3 from = tr.position, dir = delta / len;
+            owned.TryGetValue(rb, out var own);
+            float ext = Extent(own, from, dir);
+            if (rb.detectCollisions && Cast(rb, own, from, dir, len + ext, AllLayers, false, true, out var hit))
+            {
+                tr.position = from + dir * Math.Max(0f, hit.distance - ext);
+                rb.RawVelocity = Vector3.zero;
+                rb.angularVelocity = Vector3.zero;
+                rb.m_Sleeping = true;
+                rb.m_RestOn = hit.collider;
+                landings.Add(new Landing { Body = rb, Own = own != null && own.Count > 0 ? own[0] : null, Hit = hit, Velocity = v });
+            }
+            else
+            {
+                tr.position = from + delta;
+                rb.RawVelocity = v;
+            }
+        }
+
+        // How far the body's colliders reach ahead of its position along dir.
+        static float Extent(List<Collider> own, Vector3 from, Vector3 dir)
+        {
+            float ext = 0f;
+            if (own == null) return ext;
+            foreach (var c in own)
+            {
+                var p = c.Pose;
+                Vector3 mid = (p.Min + p.Max) * 0.5f, he = (p.Max - p.Min) * 0.5f;
+                float e = Vector3.Dot(mid - from, dir) + Math.Abs(dir.x) * he.x + Math.Abs(dir.y) * he.y + Math.Abs(dir.z) * he.z;
+                if (e > ext) ext = e;
+            }
+            return ext;
+        }
+
+        // The first solid collider on a body's path: its own colliders, characters and ignored
+        // layers/pairs left out.
+        static bool Cast(Rigidbody rb, List<Collider> own, Vector3 o, Vector3 d, float maxT, int mask, bool triggers, bool skipCharacters, out RaycastHit hit)
+        {
+            hit = default;
+            Vector3 inv = PhysGeo.Inv(d);
+            int layer = rb.m_GameObject.layer;
+            float best = maxT; bool found = false;
+            for (int i = 0; i < s_Colliders.Count; i++)
+            {
+                var c = s_Colliders[i];
+                if (!Filter(c, mask, triggers)) continue;
+                var p = c.Pose;
+                if (p.Empty || ReferenceEquals(p.Body, rb) || !PhysGeo.RayAabb(o, inv, p.Min, p.Max, best, out _) || !c.m_GameObject.activeInHierarchy) continue;
+                if (GetIgnoreLayerCollision(layer, c.m_GameObject.layer)) continue;
+                if (s_IgnoredPairs.Count > 0 && own != null && own.Exists(x => GetIgnoreCollision(x, c))) continue;
+                if (skipCharacters && IsCharacter(c)) continue;
+                if (c.RaycastIn(p, o, d, best, out var h) && h.distance <= best) { best = h.distance; hit = h; found = true; }
+            }
+            return found;
+        }
+
+        internal static bool BodySweep(Rigidbody rb, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction q, bool skipCharacters, out RaycastHit hit)
+        {
+            hit = default;
+            if (!Unit(ref direction)) return false;
+            Prepare();
+            var own = new List<Collider>();
+            foreach (var c in s_Colliders) if (Live(c) && ReferenceEquals(c.Pose.Body, rb)) own.Add(c);
+            Vector3 from = rb.transform.position;
+            float ext = Extent(own, from, direction);
+            if (!Cast(rb, own, from, direction, maxDistance + ext, mask, HitTriggers(q), skipCharacters, out hit)) return false;
+            hit.distance = Math.Max(0f, hit.distance - ext);
+            return true;
+        }
+
+        static void SendCollision(Landing l)
+        {
+            var other = l.Hit.collider;
+            var c = new Collision
+            {
+                collider = other, rigidbody = other ? other.attachedRigidbody : null, relativeVelocity = -l.Velocity,
+                impulse = l.Velocity * (l.Body.mass > 0f ? l.Body.mass : 1f),
+                m_Contacts = new[] { new ContactPoint { point = l.Hit.point, normal = l.Hit.normal, thisCollider = l.Own, otherCollider = other } }
+            };
+            if (l.Body) Engine.SendMessage(l.Body.gameObject, "OnCollisionEnter", c);
+            if (!other || !l.Own) return;
+            var back = new Collision
+            {
+                collider = l.Own, rigidbody = l.Body, relativeVelocity = l.Velocity, impulse = -c.impulse,
+                m_Contacts = new[] { new ContactPoint { point = l.Hit.point, normal = -l.Hit.normal, thisCollider = other, otherCollider = l.Own } }
+            };
+            Engine.SendMessage(other.gameObject, "OnCollisionEnter", back);
+            var ob = other.attachedRigidbody;
+            if (ob && ob.gameObject != other.gameObject) Engine.SendMessage(ob.gameObject, "OnCollisionEnter", back);
+        }
+
+        // ---------------- triggers ----------------
+        static readonly Dictionary<Type, bool> s_CharacterTypes = new Dictionary<Type, bool>();
+
+        // Character controllers (a KinematicCharacterMotor or CharacterController on the object)
+        // take part in trigger overlaps like bodies do.
+        static bool IsCharacter(Collider c)
+        {
+            var go = c.m_GameObject;
+            if (ReferenceEquals(go, null)) return false;
+            foreach (var comp in go.m_Components)
+            {
+                if (ReferenceEquals(comp, null) || comp.m_Destroyed) continue;
+                var t = comp.GetType();
+                if (!s_CharacterTypes.TryGetValue(t, out bool yes))
+                {
+                    yes = false;
+                    for (var b = t; b != null && b != typeof(Component); b = b.BaseType)
+                        if (b.Name == "KinematicCharacterMotor" || b.Name == "CharacterController") { yes = true; break; }
+                    s_CharacterTypes[t] = yes;
+                }
+                if (yes) return true;
+            }
+            return false;
+        }
+
+        struct Pair { public Collider T, O; }
+        static Dictionary<long, Pair> s_Pairs = new Dictionary<long, Pair>();
+
+        static void Triggers()
+        {
+            var trig = new List<Collider>();
+            var dyn = new List<Collider>();
+            foreach (var c in s_Colliders)
+            {
+                if (!Live(c)) continue;
+                bool isTrig = c.m_IsTrigger;
+                if (isTrig) { if (c.Pose.Empty) continue; trig.Add(c); }
+                var p = c.Pose;
+                if (!p.Empty && (!ReferenceEquals(p.Body, null) || IsCharacter(c))) dyn.Add(c);
+            }
+            var now = new Dictionary<long, Pair>();
+            if (trig.Count > 0)
+                foreach (var d in dyn)
+                {
+                    var dp = d.Pose;
+                    foreach (var t in trig)
+                    {
+                        if (ReferenceEquals(t, d)) continue;
+                        var tp = t.Pose;
+                        if (!ReferenceEquals(dp.Body, null) && ReferenceEquals(dp.Body, tp.Body)) continue;
+                        if (!PhysGeo.AabbOverlap(dp.Min, dp.Max, tp.Min, tp.Max) || Ignored(t, d)) continue;
+                        long key = PairKey(t.GetInstanceID(), d.GetInstanceID());
+                        if (!now.ContainsKey(key)) now[key] = new Pair { T = t, O = d };
+                    }
+                }
+            var before = s_Pairs;
+            s_Pairs = now;
+            foreach (var kv in now)
+            {
+                string msg = before.ContainsKey(kv.Key) ? "OnTriggerStay" : "OnTriggerEnter";
+                SendTrigger(kv.Value.T, kv.Value.O, msg);
+                SendTrigger(kv.Value.O, kv.Value.T, msg);
+            }
+            foreach (var kv in before)
+            {
+                if (now.ContainsKey(kv.Key)) continue;
+                if (!Live(kv.Value.T) || !Live(kv.Value.O)) continue;
+                SendTrigger(kv.Value.T, kv.Value.O, "OnTriggerExit");
+                SendTrigger(kv.Value.O, kv.Value.T, "OnTriggerExit");
+            }
+        }
+
+        static void SendTrigger(Collider self, Collider other, string msg)
+        {
+            if (!self || !other) return;
+            var go = self.m_GameObject;
+            Engine.SendMessage(go, msg, other);
+            var b = self.m_Pose != null ? self.m_Pose.Body : null;
+            if (b && !ReferenceEquals(b.m_GameObject, go)) Engine.SendMessage(b.m_GameObject, msg, other);
+        }
+    }
+}

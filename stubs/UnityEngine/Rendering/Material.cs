@@ -1,0 +1,209 @@
+// Stand-in for UnityEngine's Material, Shader and MaterialPropertyBlock (stored properties and keywords) — not the engine's code.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public partial class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
+        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        static readonly Dictionary<int, string> idNames = new Dictionary<int, string>();
+        static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
+
+        public Shader() { }
+        Shader(string n) { name = n; }
+
+        public int renderQueue { get; set; } = 2000;
+        public bool isSupported => true;
+        public int maximumLOD { get; set; } = -1;
+
+        public static Shader Find(string name)
+        {
+            if (name == null) return null;
+            lock (byName)
+            {
+                if (!byName.TryGetValue(name, out var s) || !s) byName[name] = s = new Shader(name) { renderQueue = DefaultQueue(name) };
+                return s;
+            }
+        }
+        static int DefaultQueue(string n)
+        {
+            string l = n.ToLowerInvariant();
+            if (l.Contains("skybox")) return 1000;
+            if (l.Contains("sprite") || l.Contains("transparent") || l.Contains("particle")) return 3000;
+            return 2000;
+        }
+        public static int PropertyToID(string name)
+        {
+            lock (ids)
+            {
+                if (!ids.TryGetValue(name, out int id)) { id = ids.Count + 1; ids[name] = id; idNames[id] = name; }
+                return id;
+            }
+        }
+        internal static string IdToName(int id) { lock (ids) return idNames.TryGetValue(id, out var n) ? n : "#" + id; }
+
+        public static void SetGlobalFloat(string name, float v) => globals[name] = v;
+        public static void SetGlobalFloat(int id, float v) => globals[IdToName(id)] = v;
+        public static void SetGlobalColor(string name, Color v) => globals[name] = v;
+        public static void SetGlobalVector(string name, Vector4 v) => globals[name] = v;
+        public static void SetGlobalTexture(string name, Texture v) => globals[name] = v;
+        public static float GetGlobalFloat(string name) => globals.TryGetValue(name, out var o) && o is float f ? f : 0f;
+        public static Color GetGlobalColor(string name) => globals.TryGetValue(name, out var o) && o is Color c ? c : default;
+        public static Vector4 GetGlobalVector(string name) => globals.TryGetValue(name, out var o) && o is Vector4 v ? v : default;
+        public static Texture GetGlobalTexture(string name) => globals.TryGetValue(name, out var o) ? o as Texture : null;
+        public static void EnableKeyword(string k) => globals["kw:" + k] = true;
+        public static void DisableKeyword(string k) => globals.Remove("kw:" + k);
+        public static bool IsKeywordEnabled(string k) => globals.ContainsKey("kw:" + k);
+    }
+
+    public partial class Material : Object
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        readonly Dictionary<string, Vector2> offsets = new Dictionary<string, Vector2>();
+        readonly Dictionary<string, Vector2> scales = new Dictionary<string, Vector2>();
+        readonly List<string> keywords = new List<string>();
+        Shader _shader;
+        int _queue = -1;
+
+        public Material(Shader shader) { _shader = shader; name = ""; }
+        Material() : this(Shader.Find("Standard")) { }
+        public Material(Material source)
+        {
+            if (source == null) return;
+            CopyPropertiesFromMaterial(source);
+            _shader = source._shader;
+            _queue = source._queue;
+            name = source.name;
+        }
+        public Material(string contents) { name = ""; }
+
+        public Shader shader { get => _shader; set => _shader = value; }
+        public int renderQueue
+        {
+            get => _queue >= 0 ? _queue : (_shader != null ? _shader.renderQueue : 2000);
+            set => _queue = value;
+        }
+        public bool enableInstancing { get; set; }
+        public bool doubleSidedGI { get; set; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
+        public int passCount => 1;
+
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
+
+        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); if (value != null) foreach (var k in value) if (!keywords.Contains(k)) keywords.Add(k); } }
+        public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
+        public void DisableKeyword(string k) => keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+
+        public bool HasProperty(string n) => n == "_Color" || n == "_MainTex" || props.ContainsKey(n);
+        public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
+        public IEnumerable<string> PropertyNames => props.Keys;
+
+        T Get<T>(string n, T dflt) => props.TryGetValue(n, out var o) && o is T t ? t : dflt;
+        public void SetColor(string n, Color v) => props[n] = v;
+        public void SetColor(int id, Color v) => SetColor(Shader.IdToName(id), v);
+        public Color GetColor(string n)
+        {
+            if (props.TryGetValue(n, out var o)) { if (o is Color c) return c; if (o is Vector4 v) return new Color(v.x, v.y, v.z, v.w); }
+            return n == "_Color" || n == "_TintColor" ? new Color(1f, 1f, 1f, 1f) : default;
+        }
+        public Color GetColor(int id) => GetColor(Shader.IdToName(id));
+        public void SetFloat(string n, float v) => props[n] = v;
+        public void SetFloat(int id, float v) => SetFloat(Shader.IdToName(id), v);
+        public float GetFloat(string n) => props.TryGetValue(n, out var o) ? (o is float f ? f : o is int i ? i : 0f) : 0f;
+        public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
+        public void SetInt(string n, int v) => props[n] = (float)v;
+        public void SetInt(int id, int v) => SetInt(Shader.IdToName(id), v);
+        public int GetInt(string n) => (int)GetFloat(n);
+        public int GetInt(int id) => GetInt(Shader.IdToName(id));
+        public void SetInteger(string n, int v) => props[n] = v;
+        public int GetInteger(string n) => props.TryGetValue(n, out var o) ? (o is int i ? i : o is float f ? (int)f : 0) : 0;
+        public void SetVector(string n, Vector4 v) => props[n] = v;
+        public void SetVector(int id, Vector4 v) => SetVector(Shader.IdToName(id), v);
+        public Vector4 GetVector(string n)
+        {
+            if (props.TryGetValue(n, out var o)) { if (o is Vector4 v) return v; if (o is Color c) return new Vector4(c.r, c.g, c.b, c.a); }
+            return default;
+        }
+        public Vector4 GetVector(int id) => GetVector(Shader.IdToName(id));
+        public void SetMatrix(string n, Matrix4x4 v) => props[n] = v;
+        public Matrix4x4 GetMatrix(string n) => Get(n, default(Matrix4x4));
+        public void SetFloatArray(string n, float[] v) => props[n] = v;
+        public void SetFloatArray(string n, List<float> v) => props[n] = v?.ToArray();
+        public void SetVectorArray(string n, Vector4[] v) => props[n] = v;
+        public void SetVectorArray(string n, List<Vector4> v) => props[n] = v?.ToArray();
+        public void SetColorArray(string n, Color[] v) => props[n] = v;
+        public void SetTexture(string n, Texture v) => props[n] = v;
+        public void SetTexture(int id, Texture v) => SetTexture(Shader.IdToName(id), v);
+        public Texture GetTexture(string n) => props.TryGetValue(n, out var o) ? o as Texture : null;
+        public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
+        public bool HasTexture(string n) => props.TryGetValue(n, out var o) && o is Texture;
+        public string[] GetTexturePropertyNames() => props.Where(kv => kv.Value is Texture || kv.Value == null).Select(kv => kv.Key).Union(new[] { "_MainTex" }).ToArray();
+        public void SetTextureOffset(string n, Vector2 v) => offsets[n] = v;
+        public void SetTextureOffset(int id, Vector2 v) => SetTextureOffset(Shader.IdToName(id), v);
+        public Vector2 GetTextureOffset(string n) => offsets.TryGetValue(n, out var v) ? v : default;
+        public Vector2 GetTextureOffset(int id) => GetTextureOffset(Shader.IdToName(id));
+        public void SetTextureScale(string n, Vector2 v) => scales[n] = v;
+        public void SetTextureScale(int id, Vector2 v) => SetTextureScale(Shader.IdToName(id), v);
+        public Vector2 GetTextureScale(string n) => scales.TryGetValue(n, out var v) ? v : new Vector2(1f, 1f);
+        public Vector2 GetTextureScale(int id) => GetTextureScale(Shader.IdToName(id));
+
+        readonly Dictionary<string, string> tags = new Dictionary<string, string>();
+        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
+        public void SetShaderPassEnabled(string pass, bool on) => props["pass:" + pass] = on;
+
+        public void CopyPropertiesFromMaterial(Material m)
+        {
+            if (m == null) return;
+            props.Clear(); offsets.Clear(); scales.Clear(); keywords.Clear();
+            foreach (var kv in m.props) props[kv.Key] = kv.Value is System.Array a ? a.Clone() : kv.Value;
+            foreach (var kv in m.offsets) offsets[kv.Key] = kv.Value;
+            foreach (var kv in m.scales) scales[kv.Key] = kv.Value;
+            keywords.AddRange(m.keywords);
+            foreach (var kv in m.tags) tags[kv.Key] = kv.Value;
+        }
+        public void Lerp(Material a, Material b, float t)
+        {
+            foreach (var kv in a.props)
+            {
+                if (!b.props.TryGetValue(kv.Key, out var ob)) continue;
+                if (kv.Value is float fa && ob is float fb) props[kv.Key] = fa + (fb - fa) * t;
+                else if (kv.Value is Color ca && ob is Color cb) props[kv.Key] = Color.Lerp(ca, cb, t);
+            }
+        }
+    }
+
+    [System.Flags]
+    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+
+    public sealed class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        public bool isEmpty => props.Count == 0;
+        public void Clear() => props.Clear();
+        public void SetColor(string n, Color v) => props[n] = v;
+        public void SetColor(int id, Color v) => props[Shader.IdToName(id)] = v;
+        public void SetFloat(string n, float v) => props[n] = v;
+        public void SetFloat(int id, float v) => props[Shader.IdToName(id)] = v;
+        public void SetInt(string n, int v) => props[n] = (float)v;
+        public void SetVector(string n, Vector4 v) => props[n] = v;
+        public void SetVector(int id, Vector4 v) => props[Shader.IdToName(id)] = v;
+        public void SetTexture(string n, Texture v) => props[n] = v;
+        public void SetTexture(int id, Texture v) => props[Shader.IdToName(id)] = v;
+        public void SetMatrix(string n, Matrix4x4 v) => props[n] = v;
+        public Color GetColor(string n) => props.TryGetValue(n, out var o) && o is Color c ? c : default;
+        public Color GetColor(int id) => GetColor(Shader.IdToName(id));
+        public float GetFloat(string n) => props.TryGetValue(n, out var o) && o is float f ? f : 0f;
+        public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
+        public Vector4 GetVector(string n) => props.TryGetValue(n, out var o) && o is Vector4 v ? v : default;
+        public Texture GetTexture(string n) => props.TryGetValue(n, out var o) ? o as Texture : null;
+        public bool HasProperty(string n) => props.ContainsKey(n);
+        internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); if (o != null) foreach (var kv in o.props) props[kv.Key] = kv.Value; }
+    }
+}

@@ -1,0 +1,275 @@
+// Stand-in for UnityEngine's Mesh (vertex/index arrays, sub-meshes, bounds, normals) — not the engine's code.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public partial class Mesh : Object
+    {
+        Vector3[] _vertices = new Vector3[0];
+        Vector3[] _normals = new Vector3[0];
+        Vector4[] _tangents = new Vector4[0];
+        Color[] _colors = new Color[0];
+        readonly Vector4[][] _uvs = new Vector4[8][];
+        readonly int[] _uvDims = new int[8];
+        BoneWeight[] _boneWeights = new BoneWeight[0];
+        Matrix4x4[] _bindposes = new Matrix4x4[0];
+        List<int[]> _subs = new List<int[]> { new int[0] };
+        List<MeshTopology> _topo = new List<MeshTopology> { MeshTopology.Triangles };
+
+        public Mesh() { name = ""; }
+
+        // For other stand-ins (e.g. MeshCollider queries): the live arrays without copying, and a
+        // counter that changes whenever positions or indices change. Callers must not modify them.
+        int _ver;
+        int[] _triCache; int _triCacheVer = -1;
+        internal int Version => _ver;
+        internal Vector3[] RawVertices => _vertices;
+        internal int[] RawTriangles
+        {
+            get
+            {
+                if (_triCache == null || _triCacheVer != _ver) { _triCache = triangles; _triCacheVer = _ver; }
+                return _triCache;
+            }
+        }
+
+        public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
+        public Bounds bounds { get; set; }
+        public bool isReadable { get; private set; } = true;
+        public int vertexCount => _vertices.Length;
+        public int subMeshCount
+        {
+            get => _subs.Count;
+            set
+            {
+                if (value < 0) value = 0;
+                while (_subs.Count < value) { _subs.Add(new int[0]); _topo.Add(MeshTopology.Triangles); }
+                if (_subs.Count > value) { _subs.RemoveRange(value, _subs.Count - value); _topo.RemoveRange(value, _topo.Count - value); }
+                _ver++;
+            }
+        }
+
+        public Vector3[] vertices
+        {
+            get => (Vector3[])_vertices.Clone();
+            set
+            {
+                if (value != null && value.Length > 65535 && indexFormat == IndexFormat.UInt16)
+                {
+                    Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65535 vertices with a 16-bit index buffer (mesh '" + name + "')");
+                    return;
+                }
+                _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
+                _ver++;
+            }
+        }
+        public Vector3[] normals
+        {
+            get => _normals.Length == _vertices.Length ? (Vector3[])_normals.Clone() : new Vector3[0];
+            set => _normals = value != null ? (Vector3[])value.Clone() : new Vector3[0];
+        }
+        public Vector4[] tangents
+        {
+            get => _tangents.Length == _vertices.Length ? (Vector4[])_tangents.Clone() : new Vector4[0];
+            set => _tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0];
+        }
+        public Color[] colors
+        {
+            get => _colors.Length == _vertices.Length ? (Color[])_colors.Clone() : new Color[0];
+            set => _colors = value != null ? (Color[])value.Clone() : new Color[0];
+        }
+        public Color32[] colors32
+        {
+            get => colors.Select(c => (Color32)c).ToArray();
+            set => _colors = value != null ? value.Select(c => (Color)c).ToArray() : new Color[0];
+        }
+        public BoneWeight[] boneWeights
+        {
+            get => (BoneWeight[])_boneWeights.Clone();
+            set => _boneWeights = value != null ? (BoneWeight[])value.Clone() : new BoneWeight[0];
+        }
+        public Matrix4x4[] bindposes
+        {
+            get => (Matrix4x4[])_bindposes.Clone();
+            set => _bindposes = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0];
+        }
+        public int[] triangles
+        {
+            get { var l = new List<int>(); for (int i = 0; i < _subs.Count; i++) if (_topo[i] == MeshTopology.Triangles) l.AddRange(_subs[i]); return l.ToArray(); }
+            set
+            {
+                if (!CheckIndices(value)) return;
+                _subs = new List<int[]> { value != null ? (int[])value.Clone() : new int[0] };
+                _topo = new List<MeshTopology> { MeshTopology.Triangles };
+                _ver++;
+                RecalculateBounds();
+            }
+        }
+
+        Vector2[] GetUv2(int ch) => _uvs[ch] != null && _uvs[ch].Length == _vertices.Length ? _uvs[ch].Select(v => new Vector2(v.x, v.y)).ToArray() : new Vector2[0];
+        void SetUv2(int ch, Vector2[] v) { _uvs[ch] = v?.Select(a => new Vector4(a.x, a.y, 0f, 0f)).ToArray(); _uvDims[ch] = 2; }
+        public Vector2[] uv { get => GetUv2(0); set => SetUv2(0, value); }
+        public Vector2[] uv2 { get => GetUv2(1); set => SetUv2(1, value); }
+        public Vector2[] uv3 { get => GetUv2(2); set => SetUv2(2, value); }
+        public Vector2[] uv4 { get => GetUv2(3); set => SetUv2(3, value); }
+        public Vector2[] uv5 { get => GetUv2(4); set => SetUv2(4, value); }
+        public Vector2[] uv6 { get => GetUv2(5); set => SetUv2(5, value); }
+        public Vector2[] uv7 { get => GetUv2(6); set => SetUv2(6, value); }
+        public Vector2[] uv8 { get => GetUv2(7); set => SetUv2(7, value); }
+
+        // Unity logs and ignores indices that point past the vertex array.
+        bool CheckIndices(IList<int> idx)
+        {
+            if (idx == null) return true;
+            int n = _vertices.Length;
+            for (int i = 0; i < idx.Count; i++)
+                if (idx[i] < 0 || idx[i] >= n)
+                {
+                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: " + idx.Count + ", VertexCount: " + n + " (mesh '" + name + "')");
+                    return false;
+                }
+            return true;
+        }
+
+        public void SetVertices(List<Vector3> v) => vertices = v?.ToArray();
+        public void SetVertices(Vector3[] v) => vertices = v;
+        public void SetVertices(List<Vector3> v, int start, int length) => vertices = v?.Skip(start).Take(length).ToArray();
+        public void SetVertices(Vector3[] v, int start, int length) => vertices = v?.Skip(start).Take(length).ToArray();
+        public void GetVertices(List<Vector3> dst) { dst.Clear(); dst.AddRange(_vertices); }
+        public void SetNormals(List<Vector3> v) => normals = v?.ToArray();
+        public void SetNormals(Vector3[] v) => normals = v;
+        public void GetNormals(List<Vector3> dst) { dst.Clear(); dst.AddRange(normals); }
+        public void SetTangents(List<Vector4> v) => tangents = v?.ToArray();
+        public void SetTangents(Vector4[] v) => tangents = v;
+        public void GetTangents(List<Vector4> dst) { dst.Clear(); dst.AddRange(tangents); }
+        public void SetColors(List<Color> v) => colors = v?.ToArray();
+        public void SetColors(Color[] v) => colors = v;
+        public void SetColors(List<Color32> v) => colors32 = v?.ToArray();
+        public void SetColors(Color32[] v) => colors32 = v;
+        public void GetColors(List<Color> dst) { dst.Clear(); dst.AddRange(colors); }
+        public void GetColors(List<Color32> dst) { dst.Clear(); dst.AddRange(colors32); }
+        public void SetUVs(int ch, List<Vector2> v) => SetUv2(ch, v?.ToArray());
+        public void SetUVs(int ch, Vector2[] v) => SetUv2(ch, v);
+        public void SetUVs(int ch, List<Vector3> v) { _uvs[ch] = v?.Select(a => new Vector4(a.x, a.y, a.z, 0f)).ToArray(); _uvDims[ch] = 3; }
+        public void SetUVs(int ch, Vector3[] v) { _uvs[ch] = v?.Select(a => new Vector4(a.x, a.y, a.z, 0f)).ToArray(); _uvDims[ch] = 3; }
+        public void SetUVs(int ch, List<Vector4> v) { _uvs[ch] = v?.ToArray(); _uvDims[ch] = 4; }
+        public void SetUVs(int ch, Vector4[] v) { _uvs[ch] = (Vector4[])v?.Clone(); _uvDims[ch] = 4; }
+        public void GetUVs(int ch, List<Vector2> dst) { dst.Clear(); dst.AddRange(GetUv2(ch)); }
+        public void GetUVs(int ch, List<Vector3> dst) { dst.Clear(); if (_uvs[ch] != null) dst.AddRange(_uvs[ch].Select(v => new Vector3(v.x, v.y, v.z))); }
+        public void GetUVs(int ch, List<Vector4> dst) { dst.Clear(); if (_uvs[ch] != null) dst.AddRange(_uvs[ch]); }
+        public void SetBoneWeights(BoneWeight[] w) => boneWeights = w;
+
+        public void SetTriangles(int[] t, int sub) => SetTriangles(t, sub, true);
+        public void SetTriangles(List<int> t, int sub) => SetTriangles(t?.ToArray(), sub, true);
+        public void SetTriangles(List<int> t, int sub, bool calculateBounds) => SetTriangles(t?.ToArray(), sub, calculateBounds);
+        public void SetTriangles(List<int> t, int sub, bool calculateBounds, int baseVertex) => SetTriangles(t?.Select(i => i + baseVertex).ToArray(), sub, calculateBounds);
+        public void SetTriangles(int[] t, int sub, bool calculateBounds, int baseVertex = 0) => SetIndices(baseVertex == 0 ? t : t?.Select(i => i + baseVertex).ToArray(), MeshTopology.Triangles, sub, calculateBounds);
+        public void SetIndices(int[] idx, MeshTopology topology, int sub) => SetIndices(idx, topology, sub, true);
+        public void SetIndices(List<int> idx, MeshTopology topology, int sub, bool calculateBounds = true) => SetIndices(idx?.ToArray(), topology, sub, calculateBounds);
+        public void SetIndices(int[] idx, MeshTopology topology, int sub, bool calculateBounds, int baseVertex = 0)
+        {
+            if (sub < 0 || sub >= _subs.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds (" + sub + " of " + _subs.Count + ")"); return; }
+            if (baseVertex != 0 && idx != null) idx = idx.Select(i => i + baseVertex).ToArray();
+            if (!CheckIndices(idx)) return;
+            _subs[sub] = idx != null ? (int[])idx.Clone() : new int[0];
+            _topo[sub] = topology;
+            _ver++;
+            if (calculateBounds) RecalculateBounds();
+        }
+        public int[] GetTriangles(int sub) => sub >= 0 && sub < _subs.Count && _topo[sub] == MeshTopology.Triangles ? (int[])_subs[sub].Clone() : new int[0];
+        public void GetTriangles(List<int> dst, int sub) { dst.Clear(); dst.AddRange(GetTriangles(sub)); }
+        public int[] GetIndices(int sub) => sub >= 0 && sub < _subs.Count ? (int[])_subs[sub].Clone() : new int[0];
+        public void GetIndices(List<int> dst, int sub) { dst.Clear(); dst.AddRange(GetIndices(sub)); }
+        public MeshTopology GetTopology(int sub) => _topo[sub];
+        public uint GetIndexCount(int sub) => (uint)_subs[sub].Length;
+        public uint GetIndexStart(int sub) { uint s = 0; for (int i = 0; i < sub; i++) s += (uint)_subs[i].Length; return s; }
+
+        public void Clear() => Clear(true);
+        public void Clear(bool keepVertexLayout)
+        {
+            _vertices = new Vector3[0]; _normals = new Vector3[0]; _tangents = new Vector4[0]; _colors = new Color[0];
+            for (int i = 0; i < _uvs.Length; i++) _uvs[i] = null;
+            _boneWeights = new BoneWeight[0];
+            _subs = new List<int[]> { new int[0] };
+            _topo = new List<MeshTopology> { MeshTopology.Triangles };
+            bounds = default;
+            _ver++;
+        }
+
+        public void RecalculateBounds()
+        {
+            if (_vertices.Length == 0) { bounds = default; return; }
+            Vector3 lo = _vertices[0], hi = _vertices[0];
+            foreach (var v in _vertices) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
+            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+        }
+
+        // Area-weighted face normals summed per vertex (vertices are not welded, as in Unity).
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[_vertices.Length];
+            for (int s = 0; s < _subs.Count; s++)
+            {
+                if (_topo[s] != MeshTopology.Triangles) continue;
+                var t = _subs[s];
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    Vector3 a = _vertices[t[i]], b = _vertices[t[i + 1]], c = _vertices[t[i + 2]];
+                    Vector3 f = Vector3.Cross(b - a, c - a);
+                    n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
+                }
+            }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 0f ? n[i].normalized : Vector3.zero;
+            _normals = n;
+        }
+        public void RecalculateTangents() { }
+        public void RecalculateUVDistributionMetrics(float tolerance = 1e-9f) { }
+        public void Optimize() { }
+        public void OptimizeIndexBuffers() { }
+        public void OptimizeReorderVertexBuffer() { }
+        public void MarkDynamic() { }
+        public void MarkModified() { }
+        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
+
+        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
+        {
+            var v = new List<Vector3>(); var nr = new List<Vector3>(); var uv0 = new List<Vector2>();
+            var subs = new List<List<int>>();
+            foreach (var ci in combine)
+            {
+                if (ci.mesh == null) continue;
+                int b = v.Count;
+                var mv = ci.mesh._vertices; var mn = ci.mesh.normals; var mu = ci.mesh.uv;
+                for (int i = 0; i < mv.Length; i++)
+                {
+                    v.Add(useMatrices ? ci.transform.MultiplyPoint3x4(mv[i]) : mv[i]);
+                    nr.Add(mn.Length == mv.Length ? (useMatrices ? ci.transform.MultiplyVector(mn[i]).normalized : mn[i]) : Vector3.zero);
+                    uv0.Add(mu.Length == mv.Length ? mu[i] : Vector2.zero);
+                }
+                var idx = ci.mesh.GetTriangles(ci.subMeshIndex).Select(i => i + b);
+                if (mergeSubMeshes) { if (subs.Count == 0) subs.Add(new List<int>()); subs[0].AddRange(idx); }
+                else subs.Add(idx.ToList());
+            }
+            Clear();
+            _vertices = v.ToArray(); _normals = nr.ToArray(); SetUv2(0, uv0.ToArray());
+            subMeshCount = Math.Max(1, subs.Count);
+            for (int i = 0; i < subs.Count; i++) { _subs[i] = subs[i].ToArray(); _topo[i] = MeshTopology.Triangles; }
+            _ver++;
+            RecalculateBounds();
+        }
+    }
+
+    public struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public int subMeshIndex { get; set; }
+        public Matrix4x4 transform { get; set; }
+        public Vector4 lightmapScaleOffset { get; set; }
+        public Vector4 realtimeLightmapScaleOffset { get; set; }
+    }
+}
