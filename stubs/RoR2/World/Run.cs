@@ -83,6 +83,7 @@ namespace RoR2
             run.startTime = Time.fixedTime;
             instance = run;
             onRunStartGlobal?.Invoke(run);
+            run.PickNextStageSceneFromCurrentSceneDestinations();
             return run;
         }
 
@@ -158,7 +159,7 @@ namespace RoR2
             exit.Begin();
         }
 
-        // The network manager reports a finished scene change: new stage rng and a Stage object.
+        // The network manager reports a finished scene change: new stage rng, a Stage object, the next stage picked.
         public void OnServerSceneChanged(string sceneName)
         {
             GenerateStageRNG();
@@ -168,6 +169,9 @@ namespace RoR2
             var stage = go.AddComponent<Stage>();
             stage.sceneDef = def;
             if (NetworkServer.active) NetworkServer.Spawn(go);
+            // the stage knows where it leads from its start on
+            nextStageScene = null;
+            if (def && def.sceneType == SceneType.Stage) PickNextStageSceneFromCurrentSceneDestinations();
         }
     }
 

@@ -18,19 +18,54 @@ namespace UnityEngine
         public bool Solid;
         public MeshBvh Bvh;
         public Rigidbody Body;
-        public bool Empty;
+        public bool Empty, Dynamic;
+        // The transform chain (self to root) and its local TRS when the pose was taken.
+        Transform[] chain;
+        float[] vals;
+
+        public void Snap(Transform t)
+        {
+            var l = new List<Transform>();
+            for (; t != null; t = t.m_Parent) l.Add(t);
+            chain = l.ToArray();
+            vals = new float[chain.Length * 10];
+            for (int i = 0; i < chain.Length; i++) Put(chain[i], i * 10, true);
+        }
+
+        bool Put(Transform t, int k, bool write)
+        {
+            Vector3 p = t.localPosition, s = t.localScale; Quaternion q = t.localRotation;
+            if (write)
+            {
+                vals[k] = p.x; vals[k + 1] = p.y; vals[k + 2] = p.z; vals[k + 3] = q.x; vals[k + 4] = q.y;
+                vals[k + 5] = q.z; vals[k + 6] = q.w; vals[k + 7] = s.x; vals[k + 8] = s.y; vals[k + 9] = s.z;
+                return true;
+            }
+            return vals[k] == p.x && vals[k + 1] == p.y && vals[k + 2] == p.z && vals[k + 3] == q.x && vals[k + 4] == q.y
+                && vals[k + 5] == q.z && vals[k + 6] == q.w && vals[k + 7] == s.x && vals[k + 8] == s.y && vals[k + 9] == s.z;
+        }
+
+        // Whether the transform chain is as it was when the pose was taken.
+        public bool Same(Transform t)
+        {
+            if (chain == null) return false;
+            int i = 0;
+            for (; t != null; t = t.m_Parent, i++)
+                if (i >= chain.Length || !ReferenceEquals(chain[i], t) || !Put(t, i * 10, false)) return false;
+            return i == chain.Length;
+        }
     }
 
     public partial class Collider : Component
     {
         internal ColliderPose m_Pose;
-        internal bool m_Enabled = true, m_IsTrigger;
+        internal bool m_Enabled = true, m_IsTrigger, m_Loose;
         PhysicMaterial m_Material;
 
         public Collider() { Physics.Register(this); }
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
+        public bool isTrigger { get => m_IsTrigger; set { if (m_IsTrigger != value) { m_IsTrigger = value; Invalidate(); } } }
         public float contactOffset { get; set; } = 0.01f;
         public bool providesContacts { get; set; }
         public PhysicMaterial sharedMaterial { get => m_Material; set => m_Material = value; }
@@ -57,20 +92,29 @@ namespace UnityEngine
             return RaycastIn(Pose, ray.origin, d.normalized, maxDistance, out hitInfo);
         }
 
-        internal void Invalidate() => m_Pose = null;
+        internal void Invalidate() { m_Pose = null; Physics.MarkLoose(this); }
 
+        // The world pose as of the last sync (Physics.SyncTransforms, a simulation step or a change
+        // to this collider); re-taken then only if the transform chain moved.
         internal ColliderPose Pose
         {
             get
             {
                 var p = m_Pose;
-                if (p != null && ReferenceEquals(p.Owner, this) && p.Epoch == Physics.s_Epoch) return p;
-                p = new ColliderPose { Owner = this, Epoch = Physics.s_Epoch };
                 var tr = transform;
+                if (p != null && ReferenceEquals(p.Owner, this))
+                {
+                    if (p.Epoch == Physics.s_Epoch) return p;
+                    if (p.Same(tr)) { p.Epoch = Physics.s_Epoch; return p; }
+                }
+                p = new ColliderPose { Owner = this, Epoch = Physics.s_Epoch };
                 p.L2W = tr != null ? tr.localToWorldMatrix : Matrix4x4.identity;
                 p.Body = m_GameObject != null ? m_GameObject.GetComponentInParent<Rigidbody>(true) : null;
+                p.Dynamic = !ReferenceEquals(p.Body, null) || Physics.IsCharacter(this);
                 Build(p);
+                p.Snap(tr);
                 m_Pose = p;
+                Physics.MarkLoose(this);
                 return p;
             }
         }

@@ -31,9 +31,13 @@ namespace UnityEngine
 
         // ---------------- registry of live colliders and bodies ----------------
         internal static int s_Epoch = 1;
+        static int s_SyncedEpoch;
         static readonly List<Collider> s_Colliders = new List<Collider>();
         static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
         static readonly HashSet<Object> s_Known = new HashSet<Object>(Object.ReferenceEqualityComparer.Instance);
+        // Colliders new or changed since the tree was built; searched one by one.
+        static readonly List<Collider> s_Loose = new List<Collider>();
+        static ColliderTree s_Tree;
         static IList s_EngineObjects;
         static bool s_Reflected;
         static int s_SeenCount;
@@ -42,11 +46,27 @@ namespace UnityEngine
         internal static void Register(Component c)
         {
             if (!s_Known.Add(c)) return;
-            if (c is Collider col) s_Colliders.Add(col);
-            else if (c is Rigidbody rb) { s_Bodies.Add(rb); s_Epoch++; }
+            if (c is Collider col) { s_Colliders.Add(col); col.m_Loose = false; MarkLoose(col); }
+            else if (c is Rigidbody rb)
+            {
+                s_Bodies.Add(rb);
+                if (rb.m_GameObject != null)
+                    foreach (var x in rb.m_GameObject.GetComponentsInChildren<Collider>(true)) x.Invalidate();
+            }
         }
 
-        internal static void BodyMoved(Rigidbody rb) => s_Epoch++;
+        internal static void MarkLoose(Collider c)
+        {
+            if (c.m_Loose || !s_Known.Contains(c)) return;
+            c.m_Loose = true;
+            s_Loose.Add(c);
+        }
+
+        internal static void BodyMoved(Rigidbody rb)
+        {
+            if (rb.m_GameObject == null) return;
+            foreach (var x in rb.m_GameObject.GetComponentsInChildren<Collider>(true)) x.Invalidate();
+        }
 
         // Components made by Instantiate skip their constructors, so new GameObjects are scanned.
         static void ScanNew()
@@ -81,12 +101,25 @@ namespace UnityEngine
         {
             s_Colliders.RemoveAll(c => { if (!c.m_Destroyed) return false; s_Known.Remove(c); return true; });
             s_Bodies.RemoveAll(b => { if (!b.m_Destroyed) return false; s_Known.Remove(b); return true; });
+            s_Loose.RemoveAll(c => c.m_Destroyed);
         }
 
+        // Brings the registry, the colliders' poses and the broad phase up to date for a query.
         static void Prepare()
         {
             ScanNew();
             if (autoSyncTransforms) s_Epoch++;
+            if (s_SyncedEpoch != s_Epoch)
+            {
+                for (int i = 0; i < s_Colliders.Count; i++) { var c = s_Colliders[i]; if (!c.m_Destroyed) _ = c.Pose; }
+                s_SyncedEpoch = s_Epoch;
+            }
+            if (s_Tree == null || (s_Loose.Count > 32 && s_Loose.Count * 8 > s_Colliders.Count))
+            {
+                foreach (var c in s_Loose) c.m_Loose = false;
+                s_Loose.Clear();
+                s_Tree = new ColliderTree(s_Colliders);
+            }
         }
 
         public static void SyncTransforms() { s_Epoch++; }
@@ -94,7 +127,7 @@ namespace UnityEngine
         // ---------------- filters ----------------
         static bool HitTriggers(QueryTriggerInteraction q) => q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
 
-        static bool Filter(Collider c, int mask, bool triggers)
+        internal static bool Filter(Collider c, int mask, bool triggers)
         {
             if (c.m_Destroyed || !c.m_Enabled || (c.m_IsTrigger && !triggers)) return false;
             var go = c.m_GameObject;
@@ -113,6 +146,92 @@ namespace UnityEngine
             return true;
         }
 
+        // A query visits the colliders the broad phase offers (filtered by mask, triggers and
+        // active state); Visit returns false to stop early. MaxT may shrink as hits are found.
+        internal abstract class Query
+        {
+            public int Mask;
+            public bool Triggers;
+            public float MaxT = float.PositiveInfinity;
+            internal bool Offer(Collider c, ColliderPose p)
+            {
+                if (!Filter(c, Mask, Triggers) || !c.m_GameObject.activeInHierarchy) return true;
+                return Visit(c, p);
+            }
+            protected abstract bool Visit(Collider c, ColliderPose p);
+        }
+
+        static void RunRay(Vector3 o, Vector3 d, float r, Query q)
+        {
+            Prepare();
+            Vector3 inv = PhysGeo.Inv(d), e = new Vector3(r, r, r);
+            if (!s_Tree.Ray(o, inv, e, q)) return;
+            for (int i = 0; i < s_Loose.Count; i++)
+            {
+                var c = s_Loose[i];
+                if (c.m_Destroyed) continue;
+                var p = c.Pose;
+                if (p.Empty || !PhysGeo.RayAabb(o, inv, p.Min - e, p.Max + e, q.MaxT, out _)) continue;
+                if (!q.Offer(c, p)) return;
+            }
+        }
+
+        static void RunBox(Vector3 mn, Vector3 mx, Query q)
+        {
+            Prepare();
+            if (!s_Tree.Box(mn, mx, q)) return;
+            for (int i = 0; i < s_Loose.Count; i++)
+            {
+                var c = s_Loose[i];
+                if (c.m_Destroyed) continue;
+                var p = c.Pose;
+                if (p.Empty || !PhysGeo.AabbOverlap(mn, mx, p.Min, p.Max)) continue;
+                if (!q.Offer(c, p)) return;
+            }
+        }
+
+        sealed class RayQuery : Query
+        {
+            public Vector3 O, D; public float R; public bool All, Sweep, Found;
+            public RaycastHit Hit; public List<RaycastHit> Hits;
+            protected override bool Visit(Collider c, ColliderPose p)
+            {
+                RaycastHit h;
+                bool ok = Sweep ? c.SweepIn(p, O, D, R, MaxT, out h) : c.RaycastIn(p, O, D, MaxT, out h);
+                if (!ok || h.distance > MaxT) return true;
+                Found = true;
+                if (All) Hits.Add(h); else { Hit = h; MaxT = h.distance; }
+                return true;
+            }
+        }
+
+        static RayQuery Cast(Vector3 o, Vector3 d, float r, bool sweep, bool all, float maxT, int mask, QueryTriggerInteraction qt)
+        {
+            var q = new RayQuery { O = o, D = d, R = r, Sweep = sweep, All = all, MaxT = maxT, Mask = mask, Triggers = HitTriggers(qt) };
+            if (all) q.Hits = new List<RaycastHit>();
+            if (Unit(ref q.D) && maxT >= 0f) { d = q.D; RunRay(o, d, sweep ? r : 0f, q); }
+            return q;
+        }
+
+        sealed class OverlapQuery : Query
+        {
+            public Vector3 A, B; public float R; public bool First; public List<Collider> Found = new List<Collider>();
+            protected override bool Visit(Collider c, ColliderPose p)
+            {
+                if (!c.OverlapIn(p, A, B, R)) return true;
+                Found.Add(c);
+                return !First;
+            }
+        }
+
+        static List<Collider> Overlapping(Vector3 a, Vector3 b, float r, int mask, QueryTriggerInteraction qt, bool first)
+        {
+            var q = new OverlapQuery { A = a, B = b, R = r, First = first, Mask = mask, Triggers = HitTriggers(qt) };
+            Vector3 e = new Vector3(r, r, r);
+            RunBox(Vector3.Min(a, b) - e, Vector3.Max(a, b) + e, q);
+            return q.Found;
+        }
+
         // ---------------- rays ----------------
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -121,21 +240,9 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default;
-            if (!Unit(ref direction) || !(maxDistance >= 0f)) return false;
-            Prepare();
-            bool trig = HitTriggers(queryTriggerInteraction);
-            Vector3 inv = PhysGeo.Inv(direction);
-            float best = maxDistance; bool found = false;
-            for (int i = 0; i < s_Colliders.Count; i++)
-            {
-                var c = s_Colliders[i];
-                if (!Filter(c, layerMask, trig)) continue;
-                var p = c.Pose;
-                if (p.Empty || !PhysGeo.RayAabb(origin, inv, p.Min, p.Max, best, out _) || !c.m_GameObject.activeInHierarchy) continue;
-                if (c.RaycastIn(p, origin, direction, best, out var h) && h.distance <= best) { best = h.distance; hitInfo = h; found = true; }
-            }
-            return found;
+            var q = Cast(origin, direction, 0f, false, false, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = q.Hit;
+            return q.Found;
         }
 
         public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
@@ -149,22 +256,7 @@ namespace UnityEngine
         // One hit per collider, in no particular order (as Unity).
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var res = new List<RaycastHit>();
-            if (!Unit(ref direction) || !(maxDistance >= 0f)) return res.ToArray();
-            Prepare();
-            bool trig = HitTriggers(queryTriggerInteraction);
-            Vector3 inv = PhysGeo.Inv(direction);
-            for (int i = 0; i < s_Colliders.Count; i++)
-            {
-                var c = s_Colliders[i];
-                if (!Filter(c, layerMask, trig)) continue;
-                var p = c.Pose;
-                if (p.Empty || !PhysGeo.RayAabb(origin, inv, p.Min, p.Max, maxDistance, out _) || !c.m_GameObject.activeInHierarchy) continue;
-                if (c.RaycastIn(p, origin, direction, maxDistance, out var h)) res.Add(h);
-            }
-            return res.ToArray();
-        }
+            => Cast(origin, direction, 0f, false, true, maxDistance, layerMask, queryTriggerInteraction).Hits.ToArray();
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -181,7 +273,7 @@ namespace UnityEngine
         static int Fill<T>(T[] all, T[] results)
         {
             int n = Math.Min(all.Length, results?.Length ?? 0);
-            Array.Copy(all, results, n);
+            if (n > 0) Array.Copy(all, results, n);
             return n;
         }
 
@@ -203,21 +295,9 @@ namespace UnityEngine
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default;
-            if (!Unit(ref direction) || !(maxDistance >= 0f)) return false;
-            Prepare();
-            bool trig = HitTriggers(queryTriggerInteraction);
-            Vector3 inv = PhysGeo.Inv(direction), e = new Vector3(radius, radius, radius);
-            float best = maxDistance; bool found = false;
-            for (int i = 0; i < s_Colliders.Count; i++)
-            {
-                var c = s_Colliders[i];
-                if (!Filter(c, layerMask, trig)) continue;
-                var p = c.Pose;
-                if (p.Empty || !PhysGeo.RayAabb(origin, inv, p.Min - e, p.Max + e, best, out _) || !c.m_GameObject.activeInHierarchy) continue;
-                if (c.SweepIn(p, origin, direction, radius, best, out var h) && h.distance <= best) { best = h.distance; hitInfo = h; found = true; }
-            }
-            return found;
+            var q = Cast(origin, direction, radius, true, false, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = q.Hit;
+            return q.Found;
         }
 
         public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
@@ -230,22 +310,7 @@ namespace UnityEngine
 
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var res = new List<RaycastHit>();
-            if (!Unit(ref direction) || !(maxDistance >= 0f)) return res.ToArray();
-            Prepare();
-            bool trig = HitTriggers(queryTriggerInteraction);
-            Vector3 inv = PhysGeo.Inv(direction), e = new Vector3(radius, radius, radius);
-            for (int i = 0; i < s_Colliders.Count; i++)
-            {
-                var c = s_Colliders[i];
-                if (!Filter(c, layerMask, trig)) continue;
-                var p = c.Pose;
-                if (p.Empty || !PhysGeo.RayAabb(origin, inv, p.Min - e, p.Max + e, maxDistance, out _) || !c.m_GameObject.activeInHierarchy) continue;
-                if (c.SweepIn(p, origin, direction, radius, maxDistance, out var h)) res.Add(h);
-            }
-            return res.ToArray();
-        }
+            => Cast(origin, direction, radius, true, true, maxDistance, layerMask, queryTriggerInteraction).Hits.ToArray();
 
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -266,7 +331,7 @@ namespace UnityEngine
             bool found = false; float best = maxDistance;
             for (int i = 0; i < n; i++)
             {
-                Vector3 o = Vector3.Lerp(point1, point2, n == 1 ? 0f : i / (float)(n - 1));
+                Vector3 o = Vector3.Lerp(point1, point2, i / (float)(n - 1));
                 if (SphereCast(o, radius, direction, out var h, best, layerMask, queryTriggerInteraction) && h.distance <= best)
                 { best = h.distance; hitInfo = h; found = true; }
             }
@@ -278,46 +343,17 @@ namespace UnityEngine
             => CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         // ---------------- overlaps ----------------
-        static void Overlapping(Vector3 a, Vector3 b, float r, int mask, QueryTriggerInteraction q, List<Collider> into, bool firstOnly)
-        {
-            Prepare();
-            bool trig = HitTriggers(q);
-            Vector3 e = new Vector3(r, r, r), mn = Vector3.Min(a, b) - e, mx = Vector3.Max(a, b) + e;
-            for (int i = 0; i < s_Colliders.Count; i++)
-            {
-                var c = s_Colliders[i];
-                if (!Filter(c, mask, trig)) continue;
-                var p = c.Pose;
-                if (p.Empty || !PhysGeo.AabbOverlap(mn, mx, p.Min, p.Max) || !c.m_GameObject.activeInHierarchy) continue;
-                if (!c.OverlapIn(p, a, b, r)) continue;
-                into.Add(c);
-                if (firstOnly) return;
-            }
-        }
-
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var l = new List<Collider>(1);
-            Overlapping(position, position, radius, layerMask, queryTriggerInteraction, l, true);
-            return l.Count > 0;
-        }
+            => Overlapping(position, position, radius, layerMask, queryTriggerInteraction, true).Count > 0;
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var l = new List<Collider>(1);
-            Overlapping(start, end, radius, layerMask, queryTriggerInteraction, l, true);
-            return l.Count > 0;
-        }
+            => Overlapping(start, end, radius, layerMask, queryTriggerInteraction, true).Count > 0;
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var l = new List<Collider>();
-            Overlapping(position, position, radius, layerMask, queryTriggerInteraction, l, false);
-            return l.ToArray();
-        }
+            => Overlapping(position, position, radius, layerMask, queryTriggerInteraction, false).ToArray();
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -325,15 +361,22 @@ namespace UnityEngine
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var l = new List<Collider>();
-            Overlapping(point0, point1, radius, layerMask, queryTriggerInteraction, l, false);
-            return l.ToArray();
-        }
+            => Overlapping(point0, point1, radius, layerMask, queryTriggerInteraction, false).ToArray();
 
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
+
+        sealed class BoxQuery : Query
+        {
+            public Vector3 C, He; public Quaternion Inv; public List<Collider> Found = new List<Collider>();
+            protected override bool Visit(Collider c, ColliderPose p)
+            {
+                Vector3 q = Inv * (c.ClosestIn(p, C) - C);
+                if (Math.Abs(q.x) <= He.x && Math.Abs(q.y) <= He.y && Math.Abs(q.z) <= He.z) Found.Add(c);
+                return true;
+            }
+        }
 
         // Box overlap, simplified: a collider counts when the point of it nearest the box's centre
         // lies in the box.
@@ -341,22 +384,11 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             if (orientation.x == 0f && orientation.y == 0f && orientation.z == 0f && orientation.w == 0f) orientation = Quaternion.identity;
-            Prepare();
-            bool trig = HitTriggers(queryTriggerInteraction);
-            var inv = Quaternion.Inverse(orientation);
             Vector3 he = new Vector3(Math.Abs(halfExtents.x), Math.Abs(halfExtents.y), Math.Abs(halfExtents.z));
             Collider.TransformAabb(Matrix4x4.TRS(center, orientation, Vector3.one), -he, he, out var mn, out var mx);
-            var l = new List<Collider>();
-            for (int i = 0; i < s_Colliders.Count; i++)
-            {
-                var c = s_Colliders[i];
-                if (!Filter(c, layerMask, trig)) continue;
-                var p = c.Pose;
-                if (p.Empty || !PhysGeo.AabbOverlap(mn, mx, p.Min, p.Max) || !c.m_GameObject.activeInHierarchy) continue;
-                Vector3 q = inv * (c.ClosestIn(p, center) - center);
-                if (Math.Abs(q.x) <= he.x && Math.Abs(q.y) <= he.y && Math.Abs(q.z) <= he.z) l.Add(c);
-            }
-            return l.ToArray();
+            var q = new BoxQuery { C = center, He = he, Inv = Quaternion.Inverse(orientation), Mask = layerMask, Triggers = HitTriggers(queryTriggerInteraction) };
+            RunBox(mn, mx, q);
+            return q.Found.ToArray();
         }
 
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers,
@@ -404,18 +436,17 @@ namespace UnityEngine
             s_Epoch++;
             ScanNew();
             Prune();
+            Prepare();
             var owned = new Dictionary<Rigidbody, List<Collider>>(Object.ReferenceEqualityComparer.Instance);
             foreach (var c in s_Colliders)
             {
-                if (!Live(c)) continue;
-                var b = c.Pose.Body;
-                if (ReferenceEquals(b, null)) continue;
-                if (!owned.TryGetValue(b, out var l)) owned[b] = l = new List<Collider>();
+                var p = c.m_Pose;
+                if (p == null || ReferenceEquals(p.Body, null) || !Live(c)) continue;
+                if (!owned.TryGetValue(p.Body, out var l)) owned[p.Body] = l = new List<Collider>();
                 l.Add(c);
             }
             var landings = new List<Landing>();
             foreach (var rb in s_Bodies.ToArray()) Fly(rb, step, owned, landings);
-            s_Epoch++;
             foreach (var l in landings) SendCollision(l);
             Triggers();
         }
@@ -437,6 +468,7 @@ namespace UnityEngine
             if ((k & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
             if ((k & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
             var tr = rb.transform;
+            owned.TryGetValue(rb, out var own);
             Vector3 w = rb.angularVelocity;
             if (w.sqrMagnitude > 0f && (k & RigidbodyConstraints.FreezeRotation) != RigidbodyConstraints.FreezeRotation)
                 tr.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized) * tr.rotation;
@@ -444,9 +476,8 @@ namespace UnityEngine
             float len = delta.magnitude;
             if (!(len > 1e-9f)) { rb.RawVelocity = v; return; }
             Vector3 from = tr.position, dir = delta / len;
-            owned.TryGetValue(rb, out var own);
             float ext = Extent(own, from, dir);
-            if (rb.detectCollisions && Cast(rb, own, from, dir, len + ext, AllLayers, false, true, out var hit))
+            if (rb.detectCollisions && BodyCast(rb, own, from, dir, len + ext, AllLayers, false, true, out var hit))
             {
                 tr.position = from + dir * Math.Max(0f, hit.distance - ext);
                 rb.RawVelocity = Vector3.zero;
@@ -460,6 +491,7 @@ namespace UnityEngine
                 tr.position = from + delta;
                 rb.RawVelocity = v;
             }
+            if (own != null) foreach (var c in own) c.Invalidate();
         }
 
         // How far the body's colliders reach ahead of its position along dir.
@@ -477,38 +509,40 @@ namespace UnityEngine
             return ext;
         }
 
-        // The first solid collider on a body's path: its own colliders, characters and ignored
-        // layers/pairs left out.
-        static bool Cast(Rigidbody rb, List<Collider> own, Vector3 o, Vector3 d, float maxT, int mask, bool triggers, bool skipCharacters, out RaycastHit hit)
+        sealed class BodyQuery : Query
         {
-            hit = default;
-            Vector3 inv = PhysGeo.Inv(d);
-            int layer = rb.m_GameObject.layer;
-            float best = maxT; bool found = false;
-            for (int i = 0; i < s_Colliders.Count; i++)
+            public Rigidbody Rb; public List<Collider> Own; public int Layer; public bool SkipCharacters;
+            public Vector3 O, D; public bool Found; public RaycastHit Hit;
+            protected override bool Visit(Collider c, ColliderPose p)
             {
-                var c = s_Colliders[i];
-                if (!Filter(c, mask, triggers)) continue;
-                var p = c.Pose;
-                if (p.Empty || ReferenceEquals(p.Body, rb) || !PhysGeo.RayAabb(o, inv, p.Min, p.Max, best, out _) || !c.m_GameObject.activeInHierarchy) continue;
-                if (GetIgnoreLayerCollision(layer, c.m_GameObject.layer)) continue;
-                if (s_IgnoredPairs.Count > 0 && own != null && own.Exists(x => GetIgnoreCollision(x, c))) continue;
-                if (skipCharacters && IsCharacter(c)) continue;
-                if (c.RaycastIn(p, o, d, best, out var h) && h.distance <= best) { best = h.distance; hit = h; found = true; }
+                if (ReferenceEquals(p.Body, Rb) || GetIgnoreLayerCollision(Layer, c.m_GameObject.layer)) return true;
+                if (s_IgnoredPairs.Count > 0 && Own != null && Own.Exists(x => GetIgnoreCollision(x, c))) return true;
+                if (SkipCharacters && ReferenceEquals(p.Body, null) && p.Dynamic) return true;
+                if (c.RaycastIn(p, O, D, MaxT, out var h) && h.distance <= MaxT) { Hit = h; MaxT = h.distance; Found = true; }
+                return true;
             }
-            return found;
         }
 
-        internal static bool BodySweep(Rigidbody rb, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction q, bool skipCharacters, out RaycastHit hit)
+        // The first collider on a body's path: its own colliders, ignored layers/pairs and
+        // (for flight) characters left out.
+        static bool BodyCast(Rigidbody rb, List<Collider> own, Vector3 o, Vector3 d, float maxT, int mask, bool triggers, bool skipCharacters, out RaycastHit hit)
+        {
+            var q = new BodyQuery { Rb = rb, Own = own, Layer = rb.m_GameObject.layer, SkipCharacters = skipCharacters, O = o, D = d, MaxT = maxT, Mask = mask, Triggers = triggers };
+            RunRay(o, d, 0f, q);
+            hit = q.Hit;
+            return q.Found;
+        }
+
+        internal static bool BodySweep(Rigidbody rb, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction qt, bool skipCharacters, out RaycastHit hit)
         {
             hit = default;
-            if (!Unit(ref direction)) return false;
+            if (!Unit(ref direction) || rb.m_GameObject == null) return false;
             Prepare();
             var own = new List<Collider>();
-            foreach (var c in s_Colliders) if (Live(c) && ReferenceEquals(c.Pose.Body, rb)) own.Add(c);
+            foreach (var c in rb.m_GameObject.GetComponentsInChildren<Collider>()) if (c.m_Enabled && ReferenceEquals(c.Pose.Body, rb)) own.Add(c);
             Vector3 from = rb.transform.position;
             float ext = Extent(own, from, direction);
-            if (!Cast(rb, own, from, direction, maxDistance + ext, mask, HitTriggers(q), skipCharacters, out hit)) return false;
+            if (!BodyCast(rb, own, from, direction, maxDistance + ext, mask, HitTriggers(qt), skipCharacters, out hit)) return false;
             hit.distance = Math.Max(0f, hit.distance - ext);
             return true;
         }
@@ -539,7 +573,7 @@ namespace UnityEngine
 
         // Character controllers (a KinematicCharacterMotor or CharacterController on the object)
         // take part in trigger overlaps like bodies do.
-        static bool IsCharacter(Collider c)
+        internal static bool IsCharacter(Collider c)
         {
             var go = c.m_GameObject;
             if (ReferenceEquals(go, null)) return false;
@@ -564,15 +598,16 @@ namespace UnityEngine
 
         static void Triggers()
         {
+            Prepare();
             var trig = new List<Collider>();
             var dyn = new List<Collider>();
             foreach (var c in s_Colliders)
             {
-                if (!Live(c)) continue;
-                bool isTrig = c.m_IsTrigger;
-                if (isTrig) { if (c.Pose.Empty) continue; trig.Add(c); }
+                if (c.m_Destroyed || !c.m_Enabled) continue;
                 var p = c.Pose;
-                if (!p.Empty && (!ReferenceEquals(p.Body, null) || IsCharacter(c))) dyn.Add(c);
+                if (p.Empty || (!c.m_IsTrigger && !p.Dynamic) || !c.m_GameObject.activeInHierarchy) continue;
+                if (c.m_IsTrigger) trig.Add(c);
+                if (p.Dynamic) dyn.Add(c);
             }
             var now = new Dictionary<long, Pair>();
             if (trig.Count > 0)
