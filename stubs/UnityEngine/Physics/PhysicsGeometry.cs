@@ -245,14 +245,12 @@ namespace UnityEngine
     {
         public readonly Vector3[] V;
         public readonly int[] T;
-        public readonly bool Closed;
         public Vector3 Min, Max;
         // Nodes: bounds, then either children (left >= 0) or a triangle range.
         Vector3[] nMin, nMax;
         int[] nLeft, nRight, nStart, nCount;
         int[] order;
         int nodeCount;
-        float[] scratch;
 
         static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Mesh, MeshBvh> cache = new System.Runtime.CompilerServices.ConditionalWeakTable<Mesh, MeshBvh>();
 
@@ -277,59 +275,57 @@ namespace UnityEngine
             int cap = Math.Max(1, 2 * n);
             nMin = new Vector3[cap]; nMax = new Vector3[cap];
             nLeft = new int[cap]; nRight = new int[cap]; nStart = new int[cap]; nCount = new int[cap];
-            var cen = new Vector3[n];
-            var tmin = new Vector3[n]; var tmax = new Vector3[n];
+            tmin = new Vector3[n]; tmax = new Vector3[n];
+            var cx = new float[n]; var cy = new float[n]; var cz = new float[n];
+            float mnx = float.MaxValue, mny = float.MaxValue, mnz = float.MaxValue, mxx = float.MinValue, mxy = float.MinValue, mxz = float.MinValue;
             for (int i = 0; i < n; i++)
             {
                 Vector3 a = v[t[3 * i]], b = v[t[3 * i + 1]], c = v[t[3 * i + 2]];
-                tmin[i] = Vector3.Min(a, Vector3.Min(b, c)); tmax[i] = Vector3.Max(a, Vector3.Max(b, c));
-                cen[i] = (a + b + c) / 3f;
+                tmin[i] = new Vector3(Math.Min(a.x, Math.Min(b.x, c.x)), Math.Min(a.y, Math.Min(b.y, c.y)), Math.Min(a.z, Math.Min(b.z, c.z)));
+                tmax[i] = new Vector3(Math.Max(a.x, Math.Max(b.x, c.x)), Math.Max(a.y, Math.Max(b.y, c.y)), Math.Max(a.z, Math.Max(b.z, c.z)));
+                cx[i] = (a.x + b.x + c.x) / 3f; cy[i] = (a.y + b.y + c.y) / 3f; cz[i] = (a.z + b.z + c.z) / 3f;
+                mnx = Math.Min(mnx, cx[i]); mny = Math.Min(mny, cy[i]); mnz = Math.Min(mnz, cz[i]);
+                mxx = Math.Max(mxx, cx[i]); mxy = Math.Max(mxy, cy[i]); mxz = Math.Max(mxz, cz[i]);
             }
-            scratch = new float[n];
-            if (n > 0) Build(0, n, cen, tmin, tmax);
-            scratch = null;
-            Min = n > 0 ? nMin[0] : Vector3.zero; Max = n > 0 ? nMax[0] : Vector3.zero;
-            Closed = n > 0 && IsClosed(t, n);
-        }
-
-        static bool IsClosed(int[] t, int n)
-        {
-            var edges = new Dictionary<long, int>();
+            // Triangles ordered along a Morton curve of their centres, then split in halves.
+            var codes = new long[n];
+            float sx = mxx > mnx ? 1023f / (mxx - mnx) : 0f, sy = mxy > mny ? 1023f / (mxy - mny) : 0f, sz = mxz > mnz ? 1023f / (mxz - mnz) : 0f;
             for (int i = 0; i < n; i++)
-                for (int k = 0; k < 3; k++)
-                {
-                    int a = t[3 * i + k], b = t[3 * i + (k + 1) % 3];
-                    long key = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
-                    edges.TryGetValue(key, out int c); edges[key] = c + 1;
-                }
-            foreach (var c in edges.Values) if (c < 2) return false;
-            return true;
+                codes[i] = ((long)Morton((uint)((cx[i] - mnx) * sx), (uint)((cy[i] - mny) * sy), (uint)((cz[i] - mnz) * sz)) << 32) | (uint)i;
+            Array.Sort(codes, order);
+            if (n > 0) Build(0, n);
+            tmin = tmax = null;
+            Min = n > 0 ? nMin[0] : Vector3.zero; Max = n > 0 ? nMax[0] : Vector3.zero;
         }
 
-        int Build(int start, int count, Vector3[] cen, Vector3[] tmin, Vector3[] tmax)
+        Vector3[] tmin, tmax;
+
+        static uint Spread(uint x)
+        {
+            x &= 1023u;
+            x = (x | (x << 16)) & 0x030000FFu;
+            x = (x | (x << 8)) & 0x0300F00Fu;
+            x = (x | (x << 4)) & 0x030C30C3u;
+            x = (x | (x << 2)) & 0x09249249u;
+            return x;
+        }
+        static uint Morton(uint x, uint y, uint z) => Spread(x) | (Spread(y) << 1) | (Spread(z) << 2);
+
+        int Build(int start, int count)
         {
             int id = nodeCount++;
-            Vector3 mn = tmin[order[start]], mx = tmax[order[start]];
-            Vector3 cmn = cen[order[start]], cmx = cmn;
-            for (int i = start + 1; i < start + count; i++)
+            nStart[id] = start; nCount[id] = count; nLeft[id] = -1; nRight[id] = -1;
+            if (count <= 6)
             {
-                int k = order[i];
-                mn = Vector3.Min(mn, tmin[k]); mx = Vector3.Max(mx, tmax[k]);
-                cmn = Vector3.Min(cmn, cen[k]); cmx = Vector3.Max(cmx, cen[k]);
+                Vector3 mn = tmin[order[start]], mx = tmax[order[start]];
+                for (int i = start + 1; i < start + count; i++) { mn = Vector3.Min(mn, tmin[order[i]]); mx = Vector3.Max(mx, tmax[order[i]]); }
+                nMin[id] = mn; nMax[id] = mx;
+                return id;
             }
-            nMin[id] = mn; nMax[id] = mx;
-            nLeft[id] = -1; nRight[id] = -1; nStart[id] = start; nCount[id] = count;
-            if (count <= 6) return id;
-            Vector3 ext = cmx - cmn;
-            int axis = ext.x >= ext.y && ext.x >= ext.z ? 0 : ext.y >= ext.z ? 1 : 2;
-            float ax = axis == 0 ? ext.x : axis == 1 ? ext.y : ext.z;
-            if (ax <= 0f) return id;
-            var keys = scratch;
-            for (int i = start; i < start + count; i++) keys[i] = cen[order[i]][axis];
-            Array.Sort(keys, order, start, count);
             int half = count / 2;
-            nLeft[id] = Build(start, half, cen, tmin, tmax);
-            nRight[id] = Build(start + half, count - half, cen, tmin, tmax);
+            int l = Build(start, half), r = Build(start + half, count - half);
+            nLeft[id] = l; nRight[id] = r;
+            nMin[id] = Vector3.Min(nMin[l], nMin[r]); nMax[id] = Vector3.Max(nMax[l], nMax[r]);
             return id;
         }
 
