@@ -26,15 +26,16 @@ namespace Example
         public Assembly Plugin;
         public BaseUnityPlugin Instance;
 
-        public Host(string configDir)
+        public readonly string PluginPath;
+
+        /// <param name="pluginDir">Where the plug-in's DLL is taken to sit, with its Assets folder (default: beside this program).</param>
+        public Host(string configDir, string pluginDir = null)
         {
             ConfigDir = Path.GetFullPath(configDir);
+            PluginPath = Path.Combine(pluginDir ?? AppContext.BaseDirectory, "DorroRa.dll");
             Directory.CreateDirectory(ConfigDir);
             Console.SetOut(new LineTee(Console.Out, Lines));
         }
-
-        /// <summary>Path of the plug-in's DLL: beside this program, with its Assets folder.</summary>
-        public static string PluginPath => Path.Combine(AppContext.BaseDirectory, "DorroRa.dll");
 
         public void Exec(string line)
         {

@@ -20,11 +20,40 @@ namespace Tests
         public readonly string ConfigDir;
         readonly Isolated ctx;
 
-        public HostRun(string configDir = null)
+        public readonly string AssetDir;
+        static string bakedNav;
+
+        /// <param name="bakedNav">Start with the node-graph caches of an earlier bake in Assets (baked once per test run).</param>
+        public HostRun(string configDir = null, bool bakedNav = true)
         {
             ConfigDir = configDir ?? NewDir();
+            // The plug-in writes its caches into Assets, so each run gets its own copy.
+            string pluginDir = NewDir();
+            AssetDir = Path.Combine(pluginDir, "Assets");
+            Copy(Path.Combine(AppContext.BaseDirectory, "Assets"), AssetDir);
+            if (bakedNav) Copy(BakedNav(), AssetDir);
             ctx = new Isolated(AppContext.BaseDirectory);
-            Host = Activator.CreateInstance(ctx.LoadFromAssemblyName(new AssemblyName("example")).GetType("Example.Host"), ConfigDir);
+            Host = Activator.CreateInstance(ctx.LoadFromAssemblyName(new AssemblyName("example")).GetType("Example.Host"), ConfigDir, pluginDir);
+        }
+
+        static string BakedNav()
+        {
+            if (bakedNav != null) return bakedNav;
+            var first = new HostRun(bakedNav: false).Run("start", "run", "stage pelvitia");
+            bakedNav = NewDir();
+            Directory.CreateDirectory(bakedNav);
+            foreach (var f in Directory.GetFiles(first.AssetDir, "pelvitia_*.*").Where(f => !f.EndsWith(".knp")))
+                File.Copy(f, Path.Combine(bakedNav, Path.GetFileName(f)));
+            return bakedNav;
+        }
+
+        static void Copy(string from, string to)
+        {
+            foreach (var d in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+                Directory.CreateDirectory(d.Replace(from, to));
+            Directory.CreateDirectory(to);
+            foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+                File.Copy(f, f.Replace(from, to), true);
         }
 
         public static string NewDir() => Path.Combine(Path.GetTempPath(), "pelvitia-test-" + Guid.NewGuid().ToString("N"));

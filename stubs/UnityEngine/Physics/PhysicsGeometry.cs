@@ -289,7 +289,8 @@ namespace UnityEngine
             }
             // Triangles ordered along a Morton curve of their centres, then split in halves.
             var codes = new long[n];
-            float sx = mxx > mnx ? 1023f / (mxx - mnx) : 0f, sy = mxy > mny ? 1023f / (mxy - mny) : 0f, sz = mxz > mnz ? 1023f / (mxz - mnz) : 0f;
+            float ext = Math.Max(mxx - mnx, Math.Max(mxy - mny, mxz - mnz));
+            float sx = ext > 0f ? 1023f / ext : 0f, sy = sx, sz = sx;
             for (int i = 0; i < n; i++)
                 codes[i] = ((long)Morton((uint)((cx[i] - mnx) * sx), (uint)((cy[i] - mny) * sy), (uint)((cz[i] - mnz) * sz)) << 32) | (uint)i;
             Array.Sort(codes, order);
