@@ -24,14 +24,15 @@ namespace Tests
         static string bakedNav;
 
         /// <param name="bakedNav">Start with the node-graph caches of an earlier bake in Assets (baked once per test run).</param>
-        public HostRun(string configDir = null, bool bakedNav = true)
+        /// <param name="after">Go on from that run's plug-in folder and config (a later start of the same install).</param>
+        public HostRun(string configDir = null, bool bakedNav = true, HostRun after = null)
         {
-            ConfigDir = configDir ?? NewDir();
+            ConfigDir = configDir ?? after?.ConfigDir ?? NewDir();
             // The plug-in writes its caches into Assets, so each run gets its own copy.
-            string pluginDir = NewDir();
+            string pluginDir = after != null ? Path.GetDirectoryName(after.AssetDir) : NewDir();
             AssetDir = Path.Combine(pluginDir, "Assets");
-            Copy(Path.Combine(AppContext.BaseDirectory, "Assets"), AssetDir);
-            if (bakedNav) Copy(BakedNav(), AssetDir);
+            if (after == null) Copy(Path.Combine(AppContext.BaseDirectory, "Assets"), AssetDir);
+            if (after == null && bakedNav) Copy(BakedNav(), AssetDir);
             ctx = new Isolated(AppContext.BaseDirectory);
             Host = Activator.CreateInstance(ctx.LoadFromAssemblyName(new AssemblyName("example")).GetType("Example.Host"), ConfigDir, pluginDir);
         }

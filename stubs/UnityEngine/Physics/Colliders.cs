@@ -366,7 +366,7 @@ namespace UnityEngine
             hit = default;
             if (p.Bvh == null || !p.Solid) return false;
             Vector3 lo = p.W2L.MultiplyPoint3x4(o), ld = p.W2L.MultiplyVector(d);
-            if (!p.Bvh.Raycast(lo, ld, maxT, Backfaces, 1f, out float t, out int tri, out float u, out float v)) return false;
+            if (!p.Bvh.Raycast(lo, ld, maxT, Backfaces, out float t, out int tri, out float u, out float v)) return false;
             var V = p.Bvh.V; var T = p.Bvh.T;
             Vector3 ln = Vector3.Cross(V[T[3 * tri + 1]] - V[T[3 * tri]], V[T[3 * tri + 2]] - V[T[3 * tri]]);
             var w = p.W2L;

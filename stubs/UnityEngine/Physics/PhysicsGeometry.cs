@@ -331,8 +331,8 @@ namespace UnityEngine
         }
 
         // Nearest triangle hit by the ray (local space, any direction length; t in those units).
-        // faceSign: +1 when front faces are those Cross(b-a,c-a) points to, -1 when the mesh is mirrored.
-        public bool Raycast(Vector3 o, Vector3 d, float maxT, bool backfaces, float faceSign, out float t, out int tri, out float u, out float v)
+        // The front of a triangle is the side Cross(b - a, c - a) points to.
+        public bool Raycast(Vector3 o, Vector3 d, float maxT, bool backfaces, out float t, out int tri, out float u, out float v)
         {
             t = maxT; tri = -1; u = v = 0f;
             if (nodeCount == 0) return false;
@@ -349,7 +349,7 @@ namespace UnityEngine
                     {
                         int k = order[i];
                         if (!PhysGeo.RayTri(o, d, V[T[3 * k]], V[T[3 * k + 1]], V[T[3 * k + 2]], t, out float tt, out float uu, out float vv, out bool front)) continue;
-                        if (!backfaces && (faceSign > 0f ? !front : front)) continue;
+                        if (!backfaces && !front) continue;
                         t = tt; tri = k; u = uu; v = vv;
                     }
                 }
