@@ -33,6 +33,8 @@ namespace DorroRa
         static readonly Dictionary<Material, string> lookClass = new Dictionary<Material, string>();
         static readonly Dictionary<Material, Color> baseColor = new Dictionary<Material, Color>();
         static Material[] packMats;
+        static readonly Dictionary<int, int> shadowMapOf = new Dictionary<int, int>();
+        static readonly List<LightmapData> shadowMaps = new List<LightmapData>();
         static Texture2D ramp;
         static bool tickInstalled;
 
@@ -111,6 +113,7 @@ namespace DorroRa
             PelvitiaTime.Mark("build_begin");
             Tris = Draws = Colliders = 0;
             texByFile.Clear(); lookClass.Clear(); baseColor.Clear(); ramp = null;
+            shadowMapOf.Clear(); shadowMaps.Clear();
             double t0 = PelvitiaTime.Now;
             PelvitiaLoader.Status("Pelvitia: reading the village packs");
             Locations.Load();
@@ -333,8 +336,42 @@ namespace DorroRa
             var mr = go.AddComponent<MeshRenderer>();
             mr.sharedMaterial = packMats[g.mat];
             mr.shadowCastingMode = sky ? ShadowCastingMode.Off : ShadowCastingMode.On;
+            int lm = sky ? -1 : ShadowMap(pm.light);
+            if (lm >= 0) mr.lightmapIndex = lm;
             Tris += idx.Length / 3;
             Draws++;
+        }
+
+        /// <summary>
+        /// Look/StormShadowMaps: the lightmap made from a pack shadow-map texture (a material's
+        /// light index), once per texture: decoded x2, luminance only, darkening by
+        /// StormShadowStrength, alpha ShadowMapAlpha. -1 when off or without that texture.
+        /// </summary>
+        static int ShadowMap(int light)
+        {
+            if (light < 0 || !PelvitiaPlugin.UseShadowMaps.Value || PelvitiaPlugin.ShadowMapGain.Value <= 0f) return -1;
+            if (shadowMapOf.TryGetValue(light, out int li)) return li;
+            li = -1;
+            var src = FindTex(Pack.textures[light]);
+            if (src)
+            {
+                var px = src.GetPixels();
+                float gain = PelvitiaPlugin.ShadowMapGain.Value, alpha = PelvitiaPlugin.ShadowMapAlpha.Value;
+                for (int i = 0; i < px.Length; i++)
+                {
+                    float l = Mathf.Min(1f, 2f * (0.299f * px[i].r + 0.587f * px[i].g + 0.114f * px[i].b));
+                    float d = 1f - gain * (1f - l);
+                    px[i] = new Color(d, d, d, alpha);
+                }
+                var t = new Texture2D(src.width, src.height, TextureFormat.RGBA32, false) { name = "pelvitia_shadow_" + src.name };
+                t.SetPixels(px);
+                t.Apply(false, false);
+                li = shadowMaps.Count;
+                shadowMaps.Add(new LightmapData { lightmapColor = t });
+                LightmapSettings.lightmaps = shadowMaps.ToArray();
+            }
+            shadowMapOf[light] = li;
+            return li;
         }
 
         /// <summary>One hit hull: collision cuts, door openings and the ground patch, then its collider.</summary>

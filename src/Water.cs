@@ -16,6 +16,8 @@ namespace DorroRa
         const float Cell = 8f;
         static readonly Dictionary<long, List<Vector3>> cells = new Dictionary<long, List<Vector3>>();
         static readonly List<Material> materials = new List<Material>();
+        static readonly List<Vector3> tris = new List<Vector3>();
+        static float flow; // metres the current has carried the surfaces so far
 
         static long Key(int x, int z) { return ((long)x << 32) ^ (uint)z; }
 
@@ -27,7 +29,7 @@ namespace DorroRa
 
         public static void Clear()
         {
-            cells.Clear(); materials.Clear(); SurfaceTris = 0;
+            cells.Clear(); materials.Clear(); tris.Clear(); SurfaceTris = 0;
         }
 
         /// <summary>Adds a water group's triangles (world space) and its material.</summary>
@@ -37,6 +39,7 @@ namespace DorroRa
             for (int t = 0; t + 2 < idx.Length; t += 3)
             {
                 Vector3 a = v[idx[t]], b = v[idx[t + 1]], c = v[idx[t + 2]];
+                tris.Add(a); tris.Add(b); tris.Add(c);
                 int x0 = Mathf.FloorToInt(Mathf.Min(a.x, Mathf.Min(b.x, c.x)) / Cell), x1 = Mathf.FloorToInt(Mathf.Max(a.x, Mathf.Max(b.x, c.x)) / Cell);
                 int z0 = Mathf.FloorToInt(Mathf.Min(a.z, Mathf.Min(b.z, c.z)) / Cell), z1 = Mathf.FloorToInt(Mathf.Max(a.z, Mathf.Max(b.z, c.z)) / Cell);
                 for (int x = x0; x <= x1; x++)
@@ -69,8 +72,42 @@ namespace DorroRa
             return y > float.MinValue;
         }
 
-        public static void Tick() { }
-        public static void TickPlain() { }
-        public static void TickStorm() { }
+        /// <summary>A random point on the river surfaces (false when the stage has none).</summary>
+        internal static bool RandomPoint(System.Random rng, out Vector3 p)
+        {
+            p = Vector3.zero;
+            if (tris.Count == 0) return false;
+            int t = rng.Next(tris.Count / 3) * 3;
+            float r1 = Mathf.Sqrt((float)rng.NextDouble()), r2 = (float)rng.NextDouble();
+            p = (1f - r1) * tris[t] + r1 * (1f - r2) * tris[t + 1] + r1 * r2 * tris[t + 2];
+            return true;
+        }
+
+        /// <summary>Every frame, still or flowing: the ripples on the river surfaces.</summary>
+        public static void Tick()
+        {
+            if (SurfaceTris > 0) WaterRipples.Tick();
+        }
+
+        /// <summary>Still water (RiverCurrent 0, Pass 03): the surfaces rest at the offset they were built with.</summary>
+        public static void TickPlain()
+        {
+            if (Current || flow == 0f) return;
+            flow = 0f;
+            Scroll();
+        }
+
+        /// <summary>The current: Storm's water textures move CurrentMps metres a second.</summary>
+        public static void TickStorm()
+        {
+            if (!Current) return;
+            flow += CurrentMps * Time.deltaTime;
+            Scroll();
+        }
+
+        static void Scroll()
+        {
+            foreach (var m in materials) if (m) m.SetTextureOffset("_MainTex", new Vector2(0f, flow));
+        }
     }
 }
