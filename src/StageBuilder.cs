@@ -7,6 +7,7 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Rendering;
+using UnityEngine.Rendering.PostProcessing;
 
 namespace DorroRa
 {
@@ -215,6 +216,16 @@ namespace DorroRa
             sceneInfoGo.transform.SetParent(root, false);
             Info = sceneInfoGo.AddComponent<SceneInfo>();
             StageMechanics.Build(root.gameObject, sceneInfoGo);
+            // Look/PostProcessing: the older colour grading and fog volume with Sky Meadow's profile.
+            if (PelvitiaPlugin.PostProcess.Value)
+            {
+                var pp = new GameObject("SkyMeadowPP") { layer = LayerIndex.postProcess.intVal };
+                pp.transform.SetParent(root, false);
+                var volume = pp.AddComponent<PostProcessVolume>();
+                volume.isGlobal = true;
+                volume.weight = PelvitiaPlugin.PostProcessWeight.Value;
+                volume.sharedProfile = Addressables.LoadAssetAsync<PostProcessProfile>("RoR2/Base/title/PostProcessing/ppSceneSkyMeadow.asset").WaitForCompletion();
+            }
             Step("mechanics", t0);
 
             t0 = PelvitiaTime.Now;

@@ -292,7 +292,8 @@ namespace RoR2.Navigation
         public void SetGateState(string gateName, bool open)
         {
             EnsureDerived();
-            int g = gateNames.IndexOf(gateName);
+            // a gate is known by its name: one not yet named is registered, then set
+            int g = RegisterGateName(gateName);
             if (g <= 0 || g >= openGates.Length) return;
             openGates[g] = open;
         }

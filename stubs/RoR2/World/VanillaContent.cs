@@ -264,6 +264,7 @@ namespace RoR2
             bodyPrefabs.Add(bodyPrefab);
             var go = Template(masterName);
             go.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
+            go.AddComponent<CharacterAI.BaseAI>();
             masterPrefabs.Add(go);
             var card = So<CharacterSpawnCard>(key, cardName);
             card.prefab = go;
