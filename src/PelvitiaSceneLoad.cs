@@ -1,4 +1,5 @@
 using System.Collections;
+using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace DorroRa
@@ -12,9 +13,15 @@ namespace DorroRa
         public static object Begin()
         {
             Scene old = SceneManager.GetActiveScene();
-            Scene scene = SceneManager.CreateScene(PelvitiaPlugin.SceneName);
-            SceneManager.SetActiveScene(scene);
-            if (old.IsValid()) SceneManager.UnloadSceneAsync(old);
+            // A scene name can be loaded only once, so a reload of this stage clears the old
+            // stage out of its scene and builds into it again.
+            if (old.name == PelvitiaPlugin.SceneName)
+                foreach (GameObject go in old.GetRootGameObjects()) Object.DestroyImmediate(go);
+            else
+            {
+                SceneManager.SetActiveScene(SceneManager.CreateScene(PelvitiaPlugin.SceneName));
+                if (old.IsValid()) SceneManager.UnloadSceneAsync(old);
+            }
             IEnumerator routine = StageBuilder.Build();
             // Chunked: PelvitiaLoader steps the routine over frames behind the splash. Otherwise
             // the whole build runs now, in this frame.

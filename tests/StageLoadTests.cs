@@ -40,6 +40,10 @@ namespace Tests
             int frames = int.Parse(run.Line("TIME loader_done").Split("frames=")[1].Split(' ')[0]);
             Assert.True(frames > 1);
             Assert.NotNull(run.Line("HOST CommandoBody(Clone) spawned at (29.0, 0.0, -490.0) in pelvitia"));
+            // Loading the stage again rebuilds it in place of the old one.
+            run.Run("stage pelvitia");
+            Assert.Equal(2, run.Lines.Count(l => l == "HOST CommandoBody(Clone) spawned at (29.0, 0.0, -490.0) in pelvitia"));
+            AssertBuilt(run);
         }
 
         [Fact]
