@@ -34,7 +34,7 @@ namespace Example
             ConfigDir = Path.GetFullPath(configDir);
             PluginPath = Path.Combine(pluginDir ?? AppContext.BaseDirectory, "DorroRa.dll");
             Directory.CreateDirectory(ConfigDir);
-            Console.SetOut(new LineTee(Console.Out, Lines));
+            Console.SetOut(new LineTee(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }, Lines));
         }
 
         public void Exec(string line)
@@ -85,7 +85,9 @@ namespace Example
             Type t = Plugin.GetType("DorroRa." + target.Substring(0, dot), true);
             MethodInfo m = t.GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .First(x => x.Name == target.Substring(dot + 1) && x.GetParameters().Length == args.Length);
-            object[] values = m.GetParameters().Select((p, i) => Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            // A GameObject argument is named (a GameObject's name, or "body" for the player's body).
+            object[] values = m.GetParameters().Select((p, i) => p.ParameterType == typeof(GameObject) ? (args[i] == "body" ? Body?.gameObject : GameObject.Find(args[i]))
+                : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
             object r = m.Invoke(null, values);
             return m.ReturnType == typeof(void) ? target + " done" : Convert.ToString(r, CultureInfo.InvariantCulture);
         }
@@ -135,7 +137,7 @@ namespace Example
             var hc = b.healthComponent;
             string buffs = string.Join(",", b.activeBuffsList.Select(i => BuffCatalog.GetBuffDef(i).name + "x" + b.GetBuffCount(i)));
             return "HOST status " + b.name + " pos=" + b.footPosition.ToString("F1") + " health=" + hc.health.ToString("F1") + "/" + hc.fullHealth.ToString("F1")
-                + " barrier=" + hc.barrier.ToString("F1") + " moveSpeed=" + b.moveSpeed.ToString("F2") + " buffs=" + buffs;
+                + " barrier=" + hc.barrier.ToString("F1") + " regen=" + b.regen.ToString("F2") + " moveSpeed=" + b.moveSpeed.ToString("F2") + " buffs=" + buffs;
         }
 
         public void Frames(int n)
@@ -155,7 +157,7 @@ namespace Example
             readonly TextWriter inner;
             readonly List<string> lines;
             readonly StringBuilder cur = new StringBuilder();
-            public LineTee(TextWriter inner, List<string> lines) { this.inner = inner is LineTee t ? t.inner : inner; this.lines = lines; }
+            public LineTee(TextWriter inner, List<string> lines) { this.inner = inner; this.lines = lines; }
             public override Encoding Encoding => inner.Encoding;
             public override void Write(char c)
             {

@@ -24,7 +24,6 @@ namespace Tests
 
             public Stages()
             {
-                // Each host's log also takes the lines of the hosts made after it: keep the load's own.
                 DefaultLoad = Default.Lines.ToList();
                 StartMonsters = Monsters(Default).Select(m => (float[])V(m.GetBody().footPosition)).ToList();
                 Switched = new HostRun().Config("[Loot05]", "RegionWeights = training=0", "[Director]", "SpreadMonsters = false",

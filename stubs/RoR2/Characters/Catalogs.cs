@@ -226,6 +226,7 @@ namespace RoR2
             var chest = Bone(spine, "Chest", 0f, 1.3f, 0f);
             var neck = Bone(chest, "Neck", 0f, 1.5f, 0f);
             var head = Bone(neck, "Head", 0f, 1.6f, 0f);
+            Bone(head, "Mouth", 0f, 1.56f, 0.09f);
             var hands = new Transform[2];
             foreach (var side in new[] { -1f, 1f })
             {

@@ -112,5 +112,14 @@ namespace RoR2
         }
         void OnEnable() { if (!list.Contains(this)) list.Add(this); }
         void OnDisable() { list.Remove(this); }
+
+        // The player's stick as the host holds it (still unless a command pushes it); written into
+        // the body's input bank every frame, as the game's controller does with the user's input.
+        public Vector3 move;
+        void Update()
+        {
+            var b = body;
+            if (b && b.inputBank) b.inputBank.moveVector = move;
+        }
     }
 }
