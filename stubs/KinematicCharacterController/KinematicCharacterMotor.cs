@@ -7,7 +7,6 @@ namespace KinematicCharacterController
     {
         public bool FoundAnyGround;
         public bool IsStableOnGround;
-        public bool SnappingPrevented;
         public Vector3 GroundNormal;
         public Vector3 GroundPoint;
     }
@@ -19,18 +18,8 @@ namespace KinematicCharacterController
         public Vector3 BaseVelocity;
         public CharacterGroundingReport GroundingStatus;
         public CharacterGroundingReport LastGroundingStatus;
-        public float MaxStableSlopeAngle = 60f;
-        public float MaxStepHeight = 0.5f;
-        public bool InteractiveRigidbodyHandling = true;
-        public float CapsuleRadius => Capsule ? Capsule.radius : 0.5f;
-        public float CapsuleHeight => Capsule ? Capsule.height : 2f;
-        public Vector3 CharacterUp => transform.up;
-        public Vector3 CharacterForward => transform.forward;
-        public Vector3 CharacterRight => transform.right;
         public Vector3 InitialSimulationPosition { get; private set; }
         public Quaternion InitialSimulationRotation { get; private set; } = Quaternion.identity;
-        public Vector3 TransientPosition => transform.position;
-        public Quaternion TransientRotation => transform.rotation;
         public float MustUnground { get; private set; }
         public bool MustUngroundOrNot => MustUnground > 0f;
         public Vector3 Velocity => BaseVelocity;
@@ -61,8 +50,6 @@ namespace KinematicCharacterController
             InitialSimulationRotation = rotation;
         }
 
-        public void MoveCharacter(Vector3 toPosition) => SetPosition(toPosition);
-        public void RotateCharacter(Quaternion toRotation) => SetRotation(toRotation);
 
         public void ForceUnground(float time = 0.1f)
         {

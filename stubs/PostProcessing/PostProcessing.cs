@@ -60,7 +60,6 @@ namespace UnityEngine.Rendering.PostProcessing
         {
             foreach (var p in parameters) if (p != null && !(excludeEnabled && ReferenceEquals(p, enabled))) p.overrideState = state;
         }
-        public virtual bool IsEnabledAndSupported(PostProcessRenderContext context) => enabled.value;
 
         // A separate copy with its own parameter objects (what instantiating the asset gives).
         public PostProcessEffectSettings Copy()
@@ -84,34 +83,23 @@ namespace UnityEngine.Rendering.PostProcessing
     public sealed class ColorGrading : PostProcessEffectSettings
     {
         public GradingModeParameter gradingMode = new GradingModeParameter { value = GradingMode.HighDefinitionRange };
-        public TextureParameter externalLut = new TextureParameter();
         public TonemapperParameter tonemapper = new TonemapperParameter { value = Tonemapper.None };
         public FloatParameter toneCurveToeStrength = new FloatParameter(), toneCurveToeLength = new FloatParameter { value = 0.5f },
             toneCurveShoulderStrength = new FloatParameter(), toneCurveShoulderLength = new FloatParameter { value = 0.5f },
             toneCurveShoulderAngle = new FloatParameter(), toneCurveGamma = new FloatParameter { value = 1f };
-        public TextureParameter ldrLut = new TextureParameter();
-        public FloatParameter ldrLutContribution = new FloatParameter { value = 1f };
         public FloatParameter temperature = new FloatParameter(), tint = new FloatParameter();
-        public ColorParameter colorFilter = new ColorParameter { value = new Color(1f, 1f, 1f, 1f) };
         public FloatParameter hueShift = new FloatParameter(), saturation = new FloatParameter(), brightness = new FloatParameter(),
             postExposure = new FloatParameter(), contrast = new FloatParameter();
-        public FloatParameter mixerRedOutRedIn = new FloatParameter { value = 100f }, mixerRedOutGreenIn = new FloatParameter(), mixerRedOutBlueIn = new FloatParameter();
-        public FloatParameter mixerGreenOutRedIn = new FloatParameter(), mixerGreenOutGreenIn = new FloatParameter { value = 100f }, mixerGreenOutBlueIn = new FloatParameter();
-        public FloatParameter mixerBlueOutRedIn = new FloatParameter(), mixerBlueOutGreenIn = new FloatParameter(), mixerBlueOutBlueIn = new FloatParameter { value = 100f };
         public Vector4Parameter lift = new Vector4Parameter { value = new Vector4(1f, 1f, 1f, 0f) };
         public Vector4Parameter gamma = new Vector4Parameter { value = new Vector4(1f, 1f, 1f, 0f) };
         public Vector4Parameter gain = new Vector4Parameter { value = new Vector4(1f, 1f, 1f, 0f) };
     }
 
-    public enum KernelSize { Small, Medium, Large, VeryLarge }
     public sealed class Bloom : PostProcessEffectSettings
     {
         public FloatParameter intensity = new FloatParameter(), threshold = new FloatParameter { value = 1f }, softKnee = new FloatParameter { value = 0.5f },
             clamp = new FloatParameter { value = 65472f }, diffusion = new FloatParameter { value = 7f }, anamorphicRatio = new FloatParameter();
         public ColorParameter color = new ColorParameter { value = new Color(1f, 1f, 1f, 1f) };
-        public BoolParameter fastMode = new BoolParameter();
-        public TextureParameter dirtTexture = new TextureParameter();
-        public FloatParameter dirtIntensity = new FloatParameter();
     }
     public sealed class Vignette : PostProcessEffectSettings
     {
@@ -167,7 +155,6 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         // Enabled volumes, registered in OnEnable and removed in OnDisable.
         static List<PostProcessVolume> localVolumes = new List<PostProcessVolume>();
-        public static IReadOnlyList<PostProcessVolume> ActiveVolumes => localVolumes;
 
         public PostProcessProfile sharedProfile;
         public bool isGlobal;
@@ -193,7 +180,6 @@ namespace UnityEngine.Rendering.PostProcessing
             set => m_Internal = value;
         }
         internal PostProcessProfile profileRef => m_Internal ?? sharedProfile;
-        public bool HasInstantiatedProfile() => m_Internal != null;
 
         void OnEnable() { if (!localVolumes.Contains(this)) localVolumes.Add(this); }
         void OnDisable() => localVolumes.Remove(this);
@@ -224,11 +210,6 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public sealed class PostProcessLayer : MonoBehaviour
     {
-        public Transform volumeTrigger;
-        public LayerMask volumeLayer;
-        public bool stopNaNPropagation = true;
-        public bool finalBlitToCameraTarget;
         public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
-        public Antialiasing antialiasingMode;
     }
 }

@@ -47,7 +47,5 @@ namespace R2API
         }
         public static GameObject InstantiateClone(this GameObject g, string nameToSet) => InstantiateClone(g, nameToSet, true);
 
-        public static bool IsPrefabHashed(GameObject prefabToCheck) => Clones.Contains(prefabToCheck);
-        public static void RegisterNetworkPrefab(GameObject prefab) { if (prefab && !NetworkPrefabs.Contains(prefab)) NetworkPrefabs.Add(prefab); }
     }
 }

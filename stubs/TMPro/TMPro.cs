@@ -21,22 +21,17 @@ namespace TMPro
 
     public partial class TMP_Asset : ScriptableObject
     {
-        public int hashCode;
         public Material material;
     }
 
     public partial class TMP_FontAsset : TMP_Asset
     {
-        public Texture2D atlasTexture { get; set; }
-        public float atlasPadding { get; set; }
         public bool HasCharacter(char c) => true;
-        public bool HasCharacters(string text) => true;
     }
 
     public partial class TMP_Settings : ScriptableObject
     {
         public static TMP_FontAsset defaultFontAsset { get; set; }
-        public static float defaultFontSize { get; set; } = 36f;
         public static bool enableWordWrapping { get; set; } = true;
         public static bool enableKerning { get; set; } = true;
         public static TMP_Settings instance { get; set; }
@@ -50,33 +45,14 @@ namespace TMPro
         public void SetText(string format, float arg0) => text = format.Replace("{0}", arg0.ToString(System.Globalization.CultureInfo.InvariantCulture));
         public TMP_FontAsset font { get; set; }
         public Material fontSharedMaterial { get; set; }
-        public Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public float fontSize { get; set; } = 36f;
-        public bool enableAutoSizing { get; set; }
-        public float fontSizeMin { get; set; }
-        public float fontSizeMax { get; set; } = 72f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool enableWordWrapping { get; set; } = true;
-        public TextWrappingModes textWrappingMode { get => enableWordWrapping ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; set => enableWordWrapping = value != TextWrappingModes.NoWrap; }
-        public TextOverflowModes overflowMode { get; set; }
-        public bool richText { get; set; } = true;
-        public bool isOverlay { get; set; }
         public bool enableKerning { get; set; } = true;
-        public float characterSpacing { get; set; }
-        public float wordSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public float paragraphSpacing { get; set; }
         public Vector4 margin { get; set; }
-        public float outlineWidth { get; set; }
-        public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
-        public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public int maxVisibleLines { get; set; } = 99999;
-        public bool autoSizeTextContainer { get; set; }
-        public bool havePropertiesChanged { get; set; }
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
         public float preferredWidth => (_text.Split('\n').Max(l => l.Length)) * fontSize * 0.5f;
         public float preferredHeight => (_text.Split('\n').Length) * fontSize * 1.2f;
     }

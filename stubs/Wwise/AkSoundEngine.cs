@@ -10,7 +10,6 @@ public enum AKRESULT
 
 public static partial class AkSoundEngine
 {
-    public const uint AK_INVALID_PLAYING_ID = 0;
     // Every posted event as "<eventName> on <go name>", in order.
     public static readonly List<string> PostedEvents = new List<string>();
     public static readonly Dictionary<string, uint> LoadedBanks = new Dictionary<string, uint>();
@@ -55,17 +54,11 @@ public static partial class AkSoundEngine
         return AKRESULT.AK_Success;
     }
     public static AKRESULT UnloadBank(string bankName, IntPtr inMemoryBankPtr) => LoadedBanks.Remove(bankName) ? AKRESULT.AK_Success : AKRESULT.AK_IDNotFound;
-    public static AKRESULT AddBasePath(string basePath) => AKRESULT.AK_Success;
     public static AKRESULT SetRTPCValue(string rtpcName, float value, UnityEngine.GameObject gameObject) => AKRESULT.AK_Success;
     public static AKRESULT SetRTPCValue(string rtpcName, float value) => AKRESULT.AK_Success;
-    public static AKRESULT SetSwitch(string switchGroup, string switchState, UnityEngine.GameObject gameObject) => AKRESULT.AK_Success;
     public static AKRESULT SetState(string stateGroup, string state) => AKRESULT.AK_Success;
-    public static void StopPlayingID(uint playingId) { }
     public static AKRESULT StopAll(UnityEngine.GameObject gameObject) => AKRESULT.AK_Success;
     public static AKRESULT StopAll() => AKRESULT.AK_Success;
-    public static AKRESULT RegisterGameObj(UnityEngine.GameObject gameObject) => AKRESULT.AK_Success;
-    public static AKRESULT UnregisterGameObj(UnityEngine.GameObject gameObject) => AKRESULT.AK_Success;
-    public static bool IsInitialized() => true;
 }
 
 public static class AkCallbackManager

@@ -44,7 +44,6 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (ioLock) return entries[key]; } }
         public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
         public bool ContainsKey(ConfigDefinition key) { lock (ioLock) return entries.ContainsKey(key); }
-        public ConfigEntryBase[] GetConfigEntries() { lock (ioLock) return order.Select(d => entries[d]).ToArray(); }
 
         public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
         {

@@ -78,7 +78,6 @@ namespace RoR2
 
         public CharacterCameraParams cameraParams;
         public Transform cameraPivotTransform;
-        public bool dontRaycastToPivot;
         public int overrideCount => overrides.Count;
 
         public CharacterCameraParamsData currentCameraParamsData
@@ -112,11 +111,9 @@ namespace RoR2
         public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = new ReadOnlyCollection<CameraRigController>(instances);
 
         public Camera sceneCam;
-        public Camera uiCam;
         public GameObject target;
         public CameraModeBase cameraMode = CameraModePlayerBasic.playerBasic;
         public bool enableFading = true;
-        public bool isCutscene;
         public LocalUser localUserViewer { get; set; }
         public CharacterBody targetBody => target ? target.GetComponent<CharacterBody>() : null;
         public CameraTargetParams targetParams => target ? target.GetComponent<CameraTargetParams>() : null;

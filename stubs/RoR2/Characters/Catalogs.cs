@@ -19,7 +19,6 @@ namespace RoR2
         public bool isDebuff;
         public bool isCooldown;
         public bool isHidden;
-        public bool isDOT;
     }
 
     public static partial class BuffCatalog
@@ -122,15 +121,10 @@ namespace RoR2
 
         static void Index(GameObject prefab, int i) { var b = prefab.GetComponent<CharacterBody>(); if (b) b.bodyIndex = (BodyIndex)i; }
 
-        public static int bodyCount { get { Ensure(); return prefabs.Count; } }
-        public static IEnumerable<GameObject> allBodyPrefabs { get { Ensure(); return prefabs.ToArray(); } }
-        public static IEnumerable<CharacterBody> allBodyPrefabBodyBodyComponents { get { Ensure(); return prefabs.Select(p => p.GetComponent<CharacterBody>()).ToArray(); } }
         public static BodyIndex FindBodyIndex(string bodyName) { Ensure(); return bodyName != null && byName.TryGetValue(bodyName, out int i) ? (BodyIndex)i : BodyIndex.None; }
         public static BodyIndex FindBodyIndex(GameObject bodyObject) => bodyObject ? FindBodyIndex(bodyObject.name.Replace("(Clone)", "")) : BodyIndex.None;
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
         public static GameObject GetBodyPrefab(BodyIndex index) { Ensure(); return index >= 0 && (int)index < prefabs.Count ? prefabs[(int)index] : null; }
-        public static string GetBodyName(BodyIndex index) { var p = GetBodyPrefab(index); return p ? p.name : null; }
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex index) { var p = GetBodyPrefab(index); return p ? p.GetComponent<CharacterBody>() : null; }
 
         // --- prefab building ---
 

@@ -25,12 +25,9 @@ namespace RoR2
         public const float outOfCombatDelay = 5f, outOfDangerDelay = 7f;
 
         public string baseNameToken = "";
-        public string subtitleNameToken = "";
         public BodyFlags bodyFlags;
         public BodyIndex bodyIndex = BodyIndex.None;
         public HullClassification hullClassification;
-        public Color bodyColor;
-        public bool isChampion;
         public Transform coreTransform;
 
         public float baseMaxHealth = 110f, baseRegen = 1f, baseMaxShield, baseMoveSpeed = 7f, baseAcceleration = 80f;
@@ -65,7 +62,6 @@ namespace RoR2
         public bool isAuthority => true;
 
         public CharacterMaster master { get; set; }
-        public GameObject masterObject { get => master ? master.gameObject : null; set => master = value ? value.GetComponent<CharacterMaster>() : null; }
         public HealthComponent healthComponent { get; private set; }
         public CharacterMotor characterMotor { get; private set; }
         public CharacterDirection characterDirection { get; private set; }
@@ -102,7 +98,6 @@ namespace RoR2
         int[] buffs = new int[0];
         readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
         bool statsDirty = true;
-        public IReadOnlyList<TimedBuff> timedBuffsList => timedBuffs;
 
         int[] Buffs()
         {
@@ -174,7 +169,6 @@ namespace RoR2
         void OnBuffsChanged() { statsDirty = true; RecalculateStats(); }
 
         // --- stats ---
-        public void MarkAllStatsDirty() { statsDirty = true; }
 
         public void RecalculateStats()
         {
@@ -275,6 +269,5 @@ namespace RoR2
         }
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
-        public string GetUserName() => GetDisplayName();
     }
 }

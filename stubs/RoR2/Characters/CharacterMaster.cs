@@ -16,10 +16,8 @@ namespace RoR2
 
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.None;
-        public bool destroyOnBodyDeath = true;
         public GameObject bodyInstanceObject { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; internal set; }
-        public bool hasBody => bodyInstanceObject;
 
         void Awake()
         {
@@ -102,7 +100,6 @@ namespace RoR2
             set => masterLink = value;
         }
         public CharacterBody body => master ? master.GetBody() : null;
-        public GameObject networkUserObject { get; set; }
         public bool isConnected => true;
 
         void Awake()

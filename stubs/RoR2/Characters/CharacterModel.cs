@@ -17,7 +17,6 @@ namespace RoR2
         public Vector3 localPos;
         public Vector3 localAngles;
         public Vector3 localScale;
-        public LimbFlags limbMask;
     }
 
     [Serializable]
@@ -59,16 +58,10 @@ namespace RoR2
         public struct RendererInfo
         {
             public Renderer renderer;
-            public Material defaultMaterial;
-            public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays;
-            public bool hideOnDeath;
         }
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
-        public bool autoPopulateLightInfos = true;
-        public int invisibilityCount;
         void Awake()
         {
             if (!body) body = GetComponentInParent<CharacterBody>();
@@ -88,7 +81,6 @@ namespace RoR2
     {
         public Transform modelTransform;
         public Transform modelBaseTransform;
-        public bool autoUpdateModelTransform = true;
         public bool dontDetatchFromParent;
     }
 
@@ -118,6 +110,5 @@ namespace RoR2
         }
         public Transform FindChild(string childName) { int i = FindChildIndex(childName); return i < 0 ? null : transformPairs[i].transform; }
         public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
-        public GameObject FindChildGameObject(string childName) { var t = FindChild(childName); return t ? t.gameObject : null; }
     }
 }

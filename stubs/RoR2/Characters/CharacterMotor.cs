@@ -36,11 +36,8 @@ namespace RoR2
         public KinematicCharacterMotor Motor { get; set; }
         public CharacterBody body { get; set; }
         public bool isGrounded { get; private set; }
-        public bool isAirControlForced { get; set; }
         public float walkSpeed => body ? body.moveSpeed : 7f;
         public Vector3 estimatedGroundNormal { get; private set; } = Vector3.up;
-        public float capsuleHeight { get { var c = Motor ? Motor.Capsule : GetComponent<CapsuleCollider>(); return c ? c.height : 2f; } }
-        public float capsuleRadius { get { var c = Motor ? Motor.Capsule : GetComponent<CapsuleCollider>(); return c ? c.radius : 0.5f; } }
 
         void Awake()
         {

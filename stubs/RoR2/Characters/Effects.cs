@@ -9,11 +9,6 @@ namespace RoR2
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
         public Color32 color = new Color32(255, 255, 255, 255);
-        public float genericFloat;
-        public uint genericUInt;
-        public bool genericBool;
-        public GameObject rootObject;
-        public int modelChildIndex = -1;
         public Vector3 start;
         public EffectData() { }
         public EffectData Clone() => (EffectData)MemberwiseClone();

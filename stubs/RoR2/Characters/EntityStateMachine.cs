@@ -46,9 +46,6 @@ namespace RoR2
             state = newState;
             state.OnEnter();
         }
-        public void SetStateOnHurt() { }
-        public bool CanInterruptState(InterruptPriority priority) => state == null || state.GetMinimumInterruptPriority() <= priority;
-        public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
 
         void FixedUpdate()
         {

@@ -15,7 +15,6 @@ namespace RoR2
         public float damage;
         public bool crit;
         public GameObject attacker;
-        public GameObject inflictor;
         public Vector3 position;
         public Vector3 force;
         public float procCoefficient = 1f;
@@ -67,7 +66,6 @@ namespace RoR2
         public float combinedHealth => health + shield + barrier;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? Math.Min(1f, combinedHealth / fullCombinedHealth) : 0f;
         public bool alive => health > 0f;
-        public bool isHealthLow => fullCombinedHealth > 0f && (health + shield) / fullCombinedHealth < 0.25f;
         // The game drains barrier over 30 s of its full amount.
         public float barrierDecayRate => fullBarrier / 30f;
 

@@ -12,12 +12,10 @@ namespace RoR2
             public bool wasDown;
             public bool hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { hasPressBeenClaimed &= newState; wasDown = down; down = newState; }
         }
 
         public Vector3 moveVector;
-        public Vector3 aimDirection = Vector3.forward;
         public Vector3 aimOrigin;
         public ButtonState jump, interact, sprint, activateEquipment, skill1, skill2, skill3, skill4, ping;
 
@@ -26,8 +24,6 @@ namespace RoR2
         HashSet<string> tapped = new HashSet<string>();
         // Copies of a prefab get their own sets (a copy only shares what Unity would copy).
         void Awake() { held = new HashSet<string>(); tapped = new HashSet<string>(); }
-        public void SetButton(string button, bool down) { if (down) held.Add(button); else held.Remove(button); }
-        public void TapButton(string button) { tapped.Add(button); }
 
         bool Want(string n) => held.Contains(n) || tapped.Contains(n);
 

@@ -11,23 +11,16 @@ namespace RoR2
         public string userName = "Player";
         // The master this user plays; the body follows it.
         public CharacterMaster cachedMaster { get; set; }
-        public PlayerCharacterMasterController cachedMasterController => cachedMaster ? cachedMaster.playerCharacterMasterController : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
-        public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
-        public GameObject cachedMasterObject => cachedMaster ? cachedMaster.gameObject : null;
         public CameraRigController cameraRigController;
-        public bool isUIFocused => false;
     }
 
     public static partial class LocalUserManager
     {
         static readonly List<LocalUser> users = new List<LocalUser>();
-        public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = new ReadOnlyCollection<LocalUser>(users);
         public static event System.Action<LocalUser> onUserSignIn;
-        public static bool isAnyUserSignedIn => users.Count > 0;
 
         public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
-        public static LocalUser FindLocalUser(int localUserId) => users.Find(u => u.id == localUserId);
 
         // Host entry: signs in a local user with its camera rig (or returns the one already signed in).
         public static LocalUser AddLocalUser(string userName = "Player")

@@ -8,8 +8,6 @@ namespace RoR2
         public Transform seatPosition;
         public Transform exitPosition;
         public CharacterBody currentPassengerBody { get; private set; }
-        public InputBank currentPassengerInputBank => currentPassengerBody ? currentPassengerBody.inputBank : null;
-        public bool hasPassenger => currentPassengerBody;
         public event System.Action<GameObject> onPassengerEnter, onPassengerExit;
 
         public void AssignPassenger(GameObject bodyObject)

@@ -24,7 +24,6 @@ namespace RoR2.ContentManagement
     public partial class GetContentPackAsyncArgs : ProgressArgs
     {
         public ContentPack output = new ContentPack();
-        public int retriesRemaining;
     }
 
     public partial class FinalizeAsyncArgs : ProgressArgs

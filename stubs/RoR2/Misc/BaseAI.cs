@@ -13,14 +13,12 @@ namespace RoR2.CharacterAI
             public GameObject gameObject { get; set; }
             public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
             public HealthComponent healthComponent => gameObject ? gameObject.GetComponent<HealthComponent>() : null;
-            public GameObject bestHurtBoxObject => gameObject;
             public bool hasLoS;
             public void Reset() { gameObject = null; hasLoS = false; }
         }
 
         public float enemyAttentionDuration = 5f;
         public float enemyAttention;
-        public bool fullVision;
         public CharacterMaster master { get; protected set; }
         public CharacterBody body { get; protected set; }
         public Target currentEnemy { get; private set; }

@@ -22,21 +22,8 @@ namespace RoR2.Skills
 {
     public partial class SkillDef : ScriptableObject
     {
-        public string skillName = "";
-        public string skillNameToken = "";
-        public string skillDescriptionToken = "";
         public Sprite icon;
-        public float baseRechargeInterval = 1f;
-        public int baseMaxStock = 1;
-        public int rechargeStock = 1;
-        public int requiredStock = 1;
-        public int stockToConsume = 1;
-        public string activationStateMachineName = "Weapon";
         public SerializableEntityStateType activationState;
-        public EntityStates.InterruptPriority interruptPriority = EntityStates.InterruptPriority.Any;
-        public bool isCombatSkill = true;
-        public bool canceledFromSprinting;
-        public bool cancelSprintingOnActivation = true;
     }
 }
 
@@ -63,7 +50,6 @@ namespace RoR2.CharacterSpeech
 {
     public partial class CharacterSpeechController : MonoBehaviour
     {
-        public CharacterBody currentCharacterBody { get; set; }
     }
 }
 
@@ -74,7 +60,6 @@ namespace RoR2.CameraModes
         public class InstanceData
         {
             public PitchYawPair currentPitchYaw;
-            public PitchYawPair pitchYawVelocity;
             public Vector3 idealLocalCameraPos;
         }
         // Per-rig data, keyed by the CameraRigController (the game keeps its per-instance data in a dictionary).
@@ -97,7 +82,6 @@ namespace RoR2.Audio
     public partial class NetworkSoundEventDef : ScriptableObject
     {
         public string eventName = "";
-        public uint akId;
     }
 }
 

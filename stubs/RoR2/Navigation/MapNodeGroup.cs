@@ -11,9 +11,6 @@ namespace RoR2.Navigation
 
         public NodeGraph nodeGraph;
         public GraphType graphType;
-        public Transform testPointA;
-        public Transform testPointB;
-        public HullClassification debugHullDef;
 
         // Hull sizes the bake tests for clearance (radius, height), indexed by HullClassification.
         public static readonly float[] HullRadius = { 0.5f, 1f, 5f };

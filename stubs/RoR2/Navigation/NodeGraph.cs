@@ -92,7 +92,6 @@ namespace RoR2.Navigation
         private const float BlockSize = 16f;
 
         public int nodeCount => nodes?.Length ?? 0;
-        public int linkCount => links?.Length ?? 0;
 
         public static HullMask HullToMask(HullClassification hull) => (HullMask)(1 << (int)hull);
 
@@ -298,8 +297,6 @@ namespace RoR2.Navigation
             openGates[g] = open;
         }
 
-        public void OpenGate(string gateName) => SetGateState(gateName, true);
-        public void CloseGate(string gateName) => SetGateState(gateName, false);
 
         // Registers a gate name (or finds it) and returns its index for nodes and links.
         public byte RegisterGateName(string gateName)

@@ -137,11 +137,7 @@ namespace RoR2
         [Serializable]
         public struct MonsterFamily
         {
-            public DirectorCardCategorySelection monsterFamilyCategories;
-            public string familySelectionChatString;
             public float selectionWeight;
-            public int minimumStageCompletion;
-            public int maximumStageCompletion;
         }
 
         public static ClassicStageInfo instance { get; private set; }

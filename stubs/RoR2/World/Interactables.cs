@@ -57,8 +57,6 @@ namespace RoR2
         public bool available = true;
         public bool automaticallyScaleCostWithDifficulty = true;
         public bool isShrine;
-        public bool isGoldShrine;
-        public bool setUnavailableOnTeleporterActivated;
         public bool ignoreSpherecastForInteractability;
         public PurchaseEvent onPurchase = new PurchaseEvent();
 
@@ -77,7 +75,6 @@ namespace RoR2
         public Interactability GetInteractability(Interactor activator) => available ? Interactability.Available : Interactability.Disabled;
         public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => ignoreSpherecastForInteractability;
         public bool ShouldShowOnScanner() => available;
-        public void SetAvailable(bool newAvailable) => available = newAvailable;
 
         public void OnInteractionBegin(Interactor activator)
         {
@@ -135,7 +132,6 @@ namespace RoR2
         public static IEnumerable<Type> TypesToCheck => new[] { typeof(PurchaseInteraction), typeof(BarrelInteraction), typeof(TeleporterInteraction) };
 
         public float radius = 10f;
-        public float pulseTravelSpeed = 10f;
         public float revealDuration = 10f;
 
         // Marks an object as revealed for a while (the scanner's highlight).
@@ -182,8 +178,6 @@ namespace RoR2
         public float chargeDuration = 0f;
         public float chargeFraction { get; private set; }
         public bool isIdle => activationState == ActivationState.Idle;
-        public bool isCharging => activationState == ActivationState.Charging;
-        public bool isCharged => activationState >= ActivationState.Charged;
         public string beginContextString = "TELEPORTER_BEGIN_CONTEXT";
         public string exitContextString = "TELEPORTER_EXIT_CONTEXT";
 
@@ -237,8 +231,6 @@ namespace RoR2
 
         public bool useRunNextStageScene = true;
         public SceneDef destinationScene;
-        public bool isAlternatePath;
-        public bool isColossusPortal;
         public ExitState exitState { get; private set; }
 
         // Raises onBeginExit, then the run advances to the destination.

@@ -7,7 +7,6 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
-        public LayerMask collisionMask => mask;
         public static implicit operator int(LayerIndex l) => l.intVal;
 
         private LayerIndex(string name, int fallback)
@@ -19,37 +18,23 @@ namespace RoR2
 
         public static readonly LayerIndex invalid = new LayerIndex { intVal = -1 };
         public static readonly LayerIndex defaultLayer = new LayerIndex("Default", 0);
-        public static readonly LayerIndex transparentFX = new LayerIndex("TransparentFX", 1);
-        public static readonly LayerIndex ignoreRaycast = new LayerIndex("Ignore Raycast", 2);
         public static readonly LayerIndex water = new LayerIndex("Water", 4);
         public static readonly LayerIndex ui = new LayerIndex("UI", 5);
-        public static readonly LayerIndex ragdoll = new LayerIndex("Ragdoll", 8);
-        public static readonly LayerIndex noCollision = new LayerIndex("NoCollision", 9);
-        public static readonly LayerIndex debris = new LayerIndex("Debris", 10);
         public static readonly LayerIndex world = new LayerIndex("World", 11);
         public static readonly LayerIndex pickups = new LayerIndex("Pickups", 12);
-        public static readonly LayerIndex collideWithCharacterHullOnly = new LayerIndex("CollideWithCharacterHullOnly", 13);
         public static readonly LayerIndex entity = new LayerIndex("Entity", 14);
-        public static readonly LayerIndex projectile = new LayerIndex("Projectile", 16);
         public static readonly LayerIndex entityPrecise = new LayerIndex("EntityPrecise", 17);
         public static readonly LayerIndex fakeActor = new LayerIndex("Fake Actor", 18);
         public static readonly LayerIndex interactable = new LayerIndex("Interactable", 19);
         public static readonly LayerIndex postProcess = new LayerIndex("PostProcess", 20);
-        public static readonly LayerIndex triggerZone = new LayerIndex("TriggerZone", 21);
         public static readonly LayerIndex playerBody = new LayerIndex("PlayerBody", 22);
         public static readonly LayerIndex enemyBody = new LayerIndex("EnemyBody", 23);
 
         public static LayerIndex GetAppropriateLayerForTeam(TeamIndex team) => team == TeamIndex.Player ? playerBody : enemyBody;
-        public static LayerIndex GetAppropriateFakeLayerForTeam(TeamIndex team) => fakeActor;
 
         public static class CommonMasks
         {
-            public static readonly LayerMask bullet = world.mask | entityPrecise.mask;
-            public static readonly LayerMask laser = world.mask | entityPrecise.mask;
-            public static readonly LayerMask characterBodiesOrDefault = defaultLayer.mask | playerBody.mask | enemyBody.mask | entity.mask;
             public static readonly LayerMask interactable = defaultLayer.mask | world.mask | pickups.mask | LayerIndex.interactable.mask;
-            public static readonly LayerMask fakeActorLayers = fakeActor.mask;
-            public static readonly LayerMask cameraObstacle = world.mask;
         }
     }
 }

@@ -14,9 +14,7 @@ namespace RoR2
     public static partial class Chat
     {
         private static readonly List<string> log = new List<string>();
-        public static readonly ReadOnlyCollection<string> readOnlyLog = new ReadOnlyCollection<string>(log);
         public static event Action onChatChanged;
-        public static int cycleInterval = 0;
 
         public class SimpleChatMessage : ChatMessageBase
         {
@@ -41,7 +39,6 @@ namespace RoR2
         public class NpcChatMessage : ChatMessageBase
         {
             public string baseToken;
-            public string formatStringToken;
             public GameObject sender;
             public override string ConstructChatString() => Language.GetString(baseToken);
         }
@@ -67,7 +64,6 @@ namespace RoR2
     public partial class Language
     {
         public static Language currentLanguage { get; } = new Language { name = "en" };
-        public static string currentLanguageName => currentLanguage.name;
         public string name;
 
         // English strings of the vanilla tokens the stand-in game shows.
@@ -92,7 +88,6 @@ namespace RoR2
             { "GOLEM_BODY_NAME", "Stone Golem" }, { "WISP_BODY_NAME", "Lesser Wisp" },
         };
 
-        public static void SetString(string token, string text) { if (token != null) english[token] = text; }
 
         // Token text: the plug-ins' added strings first (R2API's language layer), then the game's; the token itself when unknown.
         public static string GetString(string token)
@@ -111,7 +106,6 @@ namespace RoR2
             try { return string.Format(fmt, args); } catch (FormatException) { return fmt; }
         }
 
-        public static bool IsTokenInvalid(string token) => GetString(token) == token;
     }
 
     public static partial class Util
@@ -168,7 +162,6 @@ namespace RoR2
         public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) =>
             outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
 
-        public static bool HasEffectiveAuthority(GameObject gameObject) => gameObject;
 
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) =>
             forward.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(forward) : Quaternion.identity;

@@ -13,7 +13,6 @@ namespace RoR2
         public static readonly PickupIndex none = new PickupIndex(-1);
         public PickupIndex(int value) { this.value = value; }
         public bool isValid => value >= 0 && value < PickupCatalog.pickupCount;
-        public PickupDef pickupDef => PickupCatalog.GetPickupDef(this);
         public bool Equals(PickupIndex o) => value == o.value;
         public override bool Equals(object o) => o is PickupIndex p && Equals(p);
         public override int GetHashCode() => value;
@@ -53,8 +52,6 @@ namespace RoR2
         private static readonly List<PickupDef> defs = new List<PickupDef>();
         private static readonly Dictionary<string, PickupDef> byName = new Dictionary<string, PickupDef>();
         public static int pickupCount => defs.Count;
-        public static IEnumerable<PickupDef> allPickups => defs;
-        public static IEnumerable<PickupIndex> allPickupIndices { get { foreach (var d in defs) yield return d.pickupIndex; } }
 
         public static PickupIndex Register(string internalName, string nameToken, int tier, bool isEquipment = false)
         {

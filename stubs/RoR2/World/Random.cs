@@ -41,12 +41,7 @@ namespace RoR2
         }
 
         public ulong nextUlong => Next();
-        public long nextLong => (long)Next();
-        public uint nextUint => (uint)(Next() >> 32);
-        public int nextInt => (int)(Next() >> 32);
-        public bool nextBool => (Next() >> 63) != 0;
         // [0, 1)
-        public double nextNormalizedDouble => (Next() >> 11) * (1.0 / (1UL << 53));
         public float nextNormalizedFloat => (float)((Next() >> 40) * (1.0 / (1UL << 24)));
 
         // [min, max)
@@ -87,7 +82,6 @@ namespace RoR2
         public float min;
         public float max;
         public RangeFloat(float min, float max) { this.min = min; this.max = max; }
-        public float RandomValue(Xoroshiro128Plus rng) => rng.RangeFloat(min, max);
         public override string ToString() => min + ".." + max;
     }
 
@@ -106,7 +100,6 @@ namespace RoR2
         public ChoiceInfo GetChoice(int i) => choices[i];
         public void AddChoice(T value, float weight) => AddChoice(new ChoiceInfo { value = value, weight = weight });
         public void AddChoice(ChoiceInfo choice) { choices.Add(choice); totalWeight += choice.weight; }
-        public void RemoveChoice(int i) { totalWeight -= choices[i].weight; choices.RemoveAt(i); }
         public void ModifyChoiceWeight(int i, float w)
         {
             var c = choices[i]; totalWeight += w - c.weight; c.weight = w; choices[i] = c;

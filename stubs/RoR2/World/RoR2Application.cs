@@ -16,11 +16,8 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onLateUpdate;
         public static bool loadFinished { get; private set; }
-        public static bool isInSinglePlayer => true;
-        public static bool isInMultiPlayer => false;
         public static readonly System.Diagnostics.Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
         public static float time => (float)stopwatch.Elapsed.TotalSeconds;
-        public const string messageForModders = "Stand-in RoR2Application";
 
         // Host entry: the game starts, collects and loads the content packs, fills the catalogs, raises onLoad.
         public static void Boot()

@@ -9,12 +9,8 @@ namespace RoR2
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
         public string nameToken;
-        public string pickupToken;
-        public float cooldown;
-        public bool canDrop;
         public bool isLunar;
         public bool isBoss;
-        public BuffDef passiveBuffDef;
     }
 
     public partial class RoR2Content

@@ -17,10 +17,8 @@ namespace RoR2
 
         public ulong seed;
         public int stageClearCount;
-        public int loopClearCount => stageClearCount / 5;
         public SceneDef nextStageScene;
         public SceneCollection startingSceneGroup;
-        public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
         public float difficultyScale = 2f;
         public bool isRunStopwatchPaused;
 
@@ -51,7 +49,6 @@ namespace RoR2
 
         public float fixedTime => Time.fixedTime - startTime;
         public float time => stopwatch;
-        public float GetRunStopwatch() => stopwatch;
 
         // Grows with run time and with each cleared stage, the game's usual shape.
         public float difficultyCoefficient
@@ -65,7 +62,6 @@ namespace RoR2
                 return (playerFactor + timeFactor * minutes) * stageFactor;
             }
         }
-        public float compensatedDifficultyCoefficient => difficultyCoefficient;
 
         public int GetDifficultyScaledCost(int baseCost) => GetDifficultyScaledCost(baseCost, difficultyCoefficient);
         public int GetDifficultyScaledCost(int baseCost, float difficultyCoefficient) => (int)(baseCost * Math.Pow(difficultyCoefficient, 1.25));
@@ -136,7 +132,6 @@ namespace RoR2
             PickNextStageScene(sel);
         }
 
-        public bool CanPickStage(SceneDef d) => d && d.validForRandomSelection;
 
         // Leaves the current stage for nextScene (a cleared stage counts).
         public void AdvanceStage(SceneDef nextScene)
@@ -233,6 +228,5 @@ namespace RoR2
             onPlayerSpawnedGlobal?.Invoke(this, body);
         }
 
-        public void CompleteServer() => onServerStageComplete?.Invoke(this);
     }
 }

@@ -16,8 +16,6 @@ namespace RoR2
         public NodeGraph groundNodesAsset;
         public NodeGraph airNodesAsset;
         public NodeGraph railNodesAsset;
-        public bool approximateMapBoundMesh;
-        public bool countsAsStage = true;
 
         public NodeGraph groundNodes => groundNodesAsset ? groundNodesAsset : groundNodeGroup ? groundNodeGroup.nodeGraph : null;
         public NodeGraph airNodes => airNodesAsset ? airNodesAsset : airNodeGroup ? airNodeGroup.nodeGraph : null;
@@ -53,8 +51,6 @@ namespace RoR2
         public TriggerType triggerType;
         public ZoneType zoneType;
         public Transform explicitDestination;
-        public GameObject explicitSpawnEffectPrefab;
-        public float destinationIdealRadius;
 
         public static event System.Action<CharacterBody, MapZone> onBodyTeleportedGlobal;
 

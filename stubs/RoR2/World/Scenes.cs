@@ -21,22 +21,15 @@ namespace RoR2
         public string loreToken;
         public string portalSelectionMessageString;
         public Texture previewTexture;
-        public Material portalMaterial;
         public int stageOrder;
         public Color environmentColor = Color.white;
         public bool shouldIncludeInLogbook = true;
         public bool validForRandomSelection = true;
-        public bool needSkipDevotionRespawn;
-        public bool allowItemsToSpawnObjects = true;
-        public bool blockOrbitalSkills;
-        public bool suppressPlayerEntry;
-        public bool suppressNpcEntry;
         public MusicTrackDef mainTrack;
         public MusicTrackDef bossTrack;
         public SceneCollection destinationsGroup;
         public SceneCollection loopedDestinationsGroup;
         public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
-        public bool hasAnyDestinations => destinationsGroup && !destinationsGroup.isEmpty;
         public override string ToString() => cachedName ?? base.ToString();
     }
 
@@ -47,7 +40,6 @@ namespace RoR2
         {
             public SceneDef sceneDef;
             public float weight;
-            public float weightMinusOne { get => weight - 1f; set => weight = value + 1f; }
         }
 
         [SerializeField] private SceneEntry[] _sceneEntries = new SceneEntry[0];
@@ -78,7 +70,6 @@ namespace RoR2
         private static readonly Dictionary<string, SceneDef> nameToSceneDef = new Dictionary<string, SceneDef>(StringComparer.Ordinal);
 
         public static readonly ResourceAvailability availability = new ResourceAvailability();
-        public static int sceneDefCount => indexToSceneDef.Length;
         public static IReadOnlyList<SceneDef> allSceneDefs => indexToSceneDef;
         public static IReadOnlyList<SceneDef> allStageSceneDefs
         {
@@ -130,7 +121,6 @@ namespace RoR2
         public static SceneDef GetSceneDefForCurrentScene() =>
             FindSceneDef(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
 
-        public static string GetUnlockableLogFromSceneDef(SceneDef d) => d ? "Logs.Stages." + d.baseSceneName : null;
 
         // Called by the scene change: remembers the stage def of the scene that became active.
         public static void OnActiveSceneChanged(string sceneName)

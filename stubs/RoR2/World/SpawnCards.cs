@@ -60,7 +60,6 @@ namespace RoR2
         public NodeFlags forbiddenFlags;
         public int directorCreditCost;
         public bool occupyPosition;
-        public bool eliteRules;
 
         // Spawns the card's object and reports the result to the request and to onSpawnedServerGlobal.
         public SpawnResult DoSpawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest spawnRequest)
@@ -92,11 +91,6 @@ namespace RoR2
     {
         public bool orientToFloor = true;
         public bool slightlyRandomizeOrientation = true;
-        public bool skipSpawnWhenSacrificeArtifactEnabled;
-        public float weightScalarWhenSacrificeArtifactEnabled = 1f;
-        public bool skipSpawnWhenDevotionArtifactEnabled;
-        public int maxSpawnsPerStage = -1;
-        public float prismaticTrialSpawnChance = 1f;
 
         protected override SpawnResult Spawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest spawnRequest)
         {
@@ -119,9 +113,7 @@ namespace RoR2
 
     public partial class CharacterSpawnCard : SpawnCard
     {
-        public bool noElites;
         public bool forbiddenAsBoss;
-        public GameObject[] equipmentToGrant = new GameObject[0];
         // Stand-in data: the body the master gets when its prefab names none (looked up in BodyCatalog).
         public string bodyName;
 

@@ -42,7 +42,6 @@ namespace RoR2
         private static bool made;
 
         public static IEnumerable<string> keys { get { Ensure(); return assets.Keys; } }
-        public static IReadOnlyList<SceneDef> vanillaSceneDefs { get { Ensure(); return sceneDefs; } }
 
         public static UnityEngine.Object Find(string key)
         {

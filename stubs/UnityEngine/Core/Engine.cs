@@ -37,8 +37,6 @@ namespace UnityEngine
         sealed class InvokeEntry { public MonoBehaviour Owner; public string Name; public double Due; public float Repeat; }
 
         // ---------- host-facing ----------
-        public static int FrameCount => Time.frameCount;
-        public static bool InStep => s_InStep;
 
         // Live GameObjects in creation order (all scenes, active or not).
         public static IEnumerable<GameObject> Objects

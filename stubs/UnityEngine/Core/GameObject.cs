@@ -38,7 +38,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => m_Tag == t;
         public bool isStatic { get; set; }
         public Scene scene => new Scene(RootGo.m_Scene);
-        public long sceneCullingMask => 0;
         internal GameObject RootGo => m_Transform.root.gameObject;
 
         public bool activeSelf => m_ActiveSelf;
@@ -167,8 +166,6 @@ namespace UnityEngine
                 if (go.name == name && go.activeInHierarchy && go.RootGo.m_Scene.isLoaded) return go;
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) => Engine.Objects.FirstOrDefault(g => g.m_Tag == tag && g.activeInHierarchy);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Objects.Where(g => g.m_Tag == tag && g.activeInHierarchy).ToArray();
     }
 }

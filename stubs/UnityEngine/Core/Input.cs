@@ -25,19 +25,5 @@ namespace UnityEngine
         public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
         public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
         static bool TryKey(string name, out KeyCode k) => System.Enum.TryParse(name?.Replace(" ", ""), true, out k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
-        public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
-        public static bool anyKey => s_Held.Count > 0;
-        public static bool anyKeyDown { get { foreach (var k in s_Held) if (!s_Prev.Contains(k)) return true; return false; } }
-        public static Vector3 mousePosition => new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
-        public static Vector2 mouseScrollDelta => new Vector2(0f, 0f);
-        public static bool mousePresent => false;
-        public static string inputString => "";
     }
 }

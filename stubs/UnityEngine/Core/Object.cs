@@ -56,7 +56,6 @@ namespace UnityEngine
             if (!Alive(obj)) return;
             Engine.DestroyNow(obj);
         }
-        public static void DestroyObject(Object obj) => Destroy(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;

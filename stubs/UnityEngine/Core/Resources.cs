@@ -18,8 +18,6 @@ namespace UnityEngine
         public static ResourceRequest LoadAsync(string path) => new ResourceRequest(null);
         public static ResourceRequest LoadAsync(string path, Type type) => new ResourceRequest(null);
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest(null);
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() => AsyncOperation.Done();
 
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindObjectsOfType(type, true);
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);

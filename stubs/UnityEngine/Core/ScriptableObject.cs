@@ -23,6 +23,5 @@ namespace UnityEngine
             Engine.Invoke(so, "OnEnable");
             return so;
         }
-        public void SetDirty() { }
     }
 }

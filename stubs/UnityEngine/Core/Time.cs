@@ -12,27 +12,12 @@ namespace UnityEngine
         internal static bool s_InFixedTimeStep;
 
         public static float time => (float)s_Time;
-        public static double timeAsDouble => s_Time;
         public static float deltaTime => s_InFixedTimeStep ? s_FixedDeltaTime : s_DeltaTime;
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = value; }
         public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaledTime;
-        public static float fixedUnscaledDeltaTime => s_FixedDeltaTime;
         public static float unscaledTime => (float)s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
-        public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_SmoothDeltaTime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
         public static int frameCount => s_FrameCount;
-        public static int renderedFrameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
         public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
-        public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get; set; }
-        public static bool inFixedTimeStep => s_InFixedTimeStep;
     }
 }

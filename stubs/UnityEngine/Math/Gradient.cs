@@ -129,7 +129,6 @@ namespace UnityEngine
             keys = list.ToArray();
             return Array.FindIndex(m_Keys, k => k.time == key.time);
         }
-        public int MoveKey(int index, Keyframe key) { RemoveKey(index); return AddKey(key); }
         public void RemoveKey(int index)
         {
             var list = new System.Collections.Generic.List<Keyframe>(m_Keys);

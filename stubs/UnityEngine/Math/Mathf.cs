@@ -59,7 +59,6 @@ namespace UnityEngine
         public static float Log(float f, float p) => (float)Math.Log(f, p);
         public static float Log(float f) => (float)Math.Log(f);
         public static float Log10(float f) => (float)Math.Log10(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Floor(float f) => (float)Math.Floor(f);
         public static float Round(float f) => (float)Math.Round(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -158,7 +157,6 @@ namespace UnityEngine
             return delta;
         }
 
-        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
         public static int NextPowerOfTwo(int value)
         {
             if (value <= 0) return 0;
@@ -199,6 +197,5 @@ namespace UnityEngine
             double n = nx0 + (nx1 - nx0) * v; // about -1..1
             return Clamp01((float)(0.5 + 0.5 * n));
         }
-        public static float PerlinNoise1D(float x) => PerlinNoise(x, 0f);
     }
 }

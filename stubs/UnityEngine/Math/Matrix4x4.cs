@@ -50,12 +50,8 @@ namespace UnityEngine
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public void SetColumn(int index, Vector4 c) { this[0, index] = c.x; this[1, index] = c.y; this[2, index] = c.z; this[3, index] = c.w; }
-        public void SetRow(int index, Vector4 r) { this[index, 0] = r.x; this[index, 1] = r.y; this[index, 2] = r.z; this[index, 3] = r.w; }
         public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 
-        public bool isIdentity => this == identity;
         public Matrix4x4 transpose
         {
             get
@@ -108,7 +104,6 @@ namespace UnityEngine
             }
             return det;
         }
-        public static float Determinant(Matrix4x4 m) => m.determinant;
 
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {
@@ -140,7 +135,6 @@ namespace UnityEngine
             result = Inverse(input);
             return result != zero || input == zero;
         }
-        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
 
         public static Matrix4x4 Translate(Vector3 v)
         {
@@ -173,8 +167,6 @@ namespace UnityEngine
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
             return m;
         }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
-        public bool ValidTRS() => Math.Abs(m30) < 1e-6f && Math.Abs(m31) < 1e-6f && Math.Abs(m32) < 1e-6f && Math.Abs(m33 - 1f) < 1e-6f && Math.Abs(Det3()) > 1e-12f;
 
         public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
         {

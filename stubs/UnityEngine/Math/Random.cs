@@ -41,7 +41,6 @@ namespace UnityEngine
                 return new Vector3((float)(r * Math.Cos(a)), (float)(r * Math.Sin(a)), (float)z);
             }
         }
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(Next01(), 1.0 / 3.0);
         public static Vector2 insideUnitCircle
         {
             get

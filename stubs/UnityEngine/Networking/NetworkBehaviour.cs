@@ -71,31 +71,23 @@ namespace UnityEngine.Networking
         {
             if (!initialState) reader.ReadPackedUInt32();
         }
-        public virtual void PreStartClient() { }
         public virtual void OnStartServer() { }
         public virtual void OnStartClient() { }
-        public virtual void OnStartLocalPlayer() { }
         public virtual void OnStartAuthority() { }
-        public virtual void OnStopAuthority() { }
         public virtual void OnNetworkDestroy() { }
-        public virtual void OnSetLocalVisibility(bool vis) { }
-        public virtual int GetNetworkChannel() => Channels.DefaultReliable;
         public virtual float GetNetworkSendInterval() => 0.1f;
     }
 
     public static class Channels
     {
         public const int DefaultReliable = 0;
-        public const int DefaultUnreliable = 1;
     }
 
-    public enum QosType { Reliable, Unreliable, UnreliableSequenced, ReliableSequenced, StateUpdate, AllCostDelivery }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkSettingsAttribute : Attribute
     {
         public int channel = Channels.DefaultReliable;
-        public float sendInterval = 0.1f;
     }
     [AttributeUsage(AttributeTargets.Field)] public class SyncVarAttribute : Attribute { public string hook; }
     [AttributeUsage(AttributeTargets.Method)] public class CommandAttribute : Attribute { public int channel = Channels.DefaultReliable; }

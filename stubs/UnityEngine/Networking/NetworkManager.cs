@@ -16,11 +16,6 @@ namespace UnityEngine.Networking
         // The scene change in progress (set by ServerChangeScene's implementation), null when none.
         public static IChangeSceneAsyncOperation loadingSceneAsync;
 
-        public string onlineScene = "";
-        public string offlineScene = "";
-        public bool dontDestroyOnLoad = true;
-        public int maxConnections = 4;
-        public bool isNetworkActive { get; set; } = true;
         public NetworkClient client { get; set; }
 
         public NetworkManager()
@@ -39,12 +34,7 @@ namespace UnityEngine.Networking
         protected virtual IChangeSceneAsyncOperation StartSceneChange(string newSceneName) => null;
 
         public virtual void OnServerSceneChanged(string sceneName) { }
-        public virtual void OnClientSceneChanged(NetworkConnection conn) { }
         public virtual void OnStartServer() { }
         public virtual void OnStartClient(NetworkClient client) { }
-        public virtual void OnStartHost() { }
-        public virtual void OnStopServer() { }
-        public virtual void OnStopClient() { }
-        public virtual void OnStopHost() { }
     }
 }

@@ -58,19 +58,13 @@ namespace UnityEngine.Networking
         }
 
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-        public NetworkSceneId ReadSceneId() => new NetworkSceneId(ReadPackedUInt32());
         public byte ReadByte() => Get();
-        public sbyte ReadSByte() => (sbyte)Get();
-        public short ReadInt16() => (short)GetLE(2);
         public ushort ReadUInt16() => (ushort)GetLE(2);
         public int ReadInt32() => (int)(uint)GetLE(4);
         public uint ReadUInt32() => (uint)GetLE(4);
         public long ReadInt64() => (long)GetLE(8);
         public ulong ReadUInt64() => GetLE(8);
         public float ReadSingle() => BitConverter.ToSingle(BitConverter.GetBytes(ReadUInt32()), 0);
-        public double ReadDouble() => BitConverter.Int64BitsToDouble((long)ReadUInt64());
-        public decimal ReadDecimal() => new decimal(new[] { ReadInt32(), ReadInt32(), ReadInt32(), ReadInt32() });
-        public char ReadChar() => (char)Get();
         public bool ReadBoolean() => Get() == 1;
 
         public string ReadString()
@@ -99,13 +93,6 @@ namespace UnityEngine.Networking
             return n == 0 ? Array.Empty<byte>() : ReadBytes(n);
         }
 
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
-        public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color32 ReadColor32() => new Color32(Get(), Get(), Get(), Get());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Rect ReadRect() => new Rect(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public Matrix4x4 ReadMatrix4x4()
         {
             var m = new Matrix4x4();

@@ -8,12 +8,9 @@ namespace UnityEngine.Networking
     public static partial class NetworkServer
     {
         public static bool active { get; set; } = true;
-        public static bool localClientActive => active && NetworkClient.active;
-        public static bool dontListen { get; set; } = true;
         // Spawned objects by netId (shared with ClientScene: the host sees one world).
         public static Dictionary<NetworkInstanceId, NetworkIdentity> objects { get; } = new Dictionary<NetworkInstanceId, NetworkIdentity>();
         public static List<NetworkConnection> connections { get; } = new List<NetworkConnection> { NetworkConnection.Local };
-        public static List<NetworkConnection> localConnections => connections;
         static uint nextNetId = 1;
 
         // Gives the object's NetworkIdentity a netId and runs OnStartServer then OnStartClient
@@ -88,11 +85,7 @@ namespace UnityEngine.Networking
 
         // Messages on a single host go nowhere else: they are counted and handed to registered handlers.
         static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
-        public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
-        public static void UnregisterHandler(short msgType) => handlers.Remove(msgType);
         public static bool SendToAll(short msgType, MessageBase msg) { Deliver(handlers, msgType, msg, NetworkConnection.Local); return true; }
-        public static bool SendToReady(GameObject contextObj, short msgType, MessageBase msg) => SendToAll(msgType, msg);
-        public static void SendToClient(int connectionId, short msgType, MessageBase msg) => SendToAll(msgType, msg);
         internal static void Deliver(Dictionary<short, NetworkMessageDelegate> table, short msgType, MessageBase msg, NetworkConnection conn)
         {
             if (!table.TryGetValue(msgType, out var h)) return;
@@ -108,8 +101,6 @@ namespace UnityEngine.Networking
     public partial class NetworkClient
     {
         public static bool active { get; set; } = true;
-        public static List<NetworkClient> allClients { get; } = new List<NetworkClient>();
-        public NetworkConnection connection => NetworkConnection.Local;
         public bool isConnected => true;
         public bool Send(short msgType, MessageBase msg) { NetworkServer.Deliver(NetworkServer.Handlers, msgType, msg, NetworkConnection.Local); return true; }
     }
@@ -117,7 +108,6 @@ namespace UnityEngine.Networking
     public static partial class ClientScene
     {
         public static bool ready { get; set; } = true;
-        public static NetworkConnection readyConnection => NetworkConnection.Local;
         public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => NetworkServer.objects;
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
     }
@@ -130,8 +120,6 @@ namespace UnityEngine.Networking
         public string address { get; set; }
         public bool isReady { get; set; }
         public bool isConnected { get; set; }
-        public float lastMessageTime { get; set; }
-        public HashSet<NetworkInstanceId> clientOwnedObjects { get; } = new HashSet<NetworkInstanceId>();
         public virtual bool Send(short msgType, MessageBase msg) { NetworkServer.Deliver(NetworkServer.Handlers, msgType, msg, this); return true; }
         public override string ToString() => $"hostId: {hostId} connectionId: {connectionId} isReady: {isReady}";
     }

@@ -18,9 +18,7 @@ namespace UnityEngine.Networking
         public short Position => (short)position;
         public int Length => length;
         public byte[] ToArray() { var r = new byte[length]; Array.Copy(buffer, r, length); return r; }
-        public byte[] AsArray() => ToArray();
         internal byte[] AsArraySegmentBuffer => buffer;
-        public ArraySegment<byte> AsArraySegment() => new ArraySegment<byte>(buffer, 0, length);
         public void SeekZero() { position = 0; }
 
         void Put(byte b)

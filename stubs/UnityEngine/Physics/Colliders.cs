@@ -66,8 +66,6 @@ namespace UnityEngine
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get => m_IsTrigger; set { if (m_IsTrigger != value) { m_IsTrigger = value; Invalidate(); } } }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool providesContacts { get; set; }
         public PhysicMaterial sharedMaterial { get => m_Material; set => m_Material = value; }
         public PhysicMaterial material { get => m_Material ?? (m_Material = new PhysicMaterial()); set => m_Material = value; }
         public Rigidbody attachedRigidbody => m_Destroyed || m_GameObject == null ? null : Pose.Body;
@@ -343,7 +341,6 @@ namespace UnityEngine
         // Assigning a mesh bakes it anew (also when the same mesh is assigned again after edits).
         public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; MeshBvh.Forget(value); Invalidate(); } }
         public bool convex { get => m_Convex; set { m_Convex = value; Invalidate(); } }
-        public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
 
         internal override void Build(ColliderPose p)
         {
@@ -476,10 +473,5 @@ namespace UnityEngine
     {
         public PhysicMaterial() { }
         public PhysicMaterial(string name) { this.name = name; }
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicMaterialCombine frictionCombine { get; set; }
-        public PhysicMaterialCombine bounceCombine { get; set; }
     }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine
             names[11] = "World"; names[12] = "Pickups"; names[13] = "CollideWithCharacterHullOnly";
             names[14] = "Entity"; names[19] = "Interactable"; names[20] = "PostProcess";
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
         public static int NameToLayer(string layerName)
         {
             for (int i = 0; i < 32; i++) if (names[i] != null && names[i] == layerName) return i;

@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public static partial class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -21,13 +20,7 @@ namespace UnityEngine
         // read at SyncTransforms, at each simulation step and when a collider changes.
         public static bool autoSyncTransforms { get; set; }
         public static bool autoSimulation { get; set; } = true;
-        public static bool reuseCollisionCallbacks { get; set; } = true;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
         public static float sleepThreshold { get; set; } = 0.005f;
-        public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
 
         // ---------------- registry of live colliders and bodies ----------------
         internal static int s_Epoch = 1;

@@ -14,6 +14,5 @@ namespace UnityEngine
         public Collider collider => m_Collider;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Vector2 textureCoord => Vector2.zero;
     }
 }

@@ -28,15 +28,8 @@ namespace UnityEngine
         public bool detectCollisions { get; set; } = true;
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
-        public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
         public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
         public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 inertiaTensor { get; set; } = new Vector3(1f, 1f, 1f);
         public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
@@ -57,8 +50,6 @@ namespace UnityEngine
             get => transform.rotation;
             set { transform.rotation = value; Physics.BodyMoved(this); }
         }
-        public void MovePosition(Vector3 position) => this.position = position;
-        public void MoveRotation(Quaternion rot) => rotation = rot;
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
@@ -76,8 +67,6 @@ namespace UnityEngine
         }
         public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
         public void AddForce(float x, float y, float z, ForceMode mode) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
         public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
         {
             Vector3 d = worldCenterOfMass - explosionPosition;
@@ -94,15 +83,8 @@ namespace UnityEngine
             angularVelocity += mode == ForceMode.Force ? torque * (dt / m) : mode == ForceMode.Acceleration ? torque * dt
                 : mode == ForceMode.Impulse ? torque / m : torque;
         }
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
 
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity;
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => m_Velocity;
-        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; angularVelocity = Vector3.zero; }
         public void WakeUp() { m_Sleeping = false; m_RestOn = null; }
-        public bool IsSleeping() => m_Sleeping;
-        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
-        public void ResetInertiaTensor() { inertiaTensor = new Vector3(1f, 1f, 1f); inertiaTensorRotation = Quaternion.identity; }
         public Vector3 ClosestPointOnBounds(Vector3 position)
         {
             foreach (var c in GetComponentsInChildren<Collider>())

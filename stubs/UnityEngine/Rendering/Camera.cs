@@ -21,9 +21,6 @@ namespace UnityEngine
         // The first enabled camera tagged MainCamera.
         public static Camera main => Live().FirstOrDefault(c => c.gameObject.CompareTag("MainCamera"));
         public static Camera current { get; internal set; }
-        public static Camera[] allCameras => Live();
-        public static int allCamerasCount => Live().Length;
-        public static int GetAllCameras(Camera[] cams) { var l = Live(); int n = Math.Min(l.Length, cams.Length); Array.Copy(l, cams, n); return n; }
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -32,23 +29,13 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public int targetDisplay { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public OpaqueSortMode opaqueSortMode { get; set; }
-        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public float stereoSeparation { get; set; }
-        public bool stereoEnabled => false;
         public int RenderCount { get; private set; }
 
         public int pixelWidth => Math.Max(1, (int)(BaseW * rect.width));
@@ -57,7 +44,6 @@ namespace UnityEngine
         int BaseH => targetTexture ? targetTexture.height : Screen.height;
         public Rect pixelRect { get => new Rect(rect.x * BaseW, rect.y * BaseH, pixelWidth, pixelHeight); set { } }
         public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }
-        public void ResetAspect() => _aspect = null;
 
         public Matrix4x4 worldToCameraMatrix
         {
@@ -68,7 +54,6 @@ namespace UnityEngine
                 return m;
             }
         }
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         public Matrix4x4 projectionMatrix
         {
             get => orthographic
@@ -125,7 +110,6 @@ namespace UnityEngine
             var pr = pixelRect;
             return new Vector3(pr.x + v.x * pr.width, pr.y + v.y * pr.height, v.z);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(ScreenToViewportPoint(s));
         public Ray ViewportPointToRay(Vector3 v)
         {
             if (orthographic)
@@ -137,7 +121,6 @@ namespace UnityEngine
             var origin = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
             return new Ray(origin, (far - transform.position).normalized);
         }
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToViewportPoint(s));
 
         // Nothing is drawn; the callbacks fire as around a real render.
         public void Render()
@@ -192,26 +175,13 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float intensity { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
-        public float shadowNearPlane { get; set; } = 0.2f;
-        public int shadowCustomResolution { get; set; } = -1;
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
         public uint renderingLayerMask { get; set; } = 1;
         public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
-        public Flare flare { get; set; }
         public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
-        public bool isBaked => lightmapBakeType != LightmapBakeType.Realtime;
 
         public static Light[] GetLights(LightType type, int layer)
         {

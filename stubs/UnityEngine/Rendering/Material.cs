@@ -15,8 +15,6 @@ namespace UnityEngine
         Shader(string n) { name = n; }
 
         public int renderQueue { get; set; } = 2000;
-        public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
 
         public static Shader Find(string name)
         {
@@ -46,13 +44,6 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(string name, float v) => globals[name] = v;
         public static void SetGlobalFloat(int id, float v) => globals[IdToName(id)] = v;
-        public static void SetGlobalColor(string name, Color v) => globals[name] = v;
-        public static void SetGlobalVector(string name, Vector4 v) => globals[name] = v;
-        public static void SetGlobalTexture(string name, Texture v) => globals[name] = v;
-        public static float GetGlobalFloat(string name) => globals.TryGetValue(name, out var o) && o is float f ? f : 0f;
-        public static Color GetGlobalColor(string name) => globals.TryGetValue(name, out var o) && o is Color c ? c : default;
-        public static Vector4 GetGlobalVector(string name) => globals.TryGetValue(name, out var o) && o is Vector4 v ? v : default;
-        public static Texture GetGlobalTexture(string name) => globals.TryGetValue(name, out var o) ? o as Texture : null;
         public static void EnableKeyword(string k) => globals["kw:" + k] = true;
         public static void DisableKeyword(string k) => globals.Remove("kw:" + k);
         public static bool IsKeywordEnabled(string k) => globals.ContainsKey("kw:" + k);
@@ -85,24 +76,16 @@ namespace UnityEngine
             get => _queue >= 0 ? _queue : (_shader != null ? _shader.renderQueue : 2000);
             set => _queue = value;
         }
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public int passCount => 1;
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
 
-        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); if (value != null) foreach (var k in value) if (!keywords.Contains(k)) keywords.Add(k); } }
         public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
         public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
 
         public bool HasProperty(string n) => n == "_Color" || n == "_MainTex" || props.ContainsKey(n);
         public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
-        public IEnumerable<string> PropertyNames => props.Keys;
 
         T Get<T>(string n, T dflt) => props.TryGetValue(n, out var o) && o is T t ? t : dflt;
         public void SetColor(string n, Color v) => props[n] = v;
@@ -121,8 +104,6 @@ namespace UnityEngine
         public void SetInt(int id, int v) => SetInt(Shader.IdToName(id), v);
         public int GetInt(string n) => (int)GetFloat(n);
         public int GetInt(int id) => GetInt(Shader.IdToName(id));
-        public void SetInteger(string n, int v) => props[n] = v;
-        public int GetInteger(string n) => props.TryGetValue(n, out var o) ? (o is int i ? i : o is float f ? (int)f : 0) : 0;
         public void SetVector(string n, Vector4 v) => props[n] = v;
         public void SetVector(int id, Vector4 v) => SetVector(Shader.IdToName(id), v);
         public Vector4 GetVector(string n)
@@ -132,18 +113,14 @@ namespace UnityEngine
         }
         public Vector4 GetVector(int id) => GetVector(Shader.IdToName(id));
         public void SetMatrix(string n, Matrix4x4 v) => props[n] = v;
-        public Matrix4x4 GetMatrix(string n) => Get(n, default(Matrix4x4));
         public void SetFloatArray(string n, float[] v) => props[n] = v;
         public void SetFloatArray(string n, List<float> v) => props[n] = v?.ToArray();
         public void SetVectorArray(string n, Vector4[] v) => props[n] = v;
         public void SetVectorArray(string n, List<Vector4> v) => props[n] = v?.ToArray();
-        public void SetColorArray(string n, Color[] v) => props[n] = v;
         public void SetTexture(string n, Texture v) => props[n] = v;
         public void SetTexture(int id, Texture v) => SetTexture(Shader.IdToName(id), v);
         public Texture GetTexture(string n) => props.TryGetValue(n, out var o) ? o as Texture : null;
         public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
-        public bool HasTexture(string n) => props.TryGetValue(n, out var o) && o is Texture;
-        public string[] GetTexturePropertyNames() => props.Where(kv => kv.Value is Texture || kv.Value == null).Select(kv => kv.Key).Union(new[] { "_MainTex" }).ToArray();
         public void SetTextureOffset(string n, Vector2 v) => offsets[n] = v;
         public void SetTextureOffset(int id, Vector2 v) => SetTextureOffset(Shader.IdToName(id), v);
         public Vector2 GetTextureOffset(string n) => offsets.TryGetValue(n, out var v) ? v : default;
@@ -154,9 +131,6 @@ namespace UnityEngine
         public Vector2 GetTextureScale(int id) => GetTextureScale(Shader.IdToName(id));
 
         readonly Dictionary<string, string> tags = new Dictionary<string, string>();
-        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        public void SetShaderPassEnabled(string pass, bool on) => props["pass:" + pass] = on;
 
         public void CopyPropertiesFromMaterial(Material m)
         {

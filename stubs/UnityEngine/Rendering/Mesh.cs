@@ -113,12 +113,6 @@ namespace UnityEngine
         void SetUv2(int ch, Vector2[] v) { _uvs[ch] = v?.Select(a => new Vector4(a.x, a.y, 0f, 0f)).ToArray(); _uvDims[ch] = 2; }
         public Vector2[] uv { get => GetUv2(0); set => SetUv2(0, value); }
         public Vector2[] uv2 { get => GetUv2(1); set => SetUv2(1, value); }
-        public Vector2[] uv3 { get => GetUv2(2); set => SetUv2(2, value); }
-        public Vector2[] uv4 { get => GetUv2(3); set => SetUv2(3, value); }
-        public Vector2[] uv5 { get => GetUv2(4); set => SetUv2(4, value); }
-        public Vector2[] uv6 { get => GetUv2(5); set => SetUv2(5, value); }
-        public Vector2[] uv7 { get => GetUv2(6); set => SetUv2(6, value); }
-        public Vector2[] uv8 { get => GetUv2(7); set => SetUv2(7, value); }
 
         // Unity logs and ignores indices that point past the vertex array.
         bool CheckIndices(IList<int> idx)
@@ -138,13 +132,10 @@ namespace UnityEngine
         public void SetVertices(Vector3[] v) => vertices = v;
         public void SetVertices(List<Vector3> v, int start, int length) => vertices = v?.Skip(start).Take(length).ToArray();
         public void SetVertices(Vector3[] v, int start, int length) => vertices = v?.Skip(start).Take(length).ToArray();
-        public void GetVertices(List<Vector3> dst) { dst.Clear(); dst.AddRange(_vertices); }
         public void SetNormals(List<Vector3> v) => normals = v?.ToArray();
         public void SetNormals(Vector3[] v) => normals = v;
-        public void GetNormals(List<Vector3> dst) { dst.Clear(); dst.AddRange(normals); }
         public void SetTangents(List<Vector4> v) => tangents = v?.ToArray();
         public void SetTangents(Vector4[] v) => tangents = v;
-        public void GetTangents(List<Vector4> dst) { dst.Clear(); dst.AddRange(tangents); }
         public void SetColors(List<Color> v) => colors = v?.ToArray();
         public void SetColors(Color[] v) => colors = v;
         public void SetColors(List<Color32> v) => colors32 = v?.ToArray();
@@ -160,7 +151,6 @@ namespace UnityEngine
         public void GetUVs(int ch, List<Vector2> dst) { dst.Clear(); dst.AddRange(GetUv2(ch)); }
         public void GetUVs(int ch, List<Vector3> dst) { dst.Clear(); if (_uvs[ch] != null) dst.AddRange(_uvs[ch].Select(v => new Vector3(v.x, v.y, v.z))); }
         public void GetUVs(int ch, List<Vector4> dst) { dst.Clear(); if (_uvs[ch] != null) dst.AddRange(_uvs[ch]); }
-        public void SetBoneWeights(BoneWeight[] w) => boneWeights = w;
 
         public void SetTriangles(int[] t, int sub) => SetTriangles(t, sub, true);
         public void SetTriangles(List<int> t, int sub) => SetTriangles(t?.ToArray(), sub, true);
@@ -184,8 +174,6 @@ namespace UnityEngine
         public int[] GetIndices(int sub) => sub >= 0 && sub < _subs.Count ? (int[])_subs[sub].Clone() : new int[0];
         public void GetIndices(List<int> dst, int sub) { dst.Clear(); dst.AddRange(GetIndices(sub)); }
         public MeshTopology GetTopology(int sub) => _topo[sub];
-        public uint GetIndexCount(int sub) => (uint)_subs[sub].Length;
-        public uint GetIndexStart(int sub) { uint s = 0; for (int i = 0; i < sub; i++) s += (uint)_subs[i].Length; return s; }
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -226,12 +214,7 @@ namespace UnityEngine
             _normals = n;
         }
         public void RecalculateTangents() { }
-        public void RecalculateUVDistributionMetrics(float tolerance = 1e-9f) { }
-        public void Optimize() { }
-        public void OptimizeIndexBuffers() { }
-        public void OptimizeReorderVertexBuffer() { }
         public void MarkDynamic() { }
-        public void MarkModified() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);

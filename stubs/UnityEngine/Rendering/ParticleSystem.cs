@@ -9,7 +9,6 @@ namespace UnityEngine
     public enum ParticleSystemEmitterVelocityMode { Transform, Rigidbody, Custom }
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
     public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
-    public enum ParticleSystemShapeMultiModeValue { Random, Loop, PingPong, BurstSpread }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
@@ -161,11 +160,9 @@ namespace UnityEngine
         public EmissionModule emission { get { Own(); return new EmissionModule(_emission); } }
         public ShapeModule shape { get { Own(); return new ShapeModule(_shape); } }
         public VelocityOverLifetimeModule velocityOverLifetime { get { Own(); return new VelocityOverLifetimeModule(_vel); } }
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get { Own(); return new LimitVelocityOverLifetimeModule(_limit); } }
         public RotationOverLifetimeModule rotationOverLifetime { get { Own(); return new RotationOverLifetimeModule(_rot); } }
         public ColorOverLifetimeModule colorOverLifetime { get { Own(); return new ColorOverLifetimeModule(_col); } }
         public SizeOverLifetimeModule sizeOverLifetime { get { Own(); return new SizeOverLifetimeModule(_size); } }
-        public ForceOverLifetimeModule forceOverLifetime { get { Own(); return new ForceOverLifetimeModule(_force); } }
         public NoiseModule noise { get { Own(); return new NoiseModule(_noise); } }
 
         public struct MainModule
@@ -177,7 +174,6 @@ namespace UnityEngine
             public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
             public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
             public MinMaxCurve startDelay { get => d.startDelayCurve; set => d.startDelayCurve = value; }
-            public float startDelayMultiplier { get => d.startDelay; set => d.startDelay = value; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
             public float startLifetimeMultiplier { get => d.startLifetimeMultiplier; set => d.startLifetimeMultiplier = value; }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
@@ -214,15 +210,9 @@ namespace UnityEngine
             internal EmissionModule(EmissionData d) { this.d = d; }
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => d.rateOverTime.constantMax; set => d.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
-            public float rateOverDistanceMultiplier { get => d.rateOverDistance.constantMax; set => d.rateOverDistance = value; }
-            public int burstCount { get => d.bursts.Length; set => Array.Resize(ref d.bursts, Math.Max(0, value)); }
             public void SetBursts(Burst[] bursts) => d.bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
             public void SetBursts(Burst[] bursts, int size) { d.bursts = new Burst[size]; Array.Copy(bursts, d.bursts, Math.Min(size, bursts.Length)); }
-            public int GetBursts(Burst[] bursts) { int n = Math.Min(bursts.Length, d.bursts.Length); Array.Copy(d.bursts, bursts, n); return n; }
-            public void SetBurst(int index, Burst burst) { if (index >= d.bursts.Length) Array.Resize(ref d.bursts, index + 1); d.bursts[index] = burst; }
-            public Burst GetBurst(int index) => d.bursts[index];
         }
 
         public struct ShapeModule
@@ -278,8 +268,6 @@ namespace UnityEngine
             internal LimitVelocityOverLifetimeModule(CurveModuleData d) { this.d = d; }
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxCurve limit { get => d.size; set => d.size = value; }
-            public float limitMultiplier { get => d.sizeMultiplier; set => d.sizeMultiplier = value; }
-            public float dampen { get => d.xMultiplier; set => d.xMultiplier = value; }
             public MinMaxCurve drag { get => d.x; set => d.x = value; }
             public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
             public ParticleSystemSimulationSpace space { get => d.space; set => d.space = value; }
@@ -335,8 +323,6 @@ namespace UnityEngine
             internal NoiseModule(CurveModuleData d) { this.d = d; }
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxCurve strength { get => d.size; set => d.size = value; }
-            public float frequency { get => d.xMultiplier; set => d.xMultiplier = value; }
-            public MinMaxCurve scrollSpeed { get => d.x; set => d.x = value; }
         }
 
         public struct EmitParams
@@ -346,21 +332,14 @@ namespace UnityEngine
             public float startLifetime { get; set; }
             public float startSize { get; set; }
             public Color32 startColor { get; set; }
-            public bool applyShapeToPosition { get; set; }
         }
 
         // Play state and an emitted-particle counter (particles are counted, not simulated).
         bool _playing, _paused, _emitting;
         int _count;
         public bool isPlaying => _playing;
-        public bool isEmitting => _emitting;
-        public bool isStopped => !_playing && !_paused;
-        public bool isPaused => _paused;
-        public int particleCount => _count;
         public int TotalEmitted { get; private set; }
         public float time { get; set; }
-        public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
 
         public void Play() => Play(true);
         public void Play(bool withChildren)

@@ -19,16 +19,9 @@ namespace UnityEngine
         public static float fogEndDistance { get; set; } = 300f;
         public static Material skybox { get; set; }
         public static Light sun { get; set; }
-        public static Color subtractiveShadowColor { get; set; } = new Color(0.42f, 0.478f, 0.627f, 1f);
-        public static float haloStrength { get; set; } = 0.5f;
-        public static float flareStrength { get; set; } = 1f;
-        public static float flareFadeSpeed { get; set; } = 3f;
         public static DefaultReflectionMode defaultReflectionMode { get; set; } = DefaultReflectionMode.Skybox;
-        public static int defaultReflectionResolution { get; set; } = 128;
         public static float reflectionIntensity { get; set; } = 1f;
-        public static int reflectionBounces { get; set; } = 1;
         public static Texture customReflection { get; set; }
-        public static Cubemap customReflectionTexture { get => customReflection as Cubemap; set => customReflection = value; }
 
         // Puts every value back to a new scene's defaults.
         public static void Reset()

@@ -25,24 +25,11 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int lightmapIndex { get; set; } = -1;
         public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
-        public int realtimeLightmapIndex { get; set; } = -1;
         public Vector4 realtimeLightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
-        public bool staticShadowCaster { get; set; }
-        public Transform probeAnchor { get; set; }
-        public Transform lightProbeProxyVolumeOverride { get; set; }
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public bool isPartOfStaticBatch => false;
-        // Nothing is culled by a real camera; a renderer counts as visible while it is enabled on an active object.
-        public bool isVisible => enabled && gameObject && gameObject.activeInHierarchy;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
@@ -84,10 +71,7 @@ namespace UnityEngine
             }
             set => sharedMaterials = value;
         }
-        public void GetSharedMaterials(System.Collections.Generic.List<Material> dst) { dst.Clear(); dst.AddRange(_mats); }
-        public void GetMaterials(System.Collections.Generic.List<Material> dst) { dst.Clear(); dst.AddRange(materials); }
 
-        public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
         public void SetPropertyBlock(MaterialPropertyBlock p)
         {
             if (p == null) { _block = null; return; }
@@ -129,12 +113,6 @@ namespace UnityEngine
 
     public partial class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public Mesh enlightenVertexStream { get; set; }
-        public bool stitchLightmapSeams { get; set; }
-        public float scaleInLightmap { get; set; } = 1f;
-        public ReceiveGI receiveGI { get; set; } = ReceiveGI.Lightmaps;
-        public int subMeshStartIndex => 0;
         protected override Bounds LocalDrawBounds(out bool has)
         {
             var mf = GetComponent<MeshFilter>();
@@ -177,10 +155,7 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
-        public bool forceMatrixRecalculationPerRender { get; set; }
 
-        public float GetBlendShapeWeight(int index) => index >= 0 && index < _blend.Length ? _blend[index] : 0f;
         public void SetBlendShapeWeight(int index, float value)
         {
             if (index < 0) return;
@@ -298,11 +273,7 @@ namespace UnityEngine
         }
         public Sprite sprite { get; set; }
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
         protected override Bounds LocalDrawBounds(out bool has)
         {
             has = sprite;
@@ -318,19 +289,10 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-        public float cameraVelocityScale { get; set; }
-        public float normalDirection { get; set; } = 1f;
-        public float sortingFudge { get; set; }
-        public float minParticleSize { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
-        public ParticleSystemSortMode sortMode { get; set; }
         public ParticleSystemRenderSpace alignment { get; set; }
         public Vector3 pivot { get; set; }
         public Mesh mesh { get; set; }
-        public Material trailMaterial { get; set; }
-        public bool enableGPUInstancing { get; set; } = true;
-        public bool allowRoll { get; set; } = true;
-        public int meshCount => mesh ? 1 : 0;
         protected override Bounds LocalDrawBounds(out bool has)
         {
             has = true;

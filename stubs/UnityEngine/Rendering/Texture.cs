@@ -11,17 +11,11 @@ namespace UnityEngine
         public virtual int width { get => _width; set => _width = value; }
         public virtual int height { get => _height; set => _height = value; }
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeW { get => wrapMode; set => wrapMode = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => true;
-        public Vector2 texelSize => new Vector2(_width > 0 ? 1f / _width : 0f, _height > 0 ? 1f / _height : 0f);
         public uint updateCount { get; protected set; }
-        public void IncrementUpdateCount() => updateCount++;
         protected static int MipCount(int w, int h) { int n = 1, m = Math.Max(w, h); while (m > 1) { m >>= 1; n++; } return n; }
     }
 
@@ -51,9 +45,6 @@ namespace UnityEngine
         public override bool isReadable => readable;
         public override int width { get => _width; set => throw new NotSupportedException("Texture2D.width is read-only"); }
         public override int height { get => _height; set => throw new NotSupportedException("Texture2D.height is read-only"); }
-        public bool alphaIsTransparency { get; set; }
-        public int requestedMipmapLevel { get; set; }
-        public bool streamingMipmaps { get; set; }
 
         static Texture2D Solid(ref Texture2D slot, string n, Color32 c)
         {
@@ -63,9 +54,6 @@ namespace UnityEngine
             return slot = t;
         }
         public static Texture2D whiteTexture => Solid(ref _white, "UnityWhite", new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => Solid(ref _black, "UnityBlack", new Color32(0, 0, 0, 255));
-        public static Texture2D grayTexture => Solid(ref _gray, "UnityGrey", new Color32(128, 128, 128, 255));
-        public static Texture2D normalTexture => Solid(ref _normal, "UnityNormalMap", new Color32(128, 128, 255, 255));
 
         void CheckReadable() { if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable"); }
         int Wrap(int v, int n)
@@ -270,15 +258,8 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public bool isPowerOfTwo { get; set; }
-        public bool IsCreated() => created;
         public bool Create() { created = true; return true; }
         public void Release() { created = false; }
-        public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
         {
@@ -291,6 +272,5 @@ namespace UnityEngine
             t.Create();
             return t;
         }
-        public static void ReleaseTemporary(RenderTexture temp) { if (temp && !pool.Contains(temp)) pool.Add(temp); }
     }
 }

@@ -22,8 +22,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex => m_Data?.buildIndex ?? -1;
         public bool isLoaded => m_Data != null && m_Data.isLoaded;
         public bool isDirty => m_Data != null && m_Data.isDirty;
-        public bool isSubScene { get; set; }
-        public int rootCount => Roots().Count();
         public bool IsValid() => m_Data != null;
 
         internal IEnumerable<GameObject> Roots()

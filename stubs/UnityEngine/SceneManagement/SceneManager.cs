@@ -55,15 +55,9 @@ namespace UnityEngine.SceneManagement
         internal static Scene.Data ActiveData => s_Active;
         internal static Scene.Data DdolScene => s_Ddol;
 
-        public static int sceneCount => s_Scenes.Count;
-        public static int loadedSceneCount => s_Scenes.Count(s => s.isLoaded);
-        public static int sceneCountInBuildSettings => BuildSceneNames.Count;
         public static Scene GetActiveScene() => new Scene(s_Active);
-        public static Scene GetSceneAt(int index) => new Scene(s_Scenes[index]);
         public static Scene GetSceneByName(string name) => new Scene(s_Scenes.FirstOrDefault(s => s.name == name));
-        public static Scene GetSceneByPath(string path) => new Scene(s_Scenes.FirstOrDefault(s => s.path == path));
         public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Scenes.FirstOrDefault(s => s.buildIndex == buildIndex));
-        public static Scene GetSceneByHandle(int handle) => new Scene(s_Scenes.FirstOrDefault(s => s.handle == handle));
         internal static Scene DontDestroyOnLoadScene => new Scene(s_Ddol);
 
         public static bool SetActiveScene(Scene scene)

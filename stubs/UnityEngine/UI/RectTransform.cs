@@ -98,7 +98,6 @@ namespace UnityEngine
             var m = localToWorldMatrix;
             for (int i = 0; i < 4; i++) corners[i] = m.MultiplyPoint3x4(corners[i]);
         }
-        public void ForceUpdateRectTransforms() { }
 
         // UI components turn their GameObject's Transform into a RectTransform, as Unity does when one is added.
         internal static RectTransform Ensure(GameObject go)

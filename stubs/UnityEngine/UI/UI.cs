@@ -7,13 +7,10 @@ namespace UnityEngine
     public partial class CanvasRenderer : Component
     {
         public CanvasRenderer() { RectTransform.Ensure(gameObject); }
-        public bool cull { get; set; }
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public Color GetColor() => color;
         public void SetColor(Color c) => color = c;
-        public float GetAlpha() => color.a;
-        public void SetAlpha(float a) => alpha = a;
     }
 }
 
@@ -29,17 +26,10 @@ namespace UnityEngine.UI
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
         public int targetDisplay { get; set; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public bool isRootCanvas => !transform.parent || !transform.parent.GetComponentInParent<Canvas>();
-        public Canvas rootCanvas { get { Canvas c = this; for (var t = transform.parent; t; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p) c = p; } return c; } }
         public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
-        public static void ForceUpdateCanvases() { }
     }
 
     public partial class CanvasScaler : UnityEngine.Behaviour
@@ -53,10 +43,6 @@ namespace UnityEngine.UI
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public Unit physicalUnit { get; set; } = Unit.Points;
-        public float fallbackScreenDPI { get; set; } = 96f;
-        public float defaultSpriteDPI { get; set; } = 96f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
 
         // The canvas scale this scaler gives for the current screen (Unity's width/height log blend for ScaleWithScreenSize).
         internal static float FactorFor(CanvasScaler s)
@@ -87,26 +73,15 @@ namespace UnityEngine.UI
         Material _material;
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public bool raycastTarget { get; set; } = true;
-        public Vector4 raycastPadding { get; set; }
         public virtual Material material { get => _material ? _material : defaultGraphicMaterial; set => _material = value; }
-        public virtual Material materialForRendering => material;
         public virtual Texture mainTexture => Texture2D.whiteTexture;
         public RectTransform rectTransform => RectTransform.Ensure(gameObject);
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public int depth => -1;
-        public void SetAllDirty() { }
-        public void SetVerticesDirty() { }
-        public void SetMaterialDirty() { }
-        public void SetLayoutDirty() { }
-        public void SetNativeSize() { }
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => color = targetColor;
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { var c = color; c.a = alpha; color = c; }
     }
 
     public partial class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public partial class Text : MaskableGraphic
@@ -118,14 +93,9 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
-        public bool alignByGeometry { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
         public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
         public float lineSpacing { get; set; } = 1f;
-        public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
         public override Texture mainTexture => null;
         // Layout estimate: about half an em per character, one line per newline.
         public float preferredWidth => (_text.Split('\n').Max(l => l.Length)) * fontSize * 0.5f;
@@ -140,14 +110,7 @@ namespace UnityEngine.UI
         public Sprite overrideSprite { get => _override ? _override : sprite; set => _override = value; }
         Sprite _override;
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get => _fill; set => _fill = Mathf.Clamp01(value); }
         float _fill = 1f;
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
-        public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public override Texture mainTexture => overrideSprite ? overrideSprite.texture : base.mainTexture;
     }
 
