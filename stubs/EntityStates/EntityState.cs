@@ -4,7 +4,6 @@ using RoR2;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
 
     public partial class EntityState
     {
@@ -24,7 +23,6 @@ namespace EntityStates
         public virtual void OnExit() { }
         public virtual void FixedUpdate() { fixedAge += Time.fixedDeltaTime; }
         public virtual void Update() { age += Time.deltaTime; }
-        public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
     }
 
     public class Uninitialized : EntityState { }
@@ -42,13 +40,4 @@ namespace EntityStates
         }
     }
 
-    public class GenericCharacterSpawnState : BaseState
-    {
-        public float duration = 0f;
-        public override void FixedUpdate()
-        {
-            base.FixedUpdate();
-            if (fixedAge >= duration) outer.SetNextStateToMain();
-        }
-    }
 }

@@ -78,7 +78,6 @@ namespace UnityEngine.Rendering.PostProcessing
             return c;
         }
     }
-    public sealed class PostProcessRenderContext { public Camera camera; }
 
     public sealed class ColorGrading : PostProcessEffectSettings
     {
@@ -210,6 +209,5 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public sealed class PostProcessLayer : MonoBehaviour
     {
-        public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
     }
 }

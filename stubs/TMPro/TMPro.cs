@@ -16,8 +16,6 @@ namespace TMPro
         Converted = 65535
     }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 
     public partial class TMP_Asset : ScriptableObject
     {
@@ -44,7 +42,6 @@ namespace TMPro
         public void SetText(string t) => text = t;
         public void SetText(string format, float arg0) => text = format.Replace("{0}", arg0.ToString(System.Globalization.CultureInfo.InvariantCulture));
         public TMP_FontAsset font { get; set; }
-        public Material fontSharedMaterial { get; set; }
         public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;

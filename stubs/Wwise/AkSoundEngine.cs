@@ -53,7 +53,6 @@ public static partial class AkSoundEngine
         Console.Out.WriteLine("[Sound] in-memory bank #" + bankId + " loaded (" + inMemoryBankSize + " bytes)");
         return AKRESULT.AK_Success;
     }
-    public static AKRESULT UnloadBank(string bankName, IntPtr inMemoryBankPtr) => LoadedBanks.Remove(bankName) ? AKRESULT.AK_Success : AKRESULT.AK_IDNotFound;
     public static AKRESULT SetRTPCValue(string rtpcName, float value, UnityEngine.GameObject gameObject) => AKRESULT.AK_Success;
     public static AKRESULT SetRTPCValue(string rtpcName, float value) => AKRESULT.AK_Success;
     public static AKRESULT SetState(string stateGroup, string state) => AKRESULT.AK_Success;
@@ -66,8 +65,3 @@ public static class AkCallbackManager
     public delegate void EventCallback(object in_cookie, int in_type, object in_info);
 }
 
-public static class AkBankManager
-{
-    public static void LoadBank(string name, bool decodeBank, bool saveDecodedBank) => AkSoundEngine.LoadBank(name, out _);
-    public static void UnloadBank(string name) => AkSoundEngine.UnloadBank(name, IntPtr.Zero);
-}

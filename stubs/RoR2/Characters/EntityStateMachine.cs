@@ -35,8 +35,6 @@ namespace RoR2
             }
         }
 
-        public void SetNextState(EntityState newNextState) { if (newNextState != null) newNextState.outer = this; nextState = newNextState; }
-        public void SetNextStateToMain() { var m = Make(mainStateType); if (m != null) SetNextState(m); }
         public void SetState(EntityState newState)
         {
             if (newState == null) return;

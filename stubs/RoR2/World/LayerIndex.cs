@@ -23,8 +23,6 @@ namespace RoR2
         public static readonly LayerIndex world = new LayerIndex("World", 11);
         public static readonly LayerIndex pickups = new LayerIndex("Pickups", 12);
         public static readonly LayerIndex entity = new LayerIndex("Entity", 14);
-        public static readonly LayerIndex entityPrecise = new LayerIndex("EntityPrecise", 17);
-        public static readonly LayerIndex fakeActor = new LayerIndex("Fake Actor", 18);
         public static readonly LayerIndex interactable = new LayerIndex("Interactable", 19);
         public static readonly LayerIndex postProcess = new LayerIndex("PostProcess", 20);
         public static readonly LayerIndex playerBody = new LayerIndex("PlayerBody", 22);

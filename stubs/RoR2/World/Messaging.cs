@@ -29,20 +29,6 @@ namespace RoR2
             }
         }
 
-        public class UserChatMessage : ChatMessageBase
-        {
-            public GameObject sender;
-            public string text;
-            public override string ConstructChatString() => (sender ? sender.name : "?") + ": " + text;
-        }
-
-        public class NpcChatMessage : ChatMessageBase
-        {
-            public string baseToken;
-            public GameObject sender;
-            public override string ConstructChatString() => Language.GetString(baseToken);
-        }
-
         // Adds a line to the local chat; the host prints it.
         public static void AddMessage(string message)
         {
@@ -63,7 +49,6 @@ namespace RoR2
 
     public partial class Language
     {
-        public static Language currentLanguage { get; } = new Language { name = "en" };
         public string name;
 
         // English strings of the vanilla tokens the stand-in game shows.

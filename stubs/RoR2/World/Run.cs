@@ -170,14 +170,12 @@ namespace RoR2
         }
     }
 
-    public enum DifficultyIndex { Invalid = -1, Easy = 0, Normal = 1, Hard = 2 }
 
     public partial class Stage : MonoBehaviour
     {
         public static Stage instance { get; private set; }
         public static event Action<Stage> onStageStartGlobal;
         public static event Action<Stage> onServerStageBegin;
-        public static event Action<Stage> onServerStageComplete;
         // Raised after the stage put the player's body down.
         public static event Action<Stage, CharacterBody> onPlayerSpawnedGlobal;
 

@@ -12,7 +12,6 @@ namespace RoR2
     public partial class SceneDef : ScriptableObject
     {
         public SceneIndex sceneDefIndex = SceneIndex.Invalid;
-        public string baseSceneNameOverride;
         public string cachedName;
         public SceneType sceneType;
         public bool isOfflineScene;
@@ -29,7 +28,6 @@ namespace RoR2
         public MusicTrackDef bossTrack;
         public SceneCollection destinationsGroup;
         public SceneCollection loopedDestinationsGroup;
-        public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
         public override string ToString() => cachedName ?? base.ToString();
     }
 

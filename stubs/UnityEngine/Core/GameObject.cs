@@ -166,6 +166,5 @@ namespace UnityEngine
                 if (go.name == name && go.activeInHierarchy && go.RootGo.m_Scene.isLoaded) return go;
             return null;
         }
-        public static GameObject FindGameObjectWithTag(string tag) => Engine.Objects.FirstOrDefault(g => g.m_Tag == tag && g.activeInHierarchy);
     }
 }

@@ -43,7 +43,6 @@ namespace UnityEngine
         public Plane flipped => new Plane(-m_Normal, -m_Distance);
 
         public void Translate(Vector3 translation) { m_Distance += Vector3.Dot(m_Normal, translation); }
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
         public bool Raycast(Ray ray, out float enter)
         {
             float vdot = Vector3.Dot(ray.direction, m_Normal), ndot = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;

@@ -63,7 +63,6 @@ namespace UnityEngine.Networking
         public int ReadInt32() => (int)(uint)GetLE(4);
         public uint ReadUInt32() => (uint)GetLE(4);
         public long ReadInt64() => (long)GetLE(8);
-        public ulong ReadUInt64() => GetLE(8);
         public float ReadSingle() => BitConverter.ToSingle(BitConverter.GetBytes(ReadUInt32()), 0);
         public bool ReadBoolean() => Get() == 1;
 

@@ -10,7 +10,6 @@ namespace UnityEngine.Networking
         public static bool active { get; set; } = true;
         // Spawned objects by netId (shared with ClientScene: the host sees one world).
         public static Dictionary<NetworkInstanceId, NetworkIdentity> objects { get; } = new Dictionary<NetworkInstanceId, NetworkIdentity>();
-        public static List<NetworkConnection> connections { get; } = new List<NetworkConnection> { NetworkConnection.Local };
         static uint nextNetId = 1;
 
         // Gives the object's NetworkIdentity a netId and runs OnStartServer then OnStartClient
@@ -85,7 +84,6 @@ namespace UnityEngine.Networking
 
         // Messages on a single host go nowhere else: they are counted and handed to registered handlers.
         static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
-        public static bool SendToAll(short msgType, MessageBase msg) { Deliver(handlers, msgType, msg, NetworkConnection.Local); return true; }
         internal static void Deliver(Dictionary<short, NetworkMessageDelegate> table, short msgType, MessageBase msg, NetworkConnection conn)
         {
             if (!table.TryGetValue(msgType, out var h)) return;

@@ -464,10 +464,7 @@ namespace UnityEngine
         }
     }
 
-    [Flags]
-    public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
 
-    public enum PhysicMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Maximum = 3 }
 
     public partial class PhysicMaterial : Object
     {

@@ -8,8 +8,6 @@ namespace UnityEngine
         None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14,
         FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126
     }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
 
     public partial class Rigidbody : Component
     {
@@ -31,8 +29,6 @@ namespace UnityEngine
         public float sleepThreshold { get; set; } = 0.005f;
         public RigidbodyConstraints constraints { get; set; }
         public Vector3 centerOfMass { get; set; }
-        public Vector3 inertiaTensor { get; set; } = new Vector3(1f, 1f, 1f);
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public bool freezeRotation
         {

@@ -5,8 +5,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
 
     public partial class Camera : Behaviour
     {
@@ -166,9 +164,7 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
 
-    public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
 
     public partial class Light : Behaviour
     {
@@ -181,7 +177,6 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
         public uint renderingLayerMask { get; set; } = 1;
         public Texture cookie { get; set; }
-        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
 
         public static Light[] GetLights(LightType type, int layer)
         {
@@ -189,5 +184,4 @@ namespace UnityEngine
         }
     }
 
-    public partial class Flare : Object { }
 }

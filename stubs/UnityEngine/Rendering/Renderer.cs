@@ -109,7 +109,6 @@ namespace UnityEngine
         }
     }
 
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
 
     public partial class MeshRenderer : Renderer
     {
@@ -121,7 +120,6 @@ namespace UnityEngine
             return has ? m.bounds : default;
         }
     }
-    public enum ReceiveGI { Lightmaps = 1, LightProbes = 2 }
 
     public partial class MeshFilter : Component
     {
@@ -260,8 +258,6 @@ namespace UnityEngine
         }
     }
 
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
 
     public partial class SpriteRenderer : Renderer
     {
@@ -281,7 +277,6 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
 
     public partial class ParticleSystemRenderer : Renderer

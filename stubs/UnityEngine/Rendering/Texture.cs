@@ -21,7 +21,7 @@ namespace UnityEngine
 
     public partial class Texture2D : Texture
     {
-        static Texture2D _white, _black, _gray, _normal;
+        static Texture2D _white, _black, _gray;
         internal Color32[] px = new Color32[0];
         bool mips;
         bool readable = true;

@@ -16,7 +16,6 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public partial class Canvas : UnityEngine.Behaviour
     {
@@ -105,7 +104,6 @@ namespace UnityEngine.UI
     public partial class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite { get; set; }
         public Sprite overrideSprite { get => _override ? _override : sprite; set => _override = value; }
         Sprite _override;
