@@ -92,20 +92,20 @@ namespace Tests
         [Fact]
         public void MadaraTakesTheVantageByStandingStillAndOnlyMadaraCan()
         {
-            var run = new HostRun().Run("start", "run", "body MadaraBody", "stage pelvitia", "goto -62 151.7 131", "wait 8");
+            var run = new HostRun().Run("start", "run", "body MadaraBody", "stage pelvitia", "goto -62 151.2 132.6", "wait 8");
             Assert.NotNull(run.Line("EGG AUTO MAD-EGG MadaraBody stood still at the vantage"));
             Assert.NotNull(run.Line("EGG START MAD-EGG seat 0 body MadaraBody"));
             Assert.NotNull(run.Line("EGG VOICE MadaraVillage on MadaraBody"));
             Assert.Contains("[Sound] Play_Pelvitia05_MadaraVillage on MadaraBody(Clone)", run.Lines);
 
             int from = run.Lines.Count;
-            run.Run("body CommandoBody", "stage pelvitia", "goto -62 151.7 131", "wait 8", "interact");
+            run.Run("body CommandoBody", "stage pelvitia", "goto -62 151.2 132.6", "wait 8", "interact");
             Assert.Equal(0, After(run, from, "EGG AUTO MAD-EGG"));
             Assert.Equal(0, After(run, from, "EGG START MAD-EGG"));
             Assert.Equal("Disabled", Usable(run, "MAD-EGG"));
 
             var quiet = new HostRun().Config("[Discoveries06]", "MadaraMonumentLine = false")
-                .Run("start", "run", "body MadaraBody", "stage pelvitia", "goto -62 151.7 131", "wait 8");
+                .Run("start", "run", "body MadaraBody", "stage pelvitia", "goto -62 151.2 132.6", "wait 8");
             Assert.NotNull(quiet.Line("EGG START MAD-EGG seat 0 body MadaraBody"));
             Assert.Null(quiet.Line("MadaraVillage"));
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -8,23 +7,7 @@ namespace Tests
 {
     public class EggTests
     {
-        // The placeholder village is flat ground at y = 0, with no stall floor, office or roof, so
-        // "egg" entries in this run's Locations.json set the eggs used here onto it (seats move along).
-        const string Moves =
-            "{ \"id\": \"ICH-EGG\", \"kind\": \"egg\", \"x\": -35.05, \"y\": 1.06, \"z\": -190.9 },"
-            + "{ \"id\": \"HAT-EGG\", \"kind\": \"egg\", \"x\": -335.195, \"y\": 0.9, \"z\": -38.027 },"
-            + "{ \"id\": \"HAT-CHAIR\", \"kind\": \"egg\", \"x\": -334.134, \"y\": 0.6, \"z\": -36.966 },"
-            + "{ \"id\": \"SURVEY-EGG\", \"kind\": \"egg\", \"x\": -4.36, \"y\": 0.8, \"z\": -6.23 }";
-
-        static HostRun Village(params string[] config)
-        {
-            var run = new HostRun().Config(config);
-            string path = Path.Combine(run.AssetDir, "Locations.json");
-            string text = File.Exists(path) ? File.ReadAllText(path) : "{ \"locations\": [] }";
-            int at = text.IndexOf('[', text.IndexOf("\"locations\"")) + 1;
-            File.WriteAllText(path, text.Insert(at, Moves + (text.Substring(at).TrimStart().StartsWith("]") ? "" : ",")));
-            return run.Run("start", "run");
-        }
+        static HostRun Village(params string[] config) => new HostRun().Config(config).Run("start", "run");
 
         static dynamic Egg(HostRun run, string id) => run.Static("DorroRa.EggNet", "Egg", id);
 
@@ -36,15 +19,14 @@ namespace Tests
         static bool Lit(HostRun run, string id) => Egg(run, id).GetComponent(run.Type("RoR2.Highlight")).isOn;
 
         [Fact]
-        public void EggsSpawnOnThisStageWhereLocationsPutThem()
+        public void EggsSpawnOnThisStageWhereTheirDefsPutThem()
         {
             var run = Village().Run("stage pelvitia");
             Assert.NotNull(run.Line("PELVITIA EGGS defs=10 ICH-EGG,HAT-EGG,HAT-CHAIR,SURVEY-EGG,REG-EGG,"));
             Assert.NotNull(run.Line("PELVITIA EGG spawned 10 eggs"));
             Assert.Equal(10, ((IList)run.Static("DorroRa.PelvitiaEgg", "Live")).Count);
-            // The entry moved the egg and its seats by the same offset.
-            Assert.Equal("(-35.05, 1.06, -190.90)", (string)Egg(run, "ICH-EGG").transform.position.ToString("F2"));
-            Assert.Equal("(-37.51, 0.00, -191.05)", (string)run.Host.Call("EggNet.UseSpot", "ICH-EGG"));
+            Assert.Equal("(-35.05, 7.60, -190.90)", (string)Egg(run, "ICH-EGG").transform.position.ToString("F2"));
+            Assert.Equal("(-37.51, 6.54, -191.05)", (string)run.Host.Call("EggNet.UseSpot", "ICH-EGG"));
 
             var off = Village("[Discoveries]", "Enabled = false").Run("stage pelvitia");
             Assert.NotNull(off.Line("PELVITIA EGGS defs=10"));
@@ -68,7 +50,7 @@ namespace Tests
             run.Run("interact", "wait 2");
             string seat = (string)run.Host.Call("EggNet.SeatLine", "body");
             Assert.StartsWith("CommandoBody session=ICH-EGG/0 pose=Ramen w=1.00 ", seat);
-            Assert.EndsWith("foot=(-37.51, 0.00, -189.45)", seat);
+            Assert.EndsWith("foot=(-37.51, 6.54, -189.45)", seat);
             run.Run("wait 6");
             Assert.Matches(@"EGG COMPLETE ICH-EGG seat 0 body CommandoBody t=7\.5\d$", run.Line("EGG COMPLETE"));
             uint master = run.Host.Body.master.netId.Value;

@@ -31,7 +31,7 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(baked.AssetDir, "pelvitia_air.nodes.json")));
             // The flags land where the code puts them: the teleporter sites, the roofs, the gate road.
             Assert.Equal(10, Flagged(baked, "TeleporterOK"));
-            Assert.Contains("NoCharacterSpawn=" + 29 + " ", baked.Line("NAV roof/ledge nodes flagged"));
+            Assert.Contains("NoCharacterSpawn=" + 30 + " ", baked.Line("NAV roof/ledge nodes flagged"));
             Assert.True(Flagged(baked, "NoChestSpawn") >= 213);
 
             var loaded = new HostRun(after: baked).Run("start", "run", "stage pelvitia");

@@ -8,13 +8,13 @@ namespace Tests
     {
         static void AssertBuilt(HostRun run)
         {
-            foreach (var pack in new[] { "pelvitia_full.knp groups=6 hits=3", "pelvitia_arena.knp groups=1 hits=1", "pelvitia_training.knp groups=2 hits=1" })
+            foreach (var pack in new[] { "pelvitia_full.knp groups=9 hits=6", "pelvitia_arena.knp groups=1 hits=1", "pelvitia_training.knp groups=2 hits=1" })
                 Assert.Contains(run.Lines, l => l.Contains("PELVITIA PACK loaded " + pack));
-            // Nine pack groups; five hulls and the ground patch collider; the river keeps the
+            // Twelve pack groups; eight hulls and the ground patch collider; the river keeps the
             // triangles no door, render cut or plaza card took.
             string build = run.Line("PELVITIA BUILD groups=");
-            Assert.Contains("groups=9 ", build);
-            Assert.Contains("colliders=6 ", build);
+            Assert.Contains("groups=12 ", build);
+            Assert.Contains("colliders=9 ", build);
             Assert.Contains("waterTris=" + run.Static("DorroRa.Water", "SurfaceTris"), build);
             Assert.NotNull(run.Line("PELVITIA TIME loader_done"));
             Assert.Equal("pelvitia", (string)((dynamic)run.Static("UnityEngine.SceneManagement.SceneManager", "GetActiveScene")).name);
@@ -23,9 +23,9 @@ namespace Tests
             var names = Enumerable.Range(0, (int)render.childCount).Select(i => (string)render.GetChild(i).name).ToList();
             // One renderer per group with triangles left (the training floor all went into plaza cards).
             Assert.Contains("draws=" + names.Count(n => n != "plazacard") + " ", build);
-            Assert.Equal(8, names.Count(n => n != "plazacard"));
+            Assert.Equal(11, names.Count(n => n != "plazacard"));
             Assert.Contains("sky_4", names);
-            Assert.Equal(6, (int)root.transform.Find("Collision").childCount);
+            Assert.Equal(9, (int)root.transform.Find("Collision").childCount);
             foreach (var part in new[] { "TraversalPads_reconstructed", "RockBackFill_reconstructed", "Location_main_gate", "Sun" })
                 Assert.NotNull(root.transform.Find(part));
             Assert.True((int)root.transform.childCount > 20);
@@ -60,7 +60,7 @@ namespace Tests
         {
             var run = new HostRun().Config("[Stage]", "Packs = pelvitia_full.knp;nothere.knp").Run("start", "run", "stage pelvitia");
             Assert.NotNull(run.Line("PELVITIA PACK missing nothere.knp"));
-            Assert.Contains("groups=6 ", run.Line("PELVITIA BUILD groups="));
+            Assert.Contains("groups=9 ", run.Line("PELVITIA BUILD groups="));
 
             var bad = new HostRun().Config("[Stage]", "Packs = bad.knp;pelvitia_full.knp");
             File.WriteAllText(Path.Combine(bad.AssetDir, "bad.knp"), "KNP0 not a pack");
