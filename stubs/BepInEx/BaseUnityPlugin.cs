@@ -37,24 +37,16 @@ namespace BepInEx
             this.Flags = Flags;
             MinimumVersion = new Version();
         }
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID)
-        {
-            MinimumVersion = new Version(MinimumDependencyVersion);
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInIncompatibility : Attribute
     {
-        public string IncompatibilityGUID { get; protected set; }
-        public BepInIncompatibility(string IncompatibilityGUID) { this.IncompatibilityGUID = IncompatibilityGUID; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public string ProcessName { get; protected set; }
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
     }
 
     public class PluginInfo
@@ -73,7 +65,6 @@ namespace BepInEx
     {
         public static BepInPlugin GetMetadata(Type pluginType) =>
             (BepInPlugin)pluginType.GetCustomAttributes(typeof(BepInPlugin), false).FirstOrDefault();
-        public static BepInPlugin GetMetadata(object plugin) => GetMetadata(plugin.GetType());
         public static T[] GetAttributes<T>(Type pluginType) where T : Attribute =>
             pluginType.GetCustomAttributes(typeof(T), true).Cast<T>().ToArray();
         public static IEnumerable<BepInDependency> GetDependencies(Type plugin) => GetAttributes<BepInDependency>(plugin);

@@ -12,12 +12,9 @@ namespace EntityStates
         public float age;
         public GameObject gameObject => outer ? outer.gameObject : null;
         public Transform transform => outer ? outer.transform : null;
-        public CharacterBody characterBody => outer ? outer.GetComponent<CharacterBody>() : null;
-        public CharacterMotor characterMotor => outer ? outer.GetComponent<CharacterMotor>() : null;
         public CharacterDirection characterDirection => outer ? outer.GetComponent<CharacterDirection>() : null;
         public InputBank inputBank => outer ? outer.GetComponent<InputBank>() : null;
         public HealthComponent healthComponent => outer ? outer.GetComponent<HealthComponent>() : null;
-        public bool isAuthority => true;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }

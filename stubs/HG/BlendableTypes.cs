@@ -9,7 +9,6 @@ namespace HG.BlendableTypes
         public float alpha;
         public BlendableFloat(float value, float alpha = 1f) { this.value = value; this.alpha = alpha; }
         public static implicit operator BlendableFloat(float v) => new BlendableFloat(v, 1f);
-        public static implicit operator float(BlendableFloat b) => b.value;
         public override string ToString() => value + " (alpha " + alpha + ")";
     }
 
@@ -19,7 +18,6 @@ namespace HG.BlendableTypes
         public float alpha;
         public BlendableVector3(Vector3 value, float alpha = 1f) { this.value = value; this.alpha = alpha; }
         public static implicit operator BlendableVector3(Vector3 v) => new BlendableVector3(v, 1f);
-        public static implicit operator Vector3(BlendableVector3 b) => b.value;
         public override string ToString() => value + " (alpha " + alpha + ")";
     }
 
@@ -29,6 +27,5 @@ namespace HG.BlendableTypes
         public float alpha;
         public BlendableBool(bool value, float alpha = 1f) { this.value = value; this.alpha = alpha; }
         public static implicit operator BlendableBool(bool v) => new BlendableBool(v, 1f);
-        public static implicit operator bool(BlendableBool b) => b.value;
     }
 }

@@ -22,7 +22,6 @@ namespace KinematicCharacterController
         public Quaternion InitialSimulationRotation { get; private set; } = Quaternion.identity;
         public float MustUnground { get; private set; }
         public bool MustUngroundOrNot => MustUnground > 0f;
-        public Vector3 Velocity => BaseVelocity;
 
         void Awake()
         {
@@ -36,20 +35,6 @@ namespace KinematicCharacterController
             transform.position = position;
             InitialSimulationPosition = position;
         }
-
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true)
-        {
-            transform.rotation = rotation;
-            InitialSimulationRotation = rotation;
-        }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true)
-        {
-            transform.SetPositionAndRotation(position, rotation);
-            InitialSimulationPosition = position;
-            InitialSimulationRotation = rotation;
-        }
-
 
         public void ForceUnground(float time = 0.1f)
         {

@@ -21,8 +21,6 @@ namespace R2API
             if (key == null) throw new System.ArgumentNullException(nameof(key));
             Table(language ?? "generic")[key] = value;
         }
-        public static void Add(Dictionary<string, string> tokenDictionary) { foreach (var kv in tokenDictionary) Add(kv.Key, kv.Value); }
-        public static void Add(Dictionary<string, string> tokenDictionary, string language) { foreach (var kv in tokenDictionary) Add(kv.Key, kv.Value, language); }
 
         // The text for token in language (falling back to "generic"); null when not added.
         public static string Lookup(string token, string language = "generic")

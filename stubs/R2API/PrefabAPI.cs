@@ -45,7 +45,6 @@ namespace R2API
             }
             return clone;
         }
-        public static GameObject InstantiateClone(this GameObject g, string nameToSet) => InstantiateClone(g, nameToSet, true);
 
     }
 }

@@ -13,11 +13,9 @@ namespace R2API
             public float baseJumpPowerAdd, jumpPowerMultAdd;
             public float baseDamageAdd, damageMultAdd;
             public float baseAttackSpeedAdd, attackSpeedMultAdd, attackSpeedReductionMultAdd;
-            public float critAdd, critDamageMultAdd;
+            public float critAdd;
             public float armorAdd;
             public float curseAdd;
-            public float cooldownMultAdd, cooldownReductionAdd;
-            public float primaryCooldownMultAdd, secondaryCooldownMultAdd, utilityCooldownMultAdd, specialCooldownMultAdd;
             public float sprintSpeedAdd;
             public float levelHealthAdd, levelRegenAdd, levelMoveSpeedAdd, levelJumpPowerAdd, levelDamageAdd, levelAttackSpeedAdd, levelCritAdd, levelArmorAdd, levelShieldAdd;
             public int jumpCountAdd;

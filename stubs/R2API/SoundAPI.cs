@@ -1,7 +1,6 @@
 // Stand-in for R2API's SoundAPI (sound banks accepted and logged; nothing is played) — not R2API's code.
 using System;
 using System.Collections.Generic;
-using System.IO;
 
 namespace R2API
 {
@@ -22,8 +21,6 @@ namespace R2API
                 Console.Out.WriteLine($"[Sound] bank {(name ?? "#" + id)} added ({bank.Length} bytes)");
                 return id;
             }
-            public static uint Add(string path) => Add(File.ReadAllBytes(path), Path.GetFileName(path));
-            public static bool Remove(uint id) => Loaded.RemoveAll(b => b.id == id) > 0;
         }
     }
 }

@@ -29,7 +29,6 @@ namespace BepInEx.Configuration
         public event EventHandler ConfigReloaded;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
@@ -40,21 +39,6 @@ namespace BepInEx.Configuration
         }
 
         public int Count { get { lock (ioLock) return entries.Count; } }
-        public ICollection<ConfigDefinition> Keys { get { lock (ioLock) return order.ToList(); } }
-        public ConfigEntryBase this[ConfigDefinition key] { get { lock (ioLock) return entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) { lock (ioLock) return entries.ContainsKey(key); }
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (ioLock)
-            {
-                entries.TryGetValue(configDefinition, out var e);
-                entry = e as ConfigEntry<T>;
-                return entry != null;
-            }
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -79,25 +63,8 @@ namespace BepInEx.Configuration
                 return entry;
             }
         }
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-            => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-
-        public bool Remove(ConfigDefinition key)
-        {
-            lock (ioLock)
-            {
-                order.Remove(key);
-                bool r = entries.Remove(key);
-                if (r && SaveOnConfigSet) Save();
-                return r;
-            }
-        }
-        public void Clear()
-        {
-            lock (ioLock) { entries.Clear(); order.Clear(); if (SaveOnConfigSet) Save(); }
-        }
 
         public void Reload()
         {

@@ -18,8 +18,6 @@ namespace BepInEx.Logging
 
     public interface ILogSource : IDisposable
     {
-        string SourceName { get; }
-        event EventHandler<LogEventArgs> LogEvent;
     }
 
     public class ManualLogSource : ILogSource

@@ -10,10 +10,6 @@ namespace MonoMod.RuntimeDetour
 {
     public interface IDetour : IDisposable
     {
-        bool IsValid { get; }
-        bool IsApplied { get; }
-        void Apply();
-        void Undo();
     }
 
     public partial class Hook : IDetour
@@ -29,10 +25,6 @@ namespace MonoMod.RuntimeDetour
         public bool IsApplied { get; private set; }
 
         public Hook(MethodBase from, MethodInfo to) : this(from, to, null, true) { }
-        public Hook(MethodBase from, MethodInfo to, object target) : this(from, to, target, true) { }
-        public Hook(MethodBase from, MethodInfo to, bool applyByDefault) : this(from, to, null, applyByDefault) { }
-        public Hook(MethodBase from, Delegate to) : this(from, to?.Method, to?.Target, true) { }
-        public Hook(MethodBase from, Delegate to, bool applyByDefault) : this(from, to?.Method, to?.Target, applyByDefault) { }
 
         public Hook(MethodBase from, MethodInfo to, object target, bool applyByDefault)
         {

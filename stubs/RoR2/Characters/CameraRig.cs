@@ -78,7 +78,6 @@ namespace RoR2
 
         public CharacterCameraParams cameraParams;
         public Transform cameraPivotTransform;
-        public int overrideCount => overrides.Count;
 
         public CharacterCameraParamsData currentCameraParamsData
         {

@@ -122,7 +122,6 @@ namespace RoR2
         static void Index(GameObject prefab, int i) { var b = prefab.GetComponent<CharacterBody>(); if (b) b.bodyIndex = (BodyIndex)i; }
 
         public static BodyIndex FindBodyIndex(string bodyName) { Ensure(); return bodyName != null && byName.TryGetValue(bodyName, out int i) ? (BodyIndex)i : BodyIndex.None; }
-        public static BodyIndex FindBodyIndex(GameObject bodyObject) => bodyObject ? FindBodyIndex(bodyObject.name.Replace("(Clone)", "")) : BodyIndex.None;
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
         public static GameObject GetBodyPrefab(BodyIndex index) { Ensure(); return index >= 0 && (int)index < prefabs.Count ? prefabs[(int)index] : null; }
 

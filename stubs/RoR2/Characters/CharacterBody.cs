@@ -59,7 +59,6 @@ namespace RoR2
         public bool outOfDanger { get; private set; } = true;
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool hasEffectiveAuthority => true;
-        public bool isAuthority => true;
 
         public CharacterMaster master { get; set; }
         public HealthComponent healthComponent { get; private set; }
@@ -83,8 +82,6 @@ namespace RoR2
             }
         }
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
-        public Vector3 aimOrigin => inputBank ? inputBank.aimOrigin : corePosition;
-        public float radius { get { var c = capsule ? capsule : GetComponent<CapsuleCollider>(); return c ? c.radius : 0.5f; } }
         // Moves the body so its feet stand at the given point (the game's spawn/teleport helpers do the same sum).
         public void SetFootPosition(Vector3 foot)
         {
@@ -125,15 +122,6 @@ namespace RoR2
             buffs[i]--;
             OnBuffsChanged();
         }
-        public void SetBuffCount(BuffIndex index, int count)
-        {
-            int i = (int)index;
-            if (index == BuffIndex.None) return;
-            if (i >= Buffs().Length) Array.Resize(ref buffs, i + 1);
-            if (buffs[i] == count) return;
-            buffs[i] = Math.Max(0, count);
-            OnBuffsChanged();
-        }
         public void AddTimedBuff(BuffDef def, float duration) { if (def) AddTimedBuff(def.buffIndex, duration); }
         public void AddTimedBuff(BuffIndex index, float duration)
         {
@@ -151,15 +139,8 @@ namespace RoR2
             timedBuffs.Add(new TimedBuff { buffIndex = index, timer = duration });
             AddBuff(index);
         }
-        public void ClearTimedBuffs(BuffDef def) { if (def) ClearTimedBuffs(def.buffIndex); }
-        public void ClearTimedBuffs(BuffIndex index)
-        {
-            for (int k = timedBuffs.Count - 1; k >= 0; k--)
-                if (timedBuffs[k].buffIndex == index) { timedBuffs.RemoveAt(k); RemoveBuff(index); }
-        }
         public bool HasBuff(BuffDef def) => def && HasBuff(def.buffIndex);
         public bool HasBuff(BuffIndex index) => GetBuffCount(index) > 0;
-        public int GetBuffCount(BuffDef def) => def ? GetBuffCount(def.buffIndex) : 0;
         public int GetBuffCount(BuffIndex index) => index >= 0 && (int)index < buffs.Length ? buffs[(int)index] : 0;
         public IEnumerable<BuffIndex> activeBuffsList
         {
@@ -267,7 +248,5 @@ namespace RoR2
             UpdateCombatFlags();
             if (statsDirty) RecalculateStats();
         }
-
-        public string GetDisplayName() => Language.GetString(baseNameToken);
     }
 }

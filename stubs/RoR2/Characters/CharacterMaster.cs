@@ -28,7 +28,6 @@ namespace RoR2
         void Start() { onStartGlobal?.Invoke(this); }
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstanceObject ? bodyInstanceObject : null;
 
         // Makes the body from bodyPrefab with its feet at `position`, links it to this master and spawns it on the network.
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
@@ -100,7 +99,6 @@ namespace RoR2
             set => masterLink = value;
         }
         public CharacterBody body => master ? master.GetBody() : null;
-        public bool isConnected => true;
 
         void Awake()
         {

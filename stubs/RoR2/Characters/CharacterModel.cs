@@ -1,12 +1,10 @@
 // Stand-in for RoR2's CharacterModel, ModelLocator, ChildLocator and item display rules — not the game's code.
 using System;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace RoR2
 {
     public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
-    [Flags] public enum LimbFlags { None = 0, Head = 1, RightArm = 2, LeftArm = 4, RightCalf = 8, LeftCalf = 16 }
 
     [Serializable]
     public partial struct ItemDisplayRule
@@ -24,7 +22,6 @@ namespace RoR2
     {
         public ItemDisplayRule[] rules;
         public static readonly DisplayRuleGroup empty = default;
-        public bool isEmpty => rules == null || rules.Length == 0;
     }
 
     public partial class ItemDisplayRuleSet : ScriptableObject
@@ -43,11 +40,6 @@ namespace RoR2
             foreach (var n in namedRuleGroups)
                 if (typeof(RoR2Content.Equipment).GetField(n.equipmentName)?.GetValue(null) is EquipmentDef d && d
                     && d.equipmentIndex == equipmentIndex && equipmentIndex != EquipmentIndex.None) return n.displayRuleGroup;
-            return DisplayRuleGroup.empty;
-        }
-        public DisplayRuleGroup FindDisplayRuleGroup(Object keyAsset)
-        {
-            foreach (var g in keyAssetRuleGroups) if (g.keyAsset && g.keyAsset == keyAsset) return g.displayRuleGroup;
             return DisplayRuleGroup.empty;
         }
     }
@@ -109,6 +101,5 @@ namespace RoR2
             return -1;
         }
         public Transform FindChild(string childName) { int i = FindChildIndex(childName); return i < 0 ? null : transformPairs[i].transform; }
-        public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
     }
 }

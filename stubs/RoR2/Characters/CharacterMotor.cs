@@ -26,7 +26,6 @@ namespace RoR2
         public Vector3 velocity;
         public Vector3 rootMotion;
         public Vector3 moveDirection;
-        public float mass = 100f;
         public float airControl = 0.25f;
         public bool disableAirControlUntilCollision;
         public bool useGravity = true;
@@ -43,28 +42,6 @@ namespace RoR2
         {
             if (!body) body = GetComponent<CharacterBody>();
             if (!Motor) Motor = GetComponent<KinematicCharacterMotor>();
-        }
-
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
-        {
-            if (mass <= 0f) return;
-            velocity += force / mass;
-            if (disableAirControlUntilCollision) this.disableAirControlUntilCollision = true;
-            if (velocity.y > 0f) Unground();
-        }
-
-        public void Jump(float horizontalMultiplier, float verticalMultiplier, bool vault = false)
-        {
-            float power = body ? body.jumpPower : 15f;
-            velocity = new Vector3(moveDirection.x * walkSpeed * horizontalMultiplier, power * verticalMultiplier, moveDirection.z * walkSpeed * horizontalMultiplier);
-            jumpCount++;
-            Unground();
-        }
-
-        void Unground()
-        {
-            isGrounded = false;
-            if (Motor) Motor.ForceUnground(0.1f);
         }
 
         Vector3 FootOffset()

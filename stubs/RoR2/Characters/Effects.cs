@@ -8,10 +8,8 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
         public Vector3 start;
         public EffectData() { }
-        public EffectData Clone() => (EffectData)MemberwiseClone();
     }
 
     public static partial class EffectManager
@@ -30,17 +28,6 @@ namespace RoR2
             Debug.Log("EffectManager: spawned effect " + effectPrefab.name + " at " + effectData.origin + " scale " + effectData.scale);
             Object.Destroy(go, effectLifetime);
             return go;
-        }
-
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
-            => SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
-        {
-            if (!obj) return;
-            var ml = obj.GetComponent<ModelLocator>();
-            var cl = ml && ml.modelTransform ? ml.modelTransform.GetComponent<ChildLocator>() : null;
-            var t = cl ? cl.FindChild(muzzleName) : null;
-            SimpleEffect(effectPrefab, t ? t.position : obj.transform.position, Quaternion.identity, transmit);
         }
     }
 }

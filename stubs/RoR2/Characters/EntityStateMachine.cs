@@ -64,7 +64,6 @@ namespace RoR2
     {
         public string typeName;
         public SerializableEntityStateType(Type stateType) { typeName = stateType?.AssemblyQualifiedName; }
-        public SerializableEntityStateType(string typeName) { this.typeName = typeName; }
         public Type stateType
         {
             get => string.IsNullOrEmpty(typeName) ? null : Type.GetType(typeName);

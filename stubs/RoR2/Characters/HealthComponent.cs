@@ -13,11 +13,8 @@ namespace RoR2
     public partial class DamageInfo
     {
         public float damage;
-        public bool crit;
         public GameObject attacker;
         public Vector3 position;
-        public Vector3 force;
-        public float procCoefficient = 1f;
         public DamageType damageType;
         public bool rejected;
     }
@@ -104,24 +101,10 @@ namespace RoR2
             }
         }
 
-        public float Heal(float amount, bool nonRegen = true)
-        {
-            if (!alive || amount <= 0f) return 0f;
-            float before = health;
-            health = Math.Min(fullHealth, health + amount);
-            return health - before;
-        }
-
         public void AddBarrier(float value)
         {
             if (!alive) return;
             barrier = Math.Min(fullBarrier, barrier + value);
-        }
-
-        public void Suicide(GameObject killerOverride = null)
-        {
-            if (!alive) return;
-            TakeDamage(new DamageInfo { damage = combinedHealth, attacker = killerOverride, damageType = DamageType.BypassArmor });
         }
 
         void FixedUpdate()

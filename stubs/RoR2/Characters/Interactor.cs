@@ -9,19 +9,14 @@ namespace RoR2
 
     public partial interface IInteractable
     {
-        string GetContextString(Interactor activator);
         Interactability GetInteractability(Interactor activator);
         void OnInteractionBegin(Interactor activator);
-        bool ShouldIgnoreSpherecastForInteractibility(Interactor activator);
         bool ShouldShowOnScanner();
-        bool ShouldProximityHighlight() => true;
         int GetInteractablePriority(Interactor activator) => 0;
-        bool ShouldSpawnLesserInteractionRewards(Interactor activator) => false;
     }
 
     public partial interface IDisplayNameProvider
     {
-        string GetDisplayName();
     }
 
     // Finds IInteractable components in reach (through EntityLocator when a collider carries one) and interacts with them.
@@ -127,8 +122,6 @@ namespace RoR2
             onInteractionGlobal?.Invoke(this, i, entity);
             return true;
         }
-
-        public bool AttemptInteraction() { var go = FindBestInteractableObject(); return go && AttemptInteraction(go); }
     }
 
     public partial class EntityLocator : MonoBehaviour

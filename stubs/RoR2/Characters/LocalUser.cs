@@ -33,11 +33,5 @@ namespace RoR2
             onUserSignIn?.Invoke(u);
             return u;
         }
-
-        public static void ClearLocalUsers()
-        {
-            foreach (var u in users) if (u.cameraRigController) Object.Destroy(u.cameraRigController.gameObject);
-            users.Clear();
-        }
     }
 }

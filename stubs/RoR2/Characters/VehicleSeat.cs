@@ -8,16 +8,7 @@ namespace RoR2
         public Transform seatPosition;
         public Transform exitPosition;
         public CharacterBody currentPassengerBody { get; private set; }
-        public event System.Action<GameObject> onPassengerEnter, onPassengerExit;
-
-        public void AssignPassenger(GameObject bodyObject)
-        {
-            var b = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            if (!b || currentPassengerBody) return;
-            currentPassengerBody = b;
-            Hold();
-            onPassengerEnter?.Invoke(bodyObject);
-        }
+        public event System.Action<GameObject> onPassengerExit;
 
         public void EjectPassenger()
         {

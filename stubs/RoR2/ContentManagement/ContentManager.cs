@@ -34,9 +34,7 @@ namespace RoR2.ContentManagement
 
     public partial struct ReadOnlyContentPack
     {
-        private readonly ContentPack src;
-        public ReadOnlyContentPack(ContentPack src) { this.src = src; }
-        public string identifier => src?.identifier;
+        public ReadOnlyContentPack(ContentPack src) { }
     }
 
     public static partial class ContentManager

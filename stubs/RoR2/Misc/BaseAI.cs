@@ -11,7 +11,6 @@ namespace RoR2.CharacterAI
             public readonly BaseAI owner;
             public Target(BaseAI owner) { this.owner = owner; }
             public GameObject gameObject { get; set; }
-            public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
             public HealthComponent healthComponent => gameObject ? gameObject.GetComponent<HealthComponent>() : null;
             public bool hasLoS;
             public void Reset() { gameObject = null; hasLoS = false; }

@@ -4,10 +4,6 @@ using UnityEngine;
 
 namespace RoR2.UI
 {
-    public partial class HGTextMeshProUGUI : MonoBehaviour
-    {
-        public string text = "";
-    }
 }
 
 namespace RoR2.UI.MainMenu
@@ -22,8 +18,6 @@ namespace RoR2.Skills
 {
     public partial class SkillDef : ScriptableObject
     {
-        public Sprite icon;
-        public SerializableEntityStateType activationState;
     }
 }
 
@@ -31,9 +25,6 @@ namespace RoR2.Stats
 {
     public partial class StatDef
     {
-        public readonly string name;
-        public StatDef() { name = ""; }
-        public StatDef(string name) { this.name = name; }
     }
 }
 
@@ -41,8 +32,6 @@ namespace RoR2.Projectile
 {
     public partial class ProjectileController : MonoBehaviour
     {
-        public GameObject owner;
-        public float procCoefficient = 1f;
     }
 }
 
@@ -60,7 +49,6 @@ namespace RoR2.CameraModes
         public class InstanceData
         {
             public PitchYawPair currentPitchYaw;
-            public Vector3 idealLocalCameraPos;
         }
         // Per-rig data, keyed by the CameraRigController (the game keeps its per-instance data in a dictionary).
         protected readonly Dictionary<object, InstanceData> instanceDataDictionary = new Dictionary<object, InstanceData>();
@@ -81,7 +69,6 @@ namespace RoR2.Audio
 {
     public partial class NetworkSoundEventDef : ScriptableObject
     {
-        public string eventName = "";
     }
 }
 

@@ -28,22 +28,6 @@ namespace RoR2.Navigation
             pending.Add(new PendingNode { position = position });
         }
 
-        public List<Vector3> GetNodes()
-        {
-            var l = new List<Vector3>(pending.Count);
-            foreach (var p in pending) l.Add(p.position);
-            return l;
-        }
-
-        public int nodeCount => pending.Count;
-
-        public void Clear() => pending.Clear();
-
-        public void SetNodeGate(int index, string gateName)
-        {
-            var p = pending[index]; p.gateName = gateName; pending[index] = p;
-        }
-
         // A node with nothing above it (on the world layer) gets NoCeiling.
         public void UpdateNoCeilingMasks()
         {

@@ -46,13 +46,6 @@ namespace RoR2.Navigation
         }
 
         [Serializable]
-        public struct LinkIndex
-        {
-            public int linkIndex;
-            public static readonly LinkIndex invalid = new LinkIndex { linkIndex = -1 };
-        }
-
-        [Serializable]
         public struct LinkListIndex
         {
             public int index;
@@ -91,8 +84,6 @@ namespace RoR2.Navigation
         [NonSerialized] private Node[] blockMapFor;
         private const float BlockSize = 16f;
 
-        public int nodeCount => nodes?.Length ?? 0;
-
         public static HullMask HullToMask(HullClassification hull) => (HullMask)(1 << (int)hull);
 
         // Replaces the whole graph (used by MapNodeGroup.Bake).
@@ -105,8 +96,6 @@ namespace RoR2.Navigation
             OnNodeCountChanged();
             RebuildBlockMap();
         }
-
-        public void Clear() => SetNodes(new Node[0], new Link[0], new List<string> { "" });
 
         public void OnNodeCountChanged()
         {
@@ -169,32 +158,6 @@ namespace RoR2.Navigation
             if (Valid(nodeIndex)) { position = nodes[nodeIndex.nodeIndex].position; return true; }
             position = Vector3.zero;
             return false;
-        }
-
-        public bool GetNodeFlags(NodeIndex nodeIndex, out NodeFlags flags)
-        {
-            if (Valid(nodeIndex)) { flags = nodes[nodeIndex.nodeIndex].flags; return true; }
-            flags = NodeFlags.None;
-            return false;
-        }
-
-        public bool GetNodeForbiddenHulls(NodeIndex nodeIndex, out HullMask hulls)
-        {
-            if (Valid(nodeIndex)) { hulls = nodes[nodeIndex.nodeIndex].forbiddenHulls; return true; }
-            hulls = HullMask.None;
-            return false;
-        }
-
-        public List<NodeIndex> GetActiveNodesForHullMask(HullMask hullMask)
-        {
-            var l = new List<NodeIndex>();
-            GetActiveNodesForHullMask(hullMask, l);
-            return l;
-        }
-
-        public void GetActiveNodesForHullMask(HullMask hullMask, List<NodeIndex> dest)
-        {
-            GetActiveNodesForHullMaskWithFlagConditions(hullMask, NodeFlags.None, NodeFlags.None, dest);
         }
 
         public List<NodeIndex> GetActiveNodesForHullMaskWithFlagConditions(HullMask hullMask, NodeFlags requiredFlags, NodeFlags forbiddenFlags)
@@ -267,20 +230,6 @@ namespace RoR2.Navigation
             }
         }
 
-        // Links leaving a node (A side), as stored in its link list.
-        public List<Link> GetLinksFrom(NodeIndex nodeIndex)
-        {
-            var l = new List<Link>();
-            if (!Valid(nodeIndex) || links == null) return l;
-            var lli = nodes[nodeIndex.nodeIndex].linkListIndex;
-            for (int k = 0; k < lli.size; k++)
-            {
-                int li = lli.index + k;
-                if (li >= 0 && li < links.Length) l.Add(links[li]);
-            }
-            return l;
-        }
-
         public bool IsGateOpen(string gateName)
         {
             EnsureDerived();
@@ -296,7 +245,6 @@ namespace RoR2.Navigation
             if (g <= 0 || g >= openGates.Length) return;
             openGates[g] = open;
         }
-
 
         // Registers a gate name (or finds it) and returns its index for nodes and links.
         public byte RegisterGateName(string gateName)

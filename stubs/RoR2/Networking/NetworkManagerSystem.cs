@@ -13,7 +13,6 @@ namespace RoR2.Networking
         public sealed class DoneOperation : IChangeSceneAsyncOperation
         {
             public bool isDone => true;
-            public bool allowSceneActivation { get; set; } = true;
         }
 
         public static new NetworkManagerSystem singleton => NetworkManager.singleton as NetworkManagerSystem;

@@ -10,12 +10,8 @@ namespace RoR2
         private readonly List<T> items = new List<T>();
         public int Count => items.Count;
         public int Length => items.Count;
-        public T this[int i] => items[i];
         public void Add(T[] newAssets) { if (newAssets != null) foreach (var a in newAssets) if (a != null && !items.Contains(a)) items.Add(a); }
-        public void Add(T asset) { if (asset != null && !items.Contains(asset)) items.Add(asset); }
-        public void Clear() => items.Clear();
         public void CopyFrom(NamedAssetCollection<T> src) { items.Clear(); items.AddRange(src.items); }
-        public T[] ToArray() => items.ToArray();
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -52,7 +48,6 @@ namespace RoR2
     public partial class MusicTrackDef : UnityEngine.ScriptableObject
     {
         public string cachedName;
-        public string comment;
     }
 
     // Runs the queued actions once the resource is made available (at once when it already is).

@@ -45,8 +45,6 @@ namespace RoR2
             return c.cards.Length - 1;
         }
 
-        public void Clear() => categories = new Category[0];
-
         public float SumAllWeightsInCategory(Category category)
         {
             float s = 0f;
@@ -122,7 +120,6 @@ namespace RoR2
 
     public partial class ExpansionDef : ScriptableObject
     {
-        public string nameToken;
     }
 
     public partial class ClassicStageInfo : MonoBehaviour
@@ -137,7 +134,6 @@ namespace RoR2
         [Serializable]
         public struct MonsterFamily
         {
-            public float selectionWeight;
         }
 
         public static ClassicStageInfo instance { get; private set; }

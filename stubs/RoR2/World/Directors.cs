@@ -20,7 +20,6 @@ namespace RoR2
         public static DirectorCore instance { get; private set; }
 
         private readonly List<NodeReference> occupiedNodes = new List<NodeReference>();
-        public IReadOnlyList<NodeReference> occupied => occupiedNodes;
 
         void OnEnable() { if (!instance) instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
@@ -252,16 +251,12 @@ namespace RoR2
         public class OnSpawnedServer
         {
             private event Action<GameObject> listeners;
-            public void AddListener(Action<GameObject> a) => listeners += a;
-            public void RemoveListener(Action<GameObject> a) => listeners -= a;
             public void Invoke(GameObject go) => listeners?.Invoke(go);
         }
 
         public class OnSpawnedWithDirectorServer
         {
             private event Action<GameObject, CombatDirector> listeners;
-            public void AddListener(Action<GameObject, CombatDirector> a) => listeners += a;
-            public void RemoveListener(Action<GameObject, CombatDirector> a) => listeners -= a;
             public void Invoke(GameObject go, CombatDirector d) => listeners?.Invoke(go, d);
         }
 

@@ -19,19 +19,10 @@ namespace RoR2
         public static void Add<T>(T instance) where T : MonoBehaviour { var l = ListFor(typeof(T)); if (!l.Contains(instance)) l.Add(instance); }
         public static void Remove<T>(T instance) where T : MonoBehaviour => ListFor(typeof(T)).Remove(instance);
 
-        public static List<T> GetInstancesList<T>() where T : MonoBehaviour
-        {
-            var r = new List<T>();
-            foreach (var m in ListFor(typeof(T))) if (m && m is T t) r.Add(t);
-            return r;
-        }
-
         public static IEnumerable<MonoBehaviour> FindInstancesEnumerable(Type t)
         {
             foreach (var m in ListFor(t).ToArray()) if (m) yield return m;
         }
-
-        public static bool Any<T>() where T : MonoBehaviour => GetInstancesList<T>().Count > 0;
     }
 
     public enum CostTypeIndex { None = 0, Money = 1, PercentHealth = 2, LunarCoin = 3, WhiteItem = 4 }
@@ -42,8 +33,6 @@ namespace RoR2
         public class PurchaseEvent
         {
             private event Action<Interactor> listeners;
-            public void AddListener(Action<Interactor> a) => listeners += a;
-            public void RemoveListener(Action<Interactor> a) => listeners -= a;
             public void Invoke(Interactor i) => listeners?.Invoke(i);
             public PurchaseEvent Copy() => new PurchaseEvent { listeners = listeners };
         }
@@ -57,7 +46,6 @@ namespace RoR2
         public bool available = true;
         public bool automaticallyScaleCostWithDifficulty = true;
         public bool isShrine;
-        public bool ignoreSpherecastForInteractability;
         public PurchaseEvent onPurchase = new PurchaseEvent();
 
         // Each instance gets its own event (an instantiated copy must not share the prefab's).
@@ -70,10 +58,7 @@ namespace RoR2
             if (automaticallyScaleCostWithDifficulty && costType == CostTypeIndex.Money && Run.instance) cost = Run.instance.GetDifficultyScaledCost(cost);
         }
 
-        public string GetDisplayName() => Language.GetString(displayNameToken);
-        public string GetContextString(Interactor activator) => Language.GetString(contextToken) + " (" + cost + ")";
         public Interactability GetInteractability(Interactor activator) => available ? Interactability.Available : Interactability.Disabled;
-        public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => ignoreSpherecastForInteractability;
         public bool ShouldShowOnScanner() => available;
 
         public void OnInteractionBegin(Interactor activator)
@@ -112,17 +97,12 @@ namespace RoR2
     {
         public int goldReward;
         public uint expReward;
-        public string displayNameToken = "BARREL1_NAME";
-        public string contextToken = "BARREL1_CONTEXT";
         public bool opened { get; private set; }
 
         void OnEnable() { InstanceTracker.Add(this); }
         void OnDisable() { InstanceTracker.Remove(this); }
 
-        public string GetDisplayName() => Language.GetString(displayNameToken);
-        public string GetContextString(Interactor activator) => Language.GetString(contextToken);
         public Interactability GetInteractability(Interactor activator) => opened ? Interactability.Disabled : Interactability.Available;
-        public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => false;
         public bool ShouldShowOnScanner() => !opened;
         public void OnInteractionBegin(Interactor activator) { opened = true; }
     }
@@ -130,9 +110,6 @@ namespace RoR2
     public partial class ChestRevealer : MonoBehaviour
     {
         public static IEnumerable<Type> TypesToCheck => new[] { typeof(PurchaseInteraction), typeof(BarrelInteraction), typeof(TeleporterInteraction) };
-
-        public float radius = 10f;
-        public float revealDuration = 10f;
 
         // Marks an object as revealed for a while (the scanner's highlight).
         public class RevealedObject : MonoBehaviour
@@ -155,15 +132,6 @@ namespace RoR2
                 if (lifetime <= 0f) UnityEngine.Object.Destroy(this);
             }
         }
-
-        // Reveals every tracked interactable within the radius.
-        public void Pulse()
-        {
-            float r2 = radius * radius;
-            foreach (var t in TypesToCheck)
-                foreach (var m in InstanceTracker.FindInstancesEnumerable(t))
-                    if ((m.transform.position - transform.position).sqrMagnitude <= r2) RevealedObject.RevealObject(m.gameObject, revealDuration);
-        }
     }
 
     public partial class TeleporterInteraction : MonoBehaviour, IInteractable
@@ -177,17 +145,12 @@ namespace RoR2
         public ActivationState activationState = ActivationState.Idle;
         public float chargeDuration = 0f;
         public float chargeFraction { get; private set; }
-        public bool isIdle => activationState == ActivationState.Idle;
-        public string beginContextString = "TELEPORTER_BEGIN_CONTEXT";
-        public string exitContextString = "TELEPORTER_EXIT_CONTEXT";
 
         void OnEnable() { instance = this; InstanceTracker.Add(this); }
         void OnDisable() { if (instance == this) instance = null; InstanceTracker.Remove(this); }
 
-        public string GetContextString(Interactor activator) => Language.GetString(isIdle ? beginContextString : exitContextString);
         public Interactability GetInteractability(Interactor activator) =>
             activationState == ActivationState.Idle || activationState == ActivationState.Charged ? Interactability.Available : Interactability.ConditionsNotMet;
-        public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => false;
         public bool ShouldShowOnScanner() => true;
 
         // First use starts the charge (no boss here); once charged, use leaves the stage through the scene exit.

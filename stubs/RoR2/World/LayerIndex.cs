@@ -7,7 +7,6 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
-        public static implicit operator int(LayerIndex l) => l.intVal;
 
         private LayerIndex(string name, int fallback)
         {
@@ -16,13 +15,10 @@ namespace RoR2
             intVal = l;
         }
 
-        public static readonly LayerIndex invalid = new LayerIndex { intVal = -1 };
         public static readonly LayerIndex defaultLayer = new LayerIndex("Default", 0);
         public static readonly LayerIndex water = new LayerIndex("Water", 4);
-        public static readonly LayerIndex ui = new LayerIndex("UI", 5);
         public static readonly LayerIndex world = new LayerIndex("World", 11);
         public static readonly LayerIndex pickups = new LayerIndex("Pickups", 12);
-        public static readonly LayerIndex entity = new LayerIndex("Entity", 14);
         public static readonly LayerIndex interactable = new LayerIndex("Interactable", 19);
         public static readonly LayerIndex postProcess = new LayerIndex("PostProcess", 20);
         public static readonly LayerIndex playerBody = new LayerIndex("PlayerBody", 22);

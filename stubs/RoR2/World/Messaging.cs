@@ -42,9 +42,6 @@ namespace RoR2
 
         // Server to every client; this host is the only client.
         public static void SendBroadcastChat(ChatMessageBase message) => AddMessage(message);
-        public static void SendBroadcastChat(ChatMessageBase message, int channelIndex) => AddMessage(message);
-
-        public static void Clear() { log.Clear(); onChatChanged?.Invoke(); }
     }
 
     public partial class Language
@@ -73,7 +70,6 @@ namespace RoR2
             { "GOLEM_BODY_NAME", "Stone Golem" }, { "WISP_BODY_NAME", "Lesser Wisp" },
         };
 
-
         // Token text: the plug-ins' added strings first (R2API's language layer), then the game's; the token itself when unknown.
         public static string GetString(string token)
         {
@@ -81,14 +77,6 @@ namespace RoR2
             string added = R2API.LanguageAPI.Lookup(token);
             if (!string.IsNullOrEmpty(added) && added != token) return added;
             return english.TryGetValue(token, out var s) ? s : token;
-        }
-
-        public static string GetString(string token, string language) => GetString(token);
-
-        public static string GetStringFormatted(string token, params object[] args)
-        {
-            string fmt = GetString(token);
-            try { return string.Format(fmt, args); } catch (FormatException) { return fmt; }
         }
 
     }
@@ -100,16 +88,6 @@ namespace RoR2
             if (string.IsNullOrEmpty(soundString)) return 0;
             return AkSoundEngine.PostEvent(soundString, gameObject);
         }
-
-        public static uint PlaySound(string soundString, GameObject gameObject, string RTPCstring, float RTPCvalue)
-        {
-            uint id = PlaySound(soundString, gameObject);
-            if (id != 0 && !string.IsNullOrEmpty(RTPCstring)) AkSoundEngine.SetRTPCValue(RTPCstring, RTPCvalue, gameObject);
-            return id;
-        }
-
-        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) =>
-            PlaySound(soundString, gameObject, "attackSpeed", attackSpeedStat);
 
         public static string GetBestBodyName(GameObject bodyObject)
         {
@@ -125,39 +103,6 @@ namespace RoR2
             return i >= 0 ? n.Substring(0, i) : n;
         }
 
-        public static string GetBestMasterName(CharacterMaster master) =>
-            master ? (master.GetBodyObject() ? GetBestBodyName(master.GetBodyObject()) : master.name) : "Null Master";
-
-        // percentChance in 0..100; luck rerolls (positive keeps the best, negative the worst).
-        public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
-        {
-            if (percentChance <= 0f) return false;
-            int rolls = 1 + (int)Math.Abs(Math.Round(luck));
-            bool any = luck >= 0f ? false : true;
-            for (int i = 0; i < rolls; i++)
-            {
-                bool hit = UnityEngine.Random.Range(0f, 100f) < percentChance;
-                any = luck >= 0f ? any || hit : any && hit;
-            }
-            return any;
-        }
-
-        public static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, 0f, master);
-
-        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) =>
-            outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
-
-
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward) =>
-            forward.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(forward) : Quaternion.identity;
-
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards) =>
-            forward.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
-
-        public static string GenerateColoredString(string str, Color32 color) =>
-            "<color=#" + color.r.ToString("X2") + color.g.ToString("X2") + color.b.ToString("X2") + ">" + str + "</color>";
-
-        public static T GetRandomElement<T>(IList<T> list) => list[UnityEngine.Random.Range(0, list.Count)];
     }
 
     public static partial class TeleportHelper

@@ -12,7 +12,6 @@ namespace RoR2
         public int value;
         public static readonly PickupIndex none = new PickupIndex(-1);
         public PickupIndex(int value) { this.value = value; }
-        public bool isValid => value >= 0 && value < PickupCatalog.pickupCount;
         public bool Equals(PickupIndex o) => value == o.value;
         public override bool Equals(object o) => o is PickupIndex p && Equals(p);
         public override int GetHashCode() => value;
@@ -28,7 +27,6 @@ namespace RoR2
         public float decayValue;
         public static readonly UniquePickup none = new UniquePickup(PickupIndex.none);
         public UniquePickup(PickupIndex pickupIndex) { this.pickupIndex = pickupIndex; decayValue = 0f; }
-        public bool isValid => pickupIndex.isValid;
         public bool Equals(UniquePickup o) => pickupIndex == o.pickupIndex && decayValue == o.decayValue;
         public override bool Equals(object o) => o is UniquePickup p && Equals(p);
         public override int GetHashCode() => pickupIndex.GetHashCode();
@@ -40,9 +38,6 @@ namespace RoR2
         public PickupIndex pickupIndex;
         public string internalName;
         public string nameToken;
-        public Color baseColor = Color.white;
-        public bool isLunar;
-        public bool isBoss;
         public bool isEquipment;
         public int tier;
     }
@@ -51,7 +46,6 @@ namespace RoR2
     {
         private static readonly List<PickupDef> defs = new List<PickupDef>();
         private static readonly Dictionary<string, PickupDef> byName = new Dictionary<string, PickupDef>();
-        public static int pickupCount => defs.Count;
 
         public static PickupIndex Register(string internalName, string nameToken, int tier, bool isEquipment = false)
         {
@@ -183,9 +177,6 @@ namespace RoR2
 
         public static void CreatePickupDroplet(PickupIndex pickupIndex, Vector3 position, Vector3 velocity) =>
             CreatePickupDroplet(new GenericPickupController.CreatePickupInfo { pickupIndex = pickupIndex, rotation = Quaternion.identity }, position, velocity);
-
-        public static void CreatePickupDroplet(UniquePickup pickup, Vector3 position, Vector3 velocity) =>
-            CreatePickupDroplet(new GenericPickupController.CreatePickupInfo { pickup = pickup, rotation = Quaternion.identity }, position, velocity);
 
         // A small rigidbody that flies under gravity; landing (OnCollisionEnter) turns it into a pickup.
         public static void CreatePickupDroplet(GenericPickupController.CreatePickupInfo pickupInfo, Vector3 position, Vector3 velocity)

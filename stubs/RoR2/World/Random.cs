@@ -10,7 +10,6 @@ namespace RoR2
         private ulong state0, state1;
 
         public Xoroshiro128Plus(ulong seed) { ResetSeed(seed); }
-        public Xoroshiro128Plus(Xoroshiro128Plus other) { state0 = other.state0; state1 = other.state1; }
 
         public void ResetSeed(ulong seed)
         {
@@ -55,25 +54,7 @@ namespace RoR2
             return (int)(minInclusive + (long)(Next() % span));
         }
 
-        public long RangeLong(long minInclusive, long maxExclusive)
-        {
-            if (maxExclusive <= minInclusive) return minInclusive;
-            ulong span = (ulong)(maxExclusive - minInclusive);
-            return minInclusive + (long)(Next() % span);
-        }
-
-        public T NextElementUniform<T>(T[] array) => array[RangeInt(0, array.Length)];
         public T NextElementUniform<T>(List<T> list) => list[RangeInt(0, list.Count)];
-        public T NextElementUniform<T>(IList<T> list) => list[RangeInt(0, list.Count)];
-
-        public void Shuffle<T>(IList<T> list)
-        {
-            for (int i = list.Count - 1; i > 0; i--)
-            {
-                int j = RangeInt(0, i + 1);
-                T t = list[i]; list[i] = list[j]; list[j] = t;
-            }
-        }
     }
 
     [Serializable]
@@ -81,7 +62,6 @@ namespace RoR2
     {
         public float min;
         public float max;
-        public RangeFloat(float min, float max) { this.min = min; this.max = max; }
         public override string ToString() => min + ".." + max;
     }
 
@@ -100,11 +80,6 @@ namespace RoR2
         public ChoiceInfo GetChoice(int i) => choices[i];
         public void AddChoice(T value, float weight) => AddChoice(new ChoiceInfo { value = value, weight = weight });
         public void AddChoice(ChoiceInfo choice) { choices.Add(choice); totalWeight += choice.weight; }
-        public void ModifyChoiceWeight(int i, float w)
-        {
-            var c = choices[i]; totalWeight += w - c.weight; c.weight = w; choices[i] = c;
-        }
-        public void Clear() { choices.Clear(); totalWeight = 0f; }
 
         public int EvaluateToChoiceIndex(float normalizedIndex)
         {

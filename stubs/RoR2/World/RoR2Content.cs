@@ -9,8 +9,6 @@ namespace RoR2
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
         public string nameToken;
-        public bool isLunar;
-        public bool isBoss;
     }
 
     public partial class RoR2Content

@@ -34,20 +34,9 @@ namespace RoR2
         public string playerBodyName = "CommandoBody";
 
         private float stopwatch;
-        private float startTime;
 
         public int participatingPlayerCount => Math.Max(1, PlayerCharacterMasterController.instances.Count);
-        public int livingPlayerCount
-        {
-            get
-            {
-                int n = 0;
-                foreach (var b in CharacterBody.readOnlyInstancesList) if (b && b.isPlayerControlled) n++;
-                return n;
-            }
-        }
 
-        public float fixedTime => Time.fixedTime - startTime;
         public float time => stopwatch;
 
         // Grows with run time and with each cleared stage, the game's usual shape.
@@ -76,7 +65,6 @@ namespace RoR2
             run.seed = seed;
             run.startingSceneGroup = VanillaContent.Get<SceneCollection>(VanillaContent.SgStage1);
             run.GenerateRNG();
-            run.startTime = Time.fixedTime;
             instance = run;
             onRunStartGlobal?.Invoke(run);
             run.PickNextStageSceneFromCurrentSceneDestinations();
@@ -132,7 +120,6 @@ namespace RoR2
             PickNextStageScene(sel);
         }
 
-
         // Leaves the current stage for nextScene (a cleared stage counts).
         public void AdvanceStage(SceneDef nextScene)
         {
@@ -169,7 +156,6 @@ namespace RoR2
             if (def && def.sceneType == SceneType.Stage) PickNextStageSceneFromCurrentSceneDestinations();
         }
     }
-
 
     public partial class Stage : MonoBehaviour
     {

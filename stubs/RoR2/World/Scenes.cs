@@ -42,7 +42,6 @@ namespace RoR2
 
         [SerializeField] private SceneEntry[] _sceneEntries = new SceneEntry[0];
         public SceneEntry[] sceneEntries => _sceneEntries;
-        public bool isEmpty => _sceneEntries == null || _sceneEntries.Length == 0;
 
         public void SetSceneEntries(IList<SceneEntry> entries)
         {
@@ -69,15 +68,6 @@ namespace RoR2
 
         public static readonly ResourceAvailability availability = new ResourceAvailability();
         public static IReadOnlyList<SceneDef> allSceneDefs => indexToSceneDef;
-        public static IReadOnlyList<SceneDef> allStageSceneDefs
-        {
-            get
-            {
-                var l = new List<SceneDef>();
-                foreach (var d in indexToSceneDef) if (d.sceneType == SceneType.Stage) l.Add(d);
-                return l;
-            }
-        }
         public static SceneDef mostRecentSceneDef { get; private set; }
         public static event Action<SceneDef> onMostRecentSceneDefChanged;
 
@@ -96,29 +86,16 @@ namespace RoR2
             indexToSceneDef = list.ToArray();
         }
 
-        public static SceneDef GetSceneDef(SceneIndex sceneIndex)
-        {
-            int i = (int)sceneIndex;
-            return i >= 0 && i < indexToSceneDef.Length ? indexToSceneDef[i] : null;
-        }
-
         public static SceneDef FindSceneDef(string name)
         {
             if (name == null) return null;
             return nameToSceneDef.TryGetValue(name, out var d) ? d : null;
         }
 
-        public static SceneIndex FindSceneIndex(string name)
-        {
-            var d = FindSceneDef(name);
-            return d ? d.sceneDefIndex : SceneIndex.Invalid;
-        }
-
         public static SceneDef GetSceneDefFromSceneName(string sceneName) => FindSceneDef(sceneName);
 
         public static SceneDef GetSceneDefForCurrentScene() =>
             FindSceneDef(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-
 
         // Called by the scene change: remembers the stage def of the scene that became active.
         public static void OnActiveSceneChanged(string sceneName)

@@ -28,7 +28,6 @@ namespace RoR2
         public GameObject summonerBodyObject;
         public TeamIndex? teamIndexOverride;
         public bool ignoreTeamMemberLimit;
-        public bool forbiddenAsBoss;
         public Action<SpawnCard.SpawnResult> onSpawnedServer;
 
         public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Xoroshiro128Plus rng)
@@ -113,7 +112,6 @@ namespace RoR2
 
     public partial class CharacterSpawnCard : SpawnCard
     {
-        public bool forbiddenAsBoss;
         // Stand-in data: the body the master gets when its prefab names none (looked up in BodyCatalog).
         public string bodyName;
 

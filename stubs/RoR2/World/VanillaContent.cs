@@ -41,8 +41,6 @@ namespace RoR2
         private static readonly List<GameObject> masterPrefabs = new List<GameObject>();
         private static bool made;
 
-        public static IEnumerable<string> keys { get { Ensure(); return assets.Keys; } }
-
         public static UnityEngine.Object Find(string key)
         {
             if (string.IsNullOrEmpty(key)) return null;

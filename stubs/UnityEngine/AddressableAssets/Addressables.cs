@@ -19,7 +19,7 @@ namespace UnityEngine.AddressableAssets
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
-            var op = new AsyncOperation<TObject> { debugName = "Resource<" + typeof(TObject).Name + ">(" + key + ")" };
+            var op = new AsyncOperation<TObject>();
             string k = key?.ToString();
             LoadedKeys.Add(k);
             Object asset = null;
@@ -31,17 +31,6 @@ namespace UnityEngine.AddressableAssets
             if (error != null) Debug.LogError(error.Message);
             op.Complete(error == null ? (TObject)(object)asset : default, error);
             return new AsyncOperationHandle<TObject>(op);
-        }
-        public static AsyncOperationHandle<TObject> LoadAsset<TObject>(object key) => LoadAssetAsync<TObject>(key);
-
-        public static void Release<TObject>(TObject obj) { }
-        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => handle.Release();
-        public static void Release(AsyncOperationHandle handle) => handle.Release();
-        public static bool ReleaseInstance(GameObject instance)
-        {
-            if (!instance) return false;
-            Object.Destroy(instance);
-            return true;
         }
 
         // Registered asset, then resolvers, then a plain object made for the key.

@@ -30,11 +30,8 @@ namespace UnityEngine
         static readonly List<Object> s_PendingDestroy = new List<Object>();
         static readonly HashSet<Object> s_PendingSet = new HashSet<Object>(Object.ReferenceEqualityComparer.Instance);
         static readonly List<(Object obj, double at)> s_DelayedDestroy = new List<(Object, double)>();
-        static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
         static int s_Seq;
         static bool s_InStep;
-
-        sealed class InvokeEntry { public MonoBehaviour Owner; public string Name; public double Due; public float Repeat; }
 
         // ---------- host-facing ----------
 
@@ -43,17 +40,6 @@ namespace UnityEngine
         {
             get { for (int i = 0; i < s_Objects.Count; i++) { var g = s_Objects[i]; if (!g.m_Destroyed) yield return g; } }
         }
-        public static IEnumerable<T> AllComponents<T>(bool includeInactive = false)
-        {
-            foreach (var g in Objects.ToArray())
-            {
-                if (!includeInactive && !g.activeInHierarchy) continue;
-                foreach (var c in g.m_Components.ToArray())
-                    if (c is T t && Object.Alive(c) && (includeInactive || !(c is Behaviour b) || b.enabled)) yield return t;
-            }
-        }
-        public static GameObject FindAny(string name, bool includeInactive = true) =>
-            Objects.FirstOrDefault(g => g.name == name && (includeInactive || g.activeInHierarchy));
 
         public static void Step(float dt)
         {
@@ -62,39 +48,6 @@ namespace UnityEngine
             try { StepInner(dt); }
             finally { s_InStep = false; }
         }
-        public static void Run(int frames, float dt = 1f / 60f) { for (int i = 0; i < frames; i++) Step(dt); }
-        public static void RunFor(float seconds, float dt = 1f / 60f)
-        {
-            double end = Time.s_Time + seconds - 1e-6;
-            do Step(dt); while (Time.s_Time < end);
-        }
-        // Steps until cond() is true (checked before each step); returns whether it became true.
-        public static bool RunUntil(Func<bool> cond, int maxFrames = 100000, float dt = 1f / 60f)
-        {
-            for (int i = 0; i < maxFrames; i++) { if (cond()) return true; Step(dt); }
-            return cond();
-        }
-        // An inactive, scene-independent holder for prefab-like objects: they survive scene loads and
-        // run no messages until instantiated (the clone is a root, so it activates).
-        static GameObject s_PrefabRoot;
-        public static GameObject PrefabRoot
-        {
-            get
-            {
-                if (Object.Alive(s_PrefabRoot)) return s_PrefabRoot;
-                s_PrefabRoot = new GameObject("[Prefabs]");
-                s_PrefabRoot.SetActive(false);
-                Object.DontDestroyOnLoad(s_PrefabRoot);
-                return s_PrefabRoot;
-            }
-        }
-        public static GameObject MakePrefab(GameObject go)
-        {
-            go.transform.SetParent(PrefabRoot.transform, false);
-            return go;
-        }
-        // Runs a coroutine with no owner (host-side).
-        public static Coroutine StartCoroutine(IEnumerator routine) => StartCoroutine(null, routine, null);
 
         // Calls a message (any visibility, inherited) on a GameObject's components; true if any had it.
         public static bool SendMessage(GameObject go, string methodName, object arg)
@@ -194,7 +147,7 @@ namespace UnityEngine
                     if (co.WaitFixed && !co.Done) { co.WaitFixed = false; Resume(co); }
             }
             else if (t == typeof(PlayerLoop.Update.ScriptRunBehaviourUpdate)) RunMessage(snapshot, x => x.Update);
-            else if (t == typeof(PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate)) { RunInvokes(); RunCoroutines(); }
+            else if (t == typeof(PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate)) { RunCoroutines(); }
             else if (t == typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate)) RunMessage(snapshot, x => x.LateUpdate);
         }
 
@@ -428,7 +381,7 @@ namespace UnityEngine
                 {
                     if (c.m_Destroyed) continue;
                     if (c.m_Awoken && !(c is Transform)) { var m = Messages.Get(c.GetType()).OnDestroy; if (m != null) Call(c, m, null); }
-                    if (c is MonoBehaviour mb) { StopCoroutines(mb, _ => true); CancelInvoke(mb, null); }
+                    if (c is MonoBehaviour mb) { StopCoroutines(mb, _ => true); }
                 }
             foreach (var g in all)
             {
@@ -443,7 +396,7 @@ namespace UnityEngine
         {
             Deactivate(c);
             if (c.m_Awoken) { var m = Messages.Get(c.GetType()).OnDestroy; if (m != null) Call(c, m, null); }
-            if (c is MonoBehaviour mb) { StopCoroutines(mb, _ => true); CancelInvoke(mb, null); }
+            if (c is MonoBehaviour mb) { StopCoroutines(mb, _ => true); }
             c.m_Destroyed = true;
             c.m_GameObject?.m_Components.Remove(c);
         }
@@ -534,7 +487,7 @@ namespace UnityEngine
         // ---------- coroutines ----------
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
         {
-            var co = new Coroutine { Owner = owner, Routine = routine, MethodName = methodName };
+            var co = new Coroutine { Owner = owner };
             co.Stack.Push(routine);
             s_Coroutines.Add(co);
             Pump(co);
@@ -610,32 +563,6 @@ namespace UnityEngine
                 if (co.WaitOp != null && !co.WaitOp.isDone) continue;
                 if (Time.s_Time < co.WaitUntilTime) continue;
                 Resume(co);
-            }
-        }
-
-        // ---------- Invoke ----------
-        internal static void AddInvoke(MonoBehaviour owner, string name, float time, float repeat)
-        {
-            if (repeat == 0f) { Debug.LogError("Invoke repeat rate has to be larger than 0"); return; }
-            s_Invokes.Add(new InvokeEntry { Owner = owner, Name = name, Due = Time.s_Time + Math.Max(0f, time), Repeat = repeat });
-        }
-        internal static void CancelInvoke(MonoBehaviour owner, string name) =>
-            s_Invokes.RemoveAll(e => ReferenceEquals(e.Owner, owner) && (name == null || e.Name == name));
-        internal static bool IsInvoking(MonoBehaviour owner, string name) =>
-            s_Invokes.Any(e => ReferenceEquals(e.Owner, owner) && (name == null || e.Name == name));
-
-        static void RunInvokes()
-        {
-            foreach (var e in s_Invokes.ToArray())
-            {
-                if (!s_Invokes.Contains(e)) continue;
-                if (!Object.Alive(e.Owner)) { s_Invokes.Remove(e); continue; }
-                if (e.Due > Time.s_Time) continue;
-                if (e.Repeat > 0f) e.Due += e.Repeat; else s_Invokes.Remove(e);
-                if (!e.Owner.m_GameObject.activeInHierarchy) continue;
-                var m = FindMethod(e.Owner.GetType(), e.Name, 0);
-                if (m == null) { Debug.LogError("Trying to Invoke method: " + e.Owner.GetType().Name + "." + e.Name + " couldn't be called."); continue; }
-                Call(e.Owner, m, null);
             }
         }
     }

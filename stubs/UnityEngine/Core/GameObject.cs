@@ -7,7 +7,6 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public partial class GameObject : Object
     {
@@ -37,7 +36,6 @@ namespace UnityEngine
         public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
         public bool CompareTag(string t) => m_Tag == t;
         public bool isStatic { get; set; }
-        public Scene scene => new Scene(RootGo.m_Scene);
         internal GameObject RootGo => m_Transform.root.gameObject;
 
         public bool activeSelf => m_ActiveSelf;
@@ -50,7 +48,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        [Obsolete] public bool active { get => activeInHierarchy; set => SetActive(value); }
         public void SetActive(bool value)
         {
             if (m_ActiveSelf == value || m_Destroyed) return;
@@ -72,12 +69,8 @@ namespace UnityEngine
         public Component GetComponent(Type type) => First(type);
         public T GetComponent<T>() => (T)(object)First(typeof(T));
         public Component GetComponent(string type) => m_Components.FirstOrDefault(c => Alive(c) && c.GetType().Name == type);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = First(type); return component != null; }
-        public Component[] GetComponents(Type type) => Live(type).ToArray();
         public T[] GetComponents<T>() => Live(typeof(T)).Cast<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Live(typeof(T)).Cast<T>()); }
-        public void GetComponents(Type type, List<Component> results) { results.Clear(); results.AddRange(Live(type)); }
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -100,43 +93,12 @@ namespace UnityEngine
                 foreach (var c in g.Live(t)) yield return c;
             }
         }
-        public Component GetComponentInChildren(Type type) => InChildren(type, false).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive) => InChildren(type, includeInactive).FirstOrDefault();
         public T GetComponentInChildren<T>() => (T)(object)InChildren(typeof(T), false).FirstOrDefault();
-        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)InChildren(typeof(T), includeInactive).FirstOrDefault();
-        public Component[] GetComponentsInChildren(Type type) => InChildren(type, false).ToArray();
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => InChildren(type, includeInactive).ToArray();
         public T[] GetComponentsInChildren<T>() => InChildren(typeof(T), false).Cast<T>().ToArray();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => InChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(InChildren(typeof(T), includeInactive).Cast<T>()); }
-        public Component GetComponentInParent(Type type) => InParent(type, false).FirstOrDefault();
-        public Component GetComponentInParent(Type type, bool includeInactive) => InParent(type, includeInactive).FirstOrDefault();
         public T GetComponentInParent<T>() => (T)(object)InParent(typeof(T), false).FirstOrDefault();
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)InParent(typeof(T), includeInactive).FirstOrDefault();
-        public Component[] GetComponentsInParent(Type type) => InParent(type, false).ToArray();
-        public Component[] GetComponentsInParent(Type type, bool includeInactive) => InParent(type, includeInactive).ToArray();
-        public T[] GetComponentsInParent<T>() => InParent(typeof(T), false).Cast<T>().ToArray();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => InParent(typeof(T), includeInactive).Cast<T>().ToArray();
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(InParent(typeof(T), includeInactive).Cast<T>()); }
-
-        // Messages
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool any = Engine.SendMessage(this, methodName, value);
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var g in SelfAndDescendants(false).ToArray()) Engine.SendMessage(g, methodName, parameter);
-        }
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            for (var t = m_Transform; t != null; t = t.m_Parent) Engine.SendMessage(t.m_GameObject, methodName, value);
-        }
 
         // Find
         public static GameObject Find(string name)

@@ -12,14 +12,7 @@ namespace UnityEngine
         public static Object Load(string path) => null;
         public static Object Load(string path, Type systemTypeInstance) => null;
         public static T Load<T>(string path) where T : Object => null;
-        public static Object[] LoadAll(string path) => new Object[0];
-        public static Object[] LoadAll(string path, Type systemTypeInstance) => new Object[0];
-        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
-        public static ResourceRequest LoadAsync(string path) => new ResourceRequest(null);
-        public static ResourceRequest LoadAsync(string path, Type type) => new ResourceRequest(null);
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest(null);
 
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindObjectsOfType(type, true);
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
 
         // The engine's built-in resources (e.g. the legacy font) exist as plain named objects.
@@ -36,11 +29,5 @@ namespace UnityEngine
             }
         }
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
-    }
-
-    public class ResourceRequest : AsyncOperation
-    {
-        internal ResourceRequest(Object asset) { this.asset = asset; m_Done = true; }
-        public Object asset { get; }
     }
 }

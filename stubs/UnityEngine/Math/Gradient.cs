@@ -52,32 +52,6 @@ namespace UnityEngine
             this.alphaKeys = alphaKeys;
         }
 
-        float EvalKeys<T>(T[] keys, Func<T, float> time, Func<T, float> val, float t)
-        {
-            if (keys.Length == 0) return 1f;
-            if (t <= time(keys[0])) return val(keys[0]);
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (t <= time(keys[i]))
-                {
-                    if (mode == GradientMode.Fixed) return val(keys[i]);
-                    float t0 = time(keys[i - 1]), t1 = time(keys[i]);
-                    float f = t1 > t0 ? (t - t0) / (t1 - t0) : 1f;
-                    return val(keys[i - 1]) + (val(keys[i]) - val(keys[i - 1])) * f;
-                }
-            }
-            return val(keys[keys.Length - 1]);
-        }
-
-        public Color Evaluate(float time)
-        {
-            float r = EvalKeys(m_ColorKeys, k => k.time, k => k.color.r, time);
-            float g = EvalKeys(m_ColorKeys, k => k.time, k => k.color.g, time);
-            float b = EvalKeys(m_ColorKeys, k => k.time, k => k.color.b, time);
-            float a = EvalKeys(m_AlphaKeys, k => k.time, k => k.alpha, time);
-            return new Color(r, g, b, a);
-        }
-
         public bool Equals(Gradient other)
         {
             if (other is null) return false;
@@ -118,52 +92,12 @@ namespace UnityEngine
             get => (Keyframe[])m_Keys.Clone();
             set { m_Keys = (Keyframe[])(value ?? new Keyframe[0]).Clone(); Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time)); }
         }
-        public int length => m_Keys.Length;
-        public Keyframe this[int index] => m_Keys[index];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            foreach (var k in m_Keys) if (k.time == key.time) return -1;
-            var list = new System.Collections.Generic.List<Keyframe>(m_Keys) { key };
-            keys = list.ToArray();
-            return Array.FindIndex(m_Keys, k => k.time == key.time);
-        }
-        public void RemoveKey(int index)
-        {
-            var list = new System.Collections.Generic.List<Keyframe>(m_Keys);
-            list.RemoveAt(index);
-            m_Keys = list.ToArray();
-        }
-
-        public float Evaluate(float time)
-        {
-            var k = m_Keys;
-            if (k.Length == 0) return 0f;
-            if (k.Length == 1 || time <= k[0].time) return k[0].value;
-            if (time >= k[k.Length - 1].time) return k[k.Length - 1].value;
-            int i = 1;
-            while (time > k[i].time) i++;
-            Keyframe a = k[i - 1], b = k[i];
-            float dt = b.time - a.time;
-            if (dt <= 0f) return b.value;
-            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
-            float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-            float h00 = 2f * t3 - 3f * t2 + 1f, h10 = t3 - 2f * t2 + t, h01 = -2f * t3 + 3f * t2, h11 = t3 - t2;
-            return h00 * a.value + h10 * dt * a.outTangent + h01 * b.value + h11 * dt * b.inTangent;
-        }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
             float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
-        }
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
     }
 }

@@ -8,15 +8,12 @@ namespace UnityEngine.Networking
         public interface IChangeSceneAsyncOperation
         {
             bool isDone { get; }
-            bool allowSceneActivation { get; set; }
         }
 
         public static NetworkManager singleton;
         public static string networkSceneName { get; set; } = "";
         // The scene change in progress (set by ServerChangeScene's implementation), null when none.
         public static IChangeSceneAsyncOperation loadingSceneAsync;
-
-        public NetworkClient client { get; set; }
 
         public NetworkManager()
         {
@@ -34,7 +31,5 @@ namespace UnityEngine.Networking
         protected virtual IChangeSceneAsyncOperation StartSceneChange(string newSceneName) => null;
 
         public virtual void OnServerSceneChanged(string sceneName) { }
-        public virtual void OnStartServer() { }
-        public virtual void OnStartClient(NetworkClient client) { }
     }
 }

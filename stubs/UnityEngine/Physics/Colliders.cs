@@ -60,27 +60,14 @@ namespace UnityEngine
     {
         internal ColliderPose m_Pose;
         internal bool m_Enabled = true, m_IsTrigger, m_Loose;
-        PhysicMaterial m_Material;
 
         public Collider() { Physics.Register(this); }
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get => m_IsTrigger; set { if (m_IsTrigger != value) { m_IsTrigger = value; Invalidate(); } } }
-        public PhysicMaterial sharedMaterial { get => m_Material; set => m_Material = value; }
-        public PhysicMaterial material { get => m_Material ?? (m_Material = new PhysicMaterial()); set => m_Material = value; }
         public Rigidbody attachedRigidbody => m_Destroyed || m_GameObject == null ? null : Pose.Body;
-        public Bounds bounds
-        {
-            get
-            {
-                if (m_Destroyed || m_GameObject == null) return default;
-                var p = Pose;
-                return new Bounds((p.Min + p.Max) * 0.5f, p.Max - p.Min);
-            }
-        }
 
         public Vector3 ClosestPoint(Vector3 position) => m_GameObject == null ? position : ClosestIn(Pose, position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -462,13 +449,5 @@ namespace UnityEngine
             }
             return best;
         }
-    }
-
-
-
-    public partial class PhysicMaterial : Object
-    {
-        public PhysicMaterial() { }
-        public PhysicMaterial(string name) { this.name = name; }
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
         public Vector3 normal { get; internal set; }
         public Collider thisCollider { get; internal set; }
         public Collider otherCollider { get; internal set; }
-        public Vector3 impulse { get; internal set; }
     }
 
     public partial class Collision
@@ -21,13 +20,6 @@ namespace UnityEngine
         public Vector3 relativeVelocity { get; internal set; }
         public Vector3 impulse { get; internal set; }
         public int contactCount => m_Contacts.Length;
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
         public ContactPoint GetContact(int index) => m_Contacts[index];
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = System.Math.Min(contacts.Length, m_Contacts.Length);
-            System.Array.Copy(m_Contacts, contacts, n);
-            return n;
-        }
     }
 }

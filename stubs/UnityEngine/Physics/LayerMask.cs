@@ -22,13 +22,6 @@ namespace UnityEngine
             for (int i = 0; i < 32; i++) if (names[i] != null && names[i] == layerName) return i;
             return -1;
         }
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            if (layerNames != null)
-                foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
         // Lets a host or another stand-in name a layer slot.
         public static void SetLayerName(int layer, string name) { if (layer >= 0 && layer < 32) names[layer] = name; }
         public override string ToString() => m_Mask.ToString();

@@ -20,7 +20,6 @@ namespace UnityEngine
         // read at SyncTransforms, at each simulation step and when a collider changes.
         public static bool autoSyncTransforms { get; set; }
         public static bool autoSimulation { get; set; } = true;
-        public static float sleepThreshold { get; set; } = 0.005f;
 
         // ---------------- registry of live colliders and bodies ----------------
         internal static int s_Epoch = 1;
@@ -251,25 +250,6 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, 0f, false, true, maxDistance, layerMask, queryTriggerInteraction).Hits.ToArray();
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction), results);
-
-        static int Fill<T>(T[] all, T[] results)
-        {
-            int n = Math.Min(all.Length, results?.Length ?? 0);
-            if (n > 0) Array.Copy(all, results, n);
-            return n;
-        }
-
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
@@ -293,48 +273,6 @@ namespace UnityEngine
             return q.Found;
         }
 
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, radius, true, true, maxDistance, layerMask, queryTriggerInteraction).Hits.ToArray();
-
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
-            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-
-        // A capsule cast as sphere casts from points along the capsule's axis (nearest hit wins).
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            int n = Math.Max(1, Math.Min(16, (int)Math.Ceiling((point2 - point1).magnitude / Math.Max(radius, 0.05f)))) + 1;
-            bool found = false; float best = maxDistance;
-            for (int i = 0; i < n; i++)
-            {
-                Vector3 o = Vector3.Lerp(point1, point2, i / (float)(n - 1));
-                if (SphereCast(o, radius, direction, out var h, best, layerMask, queryTriggerInteraction) && h.distance <= best)
-                { best = h.distance; hitInfo = h; found = true; }
-            }
-            return found;
-        }
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
         // ---------------- overlaps ----------------
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -344,73 +282,12 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlapping(start, end, radius, layerMask, queryTriggerInteraction, true).Count > 0;
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlapping(position, position, radius, layerMask, queryTriggerInteraction, false).ToArray();
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlapping(point0, point1, radius, layerMask, queryTriggerInteraction, false).ToArray();
-
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
-
-        sealed class BoxQuery : Query
-        {
-            public Vector3 C, He; public Quaternion Inv; public List<Collider> Found = new List<Collider>();
-            protected override bool Visit(Collider c, ColliderPose p)
-            {
-                Vector3 q = Inv * (c.ClosestIn(p, C) - C);
-                if (Math.Abs(q.x) <= He.x && Math.Abs(q.y) <= He.y && Math.Abs(q.z) <= He.z) Found.Add(c);
-                return true;
-            }
-        }
-
-        // Box overlap, simplified: a collider counts when the point of it nearest the box's centre
-        // lies in the box.
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            if (orientation.x == 0f && orientation.y == 0f && orientation.z == 0f && orientation.w == 0f) orientation = Quaternion.identity;
-            Vector3 he = new Vector3(Math.Abs(halfExtents.x), Math.Abs(halfExtents.y), Math.Abs(halfExtents.z));
-            Collider.TransformAabb(Matrix4x4.TRS(center, orientation, Vector3.one), -he, he, out var mn, out var mx);
-            var q = new BoxQuery { C = center, He = he, Inv = Quaternion.Inverse(orientation), Mask = layerMask, Triggers = HitTriggers(queryTriggerInteraction) };
-            RunBox(mn, mx, q);
-            return q.Found.ToArray();
-        }
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default,
-            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction), results);
-
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-            => collider ? collider.ClosestPoint(point) : point;
-
         // ---------------- collision filtering ----------------
         static readonly HashSet<long> s_IgnoredLayers = new HashSet<long>();
         static readonly HashSet<long> s_IgnoredPairs = new HashSet<long>();
         static long PairKey(int a, int b) => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (ignore) s_IgnoredLayers.Add(PairKey(layer1, layer2)); else s_IgnoredLayers.Remove(PairKey(layer1, layer2));
-        }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoredLayers.Contains(PairKey(layer1, layer2));
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (ReferenceEquals(collider1, null) || ReferenceEquals(collider2, null)) return;
-            long k = PairKey(collider1.GetInstanceID(), collider2.GetInstanceID());
-            if (ignore) s_IgnoredPairs.Add(k); else s_IgnoredPairs.Remove(k);
-        }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
             => !ReferenceEquals(collider1, null) && !ReferenceEquals(collider2, null) && s_IgnoredPairs.Contains(PairKey(collider1.GetInstanceID(), collider2.GetInstanceID()));
 
@@ -524,20 +401,6 @@ namespace UnityEngine
             RunRay(o, d, 0f, q);
             hit = q.Hit;
             return q.Found;
-        }
-
-        internal static bool BodySweep(Rigidbody rb, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction qt, bool skipCharacters, out RaycastHit hit)
-        {
-            hit = default;
-            if (!Unit(ref direction) || rb.m_GameObject == null) return false;
-            Prepare();
-            var own = new List<Collider>();
-            foreach (var c in rb.m_GameObject.GetComponentsInChildren<Collider>()) if (c.m_Enabled && ReferenceEquals(c.Pose.Body, rb)) own.Add(c);
-            Vector3 from = rb.transform.position;
-            float ext = Extent(own, from, direction);
-            if (!BodyCast(rb, own, from, direction, maxDistance + ext, mask, HitTriggers(qt), skipCharacters, out hit)) return false;
-            hit.distance = Math.Max(0f, hit.distance - ext);
-            return true;
         }
 
         static void SendCollision(Landing l)

@@ -12,7 +12,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public int triangleIndex { get; internal set; }
         public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
         static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         static readonly Dictionary<int, string> idNames = new Dictionary<int, string>();
-        static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
 
         public Shader() { }
         Shader(string n) { name = n; }
@@ -32,21 +31,7 @@ namespace UnityEngine
             if (l.Contains("sprite") || l.Contains("transparent") || l.Contains("particle")) return 3000;
             return 2000;
         }
-        public static int PropertyToID(string name)
-        {
-            lock (ids)
-            {
-                if (!ids.TryGetValue(name, out int id)) { id = ids.Count + 1; ids[name] = id; idNames[id] = name; }
-                return id;
-            }
-        }
         internal static string IdToName(int id) { lock (ids) return idNames.TryGetValue(id, out var n) ? n : "#" + id; }
-
-        public static void SetGlobalFloat(string name, float v) => globals[name] = v;
-        public static void SetGlobalFloat(int id, float v) => globals[IdToName(id)] = v;
-        public static void EnableKeyword(string k) => globals["kw:" + k] = true;
-        public static void DisableKeyword(string k) => globals.Remove("kw:" + k);
-        public static bool IsKeywordEnabled(string k) => globals.ContainsKey("kw:" + k);
     }
 
     public partial class Material : Object
@@ -68,7 +53,6 @@ namespace UnityEngine
             _queue = source._queue;
             name = source.name;
         }
-        public Material(string contents) { name = ""; }
 
         public Shader shader { get => _shader; set => _shader = value; }
         public int renderQueue
@@ -81,15 +65,10 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
 
         public bool HasProperty(string n) => n == "_Color" || n == "_MainTex" || props.ContainsKey(n);
-        public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
 
-        T Get<T>(string n, T dflt) => props.TryGetValue(n, out var o) && o is T t ? t : dflt;
         public void SetColor(string n, Color v) => props[n] = v;
-        public void SetColor(int id, Color v) => SetColor(Shader.IdToName(id), v);
         public Color GetColor(string n)
         {
             if (props.TryGetValue(n, out var o)) { if (o is Color c) return c; if (o is Vector4 v) return new Color(v.x, v.y, v.z, v.w); }
@@ -97,38 +76,14 @@ namespace UnityEngine
         }
         public Color GetColor(int id) => GetColor(Shader.IdToName(id));
         public void SetFloat(string n, float v) => props[n] = v;
-        public void SetFloat(int id, float v) => SetFloat(Shader.IdToName(id), v);
         public float GetFloat(string n) => props.TryGetValue(n, out var o) ? (o is float f ? f : o is int i ? i : 0f) : 0f;
         public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
-        public void SetInt(string n, int v) => props[n] = (float)v;
-        public void SetInt(int id, int v) => SetInt(Shader.IdToName(id), v);
-        public int GetInt(string n) => (int)GetFloat(n);
-        public int GetInt(int id) => GetInt(Shader.IdToName(id));
-        public void SetVector(string n, Vector4 v) => props[n] = v;
-        public void SetVector(int id, Vector4 v) => SetVector(Shader.IdToName(id), v);
-        public Vector4 GetVector(string n)
-        {
-            if (props.TryGetValue(n, out var o)) { if (o is Vector4 v) return v; if (o is Color c) return new Vector4(c.r, c.g, c.b, c.a); }
-            return default;
-        }
-        public Vector4 GetVector(int id) => GetVector(Shader.IdToName(id));
-        public void SetMatrix(string n, Matrix4x4 v) => props[n] = v;
-        public void SetFloatArray(string n, float[] v) => props[n] = v;
-        public void SetFloatArray(string n, List<float> v) => props[n] = v?.ToArray();
-        public void SetVectorArray(string n, Vector4[] v) => props[n] = v;
-        public void SetVectorArray(string n, List<Vector4> v) => props[n] = v?.ToArray();
         public void SetTexture(string n, Texture v) => props[n] = v;
-        public void SetTexture(int id, Texture v) => SetTexture(Shader.IdToName(id), v);
         public Texture GetTexture(string n) => props.TryGetValue(n, out var o) ? o as Texture : null;
         public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
         public void SetTextureOffset(string n, Vector2 v) => offsets[n] = v;
-        public void SetTextureOffset(int id, Vector2 v) => SetTextureOffset(Shader.IdToName(id), v);
         public Vector2 GetTextureOffset(string n) => offsets.TryGetValue(n, out var v) ? v : default;
         public Vector2 GetTextureOffset(int id) => GetTextureOffset(Shader.IdToName(id));
-        public void SetTextureScale(string n, Vector2 v) => scales[n] = v;
-        public void SetTextureScale(int id, Vector2 v) => SetTextureScale(Shader.IdToName(id), v);
-        public Vector2 GetTextureScale(string n) => scales.TryGetValue(n, out var v) ? v : new Vector2(1f, 1f);
-        public Vector2 GetTextureScale(int id) => GetTextureScale(Shader.IdToName(id));
 
         readonly Dictionary<string, string> tags = new Dictionary<string, string>();
 
@@ -142,40 +97,15 @@ namespace UnityEngine
             keywords.AddRange(m.keywords);
             foreach (var kv in m.tags) tags[kv.Key] = kv.Value;
         }
-        public void Lerp(Material a, Material b, float t)
-        {
-            foreach (var kv in a.props)
-            {
-                if (!b.props.TryGetValue(kv.Key, out var ob)) continue;
-                if (kv.Value is float fa && ob is float fb) props[kv.Key] = fa + (fb - fa) * t;
-                else if (kv.Value is Color ca && ob is Color cb) props[kv.Key] = Color.Lerp(ca, cb, t);
-            }
-        }
     }
-
 
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> props = new Dictionary<string, object>();
-        public bool isEmpty => props.Count == 0;
-        public void Clear() => props.Clear();
-        public void SetColor(string n, Color v) => props[n] = v;
-        public void SetColor(int id, Color v) => props[Shader.IdToName(id)] = v;
-        public void SetFloat(string n, float v) => props[n] = v;
-        public void SetFloat(int id, float v) => props[Shader.IdToName(id)] = v;
-        public void SetInt(string n, int v) => props[n] = (float)v;
-        public void SetVector(string n, Vector4 v) => props[n] = v;
-        public void SetVector(int id, Vector4 v) => props[Shader.IdToName(id)] = v;
-        public void SetTexture(string n, Texture v) => props[n] = v;
-        public void SetTexture(int id, Texture v) => props[Shader.IdToName(id)] = v;
-        public void SetMatrix(string n, Matrix4x4 v) => props[n] = v;
         public Color GetColor(string n) => props.TryGetValue(n, out var o) && o is Color c ? c : default;
         public Color GetColor(int id) => GetColor(Shader.IdToName(id));
         public float GetFloat(string n) => props.TryGetValue(n, out var o) && o is float f ? f : 0f;
         public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
-        public Vector4 GetVector(string n) => props.TryGetValue(n, out var o) && o is Vector4 v ? v : default;
         public Texture GetTexture(string n) => props.TryGetValue(n, out var o) ? o as Texture : null;
-        public bool HasProperty(string n) => props.ContainsKey(n);
-        internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); if (o != null) foreach (var kv in o.props) props[kv.Key] = kv.Value; }
     }
 }

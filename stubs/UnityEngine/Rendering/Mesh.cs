@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine's Mesh (vertex/index arrays, sub-meshes, bounds, normals) — not the engine's code.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Rendering;
@@ -10,7 +9,6 @@ namespace UnityEngine
     {
         Vector3[] _vertices = new Vector3[0];
         Vector3[] _normals = new Vector3[0];
-        Vector4[] _tangents = new Vector4[0];
         Color[] _colors = new Color[0];
         readonly Vector4[][] _uvs = new Vector4[8][];
         readonly int[] _uvDims = new int[8];
@@ -21,36 +19,10 @@ namespace UnityEngine
 
         public Mesh() { name = ""; }
 
-        // For other stand-ins (e.g. MeshCollider queries): the live arrays without copying, and a
-        // counter that changes whenever positions or indices change. Callers must not modify them.
-        int _ver;
-        int[] _triCache; int _triCacheVer = -1;
-        internal int Version => _ver;
-        internal Vector3[] RawVertices => _vertices;
-        internal int[] RawTriangles
-        {
-            get
-            {
-                if (_triCache == null || _triCacheVer != _ver) { _triCache = triangles; _triCacheVer = _ver; }
-                return _triCache;
-            }
-        }
-
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
         public bool isReadable { get; private set; } = true;
         public int vertexCount => _vertices.Length;
-        public int subMeshCount
-        {
-            get => _subs.Count;
-            set
-            {
-                if (value < 0) value = 0;
-                while (_subs.Count < value) { _subs.Add(new int[0]); _topo.Add(MeshTopology.Triangles); }
-                if (_subs.Count > value) { _subs.RemoveRange(value, _subs.Count - value); _topo.RemoveRange(value, _topo.Count - value); }
-                _ver++;
-            }
-        }
 
         public Vector3[] vertices
         {
@@ -63,18 +35,12 @@ namespace UnityEngine
                     return;
                 }
                 _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
-                _ver++;
             }
         }
         public Vector3[] normals
         {
             get => _normals.Length == _vertices.Length ? (Vector3[])_normals.Clone() : new Vector3[0];
             set => _normals = value != null ? (Vector3[])value.Clone() : new Vector3[0];
-        }
-        public Vector4[] tangents
-        {
-            get => _tangents.Length == _vertices.Length ? (Vector4[])_tangents.Clone() : new Vector4[0];
-            set => _tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0];
         }
         public Color[] colors
         {
@@ -104,7 +70,6 @@ namespace UnityEngine
                 if (!CheckIndices(value)) return;
                 _subs = new List<int[]> { value != null ? (int[])value.Clone() : new int[0] };
                 _topo = new List<MeshTopology> { MeshTopology.Triangles };
-                _ver++;
                 RecalculateBounds();
             }
         }
@@ -130,35 +95,17 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> v) => vertices = v?.ToArray();
         public void SetVertices(Vector3[] v) => vertices = v;
-        public void SetVertices(List<Vector3> v, int start, int length) => vertices = v?.Skip(start).Take(length).ToArray();
-        public void SetVertices(Vector3[] v, int start, int length) => vertices = v?.Skip(start).Take(length).ToArray();
         public void SetNormals(List<Vector3> v) => normals = v?.ToArray();
-        public void SetNormals(Vector3[] v) => normals = v;
-        public void SetTangents(List<Vector4> v) => tangents = v?.ToArray();
-        public void SetTangents(Vector4[] v) => tangents = v;
         public void SetColors(List<Color> v) => colors = v?.ToArray();
-        public void SetColors(Color[] v) => colors = v;
         public void SetColors(List<Color32> v) => colors32 = v?.ToArray();
         public void SetColors(Color32[] v) => colors32 = v;
-        public void GetColors(List<Color> dst) { dst.Clear(); dst.AddRange(colors); }
-        public void GetColors(List<Color32> dst) { dst.Clear(); dst.AddRange(colors32); }
         public void SetUVs(int ch, List<Vector2> v) => SetUv2(ch, v?.ToArray());
         public void SetUVs(int ch, Vector2[] v) => SetUv2(ch, v);
-        public void SetUVs(int ch, List<Vector3> v) { _uvs[ch] = v?.Select(a => new Vector4(a.x, a.y, a.z, 0f)).ToArray(); _uvDims[ch] = 3; }
-        public void SetUVs(int ch, Vector3[] v) { _uvs[ch] = v?.Select(a => new Vector4(a.x, a.y, a.z, 0f)).ToArray(); _uvDims[ch] = 3; }
-        public void SetUVs(int ch, List<Vector4> v) { _uvs[ch] = v?.ToArray(); _uvDims[ch] = 4; }
-        public void SetUVs(int ch, Vector4[] v) { _uvs[ch] = (Vector4[])v?.Clone(); _uvDims[ch] = 4; }
-        public void GetUVs(int ch, List<Vector2> dst) { dst.Clear(); dst.AddRange(GetUv2(ch)); }
-        public void GetUVs(int ch, List<Vector3> dst) { dst.Clear(); if (_uvs[ch] != null) dst.AddRange(_uvs[ch].Select(v => new Vector3(v.x, v.y, v.z))); }
-        public void GetUVs(int ch, List<Vector4> dst) { dst.Clear(); if (_uvs[ch] != null) dst.AddRange(_uvs[ch]); }
 
         public void SetTriangles(int[] t, int sub) => SetTriangles(t, sub, true);
         public void SetTriangles(List<int> t, int sub) => SetTriangles(t?.ToArray(), sub, true);
         public void SetTriangles(List<int> t, int sub, bool calculateBounds) => SetTriangles(t?.ToArray(), sub, calculateBounds);
-        public void SetTriangles(List<int> t, int sub, bool calculateBounds, int baseVertex) => SetTriangles(t?.Select(i => i + baseVertex).ToArray(), sub, calculateBounds);
         public void SetTriangles(int[] t, int sub, bool calculateBounds, int baseVertex = 0) => SetIndices(baseVertex == 0 ? t : t?.Select(i => i + baseVertex).ToArray(), MeshTopology.Triangles, sub, calculateBounds);
-        public void SetIndices(int[] idx, MeshTopology topology, int sub) => SetIndices(idx, topology, sub, true);
-        public void SetIndices(List<int> idx, MeshTopology topology, int sub, bool calculateBounds = true) => SetIndices(idx?.ToArray(), topology, sub, calculateBounds);
         public void SetIndices(int[] idx, MeshTopology topology, int sub, bool calculateBounds, int baseVertex = 0)
         {
             if (sub < 0 || sub >= _subs.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds (" + sub + " of " + _subs.Count + ")"); return; }
@@ -166,25 +113,7 @@ namespace UnityEngine
             if (!CheckIndices(idx)) return;
             _subs[sub] = idx != null ? (int[])idx.Clone() : new int[0];
             _topo[sub] = topology;
-            _ver++;
             if (calculateBounds) RecalculateBounds();
-        }
-        public int[] GetTriangles(int sub) => sub >= 0 && sub < _subs.Count && _topo[sub] == MeshTopology.Triangles ? (int[])_subs[sub].Clone() : new int[0];
-        public void GetTriangles(List<int> dst, int sub) { dst.Clear(); dst.AddRange(GetTriangles(sub)); }
-        public int[] GetIndices(int sub) => sub >= 0 && sub < _subs.Count ? (int[])_subs[sub].Clone() : new int[0];
-        public void GetIndices(List<int> dst, int sub) { dst.Clear(); dst.AddRange(GetIndices(sub)); }
-        public MeshTopology GetTopology(int sub) => _topo[sub];
-
-        public void Clear() => Clear(true);
-        public void Clear(bool keepVertexLayout)
-        {
-            _vertices = new Vector3[0]; _normals = new Vector3[0]; _tangents = new Vector4[0]; _colors = new Color[0];
-            for (int i = 0; i < _uvs.Length; i++) _uvs[i] = null;
-            _boneWeights = new BoneWeight[0];
-            _subs = new List<int[]> { new int[0] };
-            _topo = new List<MeshTopology> { MeshTopology.Triangles };
-            bounds = default;
-            _ver++;
         }
 
         public void RecalculateBounds()
@@ -216,43 +145,5 @@ namespace UnityEngine
         public void RecalculateTangents() { }
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
-
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
-        {
-            var v = new List<Vector3>(); var nr = new List<Vector3>(); var uv0 = new List<Vector2>();
-            var subs = new List<List<int>>();
-            foreach (var ci in combine)
-            {
-                if (ci.mesh == null) continue;
-                int b = v.Count;
-                var mv = ci.mesh._vertices; var mn = ci.mesh.normals; var mu = ci.mesh.uv;
-                for (int i = 0; i < mv.Length; i++)
-                {
-                    v.Add(useMatrices ? ci.transform.MultiplyPoint3x4(mv[i]) : mv[i]);
-                    nr.Add(mn.Length == mv.Length ? (useMatrices ? ci.transform.MultiplyVector(mn[i]).normalized : mn[i]) : Vector3.zero);
-                    uv0.Add(mu.Length == mv.Length ? mu[i] : Vector2.zero);
-                }
-                var idx = ci.mesh.GetTriangles(ci.subMeshIndex).Select(i => i + b);
-                if (mergeSubMeshes) { if (subs.Count == 0) subs.Add(new List<int>()); subs[0].AddRange(idx); }
-                else subs.Add(idx.ToList());
-            }
-            Clear();
-            _vertices = v.ToArray(); _normals = nr.ToArray(); SetUv2(0, uv0.ToArray());
-            subMeshCount = Math.Max(1, subs.Count);
-            for (int i = 0; i < subs.Count; i++) { _subs[i] = subs[i].ToArray(); _topo[i] = MeshTopology.Triangles; }
-            _ver++;
-            RecalculateBounds();
-        }
-    }
-
-    public struct CombineInstance
-    {
-        public Mesh mesh { get; set; }
-        public int subMeshIndex { get; set; }
-        public Matrix4x4 transform { get; set; }
-        public Vector4 lightmapScaleOffset { get; set; }
-        public Vector4 realtimeLightmapScaleOffset { get; set; }
     }
 }

@@ -12,26 +12,16 @@ namespace UnityEngine
     }
     public partial class Mesh
     {
-        internal object instanceOwner;
     }
 
     public partial class Renderer : Component
     {
         Material[] _mats = new Material[0];
-        MaterialPropertyBlock _block;
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int lightmapIndex { get; set; } = -1;
-        public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
-        public Vector4 realtimeLightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public Material sharedMaterial
         {
@@ -50,17 +40,6 @@ namespace UnityEngine
             c.instanceOwner = this;
             return c;
         }
-        public Material material
-        {
-            get
-            {
-                if (_mats.Length == 0) return null;
-                var o = Own(_mats[0]);
-                if (!ReferenceEquals(o, _mats[0])) { var m = (Material[])_mats.Clone(); m[0] = o; _mats = m; }
-                return o;
-            }
-            set => sharedMaterial = value;
-        }
         public Material[] materials
         {
             get
@@ -71,15 +50,6 @@ namespace UnityEngine
             }
             set => sharedMaterials = value;
         }
-
-        public void SetPropertyBlock(MaterialPropertyBlock p)
-        {
-            if (p == null) { _block = null; return; }
-            _block = new MaterialPropertyBlock(); _block.CopyFrom(p);
-        }
-        public void SetPropertyBlock(MaterialPropertyBlock p, int materialIndex) => SetPropertyBlock(p);
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.CopyFrom(_block); }
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
 
         // Local-space box of what is drawn; world bounds are that box carried through the transform.
         protected virtual Bounds LocalDrawBounds(out bool has) { has = false; return default; }
@@ -109,7 +79,6 @@ namespace UnityEngine
         }
     }
 
-
     public partial class MeshRenderer : Renderer
     {
         protected override Bounds LocalDrawBounds(out bool has)
@@ -125,41 +94,17 @@ namespace UnityEngine
     {
         Mesh _mesh;
         public Mesh sharedMesh { get => _mesh; set => _mesh = value; }
-        // Unity's rule: reading `mesh` gives this filter its own copy the first time.
-        public Mesh mesh
-        {
-            get
-            {
-                if (_mesh == null || ReferenceEquals(_mesh.instanceOwner, this)) return _mesh;
-                var c = UnityEngine.Rendering.MeshCopy.Copy(_mesh);
-                c.name = _mesh.name + " Instance";
-                c.instanceOwner = this;
-                return _mesh = c;
-            }
-            set => _mesh = value;
-        }
     }
-
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
 
     public partial class SkinnedMeshRenderer : Renderer
     {
         Transform[] _bones = new Transform[0];
         Bounds? _localBounds;
-        float[] _blend = new float[0];
 
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get => (Transform[])_bones.Clone(); set => _bones = value != null ? (Transform[])value.Clone() : new Transform[0]; }
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public SkinQuality quality { get; set; }
-
-        public void SetBlendShapeWeight(int index, float value)
-        {
-            if (index < 0) return;
-            if (index >= _blend.Length) Array.Resize(ref _blend, index + 1);
-            _blend[index] = value;
-        }
 
         public override Bounds localBounds
         {
@@ -221,43 +166,7 @@ namespace UnityEngine
             normalsOut = outN;
             return outV;
         }
-
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
-        // The baked vertices are relative to this renderer's transform (position and rotation; its scale only when useScale).
-        public void BakeMesh(Mesh mesh, bool useScale)
-        {
-            if (mesh == null) throw new ArgumentNullException(nameof(mesh));
-            var src = sharedMesh;
-            if (!src) { mesh.Clear(); return; }
-            Matrix4x4 inv = useScale ? transform.worldToLocalMatrix
-                                     : Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-            var world = Skin(src, true, out var wn);
-            Vector3[] v, n;
-            if (world == null)
-            {
-                v = src.vertices; n = src.normals;
-                if (!useScale)
-                {
-                    var s = transform.lossyScale;
-                    for (int i = 0; i < v.Length; i++) v[i] = Vector3.Scale(v[i], s);
-                }
-            }
-            else
-            {
-                v = world.Select(p => inv.MultiplyPoint3x4(p)).ToArray();
-                n = wn != null ? wn.Select(q => inv.MultiplyVector(q).normalized).ToArray() : new Vector3[0];
-            }
-            mesh.Clear();
-            mesh.vertices = v;
-            if (n.Length == v.Length) mesh.normals = n;
-            mesh.uv = src.uv;
-            if (src.colors.Length == v.Length) mesh.colors = src.colors;
-            mesh.subMeshCount = src.subMeshCount;
-            for (int s = 0; s < src.subMeshCount; s++) mesh.SetIndices(src.GetIndices(s), src.GetTopology(s), s, false);
-            mesh.RecalculateBounds();
-        }
     }
-
 
     public partial class SpriteRenderer : Renderer
     {
@@ -268,8 +177,6 @@ namespace UnityEngine
             sharedMaterial = defaultSpriteMaterial;
         }
         public Sprite sprite { get; set; }
-        public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public Vector2 size { get; set; }
         protected override Bounds LocalDrawBounds(out bool has)
         {
             has = sprite;
@@ -277,17 +184,12 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-
     public partial class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float maxParticleSize { get; set; } = 0.5f;
-        public ParticleSystemRenderSpace alignment { get; set; }
-        public Vector3 pivot { get; set; }
-        public Mesh mesh { get; set; }
         protected override Bounds LocalDrawBounds(out bool has)
         {
             has = true;
@@ -300,27 +202,4 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    internal static class MeshCopy
-    {
-        public static Mesh Copy(Mesh src)
-        {
-            var m = new Mesh { name = src.name, indexFormat = src.indexFormat };
-            m.vertices = src.vertices;
-            m.normals = src.normals;
-            m.tangents = src.tangents;
-            m.colors = src.colors;
-            for (int ch = 0; ch < 8; ch++)
-            {
-                var l = new System.Collections.Generic.List<Vector4>();
-                src.GetUVs(ch, l);
-                if (l.Count > 0) m.SetUVs(ch, l);
-            }
-            m.boneWeights = src.boneWeights;
-            m.bindposes = src.bindposes;
-            m.subMeshCount = src.subMeshCount;
-            for (int s = 0; s < src.subMeshCount; s++) m.SetIndices(src.GetIndices(s), src.GetTopology(s), s, false);
-            m.bounds = src.bounds;
-            return m;
-        }
-    }
 }

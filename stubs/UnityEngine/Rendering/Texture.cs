@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's Texture, Texture2D, Cubemap and RenderTexture (pixels stored as RGBA32 in memory) — not the engine's code.
 using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace UnityEngine
@@ -14,14 +13,13 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
         public virtual int mipmapCount => 1;
-        public virtual bool isReadable => true;
         public uint updateCount { get; protected set; }
         protected static int MipCount(int w, int h) { int n = 1, m = Math.Max(w, h); while (m > 1) { m >>= 1; n++; } return n; }
     }
 
     public partial class Texture2D : Texture
     {
-        static Texture2D _white, _black, _gray;
+        static Texture2D _white;
         internal Color32[] px = new Color32[0];
         bool mips;
         bool readable = true;
@@ -42,7 +40,6 @@ namespace UnityEngine
         public TextureFormat format { get; private set; }
         public bool linear { get; }
         public override int mipmapCount => mips ? MipCount(_width, _height) : 1;
-        public override bool isReadable => readable;
         public override int width { get => _width; set => throw new NotSupportedException("Texture2D.width is read-only"); }
         public override int height { get => _height; set => throw new NotSupportedException("Texture2D.height is read-only"); }
 
@@ -65,29 +62,9 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) { CheckReadable(); return px.Length == 0 ? default : (Color)px[Wrap(y, _height) * _width + Wrap(x, _width)]; }
         public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckReadable();
-            if (px.Length == 0) return default;
-            float fx = u * _width - 0.5f, fy = v * _height - 0.5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = GetPixel(x0, y0), b = GetPixel(x0 + 1, y0), c = GetPixel(x0, y0 + 1), d = GetPixel(x0 + 1, y0 + 1);
-            return Color.Lerp(Color.Lerp(a, b, tx), Color.Lerp(c, d, tx), ty);
-        }
         public void SetPixel(int x, int y, Color c) { CheckReadable(); if (x >= 0 && y >= 0 && x < _width && y < _height) px[y * _width + x] = c; }
-        public void SetPixel(int x, int y, Color c, int mipLevel) { if (mipLevel == 0) SetPixel(x, y, c); }
         public Color[] GetPixels() => GetPixels(0);
         public Color[] GetPixels(int miplevel) { CheckReadable(); var r = new Color[px.Length]; for (int i = 0; i < px.Length; i++) r[i] = px[i]; return r; }
-        public Color[] GetPixels(int x, int y, int w, int h, int miplevel = 0)
-        {
-            CheckReadable();
-            var r = new Color[w * h];
-            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j * w + i] = px[(y + j) * _width + x + i];
-            return r;
-        }
-        public Color32[] GetPixels32() => GetPixels32(0);
-        public Color32[] GetPixels32(int miplevel) { CheckReadable(); return (Color32[])px.Clone(); }
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
         public void SetPixels(Color[] colors, int miplevel)
         {
@@ -95,14 +72,6 @@ namespace UnityEngine
             CheckReadable();
             if (colors == null || colors.Length < px.Length) throw new ArgumentException("Texture2D.SetPixels: array size does not match texture size");
             for (int i = 0; i < px.Length; i++) px[i] = colors[i];
-        }
-        public void SetPixels(int x, int y, int w, int h, Color[] colors, int miplevel = 0)
-        {
-            if (miplevel != 0) return;
-            CheckReadable();
-            if (colors == null || colors.Length < w * h) throw new ArgumentException("Texture2D.SetPixels: array too small");
-            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++)
-                { int X = x + i, Y = y + j; if (X >= 0 && Y >= 0 && X < _width && Y < _height) px[Y * _width + X] = colors[j * w + i]; }
         }
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int miplevel)
@@ -112,27 +81,10 @@ namespace UnityEngine
             if (colors == null || colors.Length < px.Length) throw new ArgumentException("Texture2D.SetPixels32: array size does not match texture size");
             Array.Copy(colors, px, px.Length);
         }
-        public void SetPixels32(int x, int y, int w, int h, Color32[] colors, int miplevel = 0)
-        {
-            if (miplevel != 0) return;
-            CheckReadable();
-            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++)
-                { int X = x + i, Y = y + j; if (X >= 0 && Y >= 0 && X < _width && Y < _height) px[Y * _width + X] = colors[j * w + i]; }
-        }
 
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { CheckReadable(); updateCount++; if (makeNoLongerReadable) readable = false; }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, mips);
-        public bool Reinitialize(int width, int height, TextureFormat fmt, bool hasMipMap)
-        {
-            _width = width; _height = height; format = fmt; mips = hasMipMap;
-            px = new Color32[width * height];
-            return true;
-        }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat fmt, bool hasMipMap) => Reinitialize(width, height, fmt, hasMipMap);
 
         // Compression only changes the reported format; pixels stay RGBA32 in memory.
         public void Compress(bool highQuality)
@@ -163,7 +115,6 @@ namespace UnityEngine
         }
 
         // Nothing is rendered, so reading from the active render target gives its clear colour (black).
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             CheckReadable();
@@ -187,17 +138,6 @@ namespace UnityEngine
             }
             readable = true;
         }
-        internal byte[] ToRgbaTopDown()
-        {
-            var b = new byte[_width * _height * 4];
-            for (int y = 0; y < _height; y++)
-            {
-                int dst = (_height - 1 - y) * _width * 4;
-                for (int x = 0; x < _width; x++, dst += 4) { var c = px[y * _width + x]; b[dst] = c.r; b[dst + 1] = c.g; b[dst + 2] = c.b; b[dst + 3] = c.a; }
-            }
-            return b;
-        }
-        internal void MarkUnreadable(bool v) => readable = !v;
     }
 
     public partial class Cubemap : Texture
@@ -207,14 +147,10 @@ namespace UnityEngine
         bool readable = true;
         public Cubemap(int width, TextureFormat textureFormat, bool mipChain)
         {
-            _width = _height = width; format = textureFormat; mips = mipChain; name = "";
+            _width = _height = width; format = textureFormat; name = "";
             for (int i = 0; i < 6; i++) faces[i] = new Color32[width * width];
         }
-        public Cubemap(int width, TextureFormat textureFormat, int mipCount) : this(width, textureFormat, mipCount != 1) { }
-        readonly bool mips;
         public TextureFormat format { get; }
-        public override int mipmapCount => mips ? MipCount(_width, _height) : 1;
-        public override bool isReadable => readable;
         void CheckReadable() { if (!readable) throw new InvalidOperationException("Cubemap '" + name + "' is not readable"); }
         public void SetPixels(Color[] colors, CubemapFace face) => SetPixels(colors, face, 0);
         public void SetPixels(Color[] colors, CubemapFace face, int miplevel)
@@ -225,52 +161,23 @@ namespace UnityEngine
             var f = faces[(int)face];
             for (int i = 0; i < f.Length; i++) f[i] = colors[i];
         }
-        public Color[] GetPixels(CubemapFace face) => GetPixels(face, 0);
-        public Color[] GetPixels(CubemapFace face, int miplevel)
-        {
-            CheckReadable();
-            var f = faces[(int)face]; var r = new Color[f.Length];
-            for (int i = 0; i < f.Length; i++) r[i] = f[i];
-            return r;
-        }
-        public void SetPixel(CubemapFace face, int x, int y, Color c) { CheckReadable(); faces[(int)face][y * _width + x] = c; }
         public Color GetPixel(CubemapFace face, int x, int y) { CheckReadable(); return faces[(int)face][y * _width + x]; }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { CheckReadable(); updateCount++; if (makeNoLongerReadable) readable = false; }
     }
 
     public partial class RenderTexture : Texture
     {
-        static readonly List<RenderTexture> pool = new List<RenderTexture>();
         public static RenderTexture active { get; set; }
         bool created;
         internal Color clearColor = new Color(0f, 0f, 0f, 1f);
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             _width = width; _height = height; this.depth = depth; this.format = format; name = "";
         }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
-        public RenderTexture(RenderTexture other) : this(other._width, other._height, other.depth, other.format) { }
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool Create() { created = true; return true; }
         public void Release() { created = false; }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
-        {
-            for (int i = 0; i < pool.Count; i++)
-            {
-                var r = pool[i];
-                if (r && r._width == width && r._height == height && r.depth == depthBuffer && r.format == format) { pool.RemoveAt(i); return r; }
-            }
-            var t = new RenderTexture(width, height, depthBuffer, format) { antiAliasing = antiAliasing };
-            t.Create();
-            return t;
-        }
     }
 }

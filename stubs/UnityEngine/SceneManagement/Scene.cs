@@ -10,7 +10,7 @@ namespace UnityEngine.SceneManagement
         {
             public int handle, buildIndex = -1;
             public string name = "", path = "";
-            public bool isLoaded = true, isDirty;
+            public bool isLoaded = true;
         }
 
         internal readonly Data m_Data;
@@ -18,10 +18,6 @@ namespace UnityEngine.SceneManagement
 
         public int handle => m_Data?.handle ?? 0;
         public string name { get => m_Data?.name; set { if (m_Data != null) m_Data.name = value; } }
-        public string path => m_Data?.path ?? "";
-        public int buildIndex => m_Data?.buildIndex ?? -1;
-        public bool isLoaded => m_Data != null && m_Data.isLoaded;
-        public bool isDirty => m_Data != null && m_Data.isDirty;
         public bool IsValid() => m_Data != null;
 
         internal IEnumerable<GameObject> Roots()
@@ -31,7 +27,6 @@ namespace UnityEngine.SceneManagement
             return Engine.Objects.Where(g => g.m_Transform.m_Parent == null && ReferenceEquals(g.m_Scene, d));
         }
         public GameObject[] GetRootGameObjects() => Roots().ToArray();
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(Roots()); }
 
         public static bool operator ==(Scene a, Scene b) => ReferenceEquals(a.m_Data, b.m_Data);
         public static bool operator !=(Scene a, Scene b) => !ReferenceEquals(a.m_Data, b.m_Data);

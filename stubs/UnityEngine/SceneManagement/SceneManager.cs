@@ -7,19 +7,8 @@ using UnityEngine.Events;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
-    public enum UnloadSceneOptions { None = 0, UnloadAllEmbeddedSceneObjects = 1 }
-    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LocalPhysicsMode localPhysicsMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
-        public LoadSceneParameters(LoadSceneMode mode, LocalPhysicsMode physicsMode) { loadSceneMode = mode; localPhysicsMode = physicsMode; }
-    }
     public struct CreateSceneParameters
     {
-        public LocalPhysicsMode localPhysicsMode;
-        public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
     }
 
     public static partial class SceneManager
@@ -56,9 +45,6 @@ namespace UnityEngine.SceneManagement
         internal static Scene.Data DdolScene => s_Ddol;
 
         public static Scene GetActiveScene() => new Scene(s_Active);
-        public static Scene GetSceneByName(string name) => new Scene(s_Scenes.FirstOrDefault(s => s.name == name));
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Scenes.FirstOrDefault(s => s.buildIndex == buildIndex));
-        internal static Scene DontDestroyOnLoadScene => new Scene(s_Ddol);
 
         public static bool SetActiveScene(Scene scene)
         {
@@ -78,35 +64,6 @@ namespace UnityEngine.SceneManagement
             var d = new Scene.Data { handle = s_NextHandle++, name = sceneName, buildIndex = -1 };
             s_Scenes.Add(d);
             return new Scene(d);
-        }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (!go || scene.m_Data == null) throw new ArgumentException("MoveGameObjectToScene: invalid GameObject or scene");
-            if (go.transform.parent != null) throw new ArgumentException("MoveGameObjectToScene: only root GameObjects can be moved");
-            go.m_Scene = scene.m_Data;
-        }
-        public static void MergeScenes(Scene source, Scene destination)
-        {
-            foreach (var g in source.GetRootGameObjects()) g.m_Scene = destination.m_Data;
-            UnloadNow(source.m_Data);
-        }
-
-        // Loading: takes effect at the start of the next frame step (as in Unity).
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(BuildSceneNames[sceneBuildIndex], LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(BuildSceneNames[sceneBuildIndex], mode);
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { LoadScene(sceneName, parameters.loadSceneMode); return default; }
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => s_Pending.Add((sceneName, mode, new AsyncOperation()));
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(BuildSceneNames[sceneBuildIndex], LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(BuildSceneNames[sceneBuildIndex], mode);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-        {
-            var op = new AsyncOperation { m_Progress = 0.9f };
-            s_Pending.Add((sceneName, mode, op));
-            return op;
         }
 
         internal static void ProcessPending()
@@ -145,9 +102,6 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(new Scene(d), mode);
         }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) => UnloadSceneAsync(scene);
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             var d = scene.m_Data;
@@ -156,8 +110,6 @@ namespace UnityEngine.SceneManagement
             UnloadNow(d);
             return AsyncOperation.Done();
         }
-        [Obsolete] public static bool UnloadScene(string sceneName) => UnloadSceneAsync(sceneName) != null;
-        [Obsolete] public static bool UnloadScene(Scene scene) => UnloadSceneAsync(scene) != null;
 
         static void UnloadNow(Scene.Data d)
         {
@@ -177,9 +129,6 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 }
