@@ -14,8 +14,8 @@ using UnityEngine;
 namespace Example
 {
     /// <summary>
-    /// Does what the game and BepInEx do around the plug-in, one command at a time (DESIGN.md's host
-    /// commands). Tests drive the same class.
+    /// Does what the game and BepInEx do around the plug-in, one command at a time (the README's
+    /// command table). Tests drive the same class.
     /// </summary>
     public sealed class Host
     {
