@@ -271,8 +271,8 @@ namespace DorroRa {
                 }
                 // The jamb boxes run through the cut wall thickness from front to 0.3 outside the
                 // door plane.
-                Box("jambL", -d.w / 2 - .25f, d.h / 2, front / 2, .5f, d.h, -front + .3f);
-                Box("jambR", d.w / 2 + .25f, d.h / 2, front / 2, .5f, d.h, -front + .3f);
+                Box("jambL", -d.w / 2 - .25f, d.h / 2, (front + .3f) / 2f, .5f, d.h, -front + .3f);
+                Box("jambR", d.w / 2 + .25f, d.h / 2, (front + .3f) / 2f, .5f, d.h, -front + .3f);
                 Box("lintelC", 0, (d.h + RH + .1f) / 2, -.125f, d.roomW, RH + .1f - d.h, .35f);
                 Box("ceilRevealC", 0, RH + .05f, front / 2, d.roomW, .1f, -front + .1f);
 

@@ -61,9 +61,10 @@ public sealed partial class EggPose : MonoBehaviour{public CharacterBody body; p
     public float SinceArrival => arrivedT<0?-1f:Time.time-arrivedT;
     /// <summary>
     /// The time origin prefers the session's own start, so t lines up with the session when it was
-    /// started before this component existed. A non-positive localStart falls back to now.
+    /// started before this component existed. A non-positive localStart falls back to now. An
+    /// earlier session still held here has its bones restored and its props ended first.
     /// </summary>
-    void Init(CharacterBody b,PelvitiaEgg e,PelvitiaEgg.Session ss){body=b;egg=e;s=ss;rig=EggRig.For(b);w=0;ending=false;arrivedT=-1;startT=s.localStart>0?s.localStart:Time.time;touched.Clear();
+    void Init(CharacterBody b,PelvitiaEgg e,PelvitiaEgg.Session ss){Restore();if(egg&&s!=null)EggProps.SessionEnd(egg,s,body);body=b;egg=e;s=ss;rig=EggRig.For(b);w=0;ending=false;arrivedT=-1;startT=s.localStart>0?s.localStart:Time.time;
         EggProps.SessionBegin(e,ss,b,rig);}
     /// <summary>
     /// Hooking is static and happens once for all instances, on the first enable.

@@ -84,7 +84,9 @@ namespace DorroRa {
             NFloor(mWater, 302.2f, 303.6f, 85.95f, 86.65f, 0.705f, 1f, false);
             Col(r, "naka_basin", new Vector3(302.9f, 0.35f, 86.3f), new Vector3(1.7f, 0.7f, 1f), 0f);
             // hall walls: wood wainscot below, plaster above, doorway in the south wall
-            float doorW = midX - SeamOn, doorE = midX + SeamOn;
+            // The doorway is 2.4 wide, so its jambs stand between the front pillars at hallW + 4
+            // and hallE - 4, clear of the lit screens beside them.
+            float doorW = midX - 1.2f, doorE = midX + 1.2f;
             float doorTop = FY + DropAt;
             float wainY = FY + 1.3f;
             float th = 0.3f;

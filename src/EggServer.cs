@@ -73,8 +73,11 @@ namespace DorroRa
             if (d.shared && e.SharedOn && d.kind != EggKind.Paint && d.kind != EggKind.NakaMat)
                 return Forget(s, "already done by someone");
 
-            // The first 0.3 s is skipped so the states the interaction itself starts are not taken
-            // as a skill use.
+            // During the first 0.3 s the snapshot follows the states, so the ones the interaction
+            // itself starts are not taken as a skill use.
+            if (t <= 0.3f && tracks.TryGetValue(s.serial, out Track fresh))
+                for (int i = 0; i < fresh.states.Count; i++)
+                    if (fresh.states[i].Key) fresh.states[i] = new KeyValuePair<EntityStateMachine, EntityStates.EntityState>(fresh.states[i].Key, fresh.states[i].Key.state);
             if (t > 0.3f && tracks.TryGetValue(s.serial, out Track tr))
                 foreach (KeyValuePair<EntityStateMachine, EntityStates.EntityState> p in tr.states)
                     if (p.Key && p.Key.state != p.Value)
@@ -105,9 +108,8 @@ namespace DorroRa
                     e.BeginShared();
                 if (arrivals.TryGetValue(s.serial, out since) && Time.fixedTime - since >= d.duration)
                 { complete = true; return Forget(s, "done"); }
-                // Checked after completion, so a session that arrived is never cut off by this
-                // limit.
-                if (t > d.approach + 2.5f) return Forget(s, "never reached the bucket");
+                // Only a session that has not arrived is cut off by this limit.
+                if (!arrivals.ContainsKey(s.serial) && t > d.approach + 2.5f) return Forget(s, "never reached the bucket");
                 return null;
             }
 

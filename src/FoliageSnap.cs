@@ -58,12 +58,14 @@ namespace DorroRa
         }
 
         // Called before a new build so the registered source plants of the previous run do not
-        // accumulate and the trunks of the previous run are not built again.
+        // accumulate, the trunks of the previous run are not built again and the ground cells of
+        // the previous stage are refilled.
         public static void ClearStorm()
         {
             storm.Clear();
             stormDone = false;
             TrunkSpecs.Clear(); TrunkRadius.Clear();
+            cellTris.Clear();
         }
 
         public static void Register(Mesh m, Vector3[] v, int[] idx, string mat, string src)
@@ -614,6 +616,8 @@ namespace DorroRa
             StageBuilder.Tris += tris.Count / 3;
             StageBuilder.Draws++;
             PelvitiaPlugin.Log("FOLIAGE trunks under canopy cards=" + TrunkSpecs.Count);
+            // Built once: a later run in the same build does not build these trunks again.
+            TrunkSpecs.Clear(); TrunkRadius.Clear();
         }
 
         // writes the shifted vertices and the remaining triangles back to the mesh

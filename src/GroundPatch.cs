@@ -211,8 +211,10 @@ namespace DorroRa
         /// </summary>
         public static bool RingCluttered(Vector3 p)
         {
-            int x0 = Mathf.FloorToInt((p.x - 9f) / CC), x1 = Mathf.FloorToInt((p.x + 9f) / CC);
-            int z0 = Mathf.FloorToInt((p.z - 9f) / CC), z1 = Mathf.FloorToInt((p.z + 9f) / CC);
+            // The cells searched reach as far as the widest ring.
+            float reach = Mathf.Max(HardRing, ReconRing, SoftRing);
+            int x0 = Mathf.FloorToInt((p.x - reach) / CC), x1 = Mathf.FloorToInt((p.x + reach) / CC);
+            int z0 = Mathf.FloorToInt((p.z - reach) / CC), z1 = Mathf.FloorToInt((p.z + reach) / CC);
             bool Hit(Dictionary<long, List<Vector3>> dict, long k, float ring)
             {
                 if (!dict.TryGetValue(k, out var l)) return false;

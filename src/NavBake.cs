@@ -301,6 +301,7 @@ namespace DorroRa
                     {
                         var cached = new HashSet<int>(lines[1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse));
                         int applied = 0;
+                        var dropped = new List<int>();
                         // Only nodes the bake marked TeleporterOK matter; every one the cache
                         // did not select loses the flag.
                         for (int i = 0; i < arr.Length; i++)
@@ -309,7 +310,7 @@ namespace DorroRa
                             var fl = (NodeFlags)fflags.GetValue(n);
                             if ((fl & NodeFlags.TeleporterOK) == 0) continue;
                             if (cached.Contains(i)) applied++;
-                            else { fl &= ~NodeFlags.TeleporterOK; fflags.SetValue(n, fl); arr.SetValue(n, i); }
+                            else { fl &= ~NodeFlags.TeleporterOK; fflags.SetValue(n, fl); arr.SetValue(n, i); dropped.Add(i); }
                         }
                         SiteLog.Clear();
                         SiteLog.AddRange(lines.Skip(2));
@@ -321,6 +322,8 @@ namespace DorroRa
                         // scratch.
                         if (applied == cached.Count) return applied;
                         PelvitiaPlugin.Log("NAVBAKE cache mismatch (kept " + applied + " of " + cached.Count + "): recomputing");
+                        // The recomputation starts from the bake's flags, so the ones taken off above go back.
+                        foreach (int i in dropped) { var n = arr.GetValue(i); fflags.SetValue(n, (NodeFlags)fflags.GetValue(n) | NodeFlags.TeleporterOK); arr.SetValue(n, i); }
                     }
                     else PelvitiaPlugin.Log("NAVBAKE site cache is for another build: recomputing");
                 }

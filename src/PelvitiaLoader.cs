@@ -51,6 +51,7 @@ public sealed class PelvitiaLoader : MonoBehaviour {
         var l = go.AddComponent<PelvitiaLoader>();
         l.routine = r;
         l.started = Time.realtimeSinceStartup;
+        l.startFrame = Time.frameCount;
         Current = l;
         l.MakeUi();
         Phase = "Pelvitia: starting";
@@ -63,10 +64,10 @@ public sealed class PelvitiaLoader : MonoBehaviour {
     float started;
     int lingerFrames;
     /// <summary>
-    /// Set when the component is created, so the frame count in the finish log covers the whole
+    /// Set by Run when the load starts, so the frame count in the finish log covers the whole
     /// load.
     /// </summary>
-    int startFrame = Time.frameCount;
+    int startFrame;
 
     void Update() {
         if (done) {

@@ -75,6 +75,8 @@ namespace DorroRa {
         public static void DestroyVolume() {
             if (Volume) { UnityEngine.Object.Destroy(Volume); PelvitiaPlugin.Log("PP volume removed (stage exit)"); }
             Volume = null;
+            // The next stage entry builds a new profile, so this one and its effect settings go.
+            if (Profile) { foreach (var s in Profile.settings) UnityEngine.Object.Destroy(s); UnityEngine.Object.Destroy(Profile); }
             // The purge also runs when no volume existed, so stale entries left by scene unloads
             // are cleared as well.
             PurgeLocalVolumes("exit");

@@ -90,6 +90,8 @@ namespace DorroRa
         {
             if (prop)
             {
+                // The prop's own materials, built with it, go with it.
+                foreach (var mat in prop.GetComponentsInChildren<MeshRenderer>(true).Select(r => r.sharedMaterial).Distinct()) Destroy(mat);
                 Destroy(prop);
                 prop = null;
                 smoke = null;

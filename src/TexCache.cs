@@ -58,9 +58,9 @@ public static class TexCache {
         try {
             if (pending.TryGetValue(key, out var task)) {
                 // Blocks until the background read finishes; a failed read rethrows here and is
-                // logged as a read failure.
-                data = task.Result;
+                // logged as a read failure, with the task already removed so a later load reads again.
                 pending.Remove(key);
+                data = task.Result;
             } else {
                 var p = FileFor(key);
                 if (File.Exists(p)) data = File.ReadAllBytes(p);
@@ -69,6 +69,7 @@ public static class TexCache {
             PelvitiaPlugin.Log("TEXCACHE read failed " + key + " " + e.Message);
         }
         if (data == null) { Misses++; return null; }
+        try {
         using (var reader = new BinaryReader(new MemoryStream(data))) {
             // Anything without the magic number counts as a miss, so the caller rebuilds the
             // texture.
@@ -95,10 +96,10 @@ public static class TexCache {
                 PelvitiaPlugin.Log("TEXCACHE stale " + key);
                 return null;
             }
-            var t = new Texture2D(w, h, format, mips, linear) { name = name };
             int off = (int)reader.BaseStream.Position;
             // Guards against a file cut short after its header was written.
             if (off + payload > data.Length) { Misses++; PelvitiaPlugin.Log("TEXCACHE truncated " + key); return null; }
+            var t = new Texture2D(w, h, format, mips, linear) { name = name };
             if (!PinnedUpload) {
                 var raw = new byte[payload];
                 Buffer.BlockCopy(data, off, raw, 0, payload);
@@ -117,13 +118,18 @@ public static class TexCache {
             BytesRead += data.Length;
             return t;
         }
+        } catch (EndOfStreamException) {
+            // A file cut short inside its header is a miss as well.
+            Misses++; PelvitiaPlugin.Log("TEXCACHE truncated " + key); return null;
+        }
     }
 
     public static void Save(string key, Texture2D t, string srcPath, string param) {
         try {
             Directory.CreateDirectory(Dir);
             byte[] raw = t.GetRawTextureData();
-            using (var w = new BinaryWriter(File.Create(FileFor(key)))) {
+            // Always the key's own file: an aliased key never writes over its alias's cache.
+            using (var w = new BinaryWriter(File.Create(Path.Combine(Dir, key + ".ktc")))) {
                 w.Write(Magic);
                 w.Write(t.width);
                 w.Write(t.height);

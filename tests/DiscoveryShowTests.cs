@@ -87,6 +87,12 @@ namespace Tests
             Assert.Equal(home.ToString("F3"), (string)Props(run, "bucket").transform.position.ToString("F3"));
             Assert.False((bool)Props(run, "paintGo").activeSelf);
             Assert.Equal("Available", Usable(run, "PAINT-EGG"));
+
+            // A session that reached the bucket runs its whole length, even past the approach limit.
+            Egg(run, "PAINT-EGG").Def.duration = 6f;
+            run.Run("interact", "wait 7");
+            Assert.Null(run.Line("never reached the bucket"));
+            Assert.Equal(2, run.Lines.Count(l => l.Contains("EGG COMPLETE PAINT-EGG seat 0 body CommandoBody")));
         }
 
         [Fact]
@@ -133,6 +139,14 @@ namespace Tests
         {
             var run = new HostRun().Run("start", "run", "stage pelvitia");
             dynamic ground = run.Static("DorroRa.NavBake", "Ground");
+            // The doorway's 0.34 jambs stand between the 0.34 front pillars at x 293 and 297.
+            float Edge(string wall, int side)
+            {
+                dynamic g = run.Static("UnityEngine.GameObject", "Find", wall);
+                return (float)g.transform.position.x + side * (float)g.GetComponent(run.Type("UnityEngine.BoxCollider")).size.x / 2f;
+            }
+            Assert.InRange(Edge("naka_wallFL", 1) - 0.34f, 293.17f, 295f);
+            Assert.InRange(Edge("naka_wallFR", -1) + 0.34f, 295f, 296.83f);
             Assert.InRange(RayDown(run, 292.6f, 3f, 97.6f), 0.5f, 1f);
             run.Run("goto 292.6 0.9 96.2", "interact", "wait 1");
             Assert.NotNull(run.Line("EGG SHARED NAKA-EGG started"));

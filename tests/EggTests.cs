@@ -47,7 +47,10 @@ namespace Tests
             Assert.Matches(@"EGG CANCEL ICH-EGG seat 0 body CommandoBody why=damaged t=1\.0\d$", run.Line("EGG CANCEL"));
             Assert.Equal("Available", Usable(run, "ICH-EGG"));
 
-            run.Run("interact", "wait 2");
+            // A state the interaction itself starts in its first 0.3 s is not a skill use.
+            run.Run("interact", "frames 1");
+            run.Host.Body.GetComponent(run.Type("RoR2.EntityStateMachine")).SetState((dynamic)Activator.CreateInstance(run.Type("EntityStates.Idle")));
+            run.Run("wait 2");
             string seat = (string)run.Host.Call("EggNet.SeatLine", "body");
             Assert.StartsWith("CommandoBody session=ICH-EGG/0 pose=Ramen w=1.00 ", seat);
             Assert.EndsWith("foot=(-37.51, 6.54, -189.45)", seat);

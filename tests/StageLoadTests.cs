@@ -34,7 +34,12 @@ namespace Tests
         [Fact]
         public void ChunkedBuildLoadsThePacksOverFrames()
         {
-            var run = new HostRun().Run("start", "run", "stage pelvitia");
+            var run = new HostRun();
+            // A texture cache file cut short inside its header is a miss, not a failed load.
+            Directory.CreateDirectory(Path.Combine(run.AssetDir, "TexCache"));
+            File.WriteAllBytes(Path.Combine(run.AssetDir, "TexCache", "sa00zflo009_0.ktc"), new byte[] { 0x4B, 0x54, 0x43 });
+            run.Run("start", "run", "stage pelvitia");
+            Assert.NotNull(run.Line("TEXCACHE truncated sa00zflo009_0"));
             AssertBuilt(run);
             // The scene change waited for the loader, which took several frames.
             int frames = int.Parse(run.Line("TIME loader_done").Split("frames=")[1].Split(' ')[0]);
