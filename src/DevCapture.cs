@@ -67,7 +67,7 @@ public static class DevCapture
         string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
         string dir = Folder();
         // A second capture within the same second gets a numbered stamp instead of overwriting the first.
-        for (int n = 2; File.Exists(Path.Combine(dir, "cap_" + stamp + ".json")); n++) stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + n;
+        for (int n = 2, len = stamp.Length; File.Exists(Path.Combine(dir, "cap_" + stamp + ".json")); n++) stamp = stamp.Substring(0, len) + "_" + n;
         string shot = "cap_" + stamp + ".png";
 
         // The screenshot is written at the end of the frame, so the log and json may exist before

@@ -74,14 +74,15 @@ namespace DorroRa
                 return Forget(s, "already done by someone");
 
             // During the first 0.3 s the snapshot follows the states, so the ones the interaction
-            // itself starts are not taken as a skill use.
-            if (t <= 0.3f && tracks.TryGetValue(s.serial, out Track fresh))
-                for (int i = 0; i < fresh.states.Count; i++)
-                    if (fresh.states[i].Key) fresh.states[i] = new KeyValuePair<EntityStateMachine, EntityStates.EntityState>(fresh.states[i].Key, fresh.states[i].Key.state);
-            if (t > 0.3f && tracks.TryGetValue(s.serial, out Track tr))
-                foreach (KeyValuePair<EntityStateMachine, EntityStates.EntityState> p in tr.states)
-                    if (p.Key && p.Key.state != p.Value)
-                        return Forget(s, "skill/state " + p.Key.customName + " -> " + (p.Key.state != null ? p.Key.state.GetType().Name : "null"));
+            // itself starts are not taken as a skill use; after that a change cancels.
+            if (tracks.TryGetValue(s.serial, out Track tr))
+                for (int i = 0; i < tr.states.Count; i++)
+                {
+                    KeyValuePair<EntityStateMachine, EntityStates.EntityState> p = tr.states[i];
+                    if (!p.Key || p.Key.state == p.Value) continue;
+                    if (t <= 0.3f) tr.states[i] = new KeyValuePair<EntityStateMachine, EntityStates.EntityState>(p.Key, p.Key.state);
+                    else return Forget(s, "skill/state " + p.Key.customName + " -> " + (p.Key.state != null ? p.Key.state.GetType().Name : "null"));
+                }
 
             if (d.kind == EggKind.NakaTablet)
             {
