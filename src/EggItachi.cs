@@ -594,7 +594,7 @@ namespace DorroRa {
             if (!IsLocal(b) || s.serial == doneSerial) return;
             // A new session replaces the old one; an unfinished old apparition breaks into crows
             // cut short before the rebind.
-            if ((object)cur != s) {
+            if (cur != s) {
                 collapseAt = -1f;
                 if (cur != null && !collapsed) BeginCollapse(true);
                 cur = s;
@@ -624,7 +624,7 @@ namespace DorroRa {
         }
 
         public static void SessionEnd(PelvitiaEgg.Session s) {
-            if ((object)cur != s) return;
+            if (cur != s) return;
             // A session ending before its collapse beat counts as cut short: fewer crows burst.
             if (!collapsed) BeginCollapse(seqT < CollapseAt(react));
             Drop();
@@ -1819,7 +1819,7 @@ namespace DorroRa {
                     float px = PxTall(cam, feet);
                     // The figure must be at least 66 px tall at 1080p, scaled with the screen
                     // height.
-                    if (px < 66f * (float)Screen.height / 1080f) { nScreen++; continue; }
+                    if (px < 66f * Screen.height / 1080f) { nScreen++; continue; }
                     // never on the player's path
                     var fp = feet; fp.y = 0f;
                     var a0 = afeet; a0.y = 0f;
