@@ -474,7 +474,7 @@ namespace DorroRa {
                 coldLight = NewLight("naka_cold_light", new Vector3(292.6f, -3.4f, 101.7f), 10f,
                     new Color(0.62f, 0.74f, 1f));
 
-                eyeGlowMat = Sprite("naka_eyeglow", EggPropsSoft(), new Color(1f, 0.1f, 0.08f, 0f), 3050);
+                eyeGlowMat = Sprite("naka_eyeglow", Soft(), new Color(1f, 0.1f, 0.08f, 0f), 3050);
                 for (int i = 0; i < 2; i++)
                     eyeGlow[i] = QuadGo("naka_eyeglow" + i, eyeGlowMat, Vector3.zero,
                         Quaternion.identity, Vector3.one * 0.2f);
@@ -516,7 +516,7 @@ namespace DorroRa {
             return loaded;
         }
 
-        static Texture2D EggPropsSoft() {
+        static Texture2D Soft() {
             if (soft) return soft;
             soft = new Texture2D(64, 64, TextureFormat.RGBA32, false);
             var px = new Color32[64 * 64];
@@ -1982,7 +1982,7 @@ namespace DorroRa {
                 if (!eyesGo) {
                     eyesGo = new GameObject("naka_eyes");
                     eyesGo.transform.SetParent(EggItachi.fxRoot, false);
-                    eyesDark = Sprite("naka_eyes_dark", EggPropsSoft(),
+                    eyesDark = Sprite("naka_eyes_dark", Soft(),
                         new Color(0f, 0f, 0f, 0f), 3040);
                     eyesMat = Sprite("naka_eyes", EggItachi.Tex("itc_2itceye_0.png"),
                         new Color(1f, 1f, 1f, 0f), 3045);
@@ -1993,7 +1993,7 @@ namespace DorroRa {
                     dark.transform.localPosition = new Vector3(0f, 0f, 0.02f);
                     // a faint red halo
                     eyesHalo = Sprite("naka_eyes_halo",
-                        EggPropsSoft(), new Color(1f, 0.08f, 0.06f, 0f), 3042);
+                        Soft(), new Color(1f, 0.08f, 0.06f, 0f), 3042);
                     var halo = QuadGo("halo", eyesHalo, Vector3.zero,
                         Quaternion.identity, new Vector3(0.62f, 0.34f, 1f));
                     halo.transform.SetParent(eyesGo.transform, false);
