@@ -315,11 +315,11 @@ namespace DorroRa
                 return r;
             }
 
-            Vector3 down = Vector3.up;
+            Vector3 worldUp = Vector3.up;
             // Cosine of the thigh-to-calf angle from straight down: 1 hangs straight, 0.45 is
             // about 63°.
-            float dropL = Vector3.Dot((r.calfL.position - r.thighL.position).normalized, -down);
-            float dropR = Vector3.Dot((r.calfR.position - r.thighR.position).normalized, -down);
+            float dropL = Vector3.Dot((r.calfL.position - r.thighL.position).normalized, -worldUp);
+            float dropR = Vector3.Dot((r.calfR.position - r.thighR.position).normalized, -worldUp);
             r.legLen = (Vector3.Distance(r.thighL.position, r.calfL.position) + Vector3.Distance(r.calfL.position, r.footL.position)
                       + Vector3.Distance(r.thighR.position, r.calfR.position) + Vector3.Distance(r.calfR.position, r.footR.position)) / 2f;
 
