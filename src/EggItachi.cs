@@ -451,7 +451,7 @@ namespace DorroRa {
                 crowMat.SetFloat("_EmPower", 0f);
 
                 // the illusion behind him: a black backdrop, the moon, the eye
-                var back = new Vector3(292.6f, -3.25f, 102.92f);
+                var back = new Vector3(Naka.SX, -3.25f, 102.92f);
                 var face = Quaternion.Euler(0f, 180f, 0f);
                 backGo = QuadGo("naka_gen_back", Sprite("naka_gen_back", Texture2D.whiteTexture,
                     new Color(0f, 0f, 0f, 0f), 2990), back, face, new Vector3(10f, 4.7f, 1f));
@@ -466,12 +466,12 @@ namespace DorroRa {
                 float h = 4.3f;
                 coldMat = Sprite("naka_cold", DoorHaze(), new Color(0.62f, 0.74f, 0.98f, 0f), 2985);
                 coldGo = QuadGo("naka_cold_glow", coldMat,
-                    new Vector3(292.6f, -5.6f + h / 2f + 0.02f, 102.48f), face, new Vector3(3.55f, h, 1f));
+                    new Vector3(Naka.SX, Naka.ChY + h / 2f + 0.02f, 102.48f), face, new Vector3(3.55f, h, 1f));
                 coldGo.SetActive(false);
-                QuadGo("naka_cold_spill", coldMat, new Vector3(292.6f, -5.57f, 104.7f),
+                QuadGo("naka_cold_spill", coldMat, new Vector3(Naka.SX, -5.57f, 104.7f),
                     Quaternion.Euler(90f, 0f, 0f), new Vector3(3.78f, 4.2f, 1f))
                     .transform.SetParent(coldGo.transform, true);
-                coldLight = NewLight("naka_cold_light", new Vector3(292.6f, -3.4f, 101.7f), 10f,
+                coldLight = NewLight("naka_cold_light", new Vector3(Naka.SX, -3.4f, 101.7f), 10f,
                     new Color(0.62f, 0.74f, 1f));
 
                 eyeGlowMat = Sprite("naka_eyeglow", Soft(), new Color(1f, 0.1f, 0.08f, 0f), 3050);
@@ -1146,7 +1146,7 @@ namespace DorroRa {
                 // Only the first 120 bones are used as sources.
                 var p = bones[UnityEngine.Random.Range(0, Mathf.Min(bones.Length, 120))].position;
                 // Crows from below -5.3 are lifted 0.4 to 1.7 m above the floor.
-                if (p.y < -5.3f) p.y = -5.6f + UnityEngine.Random.Range(0.4f, 1.7f);
+                if (p.y < -5.3f) p.y = Naka.ChY + UnityEngine.Random.Range(0.4f, 1.7f);
                 var toward = curBody
                     ? (curBody.corePosition + Vector3.up * 0.8f - p).normalized
                     : Vector3.forward;
@@ -1170,8 +1170,8 @@ namespace DorroRa {
                 crowBudget--;
                 crowNext = Time.time + UnityEngine.Random.Range(0.12f, 0.38f);
                 var from = new Vector3(
-                    292.6f + UnityEngine.Random.Range(-1.3f, 1.3f),
-                    -5.6f + UnityEngine.Random.Range(1.6f, 3.2f),
+                    Naka.SX + UnityEngine.Random.Range(-1.3f, 1.3f),
+                    Naka.ChY + UnityEngine.Random.Range(1.6f, 3.2f),
                     103.0f);
                 var c = Spawn(from,
                     new Vector3(UnityEngine.Random.Range(-1.5f, 1.5f),

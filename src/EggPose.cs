@@ -434,10 +434,10 @@ public sealed partial class EggPose : MonoBehaviour{public CharacterBody body; p
             }
         } else if(rx==EggItachi.Reaction.Madara&&t>4.10f){
             // ashamed hide, then wake
-            float shame=Mathf.SmoothStep(0,1,Mathf.Clamp01((t-3.3f-0.8f)/1.2f));
+            float shame=Mathf.SmoothStep(0,1,Mathf.Clamp01((t-EggItachi.TTurn-0.8f)/1.2f));
             // Shame starts at 4.1 s and is full by 5.3 s. Wake runs from 7.5 s to 8.4 s and turns
             // the head back past neutral, reaching 7-9 = -2° when both are full.
-            float wake =Mathf.SmoothStep(0,1,Mathf.Clamp01((t-7.0f-0.5f)/0.9f));
+            float wake =Mathf.SmoothStep(0,1,Mathf.Clamp01((t-EggItachi.TGaze-0.5f)/0.9f));
             if(rig.Kind==EggRig.RigKind.Humanoid){
                 Aim(rig.upL,rig.foreL,-U*0.86f+T*0.42f-Rd*0.12f,shame*k);
                 Aim(rig.foreL,rig.handL,Rd*0.95f+T*0.2f+U*0.14f,shame*k);

@@ -36,7 +36,7 @@ namespace DorroRa
         /// Height along the stair. It stays flat at FY before z 94.4, then drops at Tan per unit
         /// over 8.2 units. For example, z 102.6 gives 0.8 - 6.4 = -5.6, which is ChY.
         /// </summary>
-        public static float StairY(float z) => FY - Mathf.Clamp(z - 94.4f, 0f, 8.199997f) * Tan;
+        public static float StairY(float z) => FY - Mathf.Clamp(z - HZ0, 0f, 8.199997f) * Tan;
 
         public static bool InHall(Vector3 p) =>
             p.x > HallX0 && p.x < HallX1 && p.z > HallZ0 && p.z < HallZ1 && p.y > 0.2f && p.y < 5.5f;

@@ -128,7 +128,7 @@ namespace DorroRa
                 float side = core.x <= 292.7f ? 1f : -1f;
                 Vector3 cam = new Vector3(core.x + side * 3.5f, core.y + 0.55f, core.z + 0.3f);
                 Vector3 toBody = (core + Vector3.up * 0.15f - cam).normalized;
-                Vector3 toAnchor = (new Vector3(292.6f, -3.6f, 102.6f) - cam).normalized;
+                Vector3 toAnchor = (new Vector3(Naka.SX, -3.6f, Naka.ChZ0) - cam).normalized;
                 shotPos = cam;
                 // Weighting the body direction 1.2 against the anchor's 1.0 aims between them,
                 // leaning slightly toward the body.
