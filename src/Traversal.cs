@@ -158,12 +158,12 @@ public static class Traversal
         float arcH = Mathf.Max(target.y - at.y, 0f) + apexAbove;
         // This is a time, not a speed: launch speed sqrt(2·g·h) divided by g gives seconds to the
         // apex.
-        float vRise = Mathf.Sqrt(2f * g * arcH) / g;
+        float tRise = Mathf.Sqrt(2f * g * arcH) / g;
         float dy = target.y - at.y;
         // The fall height is floored at 0.5 m so the square root never sees zero or a negative
         // value, even when the target sits near the apex.
-        float vFall = Mathf.Sqrt(2f * Mathf.Max(0.5f, arcH - dy) / g);
-        lp.flightTime = vRise + vFall;
+        float tFall = Mathf.Sqrt(2f * Mathf.Max(0.5f, arcH - dy) / g);
+        lp.flightTime = tRise + tFall;
         // Pads are keyed by id, so a repeated id overwrites the earlier entry.
         PadRegistry[id] = new KeyValuePair<Vector3, Vector3>(at, target);
     }
