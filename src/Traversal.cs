@@ -60,7 +60,7 @@ public static class Traversal
         // Loot resting on a sloped surface gets a flat base: a centre probe plus four corner
         // probes, the highest surface wins, clamped to 0.6 m above the centre hit. Loot on
         // flat ground gets no base.
-        int losLoot = 0;
+        int slopedLoot = 0;
         foreach (var L in Locations.Kind("loot"))
         {
             var o = new Vector3(L.x, L.y + 6f, L.z);
@@ -78,9 +78,9 @@ public static class Traversal
             ped.transform.position = new Vector3(L.x, surf - 0.35f + 0.2f, L.z);
             ped.transform.localScale = new Vector3(3.0f, 0.7f, 3.0f);
             ped.GetComponent<MeshRenderer>().sharedMaterial = plinthMat;
-            losLoot++;
+            slopedLoot++;
         }
-        if (losLoot > 0) PelvitiaPlugin.Log("TRAVERSAL flat bases under sloped rooftop rewards=" + losLoot);
+        if (slopedLoot > 0) PelvitiaPlugin.Log("TRAVERSAL flat bases under sloped rooftop rewards=" + slopedLoot);
     }
     // Probes eight points on a 4.4 m ring around the pad. When at least six of them find a
     // floor 0.25-1.5 m below the pad, the pad is seated on the median ring height;
