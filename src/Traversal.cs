@@ -60,7 +60,7 @@ public static class Traversal
         // Loot resting on a sloped surface gets a flat base: a centre probe plus four corner
         // probes, the highest surface wins, clamped to 0.6 m above the centre hit. Loot on
         // flat ground gets no base.
-        int losLoot = 0;
+        int slopedLoot = 0;
         foreach (var L in Locations.Kind("loot"))
         {
             var o = new Vector3(L.x, L.y + 6f, L.z);
@@ -78,9 +78,9 @@ public static class Traversal
             ped.transform.position = new Vector3(L.x, surf - 0.35f + 0.2f, L.z);
             ped.transform.localScale = new Vector3(3.0f, 0.7f, 3.0f);
             ped.GetComponent<MeshRenderer>().sharedMaterial = plinthMat;
-            losLoot++;
+            slopedLoot++;
         }
-        if (losLoot > 0) PelvitiaPlugin.Log("TRAVERSAL flat bases under sloped rooftop rewards=" + losLoot);
+        if (slopedLoot > 0) PelvitiaPlugin.Log("TRAVERSAL flat bases under sloped rooftop rewards=" + slopedLoot);
     }
     // Probes eight points on a 4.4 m ring around the pad. When at least six of them find a
     // floor 0.25-1.5 m below the pad, the pad is seated on the median ring height;
@@ -158,12 +158,12 @@ public static class Traversal
         float arcH = Mathf.Max(target.y - at.y, 0f) + apexAbove;
         // This is a time, not a speed: launch speed sqrt(2·g·h) divided by g gives seconds to the
         // apex.
-        float vRise = Mathf.Sqrt(2f * g * arcH) / g;
+        float tRise = Mathf.Sqrt(2f * g * arcH) / g;
         float dy = target.y - at.y;
         // The fall height is floored at 0.5 m so the square root never sees zero or a negative
         // value, even when the target sits near the apex.
-        float vFall = Mathf.Sqrt(2f * Mathf.Max(0.5f, arcH - dy) / g);
-        lp.flightTime = vRise + vFall;
+        float tFall = Mathf.Sqrt(2f * Mathf.Max(0.5f, arcH - dy) / g);
+        lp.flightTime = tRise + tFall;
         // Pads are keyed by id, so a repeated id overwrites the earlier entry.
         PadRegistry[id] = new KeyValuePair<Vector3, Vector3>(at, target);
     }
