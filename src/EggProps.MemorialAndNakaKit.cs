@@ -111,12 +111,12 @@ namespace DorroRa
             Vector3 b = new Vector3(d.pos.x, 0f, d.pos.z);
             // The stone is placed by a downward ray from height 40, with TrackHz used as the ray
             // length. If nothing on the world layer is hit, the ground is taken as y = 0.
-            float gY = Physics.Raycast(new Vector3(b.x, 40f, b.z), Vector3.down, out var gh, TrackHz, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? gh.point.y : 0f;
+            float gY = Physics.Raycast(new Vector3(b.x, 40f, b.z), Vector3.down, out var gh, TrackHz, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? gh.point.y : 0f;
             for (int i = 0; i < d.seats.Count; i++) // seat ground can differ across barrier tiles; project to each head's own floor
             {
                 // A seat is moved only when its own ray hits. A seat with no ground beneath it
                 // keeps its authored position.
-                if (Physics.Raycast(new Vector3(d.seats[i].x, 40f, d.seats[i].z), Vector3.down, out var sg, TrackHz, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(new Vector3(d.seats[i].x, 40f, d.seats[i].z), Vector3.down, out var sg, TrackHz, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     d.seats[i] = sg.point;
             }
             // The stone's front faces back along d.Forward.

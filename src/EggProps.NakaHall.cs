@@ -210,10 +210,10 @@ namespace DorroRa {
                 }
                 for (int ri = 0; ri < rows; ri++) {
                     for (int ci = 0; ci < cols; ci++) {
-                        Vector2 lo = Vector2.Lerp(p0, p1, (float)ri / (float)rows);
-                        Vector2 hi = Vector2.Lerp(p0, p1, (float)(ri + 1) / (float)rows);
-                        float xa = Mathf.Lerp(eaveW, eaveE, (float)ci / (float)cols);
-                        float xb = Mathf.Lerp(eaveW, eaveE, (float)(ci + 1) / (float)cols);
+                        Vector2 lo = Vector2.Lerp(p0, p1, (float)ri / rows);
+                        Vector2 hi = Vector2.Lerp(p0, p1, (float)(ri + 1) / rows);
+                        float xa = Mathf.Lerp(eaveW, eaveE, (float)ci / cols);
+                        float xb = Mathf.Lerp(eaveW, eaveE, (float)(ci + 1) / cols);
                         // Vertex order is kept low edge to high edge, so every tile quad winds the
                         // same way on both pitches.
                         bool rising = p1.y > p0.y;

@@ -37,7 +37,7 @@ namespace DorroRa
         /// </summary>
         static void AddGlow(Transform parent, Vector3 p, float size, Color c)
         {
-            if (!(bool)(UnityEngine.Object)glowMat)
+            if (!glowMat)
             {
                 glowMat = Unlit("naka_fireglow", SoftDot(), c, 3090);
             }
@@ -77,7 +77,7 @@ namespace DorroRa
         /// </summary>
         static GameObject MatObj(Transform parent, string name, float ax, float az)
         {
-            if (!(bool)(UnityEngine.Object)matMesh)
+            if (!matMesh)
             {
                 matMesh = FaceBox(new Vector3(1.188f, 0.06f, 2.388f), top: true, new Vector4(0.01f, 0.40f, 0.07f, 0.60f));
             }
@@ -335,7 +335,7 @@ namespace DorroRa
 
         static void BuildNakaTablet(Transform r, EggDef d)
         {
-            if (!(bool)(UnityEngine.Object)mWallS)
+            if (!mWallS)
             {
                 NakaMats();
             }
@@ -382,12 +382,12 @@ namespace DorroRa
         /// </summary>
         static void TickNakaShow()
         {
-            if (!(bool)(UnityEngine.Object)nMat7)
+            if (!nMat7)
             {
                 return;
             }
             PelvitiaEgg shrine = EggNet.Egg("NAKA-EGG");
-            if (!(bool)(UnityEngine.Object)shrine)
+            if (!shrine)
             {
                 return;
             }
@@ -524,7 +524,7 @@ namespace DorroRa
                 nCover.SetActive(coverOn);
                 try
                 {
-                    if (NetworkServer.active && (bool)(UnityEngine.Object)SceneInfo.instance)
+                    if (NetworkServer.active && SceneInfo.instance)
                     {
                         SceneInfo.instance.SetGateState("NakaHatch", !coverOn);
                         EggNet.Log("NAKA nav gate " + (!coverOn ? "open" : "closed"));
@@ -541,7 +541,7 @@ namespace DorroRa
             // outside that window rather than stopping the system, so particles already emitted
             // fade out naturally.
             bool dust = !reset && t > DropAt && t < SlideEnd;
-            if ((bool)(UnityEngine.Object)ps)
+            if (ps)
             {
                 ParticleSystem.EmissionModule em = ps.emission;
                 em.rateOverTime = dust ? 26f : 0f;

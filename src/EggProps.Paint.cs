@@ -26,7 +26,7 @@ namespace DorroRa
             Mesh bm = Lathe(new[] { new Vector2(0f, -0.19f), new Vector2(0.16f, -0.19f), new Vector2(0.2f, 0.19f),
                 new Vector2(0.185f, 0.19f), new Vector2(0.148f, -0.16f), new Vector2(0f, -0.16f) }, 20, 1f, new Vector4(0f, 0f, 1f, 1f));
             bucket = Part(r, "hl_bucket", bm, Lit("paint_bucket", null, new Color(0.55f, 0.57f, 0.6f)), bucketHome, bucketHomeRot);
-            Part(bucket.transform, "paint_in", Disc(0.17f, 16), Lit("paint_in", null, (Color)cOrange), bucketHome + Vector3.up * 0.12f, bucketHomeRot, false);
+            Part(bucket.transform, "paint_in", Disc(0.17f, 16), Lit("paint_in", null, cOrange), bucketHome + Vector3.up * 0.12f, bucketHomeRot, false);
             bucketShadow = Part(r, "bucket_shadow", Disc(0.34f, 16), Unlit("bucket_shadow", SoftDot(), new Color(0f, 0f, 0f, 0.45f)),
                 foot + Vector3.up * 0.02f, Quaternion.identity, false);
 
