@@ -31,7 +31,7 @@ namespace DorroRa
                     // distances below are measured in world lengths, not texture fractions.
                     float arc = v * H;
                     Color col = paper * (0.93f + 0.07f * Mathf.PerlinNoise(u * 40f, v * 3f)) *
-                        (1f - 0.12f * Mathf.Pow(Mathf.PerlinNoise(u * TrackHz, 0.3f), 3f) * (1f - v));
+                        (1f - 0.12f * Mathf.Pow(Mathf.PerlinNoise(u * 60f, 0.3f), 3f) * (1f - v));
                     // Two darker bands, each 0.1 tall: one centred 0.35 above the bottom edge and
                     // one 0.3 below the top edge.
                     if (Mathf.Abs(arc - 0.35f) < 0.05f || Mathf.Abs(arc - (H - 0.3f)) < 0.05f)
@@ -109,14 +109,14 @@ namespace DorroRa
         private static void BuildMemorial(Transform r, EggDef d)
         {
             Vector3 b = new Vector3(d.pos.x, 0f, d.pos.z);
-            // The stone is placed by a downward ray from height 40, with TrackHz used as the ray
+            // The stone is placed by a downward ray from height 40, with 60 used as the ray
             // length. If nothing on the world layer is hit, the ground is taken as y = 0.
-            float gY = Physics.Raycast(new Vector3(b.x, 40f, b.z), Vector3.down, out var gh, TrackHz, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? gh.point.y : 0f;
+            float gY = Physics.Raycast(new Vector3(b.x, 40f, b.z), Vector3.down, out var gh, 60f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? gh.point.y : 0f;
             for (int i = 0; i < d.seats.Count; i++) // seat ground can differ across barrier tiles; project to each head's own floor
             {
                 // A seat is moved only when its own ray hits. A seat with no ground beneath it
                 // keeps its authored position.
-                if (Physics.Raycast(new Vector3(d.seats[i].x, 40f, d.seats[i].z), Vector3.down, out var sg, TrackHz, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(new Vector3(d.seats[i].x, 40f, d.seats[i].z), Vector3.down, out var sg, 60f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     d.seats[i] = sg.point;
             }
             // The stone's front faces back along d.Forward.
@@ -142,7 +142,7 @@ namespace DorroRa
             var m1 = ps.main;
             // startSpeed is 0, so all leaf motion comes from velocityOverLifetime. Changing
             // startSpeed would add a drift along the emitter's own axes.
-            m1.startLifetime = SeamOn; m1.startSpeed = 0f; m1.startSize = new ParticleSystem.MinMaxCurve(0.07f, 0.13f); m1.maxParticles = 50;
+            m1.startLifetime = 2.4f; m1.startSpeed = 0f; m1.startSize = new ParticleSystem.MinMaxCurve(0.07f, 0.13f); m1.maxParticles = 50;
             m1.simulationSpace = ParticleSystemSimulationSpace.World; m1.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.28f);
             m1.startColor = new ParticleSystem.MinMaxGradient(new Color(0.42f, 0.62f, 0.2f), new Color(0.8f, 0.68f, 0.25f));
             m1.loop = false; m1.duration = 2.2f; // fired in pulses at runtime

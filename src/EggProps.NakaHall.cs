@@ -87,7 +87,7 @@ namespace DorroRa {
             // The doorway is 2.4 wide, so its jambs stand between the front pillars at hallW + 4
             // and hallE - 4, clear of the lit screens beside them.
             float doorW = midX - 1.2f, doorE = midX + 1.2f;
-            float doorTop = FY + DropAt;
+            float doorTop = FY + 3.2f;
             float wainY = FY + 1.3f;
             float th = 0.3f;
             // Builds both skins of a wall of thickness th. Face 0 is the outer skin at fixedC.
@@ -135,7 +135,7 @@ namespace DorroRa {
                 NBox(mWoodD, new Vector3(px, (FY + WT) / 2f, hallS - 0.02f), new Vector3(0.34f, WT - FY, 0.36f), 1.4f, false);
                 NBox(mWoodD, new Vector3(px, (FY + WT) / 2f, hallN + 0.02f), new Vector3(0.34f, WT - FY, 0.36f), 1.4f, false);
             }
-            foreach (float pz in new float[]{hallS + 3.8f, hallS + GlowOff}) {
+            foreach (float pz in new float[]{hallS + 3.8f, hallS + 7.6f}) {
                 NBox(mWoodD, new Vector3(hallW - 0.02f, (FY + WT) / 2f, pz), new Vector3(0.36f, WT - FY, 0.34f), 1.4f, false);
                 NBox(mWoodD, new Vector3(hallE + 0.02f, (FY + WT) / 2f, pz), new Vector3(0.36f, WT - FY, 0.34f), 1.4f, false);
             }
@@ -309,10 +309,10 @@ namespace DorroRa {
                     // uncovered.
                     if (mat < 6 || mat > 8) { // mats 6..8 leave the hatch open
                         float tx = daisW + (9 - mat) * 1.2f;
-                        // Two mat rows starting at z 94.4 and 96.8. Their depth is SeamOn, and
+                        // Two mat rows starting at z 94.4 and 96.8. Their depth is 2.4, and
                         // each mat is inset 0.006 on all sides so visible seams remain.
                         float tz = tatamiRow == 0 ? 96.8f : 94.4f;
-                        NQR(mTatami, new Vector3(tx + 0.006f, FY + 0.004f, tz + 0.006f), new Vector3(tx + 1.2f - 0.006f, FY + 0.004f, tz + 0.006f), new Vector3(tx + 1.2f - 0.006f, FY + 0.004f, tz + SeamOn - 0.006f), new Vector3(tx + 0.006f, FY + 0.004f, tz + SeamOn - 0.006f), up, Recon.Full);
+                        NQR(mTatami, new Vector3(tx + 0.006f, FY + 0.004f, tz + 0.006f), new Vector3(tx + 1.2f - 0.006f, FY + 0.004f, tz + 0.006f), new Vector3(tx + 1.2f - 0.006f, FY + 0.004f, tz + 2.4f - 0.006f), new Vector3(tx + 0.006f, FY + 0.004f, tz + 2.4f - 0.006f), up, Recon.Full);
                     }
                 }
             }
@@ -365,7 +365,7 @@ namespace DorroRa {
                 }
                 Col(r, "naka_andon", lamp + up * 0.7f, new Vector3(0.5f, 1.4f, 0.5f), 0f);
             }
-            NQR(mCrestN, new Vector3(midX - 0.55f, daisTop + DropAt, inN - 0.02f), new Vector3(midX + 0.55f, daisTop + DropAt, inN - 0.02f), new Vector3(midX + 0.55f, daisTop + 4.3f - 0.45f, inN - 0.02f), new Vector3(midX - 0.55f, daisTop + 4.3f - 0.45f, inN - 0.02f), Vector3.back, Recon.Full);
+            NQR(mCrestN, new Vector3(midX - 0.55f, daisTop + 3.2f, inN - 0.02f), new Vector3(midX + 0.55f, daisTop + 3.2f, inN - 0.02f), new Vector3(midX + 0.55f, daisTop + 4.3f - 0.45f, inN - 0.02f), new Vector3(midX - 0.55f, daisTop + 4.3f - 0.45f, inN - 0.02f), Vector3.back, Recon.Full);
             // offering box
             NBoxMM(mWoodP, midX - 0.8f, midX + 0.8f, FY, FY + 0.62f, 92.6f, 93.4f, 1.2f, false);
             for (int sl = 0; sl < 6; sl++) {

@@ -93,7 +93,7 @@ namespace DorroRa
             // X(k) gives mat column k counted back from mx0; for example, X(9) is 289.6 and X(7)
             // is 292.0.
             float X(int k) => mx0 + (9 - k) * 1.2f;
-            Mesh panelMesh = FaceBox(new Vector3(3.6f, 0.18f, SeamOn), top: true, new Vector4(0.1f, 0.1f, 0.4f, 0.4f));
+            Mesh panelMesh = FaceBox(new Vector3(3.6f, 0.18f, 2.4f), top: true, new Vector4(0.1f, 0.1f, 0.4f, 0.4f));
             Material slabMat = Lit("naka_slab", PropTex("naka_stone.png", false), new Color(0.4f, 0.39f, 0.4f));
             nHalfN = Part(r, "naka_halfN", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, ax + 1.2f), Quaternion.identity, false);
             nHalfS = Part(r, "naka_halfS", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, bx + 1.2f), Quaternion.identity, false);
@@ -146,8 +146,8 @@ namespace DorroRa
                 float z0 = 94.4f + i * stepLen;
                 float z1 = z0 + stepLen;
                 float top = floorY - (i + 1) * 0.4f;
-                NFloor(mFlag, 290.8f, 294.4f, z0, z1, top, SeamOn, false);
-                NWallZ(mFlag, 290.8f, 294.4f, top, top + 0.4f, z0, false, SeamOn);
+                NFloor(mFlag, 290.8f, 294.4f, z0, z1, top, 2.4f, false);
+                NWallZ(mFlag, 290.8f, 294.4f, top, top + 0.4f, z0, false, 2.4f);
             }
             float bottom = -5.6f;
             NWallX(slopeMat, 94.4f, 102.6f, bottom, floorY - 0.02f, 290.8f, faceWest: false, 2.6f);
@@ -208,7 +208,7 @@ namespace DorroRa
             float cn = 120.6f;         // north wall z
             float tx = 292.6f;         // room centre x
             Vector3 up = Vector3.up;
-            NFloor(mFlag, cw, ce, cs, cn - 4f, fy, SeamOn, false);
+            NFloor(mFlag, cw, ce, cs, cn - 4f, fy, 2.4f, false);
             NFloor(mWoodD, cw, ce, cs, cn, ceily, 1.6f, down: true);
             NWallX(mWallS, cs, cn, fy, ceily, cw, faceWest: false, 2.6f);
             NWallX(mWallS, cs, cn, fy, ceily, ce, faceWest: true, 2.6f);
@@ -243,8 +243,8 @@ namespace DorroRa
             // dais along the north wall, with a ramp on its south side
             float daisY = fy + 0.3f;
             float tabCZ = cn - 4f;
-            NBoxMM(mFlag, cw, ce, fy, fy + 0.15f, tabCZ - 0.45f, tabCZ, SeamOn, false);
-            NBoxMM(mFlag, cw, ce, fy, daisY, tabCZ, cn, SeamOn, false);
+            NBoxMM(mFlag, cw, ce, fy, fy + 0.15f, tabCZ - 0.45f, tabCZ, 2.4f, false);
+            NBoxMM(mFlag, cw, ce, fy, daisY, tabCZ, cn, 2.4f, false);
             ColMM(r, "naka_ch_dais", cw, ce, fy - 0.5f, daisY, tabCZ, cn);
             ColSlope(r, "naka_ch_daisramp", cw, ce, new Vector2(tabCZ - 0.75f, fy), new Vector2(tabCZ + 0.02f, daisY), 0.25f, below: true);
             // tablet base

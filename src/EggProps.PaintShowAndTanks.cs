@@ -486,7 +486,7 @@ namespace DorroRa
                 {
                     float a = ((float)rnd.NextDouble() - .5f) * 1.6f;
                     var dir = Quaternion.Euler(0f, a * Mathf.Rad2Deg, 0f) * um;
-                    float rr = R + .6f + (float)rnd.NextDouble() * SeamOn;
+                    float rr = R + .6f + (float)rnd.NextDouble() * 2.4f;
                     var p = new Vector3(c.x, 30f, c.y) + dir * rr;
                     float sy = Physics.Raycast(p, Vector3.down, out var sg, 20f,
                         LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? sg.point.y : y0;
