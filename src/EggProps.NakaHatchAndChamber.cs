@@ -427,7 +427,7 @@ namespace DorroRa
                         EggItachi.Sfx("NakaMat", nMat7.transform.position);
                     }
                 }
-                if (nakaSfx < 2 && age >= 1.40f)
+                if (nakaSfx < 2 && age >= SealOn)
                 {
                     nakaSfx = 2;
                     if (age < SeamOn)
@@ -465,7 +465,7 @@ namespace DorroRa
             float lift = reset ? 0f : SM(0.05f, 0.5f);
             float slide = reset ? 0f : SM(0.5f, 1.25f);
             // mat 7 drops onto the panel
-            float drop = reset ? 0f : SM(1.2f, 1.4f);
+            float drop = reset ? 0f : SM(1.2f, MatLiftEnd);
             // Mat 7 lifts 0.2 m, slides 1.128 m west (1.2 × 0.94), then settles 0.064 m above home
             // once drop reaches 1.
             Vector3 mp = nMat7Home + new Vector3(slide * -1.2f * 0.94f, lift * 0.2f * (1f - drop) + drop * 0.064f, 0f);
@@ -477,7 +477,7 @@ namespace DorroRa
             }
             float tilt = lift * (1f - drop) * 9f;
             // seal glyph heat-up and edge glow
-            float heat = reset ? 0f : SM(1.4f, 2.5f);
+            float heat = reset ? 0f : SM(SealOn, 2.5f);
             float glowIn = reset ? 0f : SM(SeamOn, DropAt);
             float glowOut = reset ? 0f : 1f - SM(SlideEnd, GlowOff);
             float pulse = 0.85f + 0.15f * Mathf.Sin(Time.time * 7f);
@@ -503,7 +503,7 @@ namespace DorroRa
             nHalfN.transform.position = new Vector3(292.6f, gap - 0.15f - step * 0.14f, 98f + move);
             nHalfS.transform.position = new Vector3(292.6f, gap - 0.15f - step * 0.14f, 95.6f - move);
             // mat 7: driven until 1.4, then attached to the north half so it rides along
-            if (!reset && t >= 1.4f)
+            if (!reset && t >= MatLiftEnd)
             {
                 if (nMat7.transform.parent != nHalfN.transform)
                 {
