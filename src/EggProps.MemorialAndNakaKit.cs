@@ -503,7 +503,7 @@ namespace DorroRa
         /// Clears every static reference left from the last hall build, so a new stage starts with
         /// no stale objects or flags.
         /// </summary>
-        private static void ResetF()
+        private static void ResetNaka()
         {
             nakaFlames.Clear(); nakaGlows.Clear();
             NakaTabletLayers.Clear();

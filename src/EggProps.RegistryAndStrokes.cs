@@ -115,7 +115,7 @@ namespace DorroRa
                 galHandle = ctp.RemoveParamsOverride(galHandle, 0.5f);
         }
 
-        static void ResetD()
+        static void ResetPaint()
         {
             paintStrokes.Clear();
             paintMesh = null;

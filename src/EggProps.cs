@@ -135,8 +135,8 @@ namespace DorroRa
             // Builds can repeat for each stage, so the shared lookups are emptied first; stale
             // keys would otherwise point at destroyed objects.
             eggRoots.Clear(); noren.Clear(); bowls.Clear();
-            ResetD();
-            ResetF();
+            ResetPaint();
+            ResetNaka();
             foreach (EggDef d in EggDefs.All)
             {
                 GameObject go = new GameObject(d.id);
