@@ -87,52 +87,52 @@ namespace DorroRa
         static void BuildNakaHatch(Transform r)
         {
             float floorY = 0.8f;
-            float ax = 96.8f;
-            float bx = 94.4f;
+            float az = 96.8f;
+            float bz = 94.4f;
             float mx0 = 289.6f;
             // X(k) gives mat column k counted back from mx0; for example, X(9) is 289.6 and X(7)
             // is 292.0.
             float X(int k) => mx0 + (9 - k) * 1.2f;
             Mesh panelMesh = FaceBox(new Vector3(3.6f, 0.18f, 2.4f), top: true, new Vector4(0.1f, 0.1f, 0.4f, 0.4f));
             Material slabMat = Lit("naka_slab", PropTex("naka_stone.png", false), new Color(0.4f, 0.39f, 0.4f));
-            nHalfN = Part(r, "naka_halfN", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, ax + 1.2f), Quaternion.identity, false);
-            nHalfS = Part(r, "naka_halfS", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, bx + 1.2f), Quaternion.identity, false);
-            MatObj(nHalfN.transform, "mat_A8", X(8), ax);
-            MatObj(nHalfN.transform, "mat_A6", X(6), ax);
-            MatObj(nHalfS.transform, "mat_B8", X(8), bx);
-            MatObj(nHalfS.transform, "mat_B7", X(7), bx);
-            MatObj(nHalfS.transform, "mat_B6", X(6), bx);
+            nHalfN = Part(r, "naka_halfN", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, az + 1.2f), Quaternion.identity, false);
+            nHalfS = Part(r, "naka_halfS", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, bz + 1.2f), Quaternion.identity, false);
+            MatObj(nHalfN.transform, "mat_A8", X(8), az);
+            MatObj(nHalfN.transform, "mat_A6", X(6), az);
+            MatObj(nHalfS.transform, "mat_B8", X(8), bz);
+            MatObj(nHalfS.transform, "mat_B7", X(7), bz);
+            MatObj(nHalfS.transform, "mat_B6", X(6), bz);
             // mat 7: loose, animated separately while the hatch opens
-            nMat7 = MatObj(r, "hl_mat7", X(7), ax);
+            nMat7 = MatObj(r, "hl_mat7", X(7), az);
             nMat7Home = nMat7.transform.position;
             nMat7.transform.rotation = Quaternion.Euler(0f, 0.9f, 0f);
             nSealMat = Unlit("naka_seal", PropTex("naka_seal.png", true), new Color(0.05f, 0.05f, 0.055f, 0.85f), 2470);
-            nSeal = Part(nHalfN.transform, "naka_seal", QuadMesh(1.08f, 1.08f), nSealMat, new Vector3(292.6f, floorY - 0.0585f, ax + 1.2f), Quaternion.Euler(90f, 0f, 0f), false);
+            nSeal = Part(nHalfN.transform, "naka_seal", QuadMesh(1.08f, 1.08f), nSealMat, new Vector3(292.6f, floorY - 0.0585f, az + 1.2f), Quaternion.Euler(90f, 0f, 0f), false);
             nGlowMat = Unlit("naka_glow", SoftDot(), new Color(1f, 0.32f, 0.08f, 0.0f), 2480);
             // floor seam glow: 5 strips around the hatch edges and the centre gap
             Recon.MB gm = new Recon.MB();
             float gy = floorY + 0.012f;
             float o = 0.11f;
             void Strip(float xa, float xb, float za, float zb) => gm.Quad(new Vector3(xa, gy, za), new Vector3(xb, gy, za), new Vector3(xb, gy, zb), new Vector3(xa, gy, zb), new Vector4(0.3f, 0.3f, 0.7f, 0.7f), 1f, 1f);
-            Strip(290.8f - o, 294.4f + o, bx - o, bx + o);      // south
+            Strip(290.8f - o, 294.4f + o, bz - o, bz + o);      // south
             Strip(290.8f - o, 294.4f + o, 99.2f - o, 99.2f + o); // north
-            Strip(290.8f - o, 290.8f + o, bx, 99.2f);           // west end
-            Strip(294.4f - o, 294.4f + o, bx, 99.2f);           // east end
-            Strip(290.8f, 294.4f, ax - o, ax + o);              // gap line
+            Strip(290.8f - o, 290.8f + o, bz, 99.2f);           // west end
+            Strip(294.4f - o, 294.4f + o, bz, 99.2f);           // east end
+            Strip(290.8f, 294.4f, az - o, az + o);              // gap line
             nGlow = Part(r, "naka_seamglow", Finish(gm, "naka_seamglow"), nGlowMat, Vector3.zero, Quaternion.identity, false);
             // The seam glow starts hidden; NakaPose turns it on only during the glow window.
             nGlow.SetActive(false);
             // stone dust from the edges during the slide
             nDust = new GameObject("naka_dust");
             nDust.transform.SetParent(r, false);
-            nDust.transform.position = new Vector3(292.6f, floorY + 0.05f, ax);
+            nDust.transform.position = new Vector3(292.6f, floorY + 0.05f, az);
             ParticleSystem ps = Steam(nDust.transform, Vector3.zero, 0.5f, new Color(0.8f, 0.76f, 0.68f, 0.35f), 0f);
             ParticleSystem.ShapeModule shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Box;
             shape.scale = new Vector3(3.6f, 0.1f, 0.3f);
-            ParticleSystem.MainModule main3 = ps.main;
-            main3.maxParticles = 60;
-            main3.startLifetime = 1.4f;
+            ParticleSystem.MainModule main = ps.main;
+            main.maxParticles = 60;
+            main.startLifetime = 1.4f;
         }
 
         static void BuildNakaStair(Transform r)
@@ -459,7 +459,7 @@ namespace DorroRa
         static void NakaPose(float t)
         {
             float SM(float a, float b) => Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(a, b, t));
-            float gap = 0.8f;
+            float floorY = 0.8f;
             bool reset = t < 0f; // snap shut
             // mat 7 lifts, then slides with a slight yaw
             float lift = reset ? 0f : SM(0.05f, 0.5f);
@@ -500,8 +500,8 @@ namespace DorroRa
             // Each half slides 2.42 m away from the centre line; the north half starts at z 98 and
             // the south half at 95.6, 2.4 m apart.
             float move = (reset ? 0f : SM(SlideAt, SlideEnd)) * 2.42f;
-            nHalfN.transform.position = new Vector3(292.6f, gap - 0.15f - step * 0.14f, 98f + move);
-            nHalfS.transform.position = new Vector3(292.6f, gap - 0.15f - step * 0.14f, 95.6f - move);
+            nHalfN.transform.position = new Vector3(292.6f, floorY - 0.15f - step * 0.14f, 98f + move);
+            nHalfS.transform.position = new Vector3(292.6f, floorY - 0.15f - step * 0.14f, 95.6f - move);
             // mat 7: driven until 1.4, then attached to the north half so it rides along
             if (!reset && t >= MatLiftEnd)
             {

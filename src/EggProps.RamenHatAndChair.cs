@@ -21,8 +21,8 @@ namespace DorroRa
             Col(r, "ich_kitchen", new Vector3(-35.055f, 8.265f, -185.125f), new Vector3(6.69f, 3.45f, 5.75f));
             Col(r, "ich_ceiling", new Vector3(-35.055f, 10.15f, -186.345f), new Vector3(7.35f, 0.30f, 8.95f));
 
-            var noTex = PropTex("noren.png", true);
-            var norenMat = Unlit("noren", noTex, new Color(0.97f, 0.97f, 0.97f), -1);
+            var norenTex = PropTex("noren.png", true);
+            var norenMat = Unlit("noren", norenTex, new Color(0.97f, 0.97f, 0.97f), -1);
             float uL = NorenX[0], uR = NorenX[5];
             for (int i = 0; i < 5; i++)
             {

@@ -414,15 +414,15 @@ namespace DorroRa
             int skirt = k.v.Count;
             for (int i = 0; i < 10; i++)
             {
-                float b_2, yy;
+                float edgeY, yy;
                 // The outer skirt edge sits 0.04 below the sampled terrain, so it sinks into the
                 // ground. It is never higher than 0.03 under the top. Where nothing is sampled it
                 // hangs 0.30 below the top.
-                if (SampleHead(outp[i], out yy, out a_, out b_, out m_)) b_2 = Mathf.Min(yy - 0.04f, eaveY - 0.03f);
-                else b_2 = eaveY - 0.30f;
+                if (SampleHead(outp[i], out yy, out a_, out b_, out m_)) edgeY = Mathf.Min(yy - 0.04f, eaveY - 0.03f);
+                else edgeY = eaveY - 0.30f;
                 AddVert(new Vector3(tr[i].x, eaveY, tr[i].y), tr[i], ref k);
-                AddVert(new Vector3(outp[i].x, b_2, outp[i].y), outp[i], ref k);
-                AddVert(new Vector3(outp[i].x + (outp[i].x - C.x) * 0.1f, b_2 - 0.35f, outp[i].y + (outp[i].y - C.z) * 0.1f), outp[i], ref k);
+                AddVert(new Vector3(outp[i].x, edgeY, outp[i].y), outp[i], ref k);
+                AddVert(new Vector3(outp[i].x + (outp[i].x - C.x) * 0.1f, edgeY - 0.35f, outp[i].y + (outp[i].y - C.z) * 0.1f), outp[i], ref k);
             }
             for (int i = 0; i < 10; i++)
             {
@@ -447,7 +447,7 @@ namespace DorroRa
             }
             // The cap vertices are shared only by the flat top, so forcing their normals straight
             // up keeps the ledge top evenly lit.
-            var nm_2 = me.normals; for (int i = cBase; i <= cBase + 10; i++) nm_2[i] = Vector3.up; me.normals = nm_2;
+            var normals = me.normals; for (int i = cBase; i <= cBase + 10; i++) normals[i] = Vector3.up; me.normals = normals;
             var go = Part(r, "paint_ledge", me, mr.sharedMaterials[0], Vector3.zero, Quaternion.identity, true);
             go.transform.position = Vector3.zero; go.transform.rotation = Quaternion.identity;
             go.layer = LayerIndex.world.intVal;
