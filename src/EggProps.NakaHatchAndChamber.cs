@@ -37,7 +37,7 @@ namespace DorroRa
         /// </summary>
         static void AddGlow(Transform parent, Vector3 p, float size, Color c)
         {
-            if (!(bool)(UnityEngine.Object)glowMat)
+            if (!glowMat)
             {
                 glowMat = Unlit("naka_fireglow", SoftDot(), c, 3090);
             }
@@ -77,7 +77,7 @@ namespace DorroRa
         /// </summary>
         static GameObject MatObj(Transform parent, string name, float ax, float az)
         {
-            if (!(bool)(UnityEngine.Object)matMesh)
+            if (!matMesh)
             {
                 matMesh = FaceBox(new Vector3(1.188f, 0.06f, 2.388f), top: true, new Vector4(0.01f, 0.40f, 0.07f, 0.60f));
             }
@@ -87,52 +87,52 @@ namespace DorroRa
         static void BuildNakaHatch(Transform r)
         {
             float floorY = 0.8f;
-            float ax = 96.8f;
-            float bx = 94.4f;
+            float az = 96.8f;
+            float bz = 94.4f;
             float mx0 = 289.6f;
             // X(k) gives mat column k counted back from mx0; for example, X(9) is 289.6 and X(7)
             // is 292.0.
             float X(int k) => mx0 + (9 - k) * 1.2f;
-            Mesh panelMesh = FaceBox(new Vector3(3.6f, 0.18f, SeamOn), top: true, new Vector4(0.1f, 0.1f, 0.4f, 0.4f));
+            Mesh panelMesh = FaceBox(new Vector3(3.6f, 0.18f, 2.4f), top: true, new Vector4(0.1f, 0.1f, 0.4f, 0.4f));
             Material slabMat = Lit("naka_slab", PropTex("naka_stone.png", false), new Color(0.4f, 0.39f, 0.4f));
-            nHalfN = Part(r, "naka_halfN", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, ax + 1.2f), Quaternion.identity, false);
-            nHalfS = Part(r, "naka_halfS", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, bx + 1.2f), Quaternion.identity, false);
-            MatObj(nHalfN.transform, "mat_A8", X(8), ax);
-            MatObj(nHalfN.transform, "mat_A6", X(6), ax);
-            MatObj(nHalfS.transform, "mat_B8", X(8), bx);
-            MatObj(nHalfS.transform, "mat_B7", X(7), bx);
-            MatObj(nHalfS.transform, "mat_B6", X(6), bx);
+            nHalfN = Part(r, "naka_halfN", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, az + 1.2f), Quaternion.identity, false);
+            nHalfS = Part(r, "naka_halfS", panelMesh, slabMat, new Vector3(292.6f, floorY - 0.15f, bz + 1.2f), Quaternion.identity, false);
+            MatObj(nHalfN.transform, "mat_A8", X(8), az);
+            MatObj(nHalfN.transform, "mat_A6", X(6), az);
+            MatObj(nHalfS.transform, "mat_B8", X(8), bz);
+            MatObj(nHalfS.transform, "mat_B7", X(7), bz);
+            MatObj(nHalfS.transform, "mat_B6", X(6), bz);
             // mat 7: loose, animated separately while the hatch opens
-            nMat7 = MatObj(r, "hl_mat7", X(7), ax);
+            nMat7 = MatObj(r, "hl_mat7", X(7), az);
             nMat7Home = nMat7.transform.position;
             nMat7.transform.rotation = Quaternion.Euler(0f, 0.9f, 0f);
             nSealMat = Unlit("naka_seal", PropTex("naka_seal.png", true), new Color(0.05f, 0.05f, 0.055f, 0.85f), 2470);
-            nSeal = Part(nHalfN.transform, "naka_seal", QuadMesh(1.08f, 1.08f), nSealMat, new Vector3(292.6f, floorY - 0.0585f, ax + 1.2f), Quaternion.Euler(90f, 0f, 0f), false);
+            nSeal = Part(nHalfN.transform, "naka_seal", QuadMesh(1.08f, 1.08f), nSealMat, new Vector3(292.6f, floorY - 0.0585f, az + 1.2f), Quaternion.Euler(90f, 0f, 0f), false);
             nGlowMat = Unlit("naka_glow", SoftDot(), new Color(1f, 0.32f, 0.08f, 0.0f), 2480);
             // floor seam glow: 5 strips around the hatch edges and the centre gap
             Recon.MB gm = new Recon.MB();
             float gy = floorY + 0.012f;
             float o = 0.11f;
             void Strip(float xa, float xb, float za, float zb) => gm.Quad(new Vector3(xa, gy, za), new Vector3(xb, gy, za), new Vector3(xb, gy, zb), new Vector3(xa, gy, zb), new Vector4(0.3f, 0.3f, 0.7f, 0.7f), 1f, 1f);
-            Strip(290.8f - o, 294.4f + o, bx - o, bx + o);      // south
+            Strip(290.8f - o, 294.4f + o, bz - o, bz + o);      // south
             Strip(290.8f - o, 294.4f + o, 99.2f - o, 99.2f + o); // north
-            Strip(290.8f - o, 290.8f + o, bx, 99.2f);           // west end
-            Strip(294.4f - o, 294.4f + o, bx, 99.2f);           // east end
-            Strip(290.8f, 294.4f, ax - o, ax + o);              // gap line
+            Strip(290.8f - o, 290.8f + o, bz, 99.2f);           // west end
+            Strip(294.4f - o, 294.4f + o, bz, 99.2f);           // east end
+            Strip(290.8f, 294.4f, az - o, az + o);              // gap line
             nGlow = Part(r, "naka_seamglow", Finish(gm, "naka_seamglow"), nGlowMat, Vector3.zero, Quaternion.identity, false);
             // The seam glow starts hidden; NakaPose turns it on only during the glow window.
             nGlow.SetActive(false);
             // stone dust from the edges during the slide
             nDust = new GameObject("naka_dust");
             nDust.transform.SetParent(r, false);
-            nDust.transform.position = new Vector3(292.6f, floorY + 0.05f, ax);
+            nDust.transform.position = new Vector3(292.6f, floorY + 0.05f, az);
             ParticleSystem ps = Steam(nDust.transform, Vector3.zero, 0.5f, new Color(0.8f, 0.76f, 0.68f, 0.35f), 0f);
             ParticleSystem.ShapeModule shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Box;
             shape.scale = new Vector3(3.6f, 0.1f, 0.3f);
-            ParticleSystem.MainModule main3 = ps.main;
-            main3.maxParticles = 60;
-            main3.startLifetime = 1.4f;
+            ParticleSystem.MainModule main = ps.main;
+            main.maxParticles = 60;
+            main.startLifetime = 1.4f;
         }
 
         static void BuildNakaStair(Transform r)
@@ -146,8 +146,8 @@ namespace DorroRa
                 float z0 = 94.4f + i * stepLen;
                 float z1 = z0 + stepLen;
                 float top = floorY - (i + 1) * 0.4f;
-                NFloor(mFlag, 290.8f, 294.4f, z0, z1, top, SeamOn, false);
-                NWallZ(mFlag, 290.8f, 294.4f, top, top + 0.4f, z0, false, SeamOn);
+                NFloor(mFlag, 290.8f, 294.4f, z0, z1, top, 2.4f, false);
+                NWallZ(mFlag, 290.8f, 294.4f, top, top + 0.4f, z0, false, 2.4f);
             }
             float bottom = -5.6f;
             NWallX(slopeMat, 94.4f, 102.6f, bottom, floorY - 0.02f, 290.8f, faceWest: false, 2.6f);
@@ -208,7 +208,7 @@ namespace DorroRa
             float cn = 120.6f;         // north wall z
             float tx = 292.6f;         // room centre x
             Vector3 up = Vector3.up;
-            NFloor(mFlag, cw, ce, cs, cn - 4f, fy, SeamOn, false);
+            NFloor(mFlag, cw, ce, cs, cn - 4f, fy, 2.4f, false);
             NFloor(mWoodD, cw, ce, cs, cn, ceily, 1.6f, down: true);
             NWallX(mWallS, cs, cn, fy, ceily, cw, faceWest: false, 2.6f);
             NWallX(mWallS, cs, cn, fy, ceily, ce, faceWest: true, 2.6f);
@@ -243,8 +243,8 @@ namespace DorroRa
             // dais along the north wall, with a ramp on its south side
             float daisY = fy + 0.3f;
             float tabCZ = cn - 4f;
-            NBoxMM(mFlag, cw, ce, fy, fy + 0.15f, tabCZ - 0.45f, tabCZ, SeamOn, false);
-            NBoxMM(mFlag, cw, ce, fy, daisY, tabCZ, cn, SeamOn, false);
+            NBoxMM(mFlag, cw, ce, fy, fy + 0.15f, tabCZ - 0.45f, tabCZ, 2.4f, false);
+            NBoxMM(mFlag, cw, ce, fy, daisY, tabCZ, cn, 2.4f, false);
             ColMM(r, "naka_ch_dais", cw, ce, fy - 0.5f, daisY, tabCZ, cn);
             ColSlope(r, "naka_ch_daisramp", cw, ce, new Vector2(tabCZ - 0.75f, fy), new Vector2(tabCZ + 0.02f, daisY), 0.25f, below: true);
             // tablet base
@@ -335,7 +335,7 @@ namespace DorroRa
 
         static void BuildNakaTablet(Transform r, EggDef d)
         {
-            if (!(bool)(UnityEngine.Object)mWallS)
+            if (!mWallS)
             {
                 NakaMats();
             }
@@ -382,12 +382,12 @@ namespace DorroRa
         /// </summary>
         static void TickNakaShow()
         {
-            if (!(bool)(UnityEngine.Object)nMat7)
+            if (!nMat7)
             {
                 return;
             }
             PelvitiaEgg shrine = EggNet.Egg("NAKA-EGG");
-            if (!(bool)(UnityEngine.Object)shrine)
+            if (!shrine)
             {
                 return;
             }
@@ -427,7 +427,7 @@ namespace DorroRa
                         EggItachi.Sfx("NakaMat", nMat7.transform.position);
                     }
                 }
-                if (nakaSfx < 2 && age >= 1.40f)
+                if (nakaSfx < 2 && age >= SealOn)
                 {
                     nakaSfx = 2;
                     if (age < SeamOn)
@@ -459,13 +459,13 @@ namespace DorroRa
         static void NakaPose(float t)
         {
             float SM(float a, float b) => Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(a, b, t));
-            float gap = 0.8f;
+            float floorY = 0.8f;
             bool reset = t < 0f; // snap shut
             // mat 7 lifts, then slides with a slight yaw
             float lift = reset ? 0f : SM(0.05f, 0.5f);
             float slide = reset ? 0f : SM(0.5f, 1.25f);
             // mat 7 drops onto the panel
-            float drop = reset ? 0f : SM(1.2f, 1.4f);
+            float drop = reset ? 0f : SM(1.2f, MatLiftEnd);
             // Mat 7 lifts 0.2 m, slides 1.128 m west (1.2 × 0.94), then settles 0.064 m above home
             // once drop reaches 1.
             Vector3 mp = nMat7Home + new Vector3(slide * -1.2f * 0.94f, lift * 0.2f * (1f - drop) + drop * 0.064f, 0f);
@@ -477,7 +477,7 @@ namespace DorroRa
             }
             float tilt = lift * (1f - drop) * 9f;
             // seal glyph heat-up and edge glow
-            float heat = reset ? 0f : SM(1.4f, 2.5f);
+            float heat = reset ? 0f : SM(SealOn, 2.5f);
             float glowIn = reset ? 0f : SM(SeamOn, DropAt);
             float glowOut = reset ? 0f : 1f - SM(SlideEnd, GlowOff);
             float pulse = 0.85f + 0.15f * Mathf.Sin(Time.time * 7f);
@@ -500,10 +500,10 @@ namespace DorroRa
             // Each half slides 2.42 m away from the centre line; the north half starts at z 98 and
             // the south half at 95.6, 2.4 m apart.
             float move = (reset ? 0f : SM(SlideAt, SlideEnd)) * 2.42f;
-            nHalfN.transform.position = new Vector3(292.6f, gap - 0.15f - step * 0.14f, 98f + move);
-            nHalfS.transform.position = new Vector3(292.6f, gap - 0.15f - step * 0.14f, 95.6f - move);
+            nHalfN.transform.position = new Vector3(292.6f, floorY - 0.15f - step * 0.14f, 98f + move);
+            nHalfS.transform.position = new Vector3(292.6f, floorY - 0.15f - step * 0.14f, 95.6f - move);
             // mat 7: driven until 1.4, then attached to the north half so it rides along
-            if (!reset && t >= 1.4f)
+            if (!reset && t >= MatLiftEnd)
             {
                 if (nMat7.transform.parent != nHalfN.transform)
                 {
@@ -524,7 +524,7 @@ namespace DorroRa
                 nCover.SetActive(coverOn);
                 try
                 {
-                    if (NetworkServer.active && (bool)(UnityEngine.Object)SceneInfo.instance)
+                    if (NetworkServer.active && SceneInfo.instance)
                     {
                         SceneInfo.instance.SetGateState("NakaHatch", !coverOn);
                         EggNet.Log("NAKA nav gate " + (!coverOn ? "open" : "closed"));
@@ -541,7 +541,7 @@ namespace DorroRa
             // outside that window rather than stopping the system, so particles already emitted
             // fade out naturally.
             bool dust = !reset && t > DropAt && t < SlideEnd;
-            if ((bool)(UnityEngine.Object)ps)
+            if (ps)
             {
                 ParticleSystem.EmissionModule em = ps.emission;
                 em.rateOverTime = dust ? 26f : 0f;
