@@ -193,12 +193,12 @@ namespace DorroRa
             };
             object bx = info;
             var ti = typeof(GenericPickupController.CreatePickupInfo);
-            var f = t.GetProperty("pickup", BF);
-            var gf = ti.GetProperty("pickup", BF);
-            if (f == null || gf == null) return;
+            var gp = t.GetProperty("pickup", BF);
+            var ip = ti.GetProperty("pickup", BF);
+            if (gp == null || ip == null) return;
             // The struct is boxed so SetValue writes into one copy; setting the unboxed struct
             // directly would change only a temporary copy.
-            gf.SetValue(bx, f.GetValue(g, null), null);
+            ip.SetValue(bx, gp.GetValue(g, null), null);
             foreach (var pair in new[] { new[] { "Recycled", "recycled" }, new[] { "Duplicated", "duplicated" },
                                          new[] { "chestGeneratedFrom", "chest" } })
             {
@@ -239,7 +239,7 @@ namespace DorroRa
             bool unsupAt; bool unsupOut;
             // The global flag is restored in finally so other physics queries are unaffected even
             // if a cast throws.
-            var any = Physics.queriesHitBackfaces;
+            var backfaces = Physics.queriesHitBackfaces;
             Physics.queriesHitBackfaces = true;
             try
             {
@@ -267,7 +267,7 @@ namespace DorroRa
             }
             finally
             {
-                Physics.queriesHitBackfaces = any;
+                Physics.queriesHitBackfaces = backfaces;
             }
             string why;
             if (unsupAt)
@@ -322,7 +322,7 @@ namespace DorroRa
             var gr = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
             // Without a ground graph a point is never called enclosed.
             if (!gr) return false;
-            var aa = Physics.queriesHitBackfaces;
+            var backfaces = Physics.queriesHitBackfaces;
             Physics.queriesHitBackfaces = true;
             try
             {
@@ -350,7 +350,7 @@ namespace DorroRa
             }
             finally
             {
-                Physics.queriesHitBackfaces = aa;
+                Physics.queriesHitBackfaces = backfaces;
             }
         }
 
@@ -399,7 +399,7 @@ namespace DorroRa
             q = p;
             var gr = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
             if (!gr) return false;
-            var aa = Physics.queriesHitBackfaces;
+            var backfaces = Physics.queriesHitBackfaces;
             Physics.queriesHitBackfaces = true;
             try
             {
@@ -422,7 +422,7 @@ namespace DorroRa
             }
             finally
             {
-                Physics.queriesHitBackfaces = aa;
+                Physics.queriesHitBackfaces = backfaces;
             }
         }
 
