@@ -63,7 +63,7 @@ namespace DorroRa
                         var p = self.transform.position;
                         // The stored normal only applies when this droplet is the one that last
                         // collided; otherwise the spot is treated as open from above.
-                        var n = (UnityEngine.Object)self == hitDroplet ? hitNormal : Vector3.up;
+                        var n = self == hitDroplet ? hitNormal : Vector3.up;
                         if (Fix(ref p, "droplet", n))
                         {
                             self.transform.position = p;
