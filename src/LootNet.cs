@@ -520,12 +520,12 @@ namespace DorroRa
             foreach (var s in all) // roof: a lower floor 3 m+ below in the same column, and a reached sample 3 m+ below nearby
             {
                 bool ceil = false;
-                if (cols.TryGetValue(K(s.ix, s.iz), out var lol))
-                    foreach (var o in lol) if (!ReferenceEquals(o, s) && o.y < s.y - 3f) { ceil = true; break; }
+                if (cols.TryGetValue(K(s.ix, s.iz), out var col))
+                    foreach (var o in col) if (!ReferenceEquals(o, s) && o.y < s.y - 3f) { ceil = true; break; }
                 if (!ceil) continue;
                 for (int a = -4; a <= 4 && !s.roof; a++) for (int b = -4; b <= 4 && !s.roof; b++)
-                        if (cols.TryGetValue(K(s.ix + a, s.iz + b), out var lol2))
-                            foreach (var o in lol2) if (o.reach && o.y < s.y - 3f) { s.roof = true; break; }
+                        if (cols.TryGetValue(K(s.ix + a, s.iz + b), out var col2))
+                            foreach (var o in col2) if (o.reach && o.y < s.y - 3f) { s.roof = true; break; }
             }
             // 2a. terrace demotion: connected elevated sheets larger than 2500 m2 are
             // terraces and slopes, not roofs.
@@ -542,8 +542,8 @@ namespace DorroRa
                     var s = st.Pop(); comp.Add(s);
                     for (int dx = -1; dx <= 1; dx++) for (int dz = -1; dz <= 1; dz++)
                         {
-                            if (!cols.TryGetValue(K(s.ix + dx, s.iz + dz), out var lol)) continue;
-                            foreach (var o in lol)
+                            if (!cols.TryGetValue(K(s.ix + dx, s.iz + dz), out var col)) continue;
+                            foreach (var o in col)
                                 if (o.roof && !done.Contains(o) && Mathf.Abs(o.y - s.y) <= 0.8f) { done.Add(o); st.Push(o); }
                         }
                 }
@@ -572,19 +572,19 @@ namespace DorroRa
                 else if (s.roof) s.cat = 0;
                 else
                 {
-                    int void5x5 = 0, near = 0;
+                    int windowCells = 0, near = 0;
                     // This counts cells in an 11x11 window (121 cells). Near counts the ones
                     // holding a reached floor within 1.5 m of this height.
                     for (int dx = -5; dx <= 5; dx++) for (int dz = -5; dz <= 5; dz++)
                         {
-                            void5x5++;
-                            if (!cols.TryGetValue(K(s.ix + dx, s.iz + dz), out var lol)) continue;
-                            foreach (var o in lol)
+                            windowCells++;
+                            if (!cols.TryGetValue(K(s.ix + dx, s.iz + dz), out var col)) continue;
+                            foreach (var o in col)
                                 if (o.reach && Mathf.Abs(o.y - s.y) <= 1.5f) { near++; break; }
                         }
                     // Plaza needs at least 103 of the 121 cells, because 0.85 * 121 = 102.85.
                     // Anything sparser counts as street.
-                    s.cat = near >= 0.85f * void5x5 ? 2 : 1;
+                    s.cat = near >= 0.85f * windowCells ? 2 : 1;
                 }
                 // open-field cap: ground spawns need raised geometry (3..35 m above, away from
                 // the outer wall) in at least 28 cells within a 30 m radius.
@@ -643,8 +643,8 @@ namespace DorroRa
                     var c = st.Pop();
                     for (int dx = -1; dx <= 1; dx++) for (int dz = -1; dz <= 1; dz++)
                         {
-                            if (!cols.TryGetValue(K(c.ix + dx, c.iz + dz), out var lol)) continue;
-                            foreach (var o in lol)
+                            if (!cols.TryGetValue(K(c.ix + dx, c.iz + dz), out var col)) continue;
+                            foreach (var o in col)
                                 if (o.roof && o.tier != 0 && o.patch < 0 && Mathf.Abs(o.y - c.y) <= 0.8f) { o.patch = s.patch; st.Push(o); }
                         }
                 }
@@ -740,10 +740,10 @@ namespace DorroRa
                 for (int dx = -1; dx <= 1 && !crowded; dx++)
                     for (int dz = -1; dz <= 1 && !crowded; dz++)
                     {
-                        if (!grid.TryGetValue(K(gx + dx, gz + dz), out var lol)) continue;
+                        if (!grid.TryGetValue(K(gx + dx, gz + dz), out var cell)) continue;
                         // 30.25 is 5.5 m squared. A kept spot within that distance, and less than
                         // 3 m apart in height, suppresses this one.
-                        foreach (var o in lol) { float d2 = (o.x - c.x) * (o.x - c.x) + (o.z - c.z) * (o.z - c.z); if (d2 < 30.25f && Mathf.Abs(o.y - c.y) < 3f) { crowded = true; break; } }
+                        foreach (var o in cell) { float d2 = (o.x - c.x) * (o.x - c.x) + (o.z - c.z) * (o.z - c.z); if (d2 < 30.25f && Mathf.Abs(o.y - c.y) < 3f) { crowded = true; break; } }
                     }
                 if (crowded) continue;
                 // clearance: 1 = small interactables fit, 2 = large ones fit too
@@ -805,7 +805,7 @@ namespace DorroRa
                 // The centre uses rounded grid indices. k cells around it cover radius r.
                 int cx = Mathf.RoundToInt(at.x / 3f), cz = Mathf.RoundToInt(at.z / 3f), k = Mathf.CeilToInt(r / 3f);
                 for (int dx = -k; dx <= k; dx++) for (int dz = -k; dz <= k; dz++)
-                        if (cols.TryGetValue(K(cx + dx, cz + dz), out var lol)) foreach (var o in lol)
+                        if (cols.TryGetValue(K(cx + dx, cz + dz), out var col)) foreach (var o in col)
                             {
                                 if (Mathf.Abs(o.y - at.y) > dyMax) continue;
                                 float d2 = (o.x - at.x) * (o.x - at.x) + (o.z - at.z) * (o.z - at.z);
@@ -847,11 +847,11 @@ namespace DorroRa
                     for (int dx = -rad; dx <= rad; dx++) for (int dz = -rad; dz <= rad; dz++)
                         {
                             if (dx == 0 && dz == 0) continue;
-                            if (!cols.TryGetValue(K(s.ix + dx, s.iz + dz), out var lol)) continue;
+                            if (!cols.TryGetValue(K(s.ix + dx, s.iz + dz), out var col)) continue;
                             bool near = Mathf.Abs(dx) <= 1 && Mathf.Abs(dz) <= 1;
                             // gap is the horizontal distance. Two cells diagonal is about 8.5 m.
                             float gap = 3f * Mathf.Sqrt(dx * dx + dz * dz);
-                            foreach (var o in lol)
+                            foreach (var o in col)
                             {
                                 if (o.tier != 0) continue;
                                 float dy = o.y - s.y;
