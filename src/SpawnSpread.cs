@@ -356,7 +356,7 @@ namespace DorroRa
             if (src.Count == 0) return null;
             HullMask hull = (HullMask)(1 << (int)card.hullSize);
             // A random point in the spot, then the closest eligible node to it.
-            double a = rng.NextDouble() * 2 * Math.PI, r = 14 * Math.Sqrt(rng.NextDouble());
+            double a = rng.NextDouble() * 2 * Math.PI, r = SpotRadius * Math.Sqrt(rng.NextDouble());
             float tx = s.x + (float)(r * Math.Cos(a)), tz = s.z + (float)(r * Math.Sin(a));
             Cand best = null;
             float bestD = float.MaxValue;
