@@ -181,8 +181,8 @@ namespace DorroRa
             // specific one.
             foreach (var b in ds.OrderBy(b => b.r))
             {
-                // A district missing from Weights gets StageStartClearance (60) as its weight.
-                b.w = Weights.TryGetValue(b.id, out float w) ? w : StageStartClearance;
+                // A district missing from Weights gets 60 as its weight.
+                b.w = Weights.TryGetValue(b.id, out float w) ? w : 60f;
                 buckets.Add(b);
             }
             // Spawnable nodes away from the road and the arrival clearance that lie in no district: the rest of the village.
