@@ -181,8 +181,8 @@ namespace DorroRa
             // specific one.
             foreach (var b in ds.OrderBy(b => b.r))
             {
-                // A district missing from Weights gets StageStartClearance (60) as its weight.
-                b.w = Weights.TryGetValue(b.id, out float w) ? w : StageStartClearance;
+                // A district missing from Weights gets 60 as its weight.
+                b.w = Weights.TryGetValue(b.id, out float w) ? w : 60f;
                 buckets.Add(b);
             }
             // Spawnable nodes away from the road and the arrival clearance that lie in no district: the rest of the village.
@@ -356,7 +356,7 @@ namespace DorroRa
             if (src.Count == 0) return null;
             HullMask hull = (HullMask)(1 << (int)card.hullSize);
             // A random point in the spot, then the closest eligible node to it.
-            double a = rng.NextDouble() * 2 * Math.PI, r = 14 * Math.Sqrt(rng.NextDouble());
+            double a = rng.NextDouble() * 2 * Math.PI, r = SpotRadius * Math.Sqrt(rng.NextDouble());
             float tx = s.x + (float)(r * Math.Cos(a)), tz = s.z + (float)(r * Math.Sin(a));
             Cand best = null;
             float bestD = float.MaxValue;
