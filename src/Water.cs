@@ -89,7 +89,7 @@ namespace DorroRa
             if (SurfaceTris > 0) WaterRipples.Tick();
         }
 
-        /// <summary>Still water (RiverCurrent 0, Pass 03): the surfaces rest at the offset they were built with.</summary>
+        /// <summary>Still water (RiverCurrent 0): the surfaces rest at the offset they were built with.</summary>
         public static void TickPlain()
         {
             if (Current || flow == 0f) return;
