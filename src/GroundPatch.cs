@@ -75,11 +75,11 @@ namespace DorroRa
         /// </summary>
         public static bool GroupNearPlaza(Vector3 lo, Vector3 hi, float margin = 9f)
         {
-            foreach (var z in NavBake.TeleporterPlazas)
+            foreach (var plaza in NavBake.TeleporterPlazas)
             {
-                float r = z.z + margin;
-                float dx = Mathf.Max(lo.x - z.x, 0f, z.x - hi.x);
-                float dz = Mathf.Max(lo.z - z.y, 0f, z.y - hi.z);
+                float r = plaza.z + margin;
+                float dx = Mathf.Max(lo.x - plaza.x, 0f, plaza.x - hi.x);
+                float dz = Mathf.Max(lo.z - plaza.y, 0f, plaza.y - hi.z);
                 if (dx * dx + dz * dz <= r * r) return true;
             }
             return false;
@@ -92,9 +92,9 @@ namespace DorroRa
             for (int t = 0; t + 2 < idx.Length; t += 3)
             {
                 Vector3 a = v[idx[t]], b = v[idx[t + 1]], c = v[idx[t + 2]];
-                float avgU = (a.y + b.y + c.y) / 3f;
+                float avgY = (a.y + b.y + c.y) / 3f;
                 // Only triangles within the usable height band are copied.
-                if (avgU < -10f || avgU > 140f) continue;
+                if (avgY < -10f || avgY > 140f) continue;
                 if (!(In(a) || In(b) || In(c) || In((a + b + c) / 3f))) continue;
                 int s = pv.Count;
                 pv.Add(a); pv.Add(b); pv.Add(c);
@@ -140,9 +140,9 @@ namespace DorroRa
                 Vector3 a = v[idx[t]], b = v[idx[t + 1]], c = v[idx[t + 2]];
                 Vector3 cen = (a + b + c) / 3f;
                 bool near = false;
-                foreach (var z in NavBake.TeleporterPlazas)
+                foreach (var plaza in NavBake.TeleporterPlazas)
                 {
-                    float dx = cen.x - z.x, dz = cen.z - z.y, r = z.z + 30f;
+                    float dx = cen.x - plaza.x, dz = cen.z - plaza.y, r = plaza.z + 30f;
                     if (dx * dx + dz * dz <= r * r) { near = true; break; }
                 }
                 if (!near) continue;
