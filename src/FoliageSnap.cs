@@ -177,21 +177,21 @@ namespace DorroRa
             for (int i = 0; i < par.Length; i++) par[i] = i;
             // Path-halving find for the per-vertex union-find; two vertices end up with the same
             // root exactly when triangles connect them, so each root is one island of the card.
-            int Fd(int a) { while (par[a] != a) { par[a] = par[par[a]]; a = par[a]; } return a; }
+            int Find(int a) { while (par[a] != a) { par[a] = par[par[a]]; a = par[a]; } return a; }
             for (int i = 0; i + 2 < idx.Length; i += 3)
             {
-                int b = Fd(idx[i]);
+                int b = Find(idx[i]);
                 int a;
                 // Joining each corner to the first corner's root puts the whole triangle in one
                 // set; b is looked up again after the first join so the second join lands on the
                 // current root.
-                a = Fd(idx[i + 1]); if (a != b) par[a] = b; b = Fd(b);
-                a = Fd(idx[i + 2]); if (a != b) par[a] = b;
+                a = Find(idx[i + 1]); if (a != b) par[a] = b; b = Find(b);
+                a = Find(idx[i + 2]); if (a != b) par[a] = b;
             }
             var byIsland = new Dictionary<int, Plant>();
             for (int i = 0; i + 2 < idx.Length; i += 3)
             {
-                int k = Fd(idx[i]);
+                int k = Find(idx[i]);
                 if (!byIsland.TryGetValue(k, out var p)) byIsland[k] = p = new Plant { reg = r, lo = w[idx[i]], hi = w[idx[i]] };
                 p.tris.Add(i);
                 for (int q = 0; q < 3; q++)
@@ -204,7 +204,7 @@ namespace DorroRa
             var all = new List<Plant>(byIsland.Values);
             var pr = new int[all.Count];
             for (int i = 0; i < pr.Length; i++) pr[i] = i;
-            int GF(int a) { while (pr[a] != a) { pr[a] = pr[pr[a]]; a = pr[a]; } return a; }
+            int FindGroup(int a) { while (pr[a] != a) { pr[a] = pr[pr[a]]; a = pr[a]; } return a; }
             var buckets = new Dictionary<long, List<int>>();
             for (int i = 0; i < all.Count; i++)
             {
@@ -236,7 +236,7 @@ namespace DorroRa
                             // their centres nearly coincide, so a canopy card is not fused with a
                             // bush beneath it.
                             if (Mathf.Abs(all[j].lo.y - all[i].lo.y) >= 1.5f) continue; // not the same trunk
-                            int a = GF(i), b = GF(j);
+                            int a = FindGroup(i), b = FindGroup(j);
                             if (a != b) pr[a] = b;
                         }
                     }
@@ -244,7 +244,7 @@ namespace DorroRa
             var groups = new Dictionary<int, Plant>();
             for (int i = 0; i < all.Count; i++)
             {
-                int k = GF(i);
+                int k = FindGroup(i);
                 if (!groups.TryGetValue(k, out var g)) { groups[k] = g = new Plant { reg = r, lo = all[i].lo, hi = all[i].hi }; }
                 else { g.lo = Vector3.Min(g.lo, all[i].lo); g.hi = Vector3.Max(g.hi, all[i].hi); }
                 g.tris.AddRange(all[i].tris);
@@ -400,11 +400,11 @@ namespace DorroRa
                         float lx = Mathf.Min(a.x, Mathf.Min(b.x, q.x)), hx = Mathf.Max(a.x, Mathf.Max(b.x, q.x));
                         float lz = Mathf.Min(a.z, Mathf.Min(b.z, q.z)), hz = Mathf.Max(a.z, Mathf.Max(b.z, q.z));
                         if (lx < c.x - rx || hx > c.x + rx || lz < c.z - rz || hz > c.z + rz) continue;
-                        float st = Mathf.Min(a.y, Mathf.Min(b.y, q.y)), sb = Mathf.Max(a.y, Mathf.Max(b.y, q.y));
+                        float ly = Mathf.Min(a.y, Mathf.Min(b.y, q.y)), hy = Mathf.Max(a.y, Mathf.Max(b.y, q.y));
                         // Only triangles that reach from 1.5 m below the base up to 0.5 m above it
                         // can hold the plant.
-                        if (sb < plo - 1.5f || st > plo + 0.5f) continue;      // not under the roots
-                        if (sb - st <= 0.5f) continue;                          // a slab holds it, not structure
+                        if (hy < plo - 1.5f || ly > plo + 0.5f) continue;      // not under the roots
+                        if (hy - ly <= 0.5f) continue;                          // a slab holds it, not structure
                         return true;
                     }
                 }
