@@ -60,21 +60,21 @@ namespace DorroRa {
             List.Clear();
             if (!Enabled) return;
             foreach (var l in Locations.Kind("door")) {
-                Door b0 = new Door {
+                Door door = new Door {
                     id = l.id, name = l.name, c = new Vector3(l.x, l.y, l.z),
                     yaw = l.r, w = l.tx, h = l.ty, depth = l.tz > 0 ? l.tz : 8f,
                     roomW = l.apex > 0 ? l.apex : l.tx + 6f, cutIn = l.d > 0 ? l.d : 1.6f,
                     roomH = Mathf.Max(4.2f, l.ty + 1.2f),
                     renderOut = l.o != 0 ? l.o : 0.9f, cutOut = l.oh > 0 ? l.oh : 0.9f,
                     below = l.b > 0 ? l.b : 0f};
-                List.Add(b0);
+                List.Add(door);
                 if (l.cy <= 0) continue;
                 // A cy above zero adds two render-only curtain cuts with ids "<id>_curtain" and
                 // "<id>_curtain2". They share the door's position and yaw, with cy as their height
                 // and 0.3 below the threshold.
-                List.Add(new Door { id = l.id + "_curtain", name = l.name, c = b0.c, yaw = b0.yaw, w = b0.w + .7f, h = l.cy, depth = 0f,
+                List.Add(new Door { id = l.id + "_curtain", name = l.name, c = door.c, yaw = door.yaw, w = door.w + .7f, h = l.cy, depth = 0f,
                     roomW = 0f, cutIn = -.03f, renderOut = 1.8f, cutOut = 0f, below = .3f, renderOnly = true });
-                List.Add(new Door { id = l.id + "_curtain2", name = l.name, c = b0.c, yaw = b0.yaw, w = b0.w, h = l.cy, depth = 0f,
+                List.Add(new Door { id = l.id + "_curtain2", name = l.name, c = door.c, yaw = door.yaw, w = door.w, h = l.cy, depth = 0f,
                     roomW = 0f, cutIn = .15f, renderOut = .05f, cutOut = 0f, below = .3f, renderOnly = true });
             }
             // The cut counters are reset here, so they count only cuts made after this load.
@@ -120,9 +120,9 @@ namespace DorroRa {
             // The new arrays start as copies of the old vertices. New vertices are appended after
             // them, so existing indices stay valid even when no triangle uses them any more.
             var nv=new List<Vector3>(v);
-            var v2=new List<Vector3>(nr);
-            var u02=new List<Vector2>(u0);
-            var v3=new List<Vector2>(u1);
+            var nnr=new List<Vector3>(nr);
+            var nu0=new List<Vector2>(u0);
+            var nu1=new List<Vector2>(u1);
             var ncol=new List<Color32>(col);
             var ni=new List<int>(idx.Length);
             bool cut=false;
@@ -139,13 +139,13 @@ namespace DorroRa {
                     // door. Pieces from earlier doors are then cut again by later ones.
                     foreach(var poly in tri){bool h0=false;for(int k=1;k+1<poly.Count&&!h0;k++)h0=Overlaps(poly[0].p,poly[k].p,poly[k+1].p,d);
                         if(h0)next.AddRange(Subtract(poly,d));else next.Add(poly);}tri=next;}
-                foreach(var poly in tri){int b=nv.Count;foreach(var x in poly){nv.Add(x.p);v2.Add(x.n);u02.Add(x.a);v3.Add(x.b);ncol.Add(x.c);}
+                foreach(var poly in tri){int b=nv.Count;foreach(var x in poly){nv.Add(x.p);nnr.Add(x.n);nu0.Add(x.a);nu1.Add(x.b);ncol.Add(x.c);}
                     // The clipped convex polygons are written back as a triangle fan from their
                     // first vertex.
                     for(int k=1;k+1<poly.Count;k++){ni.Add(b);ni.Add(b+k);ni.Add(b+k+1);}}
             }
             // When no triangle was cut, the ref arrays are left untouched and false is returned.
-            if(!cut)return false;v=nv.ToArray();nr=v2.ToArray();u0=u02.ToArray();u1=v3.ToArray();col=ncol.ToArray();idx=ni.ToArray();return true;}
+            if(!cut)return false;v=nv.ToArray();nr=nnr.ToArray();u0=nu0.ToArray();u1=nu1.ToArray();col=ncol.ToArray();idx=ni.ToArray();return true;}
         private static V Rec(Vector3[]v,Vector3[]nr,Vector2[]u0,Vector2[]u1,Color32[]col,int i)=>new V{p=v[i],n=nr[i],a=u0[i],b=u1[i],c=col[i]};
 
         /// <summary>Cuts the door openings out of a collision mesh; the cut triangles are
@@ -210,11 +210,11 @@ namespace DorroRa {
                 Vector3 P(float o, float t, float nm) { return C + R * o + U * t + N * nm; }
 
                 void Quad(List<Vector3> vv, List<Vector2> uu, List<int> tt,
-                          Vector3 hi, Vector3 hx, Vector3 c2, Vector3 hz, float tile) {
+                          Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, float tile) {
                     int id = vv.Count;
-                    vv.Add(hi); vv.Add(hx); vv.Add(c2); vv.Add(hz);
+                    vv.Add(p0); vv.Add(p1); vv.Add(p2); vv.Add(p3);
                     // UVs tile once every tile metres. An 8 m edge with tile 2.5 gives u = 3.2.
-                    float u = Vector3.Distance(hi, hx) / tile, v = Vector3.Distance(hi, hz) / tile;
+                    float u = Vector3.Distance(p0, p1) / tile, v = Vector3.Distance(p0, p3) / tile;
                     uu.Add(new Vector2(0, 0)); uu.Add(new Vector2(u, 0));
                     uu.Add(new Vector2(u, v)); uu.Add(new Vector2(0, v));
                     // Two triangles in the order (0,2,1) and (0,3,2). The winding sets which side
@@ -276,8 +276,8 @@ namespace DorroRa {
                 Box("lintelC", 0, (d.h + RH + .1f) / 2, -.125f, d.roomW, RH + .1f - d.h, .35f);
                 Box("ceilRevealC", 0, RH + .05f, front / 2, d.roomW, .1f, -front + .1f);
 
-                float midY = 3.5f;
-                Vector3 mid = P(0, 0, midY);
+                float midZ = 3.5f;
+                Vector3 mid = P(0, 0, midZ);
                 // Probes the ground 3.5 in front of the door from 2.5 above, over 6 m down. A ramp
                 // is built only when the door sits 0.2 to 3 above that ground.
                 if (Physics.Raycast(mid + Vector3.up * 2.5f, Vector3.down, out RaycastHit rh, 6f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) {
