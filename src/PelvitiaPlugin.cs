@@ -306,11 +306,11 @@ namespace DorroRa
             d.environmentColor = new UnityEngine.Color(0.55f, 0.75f, 0.45f);
             // A flat 4x4 tile in the environment colour stands in as the preview whenever the icon
             // file is absent or fails to decode.
-            Texture2D fallbackPreview = new Texture2D(4, 4);
+            Texture2D preview = new Texture2D(4, 4);
             Color[] prCols = new Color[16];
             for (int i = 0; i < 16; i++) prCols[i] = d.environmentColor;
-            fallbackPreview.SetPixels(prCols);
-            fallbackPreview.Apply();
+            preview.SetPixels(prCols);
+            preview.Apply();
             try
             {
                 string iconPath = Path.Combine(Path.Combine(AssetDir, "Icon"), "pelvitia_icon.png");
@@ -322,13 +322,13 @@ namespace DorroRa
                     if (ImageConversion.LoadImage(icon, File.ReadAllBytes(iconPath)))
                     {
                         icon.wrapMode = TextureWrapMode.Clamp;
-                        fallbackPreview = icon;
+                        preview = icon;
                     }
                 }
                 else UnityEngine.Debug.LogWarning("PELVITIA preview icon missing " + iconPath);
             }
             catch (Exception e) { UnityEngine.Debug.LogWarning("PELVITIA preview icon failed " + e.Message); }
-            d.previewTexture = fallbackPreview;
+            d.previewTexture = preview;
             d.portalSelectionMessageString = "PELVITIA_NAME";
             // Loads synchronously during Awake; if it fails, destinationsGroup stays unset and the
             // stage is still registered.
