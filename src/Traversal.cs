@@ -101,7 +101,7 @@ public static class Traversal
         }
         ys.Sort();
         // ys[Count/2] is the upper median when the count is even. With no hits it is NaN, which
-        // only reaches the log because line 97 returns first.
+        // only reaches the log because the six-probe check below returns first.
         float ring = ys.Count > 0 ? ys[ys.Count / 2] : float.NaN;
         floorLog += " " + id + ":" + at.y.ToString("F2") + "/" + ring.ToString("F2") + "(" + flat + ")";
         // The pad moves only when at least six of the eight probes sit 0.25–1.5 m below it. A few
